@@ -93,7 +93,7 @@ public class CrtImage : Control
                 // Fold in the window's DPI along with the layout scale.
                 double rs = (VisualRoot?.RenderScaling ?? 1.0) * Math.Max(0.01, LayoutScale);
                 var p = CrtParams.From(c, Bounds.Height, rs, Time);
-                dc.Custom(new CrtDrawOperation(rect, _skImage, in p));
+                dc.Custom(new CrtDrawOperation(rect, _skImage, p));
                 return;
             }
             catch

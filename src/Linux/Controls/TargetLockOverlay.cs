@@ -73,7 +73,7 @@ public sealed class TargetLockOverlay : Grid
     }
 
     /// <summary>One 14dp bracket, its point anchored <paramref name="horizontal"/>/<paramref name="vertical"/>.</summary>
-    private static Path Corner(string data, HorizontalAlignment horizontal, VerticalAlignment vertical) => new()
+    private static Avalonia.Controls.Shapes.Path Corner(string data, HorizontalAlignment horizontal, VerticalAlignment vertical) => new()
     {
         Data = Geometry.Parse(data),
         Stroke = new SolidColorBrush(HudGreen),

@@ -111,14 +111,11 @@ public sealed class ScreenEffectOverlay : Control
                 var scale = VisualRoot?.RenderScaling ?? 1.0;
                 var built = CrtParams.From(crt, Bounds.Height, scale, _clock.Elapsed.TotalSeconds);
                 // The snapshot is sampled in device pixels, so the shader sees one unit per pixel.
-                built.PixelScale = 1f;
+                built = built with { PixelScale = 1f };
                 if (tint is { } t)
                 {
-                    built.TintR = t.r;
-                    built.TintG = t.g;
-                    built.TintB = t.b;
                     // Full tint strength, because the shader pass replaces the separate tint pass.
-                    built.TintAmount = 1f;
+                    built = built with { TintR = t.r, TintG = t.g, TintB = t.b, TintAmount = 1f };
                 }
                 crtParams = built;
             }

@@ -137,13 +137,13 @@ namespace TERMinator.Linux.Models
             // An unmapped protocol is sent to the native session as Telnet.
             return Protocol switch
             {
-                ConnectionProtocol.Telnet => (int)Abstractions.Protocol.Telnet,
-                ConnectionProtocol.Raw => (int)Abstractions.Protocol.Raw,
-                ConnectionProtocol.SSH => (int)Abstractions.Protocol.SSH,
-                ConnectionProtocol.TelnetS => (int)Abstractions.Protocol.TelnetS,
-                ConnectionProtocol.WebSocket => (int)Abstractions.Protocol.WebSocket,
-                ConnectionProtocol.SecureWebSocket => (int)Abstractions.Protocol.SecureWebSocket,
-                _ => (int)Abstractions.Protocol.Telnet
+                ConnectionProtocol.Telnet => Services.NativeBridge.CONN_TYPE_TELNET,
+                ConnectionProtocol.Raw => Services.NativeBridge.CONN_TYPE_RAW,
+                ConnectionProtocol.SSH => Services.NativeBridge.CONN_TYPE_SSH,
+                ConnectionProtocol.TelnetS => Services.NativeBridge.CONN_TYPE_TELNETS,
+                ConnectionProtocol.WebSocket => Services.NativeBridge.CONN_TYPE_WEBSOCKET,
+                ConnectionProtocol.SecureWebSocket => Services.NativeBridge.CONN_TYPE_WEBSOCKETS,
+                _ => Services.NativeBridge.CONN_TYPE_TELNET
             };
         }
     }

@@ -184,7 +184,7 @@ public partial class HomeView : UserControl
             Width = 28,
             Height = 28,
             Padding = new Thickness(0),
-            Content = new Path
+            Content = new Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse("M0,0 L9,9 M9,0 L0,9"),
                 Stroke = ResourceBrush("AccentGreenBrush"),
@@ -484,7 +484,7 @@ public partial class HomeView : UserControl
     /// </summary>
     private static Button CreateShortcutButton(string commandPath, string iconData, string caption)
     {
-        var icon = new Path
+        var icon = new Avalonia.Controls.Shapes.Path
         {
             Classes = { "shortcutIcon" },
             Data = Geometry.Parse(iconData)

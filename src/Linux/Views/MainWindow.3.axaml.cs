@@ -16,7 +16,6 @@ using TERMinator.Linux.Controls;
 using TERMinator.Linux.Models;
 using TERMinator.Linux.RainwireWm;
 using TERMinator.Linux.Services;
-using TerminalApprovalRequest = TERMinator.Linux.Services.TerminalApprovalRequest;
 
 namespace TERMinator.Linux.Views;
 

@@ -12,10 +12,6 @@ using TERMinator.Linux.Controls;
 using TERMinator.Linux.Models;
 using TERMinator.Linux.Services;
 using TERMinator.Linux.ViewModels;
-using TERMinator.Linux.ViewModels.Screens;
-using TERMinator.Linux.Views.Dialogs;
-using TERMinator.Linux.Views.Screens;
-using BbsColors = TERMinator.Linux.Controls.BbsColors;
 
 namespace TERMinator.Linux.Views;
 

@@ -14,7 +14,6 @@ using TERMinator.Linux.Views;
 using TERMinator.Linux.Controls;
 using TERMinator.Linux.Effects;
 using TERMinator.Linux.Services;
-using TERMinator.Linux.Shell;
 using System.Net.Http;
 using System.IO;
 using System.IO.Compression;

@@ -6,14 +6,8 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using TERMinator.Linux;
-using TERMinator.Linux.Audio;
-using TERMinator.Linux.BBSList;
 using TERMinator.Linux.Controls;
-using TERMinator.Linux.Dialing;
 using TERMinator.Linux.Effects;
-using TERMinator.Linux.Emulation;
-using TERMinator.Linux.Phonebook;
-using TERMinator.Linux.Transfer;
 
 namespace TERMinator.Linux.Views;
 

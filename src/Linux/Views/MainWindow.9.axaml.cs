@@ -4,13 +4,10 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.X11;
-using TERMinator.Core.Services;
 using TERMinator.Linux.Controls;
 using TERMinator.Linux.Models;
 using TERMinator.Linux.Services;
-using TERMinator.Core.Terminal;
 using TERMinator.Linux.ViewModels;
-using TERMinator.Linux.Helpers;
 
 namespace TERMinator.Linux.Views;
 

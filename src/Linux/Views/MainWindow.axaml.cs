@@ -18,7 +18,6 @@ using TERMinator.Linux.Effects;
 using TERMinator.Linux.Models;
 using TERMinator.Linux.RainwireWm;
 using TERMinator.Linux.Services;
-using TERMinator.Linux.Terminal;
 using TERMinator.Linux.ViewModels;
 
 namespace TERMinator.Linux.Views
@@ -205,7 +204,6 @@ namespace TERMinator.Linux.Views
         /// gestures must fall within ten seconds of each other to count as a link.
         /// </summary>
         private const long LinkGestureWindowMs = 10_000;
-        private long _boardGestureAt;
         private CrtSettingsWindow? _crtOptionsWindow;
         private HelpWindow? _helpWindow;
         private bool _contextMenuHooked;

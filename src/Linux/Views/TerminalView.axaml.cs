@@ -363,7 +363,7 @@ namespace TERMinator.Linux.Views
             StatusName.Text = $"{connection.Name} ({protoName})";
 
             var dims = Services.ConnectionManager.GetScreenModeDimensions(connection.ScreenMode);
-            StatusMode.Text = $"{dims.cols}x{dims.rows}";
+            StatusMode.Text = $"{dims.width}x{dims.height}";
 
             _connectTime = DateTime.UtcNow;
             StatusTime.Text = "00:00:00";
@@ -449,10 +449,10 @@ namespace TERMinator.Linux.Views
             bool speed = baud == 0 || baud >= 9600;
 
             ModemPanel.Set(
-                cd: speed, ri: false,
-                dtr: true, rts: true,
-                rx: rx90, tx: tx90,
-                cts: true, dsr: true);
+                cd: speed, aa: false,
+                tr: true, oh: true,
+                rd: rx90, sd: tx90,
+                hs: speed, mr: true);
         }
 
         private void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
@@ -1027,7 +1027,7 @@ namespace TERMinator.Linux.Views
                 return;
             }
             if (!command.StartsWith("Show;", StringComparison.Ordinal)) return;
-            if (_viewModel.ConnectionManager.State == Models.ConnectionState.Idle) return;
+            if (_viewModel.ConnectionManager.State == Services.ConnectionState.Disconnected) return;
 
             // path always comes last and may contain ';'
             int pathIdx = command.IndexOf(";path=", StringComparison.Ordinal);

@@ -1,4 +1,4 @@
-using TERMinator.Windows.ViewModels;
+using TERMinator.Linux.ViewModels;
 using Xunit;
 
 namespace TERMinator.Tests.ViewModels;

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using TERMinator.Windows.ViewModels;
+using TERMinator.Linux.ViewModels;
 using Xunit;
 
 namespace TERMinator.Tests.ViewModels;
