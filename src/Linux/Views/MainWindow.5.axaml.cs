@@ -25,23 +25,23 @@ public partial class MainWindow : Window, ICommandLineHost
         var termCyan = new SolidColorBrush(Color.FromRgb(85, 255, 255));
 
         var tb = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        tb.Inlines!.Add(Run("TERM", termPink, true));
-        tb.Inlines.Add(Run("inator", termCyan, true));
-        tb.Inlines.Add(Run(" - BBS Terminal\n", body));
-        tb.Inlines.Add(Run($"Version {AppInfoText.Version}\n\n", dim));
+        tb.Inlines!.Add(MakeRun("TERM", termPink, true));
+        tb.Inlines.Add(MakeRun("inator", termCyan, true));
+        tb.Inlines.Add(MakeRun(" - BBS Terminal\n", body));
+        tb.Inlines.Add(MakeRun($"Version {AppInfoText.Version}\n\n", dim));
 
-        tb.Inlines.Add(Run("─── What's New ───\n\n", accent, true));
+        tb.Inlines.Add(MakeRun("─── What's New ───\n\n", accent, true));
         foreach (var line in AppInfoText.Changelog)
         {
             if (line.StartsWith('v'))
-                tb.Inlines.Add(Run(line + "\n", accent, true));
+                tb.Inlines.Add(MakeRun(line + "\n", accent, true));
             else if (line.StartsWith("• "))
             {
-                tb.Inlines.Add(Run("• ", accent));
-                tb.Inlines.Add(Run(line.Substring(2) + "\n", additions));
+                tb.Inlines.Add(MakeRun("• ", accent));
+                tb.Inlines.Add(MakeRun(line.Substring(2) + "\n", additions));
             }
             else
-                tb.Inlines.Add(Run(line + "\n", additions));
+                tb.Inlines.Add(MakeRun(line + "\n", additions));
         }
 
         dialog.Content = new ScrollViewer
