@@ -37,8 +37,8 @@ public sealed class RainwireWindowFrame : Canvas
     /// <summary>Where the window sits on the desk's cell board.</summary>
     public int CellX { get; set; }
     public int CellY { get; set; }
-    /// <summary>The cell and pixel position before the last maximize.</summary>
-    public (int cx, int cy, int left, int top)? Restore { get; set; }
+    /// <summary>The cell position and size before the last maximize.</summary>
+    public (int X, int Y, int Cols, int Rows)? Restore { get; set; }
 
     /// <summary>The window's size in cells, with its title and border.</summary>
     public int OuterW => Surface.Window.Terminal.Width + 2;
