@@ -6,6 +6,8 @@ namespace TERMinator.Linux.Services;
 
 /// <summary>Changelog and credits text for the about page.</summary>
 public static class AppInfoText {
+	/// <summary>The installed version, shown by About and the Changelog; MainWindow.AppVersion reads it.</summary>
+	public const string Version = "1.1.7";
 	/// <summary>Concatenated lines for the fullscreen credits crawl.</summary>
 	public static string[] CreditsLines() => string.Concat(Credits.Select(static run => run.Text)).Split('\n');
 	/// <summary>Hardcoded changelog, newest release first.</summary>
@@ -85,4 +87,8 @@ public static class AppInfoText {
 		(" for collaborations and commissions\n\nThis application is open source and licensed under the GNU GPL v2.\nGitHub: ", null),
 		("repo.example/TERMinator-Linux", "https://repo.example/TERMinator-Linux"),
 	};
+	/// <summary>Release feed Help > Check for Updates asks, next to the repository above.</summary>
+	public const string UpdateFeed = "https://repo.example/TERMinator-Linux/releases/latest.json";
+	/// <summary>TERMINATOR_UPDATE_FEED overrides the feed (e.g. a local stand-in, see stubs/update-feed).</summary>
+	public static string UpdateFeedUrl => Environment.GetEnvironmentVariable("TERMINATOR_UPDATE_FEED") is { Length: > 0 } url ? url : UpdateFeed;
 }

@@ -24,7 +24,7 @@ namespace TERMinator.Linux.Views
 {
     public partial class MainWindow : Window, ICommandLineHost
     {
-        public const string AppVersion = "1.1.7";
+        public const string AppVersion = AppInfoText.Version;
 
         /// <summary>
         /// A fixed mask shown in place of a stored password, so the real value never goes into the
