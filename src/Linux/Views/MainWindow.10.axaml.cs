@@ -274,14 +274,6 @@ public partial class MainWindow : Window, ICommandLineHost
         Close();
     }
 
-    private Task TakeSnapshot()
-    {
-        CaptureBbsSnapshot();
-        return Task.CompletedTask;
-    }
-
-    private void HideBbsChrome() => CleanupAfterClose();
-
     // ---- Menu toggles -------------------------------------------------------
 
     private void UpdateModemSpeedMenu()

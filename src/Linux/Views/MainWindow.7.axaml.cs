@@ -362,9 +362,9 @@ public partial class MainWindow : Window, ICommandLineHost
         // Copy needs only an active selection, so it stays available after the connection drops.
         // Every other item except Paste needs a live connection.
         Item("Copy", canvas.IsSelecting,
-            () => _ = _terminalView.CopySelection());
+            () => CopyFromTerminal());
         Item("Paste", hasClipboard && connected,
-            () => _ = _terminalView.PasteFromClipboard());
+            () => _terminalVm.PasteCommand.Execute(null));
         // One item does both jobs: its label follows the current scrollback state and it calls the
         // same toggle as the View menu.
         Item(canvas.IsScrolledBack ? "Back to Live Screen" : "Scrollback",
@@ -383,20 +383,20 @@ public partial class MainWindow : Window, ICommandLineHost
         items.Add(new Separator());
 
         Item("Send File (ZMODEM)...", connected,
-            () => _ = _terminalView.SendZmodemFile());
+            () => ShowSendFileDialog());
         items.Add(new Separator());
 
         Item("Save Screenshot...", connected, () => _ = SaveScreenshot());
         // The snapshot item appears only when the window is not linked.
         if (!IsLinked)
-            Item("Take BBS Snapshot", connected, () => _ = TakeSnapshot());
+            Item("Take BBS Snapshot", connected, () => CaptureBbsSnapshot());
         items.Add(new Separator());
 
         Item(_terminalVm.IsLogging ? "Stop Logging" : "Start Logging",
             connected, () =>
             {
-                if (_terminalVm.IsLogging) _terminalVm.StopLoggingCommand.Execute(null);
-                else _terminalVm.StartLoggingCommand.Execute(null);
+                // One toggle starts or stops, as the label says.
+                _terminalVm.ToggleLoggingCommand.Execute(null);
             });
         items.Add(new Separator());
 

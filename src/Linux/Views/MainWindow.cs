@@ -236,9 +236,9 @@ public partial class MainWindow : Window, ICommandLineHost
             // The event can fire off the UI thread. The chrome is hidden synchronously, either
             // directly or through Invoke, before the async dialog and navigation are queued.
             if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
-                HideBbsChrome();
+                CleanupAfterClose();
             else
-                Avalonia.Threading.Dispatcher.UIThread.Invoke(HideBbsChrome);
+                Avalonia.Threading.Dispatcher.UIThread.Invoke(CleanupAfterClose);
             // Both branches queue the dialog and navigation the same way, so Home is reached after
             // the chrome is already gone.
             Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
