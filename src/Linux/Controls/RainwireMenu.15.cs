@@ -78,7 +78,7 @@ public sealed partial class RainwireMenu : Panel
 		public double Value;
 		public string Unit = "";
 		public string[] Labels = Array.Empty<string>();
-		public (Color, string, double[])[] Series = Array.Empty<(Color, string, double[])>();
+		public (Color C, string L, double[] V)[] Series = Array.Empty<(Color, string, double[])>();
 		public string[] RowL = Array.Empty<string>();
 		public string[] ColL = Array.Empty<string>();
 		public double[] Heat = Array.Empty<double>();
@@ -278,7 +278,7 @@ public sealed partial class RainwireMenu : Panel
 		public List<(byte, byte[])>? Draw;
 		public int DrawBytes;
 		public List<Action<DrawingContext>>? DrawCache;
-		public List<(int, Func<Point, bool>)>? DrawTags;
+		public List<(int Tag, Func<Point, bool> Hit)>? DrawTags;
 		public Rect PicRect;
 		public Rect Plot;
 		public List<(int, int)>? VLines;
@@ -318,7 +318,7 @@ public sealed partial class RainwireMenu : Panel
 		public int SelCur = -1;
 		public bool SelSent = true;
 		public bool SeenSent = true;
-		public (int, int) Asked = (-1, -1);
+		public (int S, int E) Asked = (-1, -1);
 		public List<string> History = new();
 		public int HistAt = -1;
 		public string Draft = "";
@@ -344,7 +344,7 @@ public sealed partial class RainwireMenu : Panel
 		public int FtNatGen = -1;
 		public readonly List<(int, int, Span)> Runs = new();
 		public readonly List<(int, int, string)> Links = new();
-		public readonly List<(Rect, int)> Hits = new();
+		public readonly List<(Rect Rect, int Target)> Hits = new();
 
 		public bool Has(byte k) => Props.ContainsKey(k);
 
@@ -387,6 +387,12 @@ public sealed partial class RainwireMenu : Panel
 		/// flag.
 		/// </summary>
 		public bool Flag(byte k) => U(k) != 0;
+
+		/// <summary>
+		/// The number the block holds now, in thousandths: the last value set, else prop k read as
+		/// a float, else def.
+		/// </summary>
+		public int I(byte k, int def) => (int)Math.Round((double.IsNaN(Num) ? F(k, def / 1000.0) : Num) * 1000);
 
 		public string S(byte k) => Props.TryGetValue(k, out var v) ? Encoding.UTF8.GetString(v) : "";
 

@@ -288,7 +288,7 @@ namespace TERMinator.Linux.Controls
                 yield return (name, box, WidgetFlags(name), true);
         }
 
-        private (string, int)? WidgetButtonAt(Point p)
+        private (string Name, int Button)? WidgetButtonAt(Point p)
         {
             foreach (var (name, box, flags, strip) in WidgetBoxes())
             {

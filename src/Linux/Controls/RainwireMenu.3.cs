@@ -39,7 +39,7 @@ public sealed partial class RainwireMenu : Panel
             {
                 // Docked boxes with no entry in _gPlace count as dock 0, the same default Redock
                 // uses, so the share here matches what the column lays out.
-                double oth = WidgetBoxes().Where(w => !w.Free && (_gPlace.TryGetValue(w.Name, out var q) ? q.Dock : 0) == pl.Dock)
+                double oth = WidgetBoxes().Where(w => !w.Strip && (_gPlace.TryGetValue(w.Name, out var q) ? q.Dock : 0) == pl.Dock)
                                           .Sum(w => w.Box.Height);
                 // The new height is taken as a share of the column's total and clamped to
                 // 0.15–0.9, so one box can neither vanish nor fill the column. Max(oth, 1) keeps

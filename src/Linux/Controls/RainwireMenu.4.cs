@@ -180,7 +180,7 @@ public sealed partial class RainwireMenu : Panel
     {
         // A drag in progress is ended first so its state does not outlive the BBS.
         if (_dragRow != null) SceneDragEnd();
-        Hide(immediate: true);
+        Hide(now: true);
         _items.Clear();
         _complete = false;
         _bbs = _clock = _toast = "";

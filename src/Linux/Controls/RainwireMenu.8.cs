@@ -173,7 +173,7 @@ namespace TERMinator.Linux.Controls
         private void DrawPicture(DrawingContext dc, double W, double H, double top)
         {
             var panel = Xcol(Xc.PanelBg);
-            var area = ScreenPanel(dc, W, H, top, panel, Xcol(Xc.Border), Xcol(Xc.Title), Xcol(Xc.Dim));
+            var area = ScreenPanel(dc, W, H, top, panel, Xcol(Xc.Border), Xcol(Xc.Title), Xcol(Xc.Dim), "", "");
             double x = area.X, y = area.Y, w = area.Width, h = area.Height;
             _tabHits.Clear();
 

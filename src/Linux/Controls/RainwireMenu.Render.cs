@@ -18,12 +18,12 @@ public sealed partial class RainwireMenu
         var rh = 1.5 * su;                         // rows share a height; columns line up across rows
         var box = b.Box;
         var act = this.Focused(s, b);
-        var stroke = new Pen(B(this.WithA(act ? this.Scol(Sc.Focus) : this.Scol(Sc.Border),
+        var stroke = new Pen(B(WithA(act ? this.Scol(Sc.Focus) : this.Scol(Sc.Border),
             (byte)(act ? 220 : 110))), 1.0 * u);
         var rad = this._st.SelRadius * u;
-        dc.DrawRectangle(this.Ucol(b, 12) is { } um ? B(um) : null, stroke, this.Inset(box, 0.5 * u),
+        dc.DrawRectangle(Ucol(b, 12) is { } um ? B(um) : null, stroke, Inset(box, 0.5 * u),
             rad, rad);
-        var view = this.Inset(box, 0.3 * su);
+        var view = Inset(box, 0.3 * su);
         var headers = b.Strs(86);
         var items = this.Items(b);
         // There is always at least one column, and an item can widen the grid only up to 16 cells.
@@ -49,12 +49,12 @@ public sealed partial class RainwireMenu
                     this.Scol(Sc.Accent), extent[c] - 8.0 * u);
                 dc.DrawText(f, new Point(pos[c] + 4.0 * u, this.MidY(f, UiBold, sz, y, rh)));
             }
-            dc.DrawRectangle(B(this.WithA(this.Scol(Sc.Border), 160)), null,
-                this.R(view.X, y + rh, view.Width, Math.Max(1.0 * u, 1.0)));
+            dc.DrawRectangle(B(WithA(this.Scol(Sc.Border), 160)), null,
+                R(view.X, y + rh, view.Width, Math.Max(1.0 * u, 1.0)));
             y += rh + 0.2 * su;
         }
 
-        var rows = this.R(view.X, y, view.Width, view.Bottom - y);
+        var rows = R(view.X, y, view.Width, view.Bottom - y);
         // The first pass measures every visible row, so ScrollMax and the selected row's offset
         // are known before anything is drawn. Hidden rows take no height here or in the drawing
         // pass.
@@ -106,22 +106,22 @@ public sealed partial class RainwireMenu
                 var disabled = (flags & 4) != 0;
                 // A disabled row never shows as selected, even when it holds the index.
                 var sel = !disabled && i == b.Index;
-                var rr = this.R(rows.X, top + 1.0 * u, avail, rh - 2.0 * u);
+                var rr = R(rows.X, top + 1.0 * u, avail, rh - 2.0 * u);
                 if (sel)
                 {
-                    dc.DrawRectangle(B(act ? this.Scol(Sc.SelBg) : this.WithA(this.Scol(Sc.SelBg), 150)),
+                    dc.DrawRectangle(B(act ? this.Scol(Sc.SelBg) : WithA(this.Scol(Sc.SelBg), 150)),
                         null, rr, rowRad, rowRad);
                     if (this._st.Marker && act)
                         dc.DrawRectangle(B(this.Scol(Sc.Focus)), null,
-                            this.R(rr.X, rr.Y, 3.0 * u, rr.Height));
+                            R(rr.X, rr.Y, 3.0 * u, rr.Height));
                 }
                 else if (!disabled && s == this._scene && !b.Off && rr.Contains(this._mouse)
                     && b.Clip.Contains(this._mouse))
-                    dc.DrawRectangle(B(this.WithA(this.Scol(Sc.SelBg), 60)), null, rr, rowRad, rowRad);
+                    dc.DrawRectangle(B(WithA(this.Scol(Sc.SelBg), 60)), null, rr, rowRad, rowRad);
                 var typeface = disabled || (flags & 1) != 0 ? UiBold : Ui;
                 var color = sel ? this.Scol(Sc.SelFg)
                     : disabled ? this.Scol(Sc.Accent2)
-                    : this.Ucol(it, 11) is { } uc ? uc
+                    : Ucol(it, 11) is { } uc ? uc
                     : (flags & 2) != 0 ? this.Scol(Sc.Dim) : this.Scol(Sc.Text);
                 var cs = it.Strs(87);
                 // Disabled rows join their cells into one line across the whole width. They get no
@@ -143,7 +143,7 @@ public sealed partial class RainwireMenu
 
                 // Hit areas are clipped to the list view, so a half-visible row only answers where
                 // it is drawn.
-                b.Hits.Add((this.Isect(this.R(rows.X, top, avail, rh), rows), i));
+                b.Hits.Add((Isect(R(rows.X, top, avail, rh), rows), i));
             }
         }
 
@@ -158,8 +158,8 @@ public sealed partial class RainwireMenu
         var u = this._u;
         var tr = this.Scol(Sc.Border);
         var track = horiz
-            ? this.R(view.X, view.Bottom - WireRowGap * u, view.Width, WireRowGap * u)
-            : this.R(view.Right - WireRowGap * u, view.Y, WireRowGap * u, view.Height);
+            ? R(view.X, view.Bottom - WireRowGap * u, view.Width, WireRowGap * u)
+            : R(view.Right - WireRowGap * u, view.Y, WireRowGap * u, view.Height);
         // The bar counts as being dragged only when the drag refers to this exact scene and block.
         // This keeps it wide and accent-coloured even after the pointer leaves the track.
         var drag = this._barDrag is { } bd && ReferenceEquals(bd.Item1, s) && ReferenceEquals(bd.Item2, b);
@@ -178,24 +178,24 @@ public sealed partial class RainwireMenu
             // the track start, and scroll == max puts it at the end. max > 0 is guaranteed by the
             // early return, so there is no division by zero.
             var pos = view.X + (size - len) * (scroll / max);
-            dc.DrawRectangle(B(this.WithA(tr, (byte)(over ? 80 : 50))), null,
-                this.R(view.X, view.Bottom - tt, size, th), rad, rad);
-            dc.DrawRectangle(B(this.WithA(drag ? this.Scol(Sc.Accent) : tr, 220)), null,
-                this.R(pos, view.Bottom - tt, len, th), rad, rad);
+            dc.DrawRectangle(B(WithA(tr, (byte)(over ? 80 : 50))), null,
+                R(view.X, view.Bottom - tt, size, th), rad, rad);
+            dc.DrawRectangle(B(WithA(drag ? this.Scol(Sc.Accent) : tr, 220)), null,
+                R(pos, view.Bottom - tt, len, th), rad, rad);
             // The recorded bar keeps the full track as its hit area and size-len as the travel, so
             // a drag can map pointer movement back onto 0..max.
-            s?.Bars.Add(new SBar(b, track, this.R(pos, track.Y, len, track.Height), true, max, size - len));
+            s?.Bars.Add(new SBar(b, track, R(pos, track.Y, len, track.Height), true, max, size - len));
         }
         else
         {
             var size = view.Height;
             var len = Math.Clamp(size * size / (size + max), Math.Min(StatH * u, size), size);
             var pos = view.Y + (size - len) * (scroll / max);
-            dc.DrawRectangle(B(this.WithA(tr, (byte)(over ? 80 : 50))), null,
-                this.R(view.Right - tt, view.Y, th, size), rad, rad);
-            dc.DrawRectangle(B(this.WithA(drag ? this.Scol(Sc.Accent) : tr, 220)), null,
-                this.R(view.Right - tt, pos, th, len), rad, rad);
-            s?.Bars.Add(new SBar(b, track, this.R(track.X, pos, track.Width, len), false, max, size - len));
+            dc.DrawRectangle(B(WithA(tr, (byte)(over ? 80 : 50))), null,
+                R(view.Right - tt, view.Y, th, size), rad, rad);
+            dc.DrawRectangle(B(WithA(drag ? this.Scol(Sc.Accent) : tr, 220)), null,
+                R(view.Right - tt, pos, th, len), rad, rad);
+            s?.Bars.Add(new SBar(b, track, R(track.X, pos, track.Width, len), false, max, size - len));
         }
     }
 
@@ -232,7 +232,7 @@ public sealed partial class RainwireMenu
             y = Math.Max(this._mouse.Y - bh - 6.0 * u, 4.0 * u);
         dc.DrawRectangle(B(Color.FromArgb(90, 0, 0, 0)), null, new Rect(x + 2.0 * u, y + 3.0 * u, bw, bh),
             6.0 * u, 6.0 * u);
-        dc.DrawRectangle(B(this.WithA(this.Mix(this.Scol(Sc.Panel), Colors.Black, 0.25), 245)),
+        dc.DrawRectangle(B(WithA(this.Mix(this.Scol(Sc.Panel), Colors.Black, 0.25), 245)),
             new Pen(B(this.Scol(Sc.Border)), 1.0 * u, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0),
             new Rect(x, y, bw, bh), 6.0 * u, 6.0 * u);
         dc.DrawText(t, new Point(x + 8.0 * u, y + 5.0 * u));
@@ -395,7 +395,7 @@ public sealed partial class RainwireMenu
         this.SceneWait(0);
         this.Reply($"Submit;id={f.Id};b64={SceneFieldsB64(s)}");
         if (f.Kind == 26)
-            this.InputSubmitted(f);
+            InputSubmitted(f);
     }
 
     // Go back a step.

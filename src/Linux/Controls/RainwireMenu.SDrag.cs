@@ -326,7 +326,7 @@ public sealed partial class RainwireMenu
                     }
                     break;
                 case Drag6.Split:
-                    SplitShift(d.Item2, d.Item3, d.Item2.Horiz ? p.X - d.Item4 - d.Item2.Space.X : p.Y - d.Item4 - d.Item2.Space.Y, final: false);
+                    SplitShift(d.Item2, d.Item3, d.Item3.U(37) == 0 ? p.X - d.Item4 - d.Item2.Space.X : p.Y - d.Item4 - d.Item2.Space.Y, final: false);
                     break;
                 case Drag6.Slider:
                     // Only X is used, so vertical movement during a slider drag is ignored.

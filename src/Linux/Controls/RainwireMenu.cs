@@ -40,16 +40,16 @@ public sealed partial class RainwireMenu : Panel
     readonly HashSet<string> _gWide = [];
     readonly Dictionary<string, GPlace> _gPlace = new();
     readonly Dictionary<string, GPlace> _gBoard = new();
-    readonly Dictionary<string, (uint, uint, bool)> _gState = new();
-    readonly List<(string, Rect)> _gStrips = [];
-    readonly List<(string, Rect)> _gPills = [];
+    readonly Dictionary<string, (uint Badge, uint Tone, bool Flash)> _gState = new();
+    readonly List<(string Name, Rect Box)> _gStrips = [];
+    readonly List<(string Name, Rect Box)> _gPills = [];
     readonly List<string> _gMovedLater = [];
     Rect _gArea;
     (string, int)? _widgetBtnHot;
     bool _overWidget;
     string? _gTag;
     SGadget? _gFocus;
-    (string, bool, Point, Rect, Rect, bool)? _gDrag;
+    (string Tag, bool FromHeader, Point At, Rect From, Rect Box, bool Moved)? _gDrag;
     const double GadgetScale = 0.72;
     TrayBar _tray;
     bool _trayQuiet;
@@ -93,7 +93,7 @@ public sealed partial class RainwireMenu : Panel
 
     // ── children: dim, the hit surface, the popup layer, and the header picture ──
 
-    readonly Rectangle _dim;
+    readonly Rectangle _dim = new() { IsHitTestVisible = false };
     readonly Surface _surface;
     readonly Overlay _overlay;
     readonly Image _header;
@@ -107,7 +107,7 @@ public sealed partial class RainwireMenu : Panel
     // ── menu state ──
 
     Head? _head;
-    Style _st;
+    Style _st = new();
     readonly List<Item> _items = [];
     int _want;                   // items the frame declared
     bool _complete;              // every declared item arrived
@@ -115,7 +115,7 @@ public sealed partial class RainwireMenu : Panel
     int _sel;
     bool _waiting;
 
-    string? _bbs, _clock;
+    string? _bbs = "", _clock = "";
     int _node, _minutes;
 
     // The header picture: path and, for animated pictures, the frame cycle.
@@ -128,10 +128,10 @@ public sealed partial class RainwireMenu : Panel
 
     DateTime _shownAt;
 
-    Dialog _dialog = new();
+    Dialog? _dialog;
 
     bool _active;                // shown
-    string? _toast;
+    string? _toast = "";
     Bitmap? _backdrop;
     string? _backdropPath;
     int _bdScreenCols, _bdScreenRows;
@@ -150,7 +150,7 @@ public sealed partial class RainwireMenu : Panel
     int _newsWant;                                        // items the frame declared
 
     readonly uint[] _nc = [0x101010u, 0x181818u, 0xFFFFFFu, 0xBEBEBEu, 0xFFFFFFu,
-                           0xA0A0A0u, 0x5C5C5C, 0x000000, 0xFFFFFFu];
+                           0xA0A0A0u, 0x5C5C5C, 0x000000, 0xFFFFFFu, 0, 0, 0, 0];
 
     string? _earlier;                  // the divider's text
     string? _foot;
@@ -167,14 +167,14 @@ public sealed partial class RainwireMenu : Panel
 
     bool _isPage;
     bool _isList;
-    readonly uint[] _pc = [0x181818u, 0xA0A0A0u, 0x5C5C5C, 0];
-    readonly uint[] _lc = [0xFFFFFFu, 0x181818u, 0xA0A0A0u, 0x404040u, 0];
+    readonly uint[] _pc = [0x181818u, 0xA0A0A0u, 0x5C5C5C, 0, 0, 0, 0];
+    readonly uint[] _lc = [0xFFFFFFu, 0x181818u, 0xA0A0A0u, 0x404040u, 0, 0, 0, 0, 0, 0];
 
     Span[] _pageHdr = [];
     readonly List<Span[]> _lines = [];                    // the declared lines, in declared order
     int _linesWant;
 
-    (int W, string T)[] _cols = [];
+    (int pct, string text)[] _cols = [];
     string _lempty = "";
     string _lfooter = "";
     string _lkeys = "";
@@ -190,7 +190,7 @@ public sealed partial class RainwireMenu : Panel
     // ── form state ──
 
     bool _isForm;
-    readonly uint[] _fc = [0x000090u, 0xFFFFFFu, 0, 0xA0A0A0u, 0xC0C0C0u, 0x404040u, 0];
+    readonly uint[] _fc = [0x000090u, 0xFFFFFFu, 0, 0xA0A0A0u, 0xC0C0C0u, 0x404040u, 0, 0, 0, 0, 0];
     readonly List<FField> _fields = [];
     int _fieldsWant;
     int _fact;
@@ -202,7 +202,7 @@ public sealed partial class RainwireMenu : Panel
 
     bool _isPic;
     bool _hasChart;
-    readonly uint[] _xc = [0x000090u, 0xA0A0A0u, 0x5C5C5C, 0, 0];
+    readonly uint[] _xc = [0x000090u, 0xA0A0A0u, 0x5C5C5C, 0, 0, 0, 0, 0, 0, 0];
     string[] _tabs = [];
     int _tab;
     Span[][] _heads = [], _notes = [];
@@ -287,7 +287,7 @@ public sealed partial class RainwireMenu : Panel
     bool _cellFontTried;
     readonly Dictionary<string, Bitmap> _sceneImages = new();
     uint[]? _sc;
-    double _sScale;
+    double _sScale = 1;
     Avalonia.Input.KeyModifiers _keyMods;
 
     const byte PFitW = 153, PScaleMax = 154, PTileMin = 155, PTileRatio = 156, PScrollBy = 157;
@@ -369,7 +369,7 @@ public sealed partial class RainwireMenu : Panel
 
     Avalonia.Input.IPointer? _pointer;                       // the device whose release ends the drag
     bool _wheelShift;
-    (SceneTree Tree, SBlock Block)? _moveOn;                 // the pointer's current target
+    (SceneTree Scene, SBlock Block)? _moveOn;                 // the pointer's current target
     string _moveKey = "";                                    // the last Move sent
     DateTime _moveAt;                                        // last Move line out
     (Drag6 Kind, SceneTree Tree, SBlock B, double Axis, RainwireMenu.SGadget? Wgt)? _drag6;
