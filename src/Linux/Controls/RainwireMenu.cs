@@ -369,7 +369,7 @@ public sealed partial class RainwireMenu : Panel
 
     Avalonia.Input.IPointer? _pointer;                       // the device whose release ends the drag
     bool _wheelShift;
-    (SceneTree Scene, SBlock Block)? _moveOn;                 // the pointer's current target
+    (SceneTree Scene, SBlock Block)? _moveOn;                // the pointer's current target
     string _moveKey = "";                                    // the last Move sent
     DateTime _moveAt;                                        // last Move line out
     (Drag6 Kind, SceneTree Tree, SBlock B, double Axis, RainwireMenu.SGadget? Wgt)? _drag6;

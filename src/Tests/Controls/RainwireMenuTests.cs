@@ -24,11 +24,9 @@ public class RainwireMenuTests
         public Msg U8(int v) { _b.Add((byte)v); return this; }
         public Msg U16(int v) { _b.Add((byte)v); _b.Add((byte)(v >> 8)); return this; }
         public Msg U32(uint v) { U16((int)(v & 0xFFFF)); return U16((int)(v >> 16)); }
-        public Msg F32(float v) { _b.AddRange(BitConverter.GetBytes(v)); return this; }
         public Msg Str(string s) { _b.AddRange(Encoding.UTF8.GetBytes(s)); return this; }
         public Msg Zero(int n) { for (int i = 0; i < n; i++) _b.Add(0); return this; }
         public Msg At(int o, int v) { _b[o] = (byte)v; return this; }
-        public int Length => _b.Count;
         public string As(string type) => type + ";b64=" + Convert.ToBase64String(_b.ToArray());
     }
 
