@@ -1,17 +1,77 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
+using TERMinator.Linux;
+using TERMinator.Linux.Views;
 
 [assembly: AvaloniaTestApplication(typeof(TERMinator.Tests.TestApp))]
 
 namespace TERMinator.Tests;
 
-/// <summary>Headless Avalonia set-up for the UI tests: Skia drawing so rendered frames can be read back.</summary>
-public class TestApp : Application
+/// <summary>
+/// Headless Avalonia set-up for the UI tests: the program's own App (its resources and styles),
+/// with Skia drawing so rendered frames can be read back.
+/// </summary>
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        var builder = AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        // The headless session sets the builder up without a lifetime; App's start-up only runs
+        // under a desktop one, which the builder hands the application before it initializes.
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(builder, Desktop = NewDesktop());
+        return builder;
+    }
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
-        .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    /// <summary>The lifetime the program starts under, as Program.Main's desktop lifetime.</summary>
+    public static ClassicDesktopStyleApplicationLifetime Desktop { get; private set; } = null!;
+
+    /// <summary>The program's data folder for this test run.</summary>
+    public static string DataDir { get; private set; } = "";
+
+    /// <summary>
+    /// A fresh data folder with the settings a test run wants, so App's start-up (services, the
+    /// stand-in engine, MainWindow) runs as the program's does.
+    /// </summary>
+    private static ClassicDesktopStyleApplicationLifetime NewDesktop()
+    {
+        var root = Directory.CreateTempSubdirectory("terminator-app-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+        DataDir = Path.Combine(root, "TERMinator");
+        Directory.CreateDirectory(DataDir);
+        File.WriteAllText(Path.Combine(DataDir, "settings.json"),
+            """{"multiWindow": false, "showBootSequence": false, "screensaverEnabled": false, "traceEnabled": false}""");
+        File.WriteAllText(Path.Combine(DataDir, "phonebook.json"), "[]");
+        return new ClassicDesktopStyleApplicationLifetime { Args = [] };
+    }
+
+    /// <summary>The program's main window, shown once for the run.</summary>
+    public static MainWindow Start()
+    {
+        var window = (MainWindow)Desktop.MainWindow!;
+        if (!window.IsVisible)
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+        }
+        return window;
+    }
+
+    /// <summary>Runs the UI loop until the condition holds or the time is up.</summary>
+    public static async Task<bool> Until(Func<bool> condition, double seconds = 10)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) return false;
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        return true;
+    }
 }

@@ -25,6 +25,8 @@ sealed class TestDesk
     {
         Session = new WmSession(bytes => Sent.Add(WmMessage.Parse(bytes.AsSpan(2, bytes.Length - 4))!));
         Layer = new RainwireDeskLayer(Session, () => null!, () => { }, () => Font);
+        // The text-cell look, whatever look the program last applied.
+        Layer.ApplyLook(false);
         Window = new Window { Width = 640, Height = 400, Content = new Panel { Children = { Layer } } };
         Window.Show();
         Feed("Rainwire:WM;Hello;v=1;mode=desk");
