@@ -50,6 +50,17 @@ public static class TestApp
         return new ClassicDesktopStyleApplicationLifetime { Args = [] };
     }
 
+    /// <summary>
+    /// Waits for the program's start, so a test that points the data folder elsewhere can't
+    /// move the program's own (its services take their paths when they are made).
+    /// </summary>
+    public static void EnsureStarted()
+    {
+        if (!Dispatcher.UIThread.CheckAccess())
+            HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestApp).Assembly)
+                .Dispatch(() => { }, CancellationToken.None).Wait();
+    }
+
     /// <summary>The program's main window, shown once for the run.</summary>
     public static MainWindow Start()
     {

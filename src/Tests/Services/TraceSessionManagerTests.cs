@@ -23,9 +23,9 @@ namespace TERMinator.Tests.Services;
 /// </summary>
 public class TraceSessionManagerTests
 {
-    // The module cache lives under the app data folder; tests keep theirs out of the home folder.
-    static TraceSessionManagerTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-        Path.Combine(Path.GetTempPath(), $"terminator-tests-{Environment.ProcessId}"));
+    // The module cache lives under the app data folder: the test run's own, once the program has
+    // started, and not the home folder.
+    static TraceSessionManagerTests() => TestApp.EnsureStarted();
 
     private sealed class Rig : IDisposable
     {

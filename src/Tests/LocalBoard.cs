@@ -1,0 +1,81 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using TERMinator.Linux;
+using TERMinator.Linux.Models;
+using TERMinator.Linux.ViewModels;
+using TERMinator.Linux.Views;
+using Xunit;
+
+namespace TERMinator.Tests;
+
+/// <summary>
+/// A BBS on 127.0.0.1 for the job tests: it sends its screen when a caller connects, keeps
+/// every byte it receives, and can send more or hang up.
+/// </summary>
+public sealed class LocalBoard : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly MemoryStream _received = new();
+    private TcpClient? _client;
+
+    public LocalBoard(string screen) : this(Encoding.Latin1.GetBytes(screen)) { }
+
+    public LocalBoard(byte[] screen)
+    {
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            _client = await _listener.AcceptTcpClientAsync();
+            var stream = _client.GetStream();
+            await stream.WriteAsync(screen);
+            var buffer = new byte[4096];
+            int n;
+            try
+            {
+                while ((n = await stream.ReadAsync(buffer)) > 0)
+                    lock (_received) _received.Write(buffer, 0, n);
+            }
+            catch (IOException) { }
+        });
+    }
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    /// <summary>Everything the caller has sent so far.</summary>
+    public byte[] Received { get { lock (_received) return _received.ToArray(); } }
+
+    public void Send(string text) => Send(Encoding.Latin1.GetBytes(text));
+
+    public void Send(byte[] data) => _client!.GetStream().Write(data);
+
+    public void HangUp() => _client?.Close();
+
+    public SavedConnection Entry(string name = "Local Board", ConnectionProtocol protocol = ConnectionProtocol.Raw) =>
+        new() { Name = name, Host = "127.0.0.1", Port = Port, Protocol = protocol };
+
+    /// <summary>
+    /// Dials the board as a user does: saved in the phonebook, picked there, CONNECT. Returns
+    /// once the terminal shows the connected session.
+    /// </summary>
+    public async Task<TerminalView> Dial(MainWindow window, SavedConnection entry)
+    {
+        App.PhonebookService.Add(entry);
+        window.FindControl<MenuItem>("MenuPhonebook")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var content = window.FindControl<ContentControl>("ContentArea")!;
+        var phonebook = (PhonebookViewModel)((Control)content.Content!).DataContext!;
+        phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
+        phonebook.ConnectToSelectedCommand.Execute(null);
+        var terminal = Assert.IsType<TerminalView>(content.Content);
+        Assert.True(await TestApp.Until(() => App.ConnectionManager.State == Linux.Services.ConnectionState.Connected));
+        return terminal;
+    }
+
+    public void Dispose()
+    {
+        _client?.Close();
+        _listener.Stop();
+    }
+}
