@@ -11,8 +11,9 @@ using TERMinator.Linux.Views;
 namespace TERMinator.Tests;
 
 /// <summary>
-/// Headless Avalonia set-up for the UI tests: the program's own App (its resources and styles),
-/// with Skia drawing so rendered frames can be read back.
+/// Headless Avalonia set-up for the UI tests: the program's own App, started afresh for each
+/// test as Program.Main starts it (services, the stand-in engine, MainWindow), on a fresh data
+/// folder, with Skia drawing so rendered frames can be read back.
 /// </summary>
 public static class TestApp
 {
@@ -20,25 +21,23 @@ public static class TestApp
     {
         var builder = AppBuilder.Configure<App>()
             .UseSkia()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .AfterPlatformServicesSetup(_ => NewDataDir());
         // The headless session sets the builder up without a lifetime; App's start-up only runs
-        // under a desktop one, which the builder hands the application before it initializes.
+        // under a desktop one, which the builder hands each application before it initializes.
         typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(builder, Desktop = NewDesktop());
+            .SetValue(builder, Desktop);
         return builder;
     }
 
     /// <summary>The lifetime the program starts under, as Program.Main's desktop lifetime.</summary>
-    public static ClassicDesktopStyleApplicationLifetime Desktop { get; private set; } = null!;
+    public static ClassicDesktopStyleApplicationLifetime Desktop { get; } = new() { Args = [] };
 
-    /// <summary>The program's data folder for this test run.</summary>
+    /// <summary>The current program's data folder.</summary>
     public static string DataDir { get; private set; } = "";
 
-    /// <summary>
-    /// A fresh data folder with the settings a test run wants, so App's start-up (services, the
-    /// stand-in engine, MainWindow) runs as the program's does.
-    /// </summary>
-    private static ClassicDesktopStyleApplicationLifetime NewDesktop()
+    /// <summary>A fresh data folder with the settings the tests want, before the program starts.</summary>
+    private static void NewDataDir()
     {
         var root = Directory.CreateTempSubdirectory("terminator-app-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
@@ -47,21 +46,19 @@ public static class TestApp
         File.WriteAllText(Path.Combine(DataDir, "settings.json"),
             """{"multiWindow": false, "showBootSequence": false, "screensaverEnabled": false, "traceEnabled": false}""");
         File.WriteAllText(Path.Combine(DataDir, "phonebook.json"), "[]");
-        return new ClassicDesktopStyleApplicationLifetime { Args = [] };
     }
 
     /// <summary>
-    /// Waits for the program's start, so a test that points the data folder elsewhere can't
-    /// move the program's own (its services take their paths when they are made).
+    /// Starts a program if none has, so the data folder is a test one, not the home folder's.
     /// </summary>
     public static void EnsureStarted()
     {
-        if (!Dispatcher.UIThread.CheckAccess())
+        if (Desktop.MainWindow == null)
             HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestApp).Assembly)
                 .Dispatch(() => { }, CancellationToken.None).Wait();
     }
 
-    /// <summary>The program's main window, shown once for the run.</summary>
+    /// <summary>This test's program window, shown.</summary>
     public static MainWindow Start()
     {
         var window = (MainWindow)Desktop.MainWindow!;

@@ -13,7 +13,6 @@ public sealed class TempAppData
 
     public static string Use()
     {
-        TestApp.EnsureStarted();
         var dir = Directory.CreateTempSubdirectory("terminator-test-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         return dir;
