@@ -1,5 +1,6 @@
 using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
@@ -30,8 +31,12 @@ public static class TestApp
         return builder;
     }
 
-    /// <summary>The lifetime the program starts under, as Program.Main's desktop lifetime.</summary>
-    public static ClassicDesktopStyleApplicationLifetime Desktop { get; } = new() { Args = [] };
+    /// <summary>
+    /// The lifetime the program starts under, as Program.Main's desktop lifetime, except that
+    /// closing a test's last window does not end the whole test run.
+    /// </summary>
+    public static ClassicDesktopStyleApplicationLifetime Desktop { get; } =
+        new() { Args = [], ShutdownMode = ShutdownMode.OnExplicitShutdown };
 
     /// <summary>The current program's data folder.</summary>
     public static string DataDir { get; private set; } = "";
@@ -39,6 +44,9 @@ public static class TestApp
     /// <summary>A fresh data folder with the settings the tests want, before the program starts.</summary>
     private static void NewDataDir()
     {
+        // The previous test's program is done with its folder.
+        if (DataDir.Length > 0)
+            try { Directory.Delete(Path.GetDirectoryName(DataDir)!, true); } catch (IOException) { }
         var root = Directory.CreateTempSubdirectory("terminator-app-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
         DataDir = Path.Combine(root, "TERMinator");
