@@ -44,8 +44,9 @@ public static class TestApp
     /// <summary>A fresh data folder with the settings the tests want, before the program starts.</summary>
     private static void NewDataDir()
     {
-        // The previous test's program is done with its folder.
-        if (DataDir.Length > 0)
+        // The previous test's program is done with its folder; the one holding the process's
+        // AppDataLock file (fixed at its first use) stays.
+        if (DataDir.Length > 0 && !File.Exists(Path.Combine(DataDir, "appdata.lock")))
             try { Directory.Delete(Path.GetDirectoryName(DataDir)!, true); } catch (IOException) { }
         var root = Directory.CreateTempSubdirectory("terminator-app-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
