@@ -1,0 +1,267 @@
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Platform;
+using Avalonia.VisualTree;
+using TERMinator.Linux;
+using TERMinator.Linux.Controls;
+using TERMinator.Linux.Models;
+using TERMinator.Linux.Services;
+using TERMinator.Linux.ViewModels;
+using TERMinator.Linux.Views;
+using Xunit;
+
+namespace TERMinator.Tests.Jobs;
+
+/// <summary>Jobs L6–L13: Quick Connect slots, Home layouts and extras, Matrix rain, the phonebook (browse, edit, export, seeding).</summary>
+public class HomeAndPhonebookJobTests
+{
+    internal static JsonNode SettingsFile() =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")))!;
+
+    internal static JsonArray PhonebookFile() =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "phonebook.json")))!.AsArray();
+
+    /// <summary>Presses a button as a click does: its Click handlers, then its command.</summary>
+    internal static void Press(Button button)
+    {
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        if (button.Command is { } command && command.CanExecute(button.CommandParameter))
+            command.Execute(button.CommandParameter);
+    }
+
+    internal static Button ButtonIn(Control root, string content) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
+
+    /// <summary>The dialog the window opens with this title, once it is up.</summary>
+    internal static async Task<Window> Dialog(string title)
+    {
+        Window? dialog = null;
+        Assert.True(await TestApp.Until(() => (dialog = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == title && w.IsVisible)) != null));
+        return dialog!;
+    }
+
+    private static HomeView Home(MainWindow window) =>
+        Assert.IsType<HomeView>(window.FindControl<ContentControl>("ContentArea")!.Content);
+
+    private static PhonebookView OpenPhonebook(MainWindow window)
+    {
+        window.FindControl<MenuItem>("MenuPhonebook")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        return Assert.IsType<PhonebookView>(window.FindControl<ContentControl>("ContentArea")!.Content);
+    }
+
+    [AvaloniaFact]
+    public async Task QuickConnectTile_PickedBoardIsSaved_AndItsConnectDialsIt()
+    {
+        var window = TestApp.Start();
+        using var board = new LocalBoard("\x1b[2JQuick board here\r\n");
+        var entry = board.Entry("Quick Board");
+        App.PhonebookService.Add(entry);
+        var home = Home(window);
+        var vm = (HomeViewModel)home.DataContext!;
+        var buttons = home.GetLogicalDescendants().OfType<Button>().ToList();
+
+        Press(buttons.First(b => b.Command == vm.PickQuickConnect1Command));
+        var picker = await Dialog("Select Connection");
+        var list = picker.GetLogicalDescendants().OfType<ListBox>().Single();
+        list.SelectedItem = list.Items.OfType<ListBoxItem>().Single(i => ((SavedConnection)i.Tag!).Id == entry.Id);
+        Press(ButtonIn(picker, "SELECT"));
+        Assert.True(await TestApp.Until(() => !picker.IsVisible));
+
+        Assert.Equal(entry.Id, (string?)SettingsFile()["quickConnect1Id"]);
+        Assert.Equal("Quick Board", vm.QuickConnect1?.Name);
+
+        Press(buttons.First(b => b.Command == vm.ConnectQuick1Command));
+        Assert.True(await TestApp.Until(() => App.ConnectionManager.State == ConnectionState.Connected));
+        Assert.True(await TestApp.Until(() => SessionJobTests.Row(0) == "Quick board here"));
+        App.ConnectionManager.Disconnect();
+    }
+
+    [AvaloniaFact]
+    public async Task SideBySideMenu_SwitchesTheLayout_AndSavesIt()
+    {
+        var window = TestApp.Start();
+        var row2 = Home(window).FindControl<StackPanel>("QuickConnectRow2")!;
+        var menu = window.FindControl<MenuItem>("MenuSideBySideHome")!;
+        bool before = menu.IsChecked;
+        Assert.Equal(before, row2.IsVisible);
+
+        menu.IsChecked = !before;
+        Assert.Equal(!before, row2.IsVisible);
+        Assert.Equal(!before, (bool?)SettingsFile()["homeSideBySide"]);
+
+        menu.IsChecked = before;
+        Assert.Equal(before, row2.IsVisible);
+        Assert.Equal(before, (bool?)SettingsFile()["homeSideBySide"]);
+        await Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public async Task HistoryTicker_OpensTheFactsList_EscapeClosesIt()
+    {
+        var window = TestApp.Start();
+        var home = Home(window);
+        var ticker = home.FindControl<HistoryTicker>("FactsTicker")!;
+        var overlay = home.FindControl<Control>("FactsOverlay")!;
+        // Home grows in with the power-on; the ticker is clickable once it is laid out.
+        Assert.True(await TestApp.Until(() => home.FindControl<Control>("HomeTopCard")!.Bounds.Width > 0));
+
+        var at = ticker.TranslatePoint(new Avalonia.Point(ticker.Bounds.Width / 2, ticker.Bounds.Height / 2), window)!.Value;
+        Assert.True(await TestApp.Until(() => window.GetVisualAt(at) is not null));
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Assert.True(await TestApp.Until(() => overlay.IsVisible));
+        var facts = home.FindControl<ItemsControl>("FactsList")!;
+        Assert.Equal(HistoryTicker.AllFacts.Count(), facts.ItemCount);
+
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(overlay.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task KonamiCode_OnHome_ShowsMatrixRain_AnyKeyDismissesIt()
+    {
+        var window = TestApp.Start();
+        var host = window.FindControl<Panel>("FxOverlayHost")!;
+        // Typed once Home has the keyboard (with nothing focused, the first arrow moves into the menu bar).
+        var home = Home(window);
+        home.GetLogicalDescendants().OfType<Button>().First(b => b.Command == ((HomeViewModel)home.DataContext!).PickQuickConnect1Command).Focus();
+        Key[] code = [Key.Up, Key.Up, Key.Down, Key.Down, Key.Left, Key.Right, Key.Left, Key.Right, Key.B, Key.A];
+        foreach (var key in code)
+        {
+            window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
+            window.KeyRelease(key, RawInputModifiers.None, PhysicalKey.None, null);
+            Console.WriteLine("DBG key " + key + " focus=" + window.FocusManager?.GetFocusedElement() + " " + string.Join(",", TestApp.Desktop.Windows.Select(w => w.Title)));
+        }
+        Assert.Single(host.Children.OfType<MatrixRainOverlay>());
+
+        window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        Assert.True(await TestApp.Until(() => !host.Children.OfType<MatrixRainOverlay>().Any()));
+    }
+
+    [AvaloniaFact]
+    public async Task Phonebook_AddThenConfirmedDelete_ChangePhonebookJson_AndDropThePassword()
+    {
+        var window = TestApp.Start();
+        var view = OpenPhonebook(window);
+        var vm = (PhonebookViewModel)view.DataContext!;
+        int count = PhonebookFile().Count;
+
+        Press(ButtonIn(view, "ADD"));
+        var added = vm.SelectedConnection!;
+        Assert.Equal(count + 1, PhonebookFile().Count);
+        Assert.Contains(PhonebookFile(), e => (string?)e!["id"] == added.Id && (string?)e["name"] == "New Connection");
+        App.CredentialService.SavePassword(added.Id, "secret");
+
+        // Cancel keeps it; DELETE after confirmation removes it and its password.
+        Press(ButtonIn(view, "DELETE"));
+        var confirm = await Dialog("Confirm Delete");
+        Assert.Contains(confirm.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Delete connection \"New Connection\"?");
+        Press(ButtonIn(confirm, "Cancel"));
+        Assert.True(await TestApp.Until(() => !confirm.IsVisible));
+        Assert.Equal(count + 1, PhonebookFile().Count);
+
+        Press(ButtonIn(view, "DELETE"));
+        confirm = await Dialog("Confirm Delete");
+        Press(ButtonIn(confirm, "DELETE"));
+        Assert.True(await TestApp.Until(() => PhonebookFile().Count == count));
+        Assert.DoesNotContain(PhonebookFile(), e => (string?)e!["id"] == added.Id);
+        Assert.Null(App.CredentialService.GetPassword(added.Id));
+    }
+
+    [AvaloniaFact]
+    public async Task Phonebook_SortAndDragReorder_ChangeTheSavedOrder()
+    {
+        var window = TestApp.Start();
+        var view = OpenPhonebook(window);
+        var vm = (PhonebookViewModel)view.DataContext!;
+        string[] Names() => PhonebookFile().Select(e => (string)e!["name"]!).ToArray();
+        var custom = Names();
+
+        Press(ButtonIn(view, "SORT"));
+        Assert.Equal(custom.Order(StringComparer.OrdinalIgnoreCase), vm.Connections.Select(c => c.Name));
+        Press(ButtonIn(view, "UNSORT"));
+        Assert.Equal(custom, vm.Connections.Select(c => c.Name));
+
+        // A drop moves the tile: the last board to the top, in the file too.
+        vm.MoveConnectionTo(vm.Connections[^1].Id, 0);
+        Assert.Equal(custom[^1..].Concat(custom[..^1]), Names());
+        await Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public async Task EditConnection_SavesFieldsAndPassword_PlaceholderKeepsIt_UntickWipesIt()
+    {
+        var window = TestApp.Start();
+        var view = OpenPhonebook(window);
+        var vm = (PhonebookViewModel)view.DataContext!;
+        var entry = new SavedConnection { Name = "Edit Me", Host = "127.0.0.1", Port = 23 };
+        App.PhonebookService.Add(entry);
+        vm.Refresh();
+
+        async Task<Window> Edit()
+        {
+            vm.SelectedConnection = vm.Connections.Single(c => c.Id == entry.Id);
+            Press(ButtonIn(view, "EDIT"));
+            return await Dialog("Edit Connection");
+        }
+        TextBox Box(Window d, int i) => d.GetLogicalDescendants().OfType<TextBox>().ElementAt(i);
+
+        var dialog = await Edit();
+        Box(dialog, 2).Text = "2323";      // port
+        Box(dialog, 3).Text = "sysop";     // username
+        Box(dialog, 4).Focus();
+        dialog.KeyTextInput("pa55word");   // password: ticks Save Credentials
+        Press(ButtonIn(dialog, "SAVE"));
+        Assert.True(await TestApp.Until(() => !dialog.IsVisible));
+        var saved = PhonebookFile().Single(e => (string?)e!["id"] == entry.Id)!;
+        Assert.Equal((2323, "sysop", true), ((int)saved["port"]!, (string?)saved["username"], (bool)saved["saveCredentials"]!));
+        Assert.Equal("pa55word", App.CredentialService.GetPassword(entry.Id));
+        Assert.True(File.Exists(Path.Combine(TestApp.DataDir, "credentials.dat")));
+
+        // The box shows the mask; saving it unchanged keeps the password.
+        dialog = await Edit();
+        Assert.Equal("••••••••", Box(dialog, 4).Text);
+        Press(ButtonIn(dialog, "SAVE"));
+        Assert.True(await TestApp.Until(() => !dialog.IsVisible));
+        Assert.Equal("pa55word", App.CredentialService.GetPassword(entry.Id));
+
+        // Unticking Save Credentials wipes it.
+        dialog = await Edit();
+        dialog.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content as string == "Save Credentials").IsChecked = false;
+        Press(ButtonIn(dialog, "SAVE"));
+        Assert.True(await TestApp.Until(() => !dialog.IsVisible));
+        Assert.Null(App.CredentialService.GetPassword(entry.Id));
+        Assert.False((bool)PhonebookFile().Single(e => (string?)e!["id"] == entry.Id)!["saveCredentials"]!);
+    }
+
+    [AvaloniaFact]
+    public async Task ExportMenu_WithAnEmptyPhonebook_SaysThereIsNothingToExport()
+    {
+        var window = TestApp.Start();
+        foreach (var c in App.PhonebookService.Connections.ToList())
+            App.PhonebookService.Remove(c.Id);
+
+        window.FindControl<MenuItem>("MenuExportPhonebook")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var box = await Dialog("Export Phonebook");
+        Assert.Contains(box.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "There are no saved connections to export.");
+        box.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FirstRun_SeedsTheTenDefaultBoards_WithBundledSnapshots()
+    {
+        TestApp.Start();
+        var seeded = PhonebookFile();
+        Assert.Equal(10, seeded.Count);
+        Assert.Contains(seeded, e => (string?)e!["host"] == "absinthebbs.net" && (int)e["port"]! == 1940);
+        foreach (var e in seeded)
+            Assert.True(AssetLoader.Exists(new Uri((string)e!["snapshotPath"]!)), (string?)e["snapshotPath"]);
+        await Task.CompletedTask;
+    }
+}
