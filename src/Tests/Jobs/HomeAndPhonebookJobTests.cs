@@ -102,17 +102,16 @@ public class HomeAndPhonebookJobTests
     }
 
     [AvaloniaFact]
-    public async Task HistoryTicker_OpensTheFactsList_EscapeClosesIt()
+    public async Task HistoryTicker_OpensTheFactsList_EscapeClosesIt_LogoOpensTheCrewPage()
     {
         var window = TestApp.Start();
         var home = Home(window);
         var ticker = home.FindControl<HistoryTicker>("FactsTicker")!;
         var overlay = home.FindControl<Control>("FactsOverlay")!;
-        // Home grows in with the power-on; the ticker is clickable once it is laid out.
-        Assert.True(await TestApp.Until(() => home.FindControl<Control>("HomeTopCard")!.Bounds.Width > 0));
+        // Home grows in with the power-on; the ticker is clickable once it is done.
+        Assert.True(await TestApp.Until(() => window.FindControl<Control>("ContentHost")!.RenderTransform == null));
 
-        var at = ticker.TranslatePoint(new Avalonia.Point(ticker.Bounds.Width / 2, ticker.Bounds.Height / 2), window)!.Value;
-        Assert.True(await TestApp.Until(() => window.GetVisualAt(at) is not null));
+        var at = ticker.TranslatePoint(new Point(ticker.Bounds.Width / 2, ticker.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);
         window.MouseUp(at, MouseButton.Left);
         Assert.True(await TestApp.Until(() => overlay.IsVisible));
@@ -121,6 +120,25 @@ public class HomeAndPhonebookJobTests
 
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(overlay.IsVisible);
+
+        // The logo opens the crew's page through xdg-open (the headless launcher opens nothing);
+        // a stand-in xdg-open on PATH notes the address it is given.
+        var bin = Directory.CreateTempSubdirectory("terminator-bin-").FullName;
+        var opened = Path.Combine(bin, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0x1ED);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var logo = home.FindControl<Control>("HeaderLogo")!;
+            at = logo.TranslatePoint(new Point(logo.Bounds.Width / 2, logo.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            Assert.True(await TestApp.Until(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0));
+            Assert.Equal("https://modem-crew.example/terminator/", File.ReadAllText(opened).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [AvaloniaFact]
