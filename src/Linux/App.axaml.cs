@@ -161,8 +161,11 @@ public class App : Application
                 startupFatal = true;
             }
 
-            // Show the main window regardless, so the error dialog has an owner.
-            var mainWindow = new MainWindow();
+            // Show a main window regardless, so the error dialog has an owner. After a failed start
+            // the services MainWindow needs may be missing, so a bare window stands in for it.
+            Avalonia.Controls.Window mainWindow = startupErrorTitle == null
+                ? new MainWindow()
+                : new Avalonia.Controls.Window { Title = "TERMinator" };
             desktop.MainWindow = mainWindow;
 
             if (startupErrorTitle != null && startupErrorMessage != null)

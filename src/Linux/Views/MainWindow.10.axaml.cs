@@ -374,7 +374,13 @@ public partial class MainWindow : Window, ICommandLineHost
     {
         var overlay = new BootSequenceOverlay(BootLines);
         _bootOverlay = overlay;
-        overlay.CommandLineRequested += (_, _) => ShowCommandLine(null, true);
+        overlay.CommandLineRequested += (_, _) =>
+        {
+            // "C" ends the intro without Finished; the boot screen goes before the command line.
+            FxOverlayHost.Children.Remove(overlay);
+            _bootOverlay = null;
+            ShowCommandLine(null, true);
+        };
         overlay.Finished += (_, _) => _bootOverlay = null;
         ShowFxOverlay(overlay, handler => overlay.Finished += handler);
     }
