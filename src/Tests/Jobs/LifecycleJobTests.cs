@@ -93,14 +93,15 @@ public class LifecycleJobTests
     public async Task Exit_HangsUp_SavesTheWindowPlace_AndTheNextStartRestoresIt()
     {
         var window = TestApp.Start();
-        using var board = new LocalBoard("\x1b[2JHello\r\n");
-        await board.Dial(window, board.Entry());
         // Moved once the window has settled (the opening fit and the power-on are done).
         Assert.True(await TestApp.Until(() => window.FindControl<Control>("ContentHost")!.RenderTransform == null));
         window.Position = new PixelPoint(120, 80);
         await TestApp.Until(() => false, 0.2);
         var (width, height) = ((int)window.Width, (int)window.Height);
 
+        // During a call the window takes the terminal's shape; the place kept is Home's, from before.
+        using var board = new LocalBoard("\x1b[2JHello\r\n");
+        await board.Dial(window, board.Entry());
         window.FindControl<MenuItem>("MenuExit")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.True(await TestApp.Until(() => !window.IsVisible));
         Assert.Equal(ConnectionState.Disconnected, App.ConnectionManager.State);
