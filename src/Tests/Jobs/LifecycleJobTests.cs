@@ -115,6 +115,22 @@ public class LifecycleJobTests
     }
 
     [AvaloniaFact]
+    public async Task ResizingHome_TheOtherSideFollows_SoHomeKeepsItsShape()
+    {
+        var window = TestApp.Start();
+        var content = window.FindControl<ContentControl>("ContentArea")!;
+        Assert.True(await TestApp.Until(() => window.FindControl<Control>("ContentHost")!.RenderTransform == null));
+        double Aspect() => content.Bounds.Width / content.Bounds.Height;
+        var aspect = Aspect();
+        var height = window.Height;
+
+        window.Width = Math.Round(window.Width * 1.25);
+        await TestApp.Until(() => false, 0.3);
+        Assert.True(window.Height > height + 50, $"height {height} -> {window.Height}");
+        Assert.Equal(aspect, Aspect(), 0.02);
+    }
+
+    [AvaloniaFact]
     public async Task FullScreen_MenuHidesTheMenuBar_AltEnterComesBack()
     {
         var window = TestApp.Start();
