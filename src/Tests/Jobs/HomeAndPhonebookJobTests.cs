@@ -284,4 +284,14 @@ public class HomeAndPhonebookJobTests
             Assert.True(AssetLoader.Exists(new Uri((string)e!["snapshotPath"]!)), (string?)e["snapshotPath"]);
         await Task.CompletedTask;
     }
+
+    [AvaloniaFact]
+    public async Task AStartWithADefaultBoardLackingItsSnapshot_GivesItTheBundledOne_AndSeedsNothing()
+    {
+        LifecycleJobTests.Restart(phonebook: """[{"id": "mine", "name": "My Distortion", "host": "d1st.org", "port": 23}]""");
+        var entry = Assert.Single(PhonebookFile())!;
+        Assert.Equal("My Distortion", (string?)entry["name"]);
+        Assert.Equal("avares://TERMinator/Assets/snapshots/snapshot_9.png", (string?)entry["snapshotPath"]);
+        await Task.CompletedTask;
+    }
 }
