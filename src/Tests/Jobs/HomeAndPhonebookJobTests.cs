@@ -80,6 +80,14 @@ public class HomeAndPhonebookJobTests
         Assert.True(await TestApp.Until(() => App.ConnectionManager.State == ConnectionState.Connected));
         Assert.True(await TestApp.Until(() => SessionJobTests.Row(0) == "Quick board here"));
         App.ConnectionManager.Disconnect();
+
+        // CLEAR empties the tile again.
+        Press(buttons.First(b => b.Command == vm.PickQuickConnect1Command));
+        picker = await Dialog("Select Connection");
+        Press(ButtonIn(picker, "CLEAR"));
+        Assert.True(await TestApp.Until(() => !picker.IsVisible));
+        Assert.Null((string?)SettingsFile()["quickConnect1Id"]);
+        Assert.Null(vm.QuickConnect1);
     }
 
     [AvaloniaFact]
@@ -95,7 +103,10 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(!before, row2.IsVisible);
         Assert.Equal(!before, (bool?)SettingsFile()["homeSideBySide"]);
 
-        menu.IsChecked = before;
+        // Home's own LAYOUT shortcut switches it back.
+        var home = Home(window);
+        Press(home.GetLogicalDescendants().OfType<Button>().First(b => b.Command == ((HomeViewModel)home.DataContext!).ToggleLayoutCommand));
+        Assert.Equal(before, menu.IsChecked);
         Assert.Equal(before, row2.IsVisible);
         Assert.Equal(before, (bool?)SettingsFile()["homeSideBySide"]);
         await Task.CompletedTask;
@@ -195,7 +206,7 @@ public class HomeAndPhonebookJobTests
     }
 
     [AvaloniaFact]
-    public async Task Phonebook_SortAndDragReorder_ChangeTheSavedOrder()
+    public async Task Phonebook_SortViewAndDragReorder_AreSaved()
     {
         var window = TestApp.Start();
         var view = OpenPhonebook(window);
@@ -207,6 +218,10 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(custom.Order(StringComparer.OrdinalIgnoreCase), vm.Connections.Select(c => c.Name));
         Press(ButtonIn(view, "UNSORT"));
         Assert.Equal(custom, vm.Connections.Select(c => c.Name));
+
+        Press(ButtonIn(view, "VIEW"));
+        Assert.Equal(vm.ViewMode, (int?)SettingsFile()["phonebookViewMode"]);
+        Assert.NotEqual(1, vm.ViewMode);
 
         // A drop moves the tile: the last board to the top, in the file too.
         vm.MoveConnectionTo(vm.Connections[^1].Id, 0);
