@@ -91,7 +91,7 @@ public class HomeAndPhonebookJobTests
     }
 
     [AvaloniaFact]
-    public async Task SideBySideMenu_SwitchesTheLayout_AndSavesIt()
+    public void SideBySideMenu_SwitchesTheLayout_AndSavesIt()
     {
         var window = TestApp.Start();
         var row2 = Home(window).FindControl<StackPanel>("QuickConnectRow2")!;
@@ -109,7 +109,6 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(before, menu.IsChecked);
         Assert.Equal(before, row2.IsVisible);
         Assert.Equal(before, (bool?)SettingsFile()["homeSideBySide"]);
-        await Task.CompletedTask;
     }
 
     [AvaloniaFact]
@@ -206,7 +205,7 @@ public class HomeAndPhonebookJobTests
     }
 
     [AvaloniaFact]
-    public async Task Phonebook_SortViewAndDragReorder_AreSaved()
+    public void Phonebook_SortViewAndDragReorder_AreSaved()
     {
         var window = TestApp.Start();
         var view = OpenPhonebook(window);
@@ -226,7 +225,6 @@ public class HomeAndPhonebookJobTests
         // A drop moves the tile: the last board to the top, in the file too.
         vm.MoveConnectionTo(vm.Connections[^1].Id, 0);
         Assert.Equal(custom[^1..].Concat(custom[..^1]), Names());
-        await Task.CompletedTask;
     }
 
     [AvaloniaFact]
@@ -289,7 +287,7 @@ public class HomeAndPhonebookJobTests
     }
 
     [AvaloniaFact]
-    public async Task FirstRun_SeedsTheTenDefaultBoards_WithBundledSnapshots()
+    public void FirstRun_SeedsTheTenDefaultBoards_WithBundledSnapshots()
     {
         TestApp.Start();
         var seeded = PhonebookFile();
@@ -297,16 +295,14 @@ public class HomeAndPhonebookJobTests
         Assert.Contains(seeded, e => (string?)e!["host"] == "absinthebbs.net" && (int)e["port"]! == 1940);
         foreach (var e in seeded)
             Assert.True(AssetLoader.Exists(new Uri((string)e!["snapshotPath"]!)), (string?)e["snapshotPath"]);
-        await Task.CompletedTask;
     }
 
     [AvaloniaFact]
-    public async Task AStartWithADefaultBoardLackingItsSnapshot_GivesItTheBundledOne_AndSeedsNothing()
+    public void AStartWithADefaultBoardLackingItsSnapshot_GivesItTheBundledOne_AndSeedsNothing()
     {
         LifecycleJobTests.Restart(phonebook: """[{"id": "mine", "name": "My Distortion", "host": "d1st.org", "port": 23}]""");
         var entry = Assert.Single(PhonebookFile())!;
         Assert.Equal("My Distortion", (string?)entry["name"]);
         Assert.Equal("avares://TERMinator/Assets/snapshots/snapshot_9.png", (string?)entry["snapshotPath"]);
-        await Task.CompletedTask;
     }
 }

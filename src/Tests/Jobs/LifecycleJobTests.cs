@@ -131,7 +131,7 @@ public class LifecycleJobTests
     }
 
     [AvaloniaFact]
-    public async Task FullScreen_MenuHidesTheMenuBar_AltEnterComesBack()
+    public void FullScreen_MenuHidesTheMenuBar_AltEnterComesBack()
     {
         var window = TestApp.Start();
         var menu = window.FindControl<Menu>("MainMenu")!;
@@ -143,6 +143,5 @@ public class LifecycleJobTests
         window.KeyRelease(Key.Enter, RawInputModifiers.Alt, PhysicalKey.Enter, null);
         Assert.Equal(WindowState.Normal, window.WindowState);
         Assert.True(menu.IsVisible);
-        await Task.CompletedTask;
     }
 }
