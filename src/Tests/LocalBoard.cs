@@ -73,6 +73,21 @@ public sealed class LocalBoard : IDisposable
         return terminal;
     }
 
+    /// <summary>
+    /// A port that never answers a call: its one-place accept queue is already full, so the
+    /// caller's SYN goes unanswered. Dispose the socket to free the port.
+    /// </summary>
+    public static Socket Unanswering(out int port, out TcpClient filler)
+    {
+        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        socket.Listen(0);
+        port = ((IPEndPoint)socket.LocalEndPoint!).Port;
+        filler = new TcpClient();
+        filler.Connect(IPAddress.Loopback, port);
+        return socket;
+    }
+
     public void Dispose()
     {
         _client?.Close();

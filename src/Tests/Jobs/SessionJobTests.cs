@@ -1,8 +1,11 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using TERMinator.Linux;
 using TERMinator.Linux.Services;
@@ -11,7 +14,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L14–L16: dial a board, use the terminal, hang up.</summary>
+/// <summary>Jobs L14–L16: dial a board (and fail, time out or cancel), use the terminal, hang up.</summary>
 public class SessionJobTests
 {
     /// <summary>The text of one screen row, as the engine hands it to the program.</summary>
@@ -42,12 +45,95 @@ public class SessionJobTests
 
         // L16: the board hangs up; the call ends with a box that says so, then Home returns.
         board.HangUp();
-        Window? box = null;
-        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Disconnected")) != null));
-        Assert.Contains(box!.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Disconnected from Local Board.");
-        box.Close();
+        await CloseBox(window, "Disconnected", "Disconnected from Local Board.");
         var content = window.FindControl<ContentControl>("ContentArea")!;
         Assert.True(await TestApp.Until(() => content.Content is HomeView));
         Assert.Equal(ConnectionState.Disconnected, App.ConnectionManager.State);
+    }
+
+    /// <summary>Call ▸ Disconnect, its box closed, Home back: no call is left for the next test.</summary>
+    internal static async Task HangUp(MainWindow window, string name = "Local Board")
+    {
+        window.FindControl<MenuItem>("MenuDisconnect")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await CloseBox(window, "Disconnected", $"Disconnected from {name}.");
+        Assert.True(await Home(window));
+    }
+
+    /// <summary>Picks the entry in the phonebook and presses CONNECT, without waiting for the line.</summary>
+    private static TerminalView StartDial(MainWindow window, Linux.Models.SavedConnection entry)
+    {
+        App.PhonebookService.Add(entry);
+        window.FindControl<MenuItem>("MenuPhonebook")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var content = window.FindControl<ContentControl>("ContentArea")!;
+        var phonebook = (Linux.ViewModels.PhonebookViewModel)((Control)content.Content!).DataContext!;
+        phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
+        phonebook.ConnectToSelectedCommand.Execute(null);
+        return Assert.IsType<TerminalView>(content.Content);
+    }
+
+    /// <summary>Waits for the window's box titled so, checks its message, closes it.</summary>
+    internal static async Task CloseBox(MainWindow window, string title, string message)
+    {
+        Window? box = null;
+        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == window && w.Title == title)) != null, 15));
+        Assert.Contains(box!.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == message);
+        box.Close();
+    }
+
+    internal static Task<bool> Home(MainWindow window) =>
+        TestApp.Until(() => window.FindControl<ContentControl>("ContentArea")!.Content is HomeView);
+
+    [AvaloniaFact]
+    public async Task Dial_NothingListening_ShowsConnectionFailed_ThenHome()
+    {
+        var window = TestApp.Start();
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+
+        StartDial(window, new() { Name = "Dead Board", Host = "127.0.0.1", Port = port, Protocol = Linux.Models.ConnectionProtocol.Telnet });
+
+        await CloseBox(window, "CONNECTION FAILED", "Failed to connect to Dead Board.");
+        Assert.True(await Home(window));
+        Assert.Equal(0, App.SettingsService.Settings.TotalCalls);
+    }
+
+    [AvaloniaFact]
+    public async Task Dial_BoardNeverAnswers_TimesOutAtTheSetTimeout()
+    {
+        var window = TestApp.Start();
+        App.SettingsService.Update(s => s.ConnectionTimeoutSeconds = 5);
+        using var silent = LocalBoard.Unanswering(out int port, out var filler);
+        using var _ = filler;
+
+        var started = DateTime.UtcNow;
+        StartDial(window, new() { Name = "Far Board", Host = "127.0.0.1", Port = port, Protocol = Linux.Models.ConnectionProtocol.Raw });
+
+        await CloseBox(window, "CONNECTION TIMED OUT", "Could not reach Far Board within 5 seconds.");
+        Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 4.5, 12);
+        Assert.True(await Home(window));
+    }
+
+    [AvaloniaFact]
+    public async Task Dial_Cancel_GoesHomeWithNoBox_AndTheNextCallConnects()
+    {
+        var window = TestApp.Start();
+        using var silent = LocalBoard.Unanswering(out int port, out var filler);
+        using var _ = filler;
+
+        var terminal = StartDial(window, new() { Name = "Far Board", Host = "127.0.0.1", Port = port, Protocol = Linux.Models.ConnectionProtocol.Raw });
+        await TestApp.Until(() => false, 1);
+        terminal.FindControl<Button>("CancelConnectButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.True(await Home(window));
+        await TestApp.Until(() => false, 1);
+        Assert.DoesNotContain(TestApp.Desktop.Windows, w => w.Title is "CONNECTION FAILED" or "CONNECTION TIMED OUT");
+
+        // The aborted attempt releases the line: the next call goes through.
+        using var board = new LocalBoard("Second try\r\n");
+        await board.Dial(window, board.Entry());
+        Assert.True(await TestApp.Until(() => Row(0) == "Second try"));
+        await HangUp(window);
     }
 }
