@@ -196,6 +196,17 @@ namespace TERMinator.Linux.Views
                 return;
             }
 
+            // Ctrl+Shift+S takes a BBS snapshot; taken here, before the terminal sends it on as
+            // a control code.
+            if (e.Key == Key.S
+                && (e.KeyModifiers & (KeyModifiers.Shift | KeyModifiers.Control)) == (KeyModifiers.Shift | KeyModifiers.Control)
+                && MenuSnapshot.IsEnabled)
+            {
+                CaptureBbsSnapshot();
+                e.Handled = true;
+                return;
+            }
+
             // Alt+H hangs up while connected.
             if (e.Key == Key.H && (e.KeyModifiers & KeyModifiers.Alt) != 0 && MenuDisconnect.IsEnabled)
             {

@@ -325,13 +325,6 @@ public partial class MainWindow : Window, ICommandLineHost
             _ = SendLoginSequence();
             e.Handled = true;
         }
-        else if (e.Key == Key.S
-              && (e.KeyModifiers & (KeyModifiers.Shift | KeyModifiers.Control)) == (KeyModifiers.Shift | KeyModifiers.Control)
-              && MenuSnapshot.IsEnabled)
-        {
-            CaptureBbsSnapshot();
-            e.Handled = true;
-        }
         else if (_terminalView != null && ContentArea.Content == _terminalView)
         {
             // Consume the Alt keys themselves on the terminal screen while connected.
