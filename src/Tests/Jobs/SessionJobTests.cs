@@ -60,7 +60,7 @@ public class SessionJobTests
     }
 
     /// <summary>Picks the entry in the phonebook and presses CONNECT, without waiting for the line.</summary>
-    private static TerminalView StartDial(MainWindow window, Linux.Models.SavedConnection entry)
+    private static ContentControl StartDial(MainWindow window, Linux.Models.SavedConnection entry)
     {
         App.PhonebookService.Add(entry);
         window.FindControl<MenuItem>("MenuPhonebook")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
@@ -68,7 +68,7 @@ public class SessionJobTests
         var phonebook = (Linux.ViewModels.PhonebookViewModel)((Control)content.Content!).DataContext!;
         phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
         phonebook.ConnectToSelectedCommand.Execute(null);
-        return Assert.IsType<TerminalView>(content.Content);
+        return content;
     }
 
     /// <summary>Waits for the window's box titled so, checks its message, closes it.</summary>
@@ -122,7 +122,7 @@ public class SessionJobTests
         using var silent = LocalBoard.Unanswering(out int port, out var filler);
         using var _ = filler;
 
-        var terminal = StartDial(window, new() { Name = "Far Board", Host = "127.0.0.1", Port = port, Protocol = Linux.Models.ConnectionProtocol.Raw });
+        var terminal = (TerminalView)StartDial(window, new() { Name = "Far Board", Host = "127.0.0.1", Port = port, Protocol = Linux.Models.ConnectionProtocol.Raw }).Content!;
         await TestApp.Until(() => false, 1);
         terminal.FindControl<Button>("CancelConnectButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
@@ -135,5 +135,34 @@ public class SessionJobTests
         await board.Dial(window, board.Entry());
         Assert.True(await TestApp.Until(() => Row(0) == "Second try"));
         await HangUp(window);
+    }
+
+    [AvaloniaFact]
+    public async Task Dial_SshWithSaveCredentialsButNoPassword_AsksForLogin_SavesIt_AndDialsWithIt()
+    {
+        // The stand-in engine carries no SSH, so the call itself then fails into the SSH log.
+        var window = TestApp.Start();
+        var entry = new Linux.Models.SavedConnection
+        {
+            Name = "SSH Board", Host = "127.0.0.1", Port = 2222,
+            Protocol = Linux.Models.ConnectionProtocol.SSH, SaveCredentials = true,
+        };
+        StartDial(window, entry);
+
+        Window? prompt = null;
+        Assert.True(await TestApp.Until(() => (prompt = TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == window && w.Title == "Password for 127.0.0.1")) != null));
+        var boxes = prompt!.GetLogicalDescendants().OfType<TextBox>().ToList();
+        boxes[0].Text = "guest";
+        boxes[1].Text = "letmein";
+        prompt.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Connect")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        SshDebugWindow? log = null;
+        Assert.True(await TestApp.Until(() => (log = TestApp.Desktop.Windows.OfType<SshDebugWindow>().FirstOrDefault(w => w.Owner == window)) != null));
+        Assert.Contains("Username: guest", log!.FindControl<TextBox>("LogTextBox")!.Text);
+        log.Close();
+        Assert.Equal("letmein", App.CredentialService.GetPassword(entry.Id));
+        Assert.Contains("\"username\": \"guest\"", File.ReadAllText(Path.Combine(TestApp.DataDir, "phonebook.json")));
+        Assert.True(await Home(window));
     }
 }

@@ -365,6 +365,9 @@ public class TerminalJobTests
             await HangUp(window, "Stats Board");
         }
         Assert.Equal(2, (int)SettingsJson()["totalCalls"]!);
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "phonebook.json")))!.AsArray()
+            .Single(c => (string)c!["id"]! == entry.Id)!;
+        Assert.Equal(DateTime.Today, ((DateTime)saved["lastConnected"]!).Date);
 
         Click(window, "MenuCommandLine");
         var console = window.FindControl<Panel>("FxOverlayHost")!.Children.OfType<CommandLineOverlay>().Single();
