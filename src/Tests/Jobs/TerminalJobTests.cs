@@ -201,6 +201,7 @@ public class TerminalJobTests
             var terminal = await Call(window, board);
             var canvas = terminal.TerminalCanvas;
             Assert.True(await TestApp.Until(() => Row(1) == "Visit the door"));
+            Assert.True(canvas.IsOscLinkCell(2, 0) && canvas.IsOscLinkCell(2, 1));
 
             window.MouseDown(CellPoint(canvas, window, 2, 0), MouseButton.Left);
             window.MouseUp(CellPoint(canvas, window, 2, 0), MouseButton.Left);
@@ -372,7 +373,7 @@ public class TerminalJobTests
         Click(window, "MenuCommandLine");
         var console = window.FindControl<Panel>("FxOverlayHost")!.Children.OfType<CommandLineOverlay>().Single();
         var input = console.GetLogicalDescendants().OfType<TextBox>().Single();
-        foreach (var command in new[] { "stats", "rank" })
+        foreach (var command in new[] { "stats", "stats Stats Board", "rank" })
         {
             input.Text = command;
             input.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter, Source = input });
@@ -380,6 +381,9 @@ public class TerminalJobTests
         var lines = console.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
         Assert.Contains("  2 calls to 1 board, ", lines.Select(l => l.Length > 22 ? l[..22] : l));
         Assert.Contains(lines, l => l.StartsWith("  Stats Board") && l.Contains("    2  "));
+        Assert.Contains("  calls      : 2", lines);
+        // Each board sent its 14-byte screen.
+        Assert.Contains("  received   : 28 B", lines);
         Assert.Contains("  rank  : LAMER  (2 calls)", lines);
     }
 }
