@@ -279,7 +279,9 @@ public partial class TerminalViewModel : ObservableObject
         var filename = $"{safeName}_{DateTime.Now:yyyyMMdd_HHmmss}.log";
         var path = Path.Combine(dir, filename);
         _sessionLogger.Start(path);
-        IsLogging = true;
+        // ConnectTo calls this on a pool thread; the views bound to IsLogging change on the UI
+        // thread.
+        Dispatcher.UIThread.Post(() => IsLogging = true);
     }
 
     private void StopLogging()

@@ -272,6 +272,22 @@ public class TerminalJobTests
     }
 
     [AvaloniaFact]
+    public async Task L24_EnableSessionLogging_LogsEveryCall_ToTheBoardsNamedFile()
+    {
+        var window = TestApp.Start();
+        App.SettingsService.Update(s => s.EnableSessionLogging = true);
+        using var board = new LocalBoard("");
+        await Call(window, board, board.Entry("Auto/Log Board"));
+        board.Send("\x1b[2J\x1b[33mLogged from the start\x1b[0m\r\n");
+        Assert.True(await TestApp.Until(() => Row(0) == "Logged from the start"));
+        Assert.True(window.FindControl<MenuItem>("MenuLogSession")!.IsChecked);
+        await HangUp(window, "Auto/Log Board");
+
+        var log = Assert.Single(Directory.GetFiles(Path.Combine(TestApp.DataDir, "logs"), "Auto_Log Board_*.log"));
+        Assert.Equal("Logged from the start\r\n", File.ReadAllText(log));
+    }
+
+    [AvaloniaFact]
     public async Task L25_SshCallFails_DebugLogWindowShowsTheNegotiation_AndTheMenuReopensIt()
     {
         // The stand-in engine carries no SSH: the call fails, as a refused SSH login would.
