@@ -144,8 +144,10 @@ public class TerminalJobTests
         Click(window, "MenuCopy");
         Assert.True(await ClipboardHolds(window, t => t.StartsWith("line 01\nline 02\n")));
 
-        Click(window, "MenuScrollback");
+        // Any key returns to the live screen, and goes to the board.
+        window.KeyTextInput("x");
         Assert.False(terminal.TerminalCanvas.IsScrolledBack);
+        Assert.True(await TestApp.Until(() => Received(board).EndsWith("x")));
 
         // L16: Alt+H hangs up on request.
         window.KeyPress(Key.H, RawInputModifiers.Alt, PhysicalKey.H, "h");
