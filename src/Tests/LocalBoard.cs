@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -52,6 +53,46 @@ public sealed class LocalBoard : IDisposable
     public void Send(byte[] data) => _client!.GetStream().Write(data);
 
     public void HangUp() => _client?.Close();
+
+    /// <summary>
+    /// Runs a program in a folder (e.g. lrzsz's sz or rz) on the caller's connection: what the
+    /// caller sends from now on goes to its stdin, its stdout goes to the caller.
+    /// </summary>
+    public Process Run(string dir, string program, params string[] args)
+    {
+        var info = new ProcessStartInfo(program)
+        {
+            WorkingDirectory = dir,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var arg in args) info.ArgumentList.Add(arg);
+        int offset = Received.Length;
+        var process = Process.Start(info)!;
+        _ = process.StandardOutput.BaseStream.CopyToAsync(_client!.GetStream());
+        _ = process.StandardError.ReadToEndAsync();
+        _ = Task.Run(async () =>
+        {
+            var stdin = process.StandardInput.BaseStream;
+            try
+            {
+                while (!process.HasExited)
+                {
+                    var data = Received;
+                    if (data.Length > offset)
+                    {
+                        await stdin.WriteAsync(data.AsMemory(offset));
+                        await stdin.FlushAsync();
+                        offset = data.Length;
+                    }
+                    else await Task.Delay(5);
+                }
+            }
+            catch (IOException) { }
+        });
+        return process;
+    }
 
     public SavedConnection Entry(string name = "Local Board", ConnectionProtocol protocol = ConnectionProtocol.Raw) =>
         new() { Name = name, Host = "127.0.0.1", Port = Port, Protocol = protocol };

@@ -1,0 +1,181 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using TERMinator.Linux;
+using TERMinator.Linux.ViewModels;
+using TERMinator.Linux.Views;
+using Xunit;
+
+namespace TERMinator.Tests.Jobs;
+
+/// <summary>Jobs L29–L32: ZMODEM, XMODEM and YMODEM downloads and uploads with a board running lrzsz.</summary>
+public class TransferJobTests : IDisposable
+{
+    private readonly string _downloads = Directory.CreateTempSubdirectory("terminator-dl-").FullName;
+    private readonly string _boardDir = Directory.CreateTempSubdirectory("terminator-board-").FullName;
+    private LocalBoard? _board;
+
+    public void Dispose()
+    {
+        _board?.Dispose();
+        Directory.Delete(_downloads, true);
+        Directory.Delete(_boardDir, true);
+    }
+
+    /// <summary>The program with its download folder set, dialled into a fresh board.</summary>
+    private async Task<MainWindow> Connect()
+    {
+        var window = TestApp.Start();
+        App.SettingsService.Update(s => s.DownloadDirectory = _downloads);
+        _board = new LocalBoard("Local Board\r\n");
+        await _board.Dial(window, _board.Entry());
+        return window;
+    }
+
+    /// <summary>The board hangs up; the call ends (the engine's connection closed) before the next test dials.</summary>
+    private async Task HangUp()
+    {
+        _board!.HangUp();
+        Window? box = null;
+        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Disconnected")) != null));
+        box!.Close();
+    }
+
+    private static byte[] Data(int length)
+    {
+        var data = new byte[length];
+        new Random(length).NextBytes(data);
+        return data;
+    }
+
+    private string OnBoard(string name, byte[] data)
+    {
+        var path = Path.Combine(_boardDir, name);
+        File.WriteAllBytes(path, data);
+        return path;
+    }
+
+    /// <summary>A file on this side, for an upload.</summary>
+    private string Local(string name, byte[] data)
+    {
+        var path = Path.Combine(_downloads, name);
+        File.WriteAllBytes(path, data);
+        return path;
+    }
+
+    private static void Click(MainWindow window, string name)
+    {
+        var item = window.FindControl<MenuItem>(name)!;
+        Assert.True(item.IsEffectivelyEnabled, name);
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    /// <summary>Waits for the transfer dialog to report success and the board's program to end well; closes the dialog.</summary>
+    private static async Task<TransferViewModel> Finish(Process board)
+    {
+        TransferDialog? dialog = null;
+        Assert.True(await TestApp.Until(() => (dialog = TestApp.Desktop.Windows.OfType<TransferDialog>().FirstOrDefault()) != null));
+        var vm = (TransferViewModel)dialog!.DataContext!;
+        Assert.True(await TestApp.Until(() => vm.StatusText.StartsWith("Transfer complete"), 60), vm.StatusText);
+        Assert.True(await TestApp.Until(() => board.HasExited, 10));
+        Assert.Equal(0, board.ExitCode);
+        dialog.Close();
+        Assert.True(await TestApp.Until(() => !TestApp.Desktop.Windows.OfType<TransferDialog>().Any()));
+        return vm;
+    }
+
+    /// <summary>
+    /// The code after the file picker, as ShowSendFileDialog / ShowXmodemSendDialog /
+    /// ShowXmodemReceive hand it on (the picker cannot be used headless).
+    /// </summary>
+    private static void AfterPicker(MainWindow window, Action<TransferDialog> start)
+    {
+        App.ConnectionManager.SetTransferInProgress(true);
+        var dialog = new TransferDialog(App.ConnectionManager);
+        start(dialog);
+        _ = dialog.ShowDialog(window);
+    }
+
+    [AvaloniaFact]
+    public async Task ZmodemDownload_StartsByItselfOnTheBoardsSz_AndFromTheMenu()
+    {
+        var window = await Connect();
+
+        // L29 auto-detected: the board's sz opens the receive dialog by itself.
+        var first = Data(40000);
+        await Finish(_board!.Run(_boardDir, "sz", "-b", Path.GetFileName(OnBoard("first.bin", first))));
+        Assert.Equal(first, File.ReadAllBytes(Path.Combine(_downloads, "first.bin")));
+
+        // L29 by the menu: Transfer ▸ Receive File (ZMODEM), with auto-detect off.
+        App.SettingsService.Update(s => s.AutoDetectZmodem = false);
+        var second = Data(5000);
+        Click(window, "MenuReceiveFile");
+        await Finish(_board.Run(_boardDir, "sz", "-b", Path.GetFileName(OnBoard("second.bin", second))));
+        Assert.Equal(second, File.ReadAllBytes(Path.Combine(_downloads, "second.bin")));
+        await HangUp();
+    }
+
+    [AvaloniaFact]
+    public async Task ZmodemUpload_With8kBlocks_ArrivesOnTheBoard_AndTheOptionIsSaved()
+    {
+        var window = await Connect();
+
+        // L30: Transfer ▸ ZMODEM 8K Blocks, saved.
+        // (A raised Click event does not toggle a check item headless; the check is set as a click sets it.)
+        window.FindControl<MenuItem>("MenuZmodem8k")!.IsChecked = true;
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")))!;
+        Assert.True((bool)saved["zmodem8k"]!);
+
+        var one = Data(30000);
+        var two = Data(3000);
+        var rz = _board!.Run(_boardDir, "rz", "-b");
+        AfterPicker(window, d => d.StartSend([Local("up1.bin", one), Local("up2.bin", two)]));
+        var vm = await Finish(rz);
+        Assert.Equal("ZMODEM 8K FILE TRANSFER", vm.ProtocolTitle);
+        Assert.Equal(one, File.ReadAllBytes(Path.Combine(_boardDir, "up1.bin")));
+        Assert.Equal(two, File.ReadAllBytes(Path.Combine(_boardDir, "up2.bin")));
+        await HangUp();
+    }
+
+    [AvaloniaFact]
+    public async Task XmodemAndYmodemUploads_ArriveIntactOnTheBoard()
+    {
+        var window = await Connect();
+        // XMODEM pads its last block, so the XMODEM files fill whole 1K blocks.
+        foreach (var (mode, program, size) in new[] { (1060, "rx", 4096), (36, "rx", 8192), (40, "rb", 5000) })
+        {
+            var data = Data(size);
+            var local = Local($"up{mode}.bin", data);
+            var board = program == "rx" ? _board!.Run(_boardDir, "rx", "-c", $"up{mode}.bin") : _board!.Run(_boardDir, "rb");
+            AfterPicker(window, d => d.StartXmodemSend(local, mode));
+            await Finish(board);
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_boardDir, $"up{mode}.bin")));
+        }
+        await HangUp();
+    }
+
+    [AvaloniaFact]
+    public async Task XmodemYmodemAndYmodemGDownloads_ArriveIntactInTheDownloadFolder()
+    {
+        var window = await Connect();
+
+        // XMODEM: saved where the save picker points (download.bin in the download folder), with overwrite.
+        var x = Data(3072);
+        var sx = _board!.Run(_boardDir, "sx", "-k", Path.GetFileName(OnBoard("x.bin", x)));
+        AfterPicker(window, d => d.StartXmodemReceive(Path.Combine(_downloads, "download.bin"), 36 | 512));
+        await Finish(sx);
+        Assert.Equal(x, File.ReadAllBytes(Path.Combine(_downloads, "download.bin")));
+
+        // YMODEM and YMODEM-G from the menu, under the sender's names.
+        foreach (var (menu, name, size) in new[] { ("MenuRecvYmodem", "y.bin", 7001), ("MenuRecvYmodemG", "g.bin", 12345) })
+        {
+            var data = Data(size);
+            Click(window, menu);
+            await Finish(_board.Run(_boardDir, "sb", Path.GetFileName(OnBoard(name, data))));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_downloads, name)));
+        }
+        await HangUp();
+    }
+}
