@@ -43,6 +43,9 @@ public class TransferJobTests : IDisposable
         box!.Close();
     }
 
+    /// <summary>Whether a transfer has begun writing the file.</summary>
+    private static bool Arrived(string path) => File.Exists(path) && new FileInfo(path).Length > 0;
+
     private static byte[] Data(int length)
     {
         var data = new byte[length];
@@ -177,5 +180,48 @@ public class TransferJobTests : IDisposable
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_downloads, name)));
         }
         await HangUp();
+    }
+
+    [AvaloniaFact]
+    public async Task CancelledUpload_EndsTheTransfer_AndTheTerminalCarriesOn()
+    {
+        var window = await Connect();
+        var rx = _board!.Run(_boardDir, "rx", "-c", "big.bin");
+        AfterPicker(window, d => d.StartXmodemSend(Local("big.bin", Data(256 * 1024)), 1060));
+        var dialog = TestApp.Desktop.Windows.OfType<TransferDialog>().Single();
+        var vm = (TransferViewModel)dialog.DataContext!;
+        Assert.True(await TestApp.Until(() => Arrived(Path.Combine(_boardDir, "big.bin")), 20));
+
+        vm.CancelTransferCommand.Execute(null);
+        Assert.StartsWith("Cancelled", vm.StatusText);
+        Assert.False(vm.IsTransferring);
+        dialog.Close();
+
+        // The terminal shows the board again once the transfer has let go of the connection.
+        _board.Send("\x1b[2J\x1b[HBack at the prompt");
+        Assert.True(await TestApp.Until(() => SessionJobTests.Row(0) == "Back at the prompt"));
+        rx.Kill();
+        await HangUp();
+    }
+
+    [AvaloniaFact(Skip = "Fault, not mended (stand-in engine): the link's loss makes syncterm_is_connected 0, the poll loop's "
+        + "teardown (destroy/init) puts the ended transfer's state back to 0 before the dialog reads 4, and the dialog "
+        + "shows \"Sending...\" with Cancel live for good; the error is only in its log.")]
+    public async Task BoardHangingUpMidDownload_FailsTheTransfer_AndEndsTheCall()
+    {
+        var window = await Connect();
+        var sb = _board!.Run(_boardDir, "sb", Path.GetFileName(OnBoard("big.bin", Data(1024 * 1024))));
+        Click(window, "MenuRecvYmodem");
+        var dialog = TestApp.Desktop.Windows.OfType<TransferDialog>().Single();
+        var vm = (TransferViewModel)dialog.DataContext!;
+        Assert.True(await TestApp.Until(() => Arrived(Path.Combine(_downloads, "big.bin")), 20));
+
+        sb.Kill();
+        Window? box = null;
+        _board.HangUp();
+        Assert.True(await TestApp.Until(() => vm.StatusText.StartsWith("Connection lost during the transfer"), 10), vm.StatusText);
+        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Disconnected")) != null));
+        box!.Close();
+        dialog.Close();
     }
 }
