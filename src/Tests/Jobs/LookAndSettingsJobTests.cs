@@ -1,0 +1,384 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TERMinator.Linux;
+using TERMinator.Linux.Controls;
+using TERMinator.Linux.Models;
+using TERMinator.Linux.Services;
+using TERMinator.Linux.ViewModels;
+using TERMinator.Linux.Views;
+using Xunit;
+
+namespace TERMinator.Tests.Jobs;
+
+/// <summary>Jobs L44–L52: a window per board, phosphor, CRT window, screensaver, boss key, key clicks, Preferences, TAP+ and TRACE caches.</summary>
+public class LookAndSettingsJobTests
+{
+    private static JsonNode SavedSettings() =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")))!;
+
+    private static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    /// <summary>Presses a button as a click does: its command, or its click handler.</summary>
+    private static void Press(Button button)
+    {
+        if (button.Command is { } command) command.Execute(button.CommandParameter);
+        else button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    private static Button ButtonIn(Visual root, string text) =>
+        root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == text);
+
+    private static SettingsView OpenPreferences(MainWindow window)
+    {
+        Click(window.FindControl<MenuItem>("MenuSettings")!);
+        var view = Assert.IsType<SettingsView>(window.FindControl<ContentControl>("ContentArea")!.Content);
+        Dispatcher.UIThread.RunJobs();
+        return view;
+    }
+
+    // ---- L44 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public async Task SeparateWindowPerBoard_StartsAChildThatDialsThatBoard_AndCloseAllEndsIt()
+    {
+        var window = TestApp.Start();
+        using var board = new LocalBoard("\x1b[2JHello from the board\r\n");
+        // The lobby starts children through $APPIMAGE when it names a file: here the built
+        // program under a virtual X server, with the arguments the lobby gives it.
+        var program = Path.Combine(AppContext.BaseDirectory, "TERMinator");
+        var launcher = Path.Combine(TestApp.DataDir, "TERMinator.AppImage");
+        var argsFile = launcher + ".args";
+        File.WriteAllText(launcher,
+            $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{argsFile}'\nexec timeout 60 xvfb-run -a '{program}' \"$@\" >/dev/null 2>&1\n");
+        File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("APPIMAGE", launcher);
+        try
+        {
+            // Options ▸ Separate Window per BBS.
+            window.FindControl<MenuItem>("MenuMultiWindow")!.IsChecked = true;
+            Assert.True(SavedSettings()["multiWindow"]!.GetValue<bool>());
+
+            var entry = board.Entry();
+            App.PhonebookService.Add(entry);
+            Click(window.FindControl<MenuItem>("MenuPhonebook")!);
+            var content = window.FindControl<ContentControl>("ContentArea")!;
+            var phonebook = (PhonebookViewModel)((Control)content.Content!).DataContext!;
+            phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
+            phonebook.ConnectToSelectedCommand.Execute(null);
+
+            // The lobby itself does not dial.
+            Assert.IsNotType<TerminalView>(content.Content);
+            Assert.Equal(ConnectionState.Disconnected, App.ConnectionManager.State);
+
+            Assert.True(await TestApp.Until(() => File.Exists(argsFile) && File.ReadAllText(argsFile).Length > 0));
+            var args = File.ReadAllLines(argsFile);
+            Assert.Equal("--session", args[0]);
+            var passed = JsonSerializer.Deserialize<SavedConnection>(Convert.FromBase64String(args[1]))!;
+            Assert.Equal((entry.Id, "127.0.0.1", board.Port, ConnectionProtocol.Raw),
+                (passed.Id, passed.Host, passed.Port, passed.Protocol));
+            Assert.Equal(["--parent", Environment.ProcessId.ToString()], args[2..4]);
+            Assert.Equal("--cascade", args[4]);
+            var cascade = args[5].Split(',').Select(int.Parse).ToArray();
+            Assert.Equal(4, cascade.Length);
+            Assert.DoesNotContain("--focus", args);
+
+            // The child reads those arguments and dials the board: its call is counted in the
+            // shared settings.json.
+            Assert.True(await TestApp.Until(() => SavedSettings()["totalCalls"]!.GetValue<int>() == 1, 40));
+
+            // Closing the lobby asks first, naming the open window; CLOSE ALL ends the child,
+            // which saves where it was (the cascade the lobby gave it) under the board's id.
+            window.Close();
+            Window? prompt = null;
+            Assert.True(await TestApp.Until(() => (prompt = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Close TERMinator")) != null));
+            Assert.Contains(prompt!.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "1 BBS window is still open");
+            Press(prompt.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "CLOSE ALL"));
+            Assert.True(await TestApp.Until(() => SavedSettings()["sessionWindowBounds"]?[entry.Id] != null, 30));
+            var bounds = SavedSettings()["sessionWindowBounds"]![entry.Id]!.AsArray().Select(n => n!.GetValue<int>()).ToArray();
+            Assert.Equal(cascade[..2], bounds[..2]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("APPIMAGE", null);
+        }
+    }
+
+    // ---- L45 -------------------------------------------------------------
+
+    private static uint[] Pixels(Bitmap bitmap, PixelRect area)
+    {
+        var pixels = new uint[area.Width * area.Height];
+        var handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        try { bitmap.CopyPixels(area, handle.AddrOfPinnedObject(), pixels.Length * 4, area.Width * 4); }
+        finally { handle.Free(); }
+        return pixels;
+    }
+
+    [AvaloniaFact]
+    public void PhosphorAmber_TintsTheScreenAmber_AndIsSaved()
+    {
+        var window = TestApp.Start();
+        var content = window.FindControl<ContentControl>("ContentArea")!;
+        var area = new PixelRect(0, (int)content.Bounds.Top + 20, (int)content.Bounds.Width, (int)content.Bounds.Height - 40);
+        // BGRA: blue is the low byte. Amber has no blue in it.
+        static bool Blue(uint p) => (p & 0xFF) > 24;
+
+        Assert.Contains(Pixels(window.CaptureRenderedFrame()!, area), Blue);
+
+        Click(window.FindControl<MenuItem>("MenuPhosphorAmber")!);
+
+        Assert.Equal("Amber", SavedSettings()["phosphor"]!.GetValue<string>());
+        Assert.True(window.FindControl<MenuItem>("MenuPhosphorAmber")!.IsChecked);
+        Assert.False(window.FindControl<MenuItem>("MenuPhosphorColor")!.IsChecked);
+        var tinted = Pixels(window.CaptureRenderedFrame()!, area);
+        Assert.DoesNotContain(tinted, Blue);
+        Assert.Contains(tinted, p => ((p >> 16) & 0xFF) > 100);
+    }
+
+    // ---- L46 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public async Task CrtWindow_EnableAndPreset_ApplyLive_AndAreSavedOnDone()
+    {
+        var window = TestApp.Start();
+        Click(window.FindControl<MenuItem>("MenuCrt")!);
+        Click(window.FindControl<MenuItem>("MenuCrt")!);
+        // One window, however often it is asked for.
+        var crt = Assert.Single(TestApp.Desktop.Windows.OfType<CrtSettingsWindow>());
+        Assert.Equal("CRT & Scanline Effects", crt.Title);
+
+        var enable = crt.FindControl<CheckBox>("EnableCheck")!;
+        Assert.True(enable.IsEnabled, "the CRT shader did not compile here");
+        enable.IsChecked = true;
+        var preset = crt.GetLogicalDescendants().OfType<ComboBox>().First(c => c.ItemsSource == CrtSettings.PresetNames);
+        preset.SelectedItem = "Worn Out Tube";
+
+        // Live: the program's settings already hold the change before anything is saved.
+        Assert.Equal(("Worn Out Tube", true), (App.SettingsService.Settings.Crt.Preset, App.SettingsService.Settings.Crt.Enabled));
+        Assert.False(SavedSettings()["crt"]?["enabled"]?.GetValue<bool>() ?? false);
+
+        Press(crt.FindControl<Button>("DoneButton")!);
+        Assert.True(await TestApp.Until(() => !TestApp.Desktop.Windows.Contains(crt)));
+        var saved = SavedSettings()["crt"]!;
+        Assert.True(saved["enabled"]!.GetValue<bool>());
+        Assert.Equal("Worn Out Tube", saved["preset"]!.GetValue<string>());
+        Assert.Equal(CrtSettings.FromPreset("Worn Out Tube").Curvature, saved["curvature"]!.GetValue<double>());
+    }
+
+    // ---- L47 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public async Task Screensaver_TestShowsIt_AMouseMoveDismissesIt_AndTheToggleIsSaved()
+    {
+        var window = TestApp.Start();
+        window.FindControl<MenuItem>("MenuScreensaver")!.IsChecked = true;
+        Assert.True(SavedSettings()["screensaverEnabled"]!.GetValue<bool>());
+
+        var settings = OpenPreferences(window);
+        Press(ButtonIn(settings, "TEST"));
+        var host = window.FindControl<Panel>("FxOverlayHost")!;
+        var saver = Assert.Single(host.Children.OfType<ScreensaverOverlay>());
+        Assert.True(await TestApp.Until(() => saver.Opacity >= 1, 5));
+
+        // Under 12 px of movement leaves it up; more dismisses it.
+        window.MouseMove(new Point(200, 200));
+        window.MouseMove(new Point(205, 205));
+        await TestApp.Until(() => false, 0.5);
+        Assert.Contains(saver, host.Children);
+        window.MouseMove(new Point(220, 220));
+        Assert.True(await TestApp.Until(() => !host.Children.Contains(saver), 5));
+    }
+
+    // ---- L48 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void BossKey_PauseShowsTheSpreadsheet_AnyKeyBringsTheProgramBack()
+    {
+        var window = TestApp.Start();
+        var host = window.FindControl<Panel>("FxOverlayHost")!;
+        Assert.Equal("TERMinator - BBS Terminal", window.Title);
+
+        window.KeyPress(Key.Pause, RawInputModifiers.None, PhysicalKey.Pause, null);
+        Assert.Equal("Q3 Budget Forecast.xlsx - Excel", window.Title);
+        Assert.Single(host.Children.OfType<BossKeyOverlay>());
+        Assert.True(App.BossKeyActive);
+
+        // A held key's repeats do not flip it back.
+        window.KeyPress(Key.Pause, RawInputModifiers.None, PhysicalKey.Pause, null);
+        Assert.Equal("Q3 Budget Forecast.xlsx - Excel", window.Title);
+        window.KeyRelease(Key.Pause, RawInputModifiers.None, PhysicalKey.Pause, null);
+
+        window.KeyPress(Key.A, RawInputModifiers.None, PhysicalKey.A, "a");
+        Assert.Equal("TERMinator - BBS Terminal", window.Title);
+        Assert.Empty(host.Children.OfType<BossKeyOverlay>());
+        Assert.False(App.BossKeyActive);
+
+        // View ▸ Boss Hide does the same.
+        Click(window.FindControl<MenuItem>("MenuBossHide")!);
+        Assert.Equal("Q3 Budget Forecast.xlsx - Excel", window.Title);
+    }
+
+    // ---- L49 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void KeyClicks_TheToggleIsSaved_AndLoadsTheClickSamplesIntoTheAudioBridge()
+    {
+        var window = TestApp.Start();
+        window.FindControl<MenuItem>("MenuKeyClicks")!.IsChecked = true;
+
+        Assert.True(SavedSettings()["keyClicksEnabled"]!.GetValue<bool>());
+        Assert.True(App.SettingsService.Settings.KeyClicksEnabled);
+        // Eight key samples and two space-bar samples, decoded from the WAV assets.
+        Assert.All(Enumerable.Range(0, 10), clip => Assert.Equal(1, NativeBridge.audio_bridge_play_clip(clip, 0f)));
+
+        // Settings ▸ Modem: TEST CLICK plays without complaint (no sound device is checked here).
+        var settings = OpenPreferences(window);
+        Press(ButtonIn(settings, "TEST CLICK"));
+    }
+
+    // ---- L50 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void Preferences_SaveWritesEveryShownSetting_AndAppliesIt_CancelWritesNothing()
+    {
+        var window = TestApp.Start();
+        var view = OpenPreferences(window);
+        var vm = (SettingsViewModel)view.DataContext!;
+        CheckBox Box(string text) => view.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content as string == text);
+        ComboBox Combo(object items) => view.GetLogicalDescendants().OfType<ComboBox>().Single(c => ReferenceEquals(c.ItemsSource, items));
+        var sliders = view.GetLogicalDescendants().OfType<Slider>().ToArray();
+        var folders = view.GetLogicalDescendants().OfType<TextBox>().ToArray();
+
+        // CANCEL: an edit is dropped, the file is untouched and the form shows the saved value.
+        var before = File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json"));
+        Combo(vm.ConnectionTimeoutOptions).SelectedIndex = 4;
+        Press(ButtonIn(view, "CANCEL"));
+        Assert.Equal(before, File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")));
+        Assert.IsType<HomeView>(window.FindControl<ContentControl>("ContentArea")!.Content);
+        view = OpenPreferences(window);
+        Assert.Equal(1, Combo(vm.ConnectionTimeoutOptions).SelectedIndex);
+
+        var checks = new (string Text, string Key)[]
+        {
+            ("Play Bell Sound", "playBellSound"), ("Font Smoothing (Anti-Aliasing)", "fontSmoothing"),
+            ("Graphical Windows on Rainwire Boards", "rainwireGraphicalWindows"), ("Board Notifications", "boardNotifications"),
+            ("Boot Sequence on Startup", "showBootSequence"), ("Screensaver", "screensaverEnabled"),
+            ("Side-by-Side Home Screen", "homeSideBySide"), ("Show Modem Lights in the Status Bar", "showModemLights"),
+            ("IBM Model M Key Clicks", "keyClicksEnabled"), ("TAP+ Multimedia", "soundtrackEnabled"),
+            ("TRACE Graphics", "traceEnabled"), ("Auto-Detect ZMODEM Transfers", "autoDetectZmodem"),
+            ("Enable Session Logging", "enableSessionLogging"),
+        };
+        var flipped = checks.ToDictionary(c => c.Key, c => Box(c.Text).IsChecked != true);
+        foreach (var (text, _) in checks) Box(text).IsChecked = !Box(text).IsChecked;
+        Assert.Equal(13, view.GetLogicalDescendants().OfType<CheckBox>().Count());
+
+        Combo(vm.BellSounds).SelectedIndex = 3;
+        Combo(vm.FontOptions).SelectedItem = "Topaz Plus";
+        Combo(vm.ScreenModes).SelectedIndex = 4;
+        Combo(vm.ConnectionTimeoutOptions).SelectedIndex = 4;
+        Combo(vm.PhosphorModes).SelectedIndex = 3;
+        Combo(vm.BaudRates).SelectedIndex = 2;
+        var caches = view.GetLogicalDescendants().OfType<ComboBox>().Where(c => ReferenceEquals(c.ItemsSource, vm.CacheLimits)).ToArray();
+        caches[0].SelectedIndex = 0;
+        caches[1].SelectedIndex = 0;
+        Assert.Equal(8, view.GetLogicalDescendants().OfType<ComboBox>().Count());
+        Assert.Equal(2, sliders.Length);
+        sliders[0].Value = 7;
+        sliders[1].Value = 9;
+        Assert.Equal(2, folders.Length);
+        folders[0].Text = "/tmp/terminator-downloads";
+        folders[1].Text = "/tmp/terminator-logs";
+
+        Press(ButtonIn(view, "SAVE"));
+
+        var saved = SavedSettings();
+        foreach (var (key, value) in flipped)
+            Assert.True(saved[key]!.GetValue<bool>() == value, key);
+        Assert.Equal(3, saved["bellSoundIndex"]!.GetValue<int>());
+        Assert.Equal("Topaz Plus", saved["defaultFont"]!.GetValue<string>());
+        Assert.Equal(4, saved["defaultScreenMode"]!.GetValue<int>());
+        Assert.Equal(30, saved["connectionTimeoutSeconds"]!.GetValue<int>());
+        Assert.Equal("White", saved["phosphor"]!.GetValue<string>());
+        Assert.Equal(ModemSpeeds.Rates[2], saved["emulatedBaud"]!.GetValue<int>());
+        Assert.Equal(100, saved["soundtrackCacheLimitMb"]!.GetValue<int>());
+        Assert.Equal(100, saved["traceCacheLimitMb"]!.GetValue<int>());
+        Assert.Equal(7, saved["bellVolume"]!.GetValue<int>());
+        Assert.Equal(9, saved["keyClickVolume"]!.GetValue<int>());
+        Assert.Equal("/tmp/terminator-downloads", saved["downloadDirectory"]!.GetValue<string>());
+        Assert.Equal("/tmp/terminator-logs", saved["logDirectory"]!.GetValue<string>());
+
+        // Applied: back to Home, the menus follow the saved values.
+        Assert.IsType<HomeView>(window.FindControl<ContentControl>("ContentArea")!.Content);
+        Assert.Equal(flipped["showBootSequence"], window.FindControl<MenuItem>("MenuBootSequence")!.IsChecked);
+        Assert.Equal(flipped["screensaverEnabled"], window.FindControl<MenuItem>("MenuScreensaver")!.IsChecked);
+        Assert.Equal(flipped["homeSideBySide"], window.FindControl<MenuItem>("MenuSideBySideHome")!.IsChecked);
+        Assert.Equal(flipped["showModemLights"], window.FindControl<MenuItem>("MenuModemLights")!.IsChecked);
+        Assert.Equal(flipped["keyClicksEnabled"], window.FindControl<MenuItem>("MenuKeyClicks")!.IsChecked);
+        Assert.True(window.FindControl<MenuItem>("MenuPhosphorWhite")!.IsChecked);
+        Assert.True(window.FindControl<MenuItem>("MenuModemSpeed")!.Items.OfType<MenuItem>()
+            .Single(i => i.IsChecked).Tag is int bps && bps == ModemSpeeds.Rates[2]);
+        // A typed dial from the command line takes the default screen mode.
+        Assert.Equal(4, ((ICommandLineHost)window).CreateConnection("bbs.example", 23, ConnectionProtocol.Telnet, "")!.ScreenMode);
+    }
+
+    // ---- L51 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void TapCache_SizeIsShown_ClearCacheEmptiesTheFolder()
+    {
+        var window = TestApp.Start();
+        var cache = Path.Combine(TestApp.DataDir, "soundtracks");
+        Directory.CreateDirectory(cache);
+        File.WriteAllBytes(Path.Combine(cache, "theme.mp3"), new byte[3 * 1024]);
+        File.WriteAllBytes(Path.Combine(cache, "intro.mod"), new byte[2 * 1024]);
+
+        var view = OpenPreferences(window);
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "5 KB");
+
+        var clear = view.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Content as string == "CLEAR CACHE" && b.Command == ((SettingsViewModel)view.DataContext!).ClearSoundtrackCacheCommand);
+        Press(clear);
+        Assert.Empty(Directory.GetFiles(cache));
+        Assert.Equal("0 KB", ((SettingsViewModel)view.DataContext!).CacheSizeDisplay);
+    }
+
+    // ---- L52 -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void TraceCache_ListsACachedModule_DeleteRemovesItAndItsSidecar()
+    {
+        var window = TestApp.Start();
+        var cache = Path.Combine(TestApp.DataDir, "trace", "cache");
+        Directory.CreateDirectory(cache);
+        var module = Path.Combine(cache, "abc.wasm");
+        File.WriteAllBytes(module, [0, 0x61, 0x73]);
+        File.WriteAllText(module + ".json", """{"module":"demo","kind":"module","size":3}""");
+
+        var view = OpenPreferences(window);
+        var toggle = ButtonIn(view, "SHOW (1)");
+        Press(toggle);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("HIDE", toggle.Content);
+        var row = view.GetVisualDescendants().OfType<TextBlock>()
+            .Single(t => t.Text?.StartsWith("demo") == true);
+        Assert.Equal("demo · game · 0 KB · used today", row.Text);
+
+        Press(ButtonIn(view, "DELETE"));
+        Assert.False(File.Exists(module));
+        Assert.False(File.Exists(module + ".json"));
+        Assert.Empty(((SettingsViewModel)view.DataContext!).TraceCacheItems);
+    }
+}
