@@ -118,25 +118,30 @@ public class LookAndSettingsJobTests
 
     // ---- L45 -------------------------------------------------------------
 
-    private static uint[] Pixels(Bitmap bitmap, PixelRect area)
+    /// <summary>The colours of a rendered frame's pixels in an area, as (r, g, b).</summary>
+    private static (int R, int G, int B)[] Pixels(Bitmap bitmap, PixelRect area)
     {
         var pixels = new uint[area.Width * area.Height];
         var handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
         try { bitmap.CopyPixels(area, handle.AddrOfPinnedObject(), pixels.Length * 4, area.Width * 4); }
         finally { handle.Free(); }
-        return pixels;
+        var rgba = bitmap.Format == Avalonia.Platform.PixelFormats.Rgba8888;
+        return pixels.Select(p => rgba
+            ? ((int)(p & 0xFF), (int)(p >> 8) & 0xFF, (int)(p >> 16) & 0xFF)
+            : ((int)(p >> 16) & 0xFF, (int)(p >> 8) & 0xFF, (int)(p & 0xFF))).ToArray();
     }
 
     [AvaloniaFact]
-    public void PhosphorAmber_TintsTheScreenAmber_AndIsSaved()
+    public async Task PhosphorAmber_TintsTheScreenAmber_AndIsSaved()
     {
         var window = TestApp.Start();
+        // Home is on screen once the power-on warm-up has opened it.
+        Assert.True(await TestApp.Until(() => window.FindControl<Control>("ContentHost")!.RenderTransform == null));
         var content = window.FindControl<ContentControl>("ContentArea")!;
-        var area = new PixelRect(0, (int)content.Bounds.Top + 20, (int)content.Bounds.Width, (int)content.Bounds.Height - 40);
-        // BGRA: blue is the low byte. Amber has no blue in it.
-        static bool Blue(uint p) => (p & 0xFF) > 24;
-
-        Assert.Contains(Pixels(window.CaptureRenderedFrame()!, area), Blue);
+        var top = (int)content.TranslatePoint(default, window)!.Value.Y;
+        var area = new PixelRect(0, top, (int)content.Bounds.Width, (int)content.Bounds.Height);
+        // Home in colour has white and grey in it; amber light has no blue at all.
+        Assert.Contains(Pixels(window.CaptureRenderedFrame()!, area), p => p.B > 150);
 
         Click(window.FindControl<MenuItem>("MenuPhosphorAmber")!);
 
@@ -144,8 +149,8 @@ public class LookAndSettingsJobTests
         Assert.True(window.FindControl<MenuItem>("MenuPhosphorAmber")!.IsChecked);
         Assert.False(window.FindControl<MenuItem>("MenuPhosphorColor")!.IsChecked);
         var tinted = Pixels(window.CaptureRenderedFrame()!, area);
-        Assert.DoesNotContain(tinted, Blue);
-        Assert.Contains(tinted, p => ((p >> 16) & 0xFF) > 100);
+        Assert.DoesNotContain(tinted, p => p.B > 24);
+        Assert.Contains(tinted, p => p.R > 150 && p.G > 100);
     }
 
     // ---- L46 -------------------------------------------------------------
