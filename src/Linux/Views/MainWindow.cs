@@ -13,6 +13,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using TERMinator.Linux;
 using TERMinator.Linux.Controls;
 using TERMinator.Linux.Models;
@@ -277,6 +278,15 @@ public partial class MainWindow : Window, ICommandLineHost
             ApplyDisplaySettings();
         };
         _settingsVm.CancelRequested += () => NavigateAfterSettings();
+        // The "..." buttons beside the download and log folders pick a folder.
+        _settingsVm.BrowseFolderRequested += async (title, current) =>
+        {
+            IStorageFolder? start = null;
+            try { start = await StorageProvider.TryGetFolderFromPathAsync(current); } catch { }
+            var picked = await StorageProvider.OpenFolderPickerAsync(
+                new FolderPickerOpenOptions { Title = title, SuggestedStartLocation = start });
+            return picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
+        };
 
         // The CRT Options overlay opens on top of Settings.
         _settingsVm.CrtSettingsRequested += ShowCrtOptions;

@@ -257,7 +257,7 @@ public class LookAndSettingsJobTests
     // ---- L50 -------------------------------------------------------------
 
     [AvaloniaFact]
-    public void Preferences_SaveWritesEveryShownSetting_AndAppliesIt_CancelWritesNothing()
+    public async Task Preferences_SaveWritesEveryShownSetting_AndAppliesIt_CancelWritesNothing()
     {
         var window = TestApp.Start();
         var view = OpenPreferences(window);
@@ -306,6 +306,13 @@ public class LookAndSettingsJobTests
         Assert.Equal(2, folders.Length);
         folders[0].Text = "/tmp/terminator-downloads";
         folders[1].Text = "/tmp/terminator-logs";
+        // "..." opens the window's folder picker; headless it has no folder to offer, so the
+        // typed path stays.
+        foreach (var browse in view.GetLogicalDescendants().OfType<Button>().Where(b => b.Content as string == "..."))
+            Press(browse);
+        Assert.True(await TestApp.Until(() => !vm.BrowseDownloadDirCommand.IsRunning && !vm.BrowseLogDirCommand.IsRunning, 5));
+        Assert.True(vm.BrowseDownloadDirCommand.ExecutionTask!.IsCompletedSuccessfully);
+        Assert.Equal("/tmp/terminator-downloads", vm.DownloadDirectory);
 
         Press(ButtonIn(view, "SAVE"));
 
