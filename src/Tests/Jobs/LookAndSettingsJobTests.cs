@@ -51,13 +51,13 @@ public class LookAndSettingsJobTests
 
     // ---- L44 -------------------------------------------------------------
 
-    [AvaloniaFact]
-    public async Task SeparateWindowPerBoard_StartsAChildThatDialsThatBoard_AndCloseAllEndsIt()
+    /// <summary>
+    /// With Separate Window per BBS on, dials the board from the phonebook. The lobby starts its
+    /// child through $APPIMAGE when that names a file: here the built program under a virtual X
+    /// server, with the arguments the lobby gives it. Returns the entry and those arguments.
+    /// </summary>
+    private static async Task<(SavedConnection Entry, string[] Args)> DialInItsOwnWindow(MainWindow window, LocalBoard board)
     {
-        var window = TestApp.Start();
-        using var board = new LocalBoard("\x1b[2JHello from the board\r\n");
-        // The lobby starts children through $APPIMAGE when it names a file: here the built
-        // program under a virtual X server, with the arguments the lobby gives it.
         var program = Path.Combine(AppContext.BaseDirectory, "TERMinator");
         var launcher = Path.Combine(TestApp.DataDir, "TERMinator.AppImage");
         var argsFile = launcher + ".args";
@@ -65,26 +65,42 @@ public class LookAndSettingsJobTests
             $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{argsFile}'\nexec timeout 60 xvfb-run -a '{program}' \"$@\" >/dev/null 2>&1\n");
         File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("APPIMAGE", launcher);
+
+        // Options ▸ Separate Window per BBS.
+        window.FindControl<MenuItem>("MenuMultiWindow")!.IsChecked = true;
+        Assert.True(SavedSettings()["multiWindow"]!.GetValue<bool>());
+
+        var entry = board.Entry();
+        App.PhonebookService.Add(entry);
+        Click(window.FindControl<MenuItem>("MenuPhonebook")!);
+        var content = window.FindControl<ContentControl>("ContentArea")!;
+        var phonebook = (PhonebookViewModel)((Control)content.Content!).DataContext!;
+        phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
+        phonebook.ConnectToSelectedCommand.Execute(null);
+
+        // The lobby itself does not dial.
+        Assert.IsNotType<TerminalView>(content.Content);
+        Assert.Equal(ConnectionState.Disconnected, App.ConnectionManager.State);
+        Assert.True(await TestApp.Until(() => File.Exists(argsFile) && File.ReadAllText(argsFile).EndsWith('\n')));
+        var args = File.ReadAllLines(argsFile);
+
+        // The child reads its arguments and dials the board: its call is counted in the shared
+        // settings.json.
+        Assert.True(await TestApp.Until(() => SavedSettings()["totalCalls"]?.GetValue<int>() == 1, 40));
+        return (entry, args);
+    }
+
+    private static int[]? SavedSessionBounds(string id) =>
+        SavedSettings()["sessionWindowBounds"]?[id]?.AsArray().Select(n => n!.GetValue<int>()).ToArray();
+
+    [AvaloniaFact]
+    public async Task SeparateWindowPerBoard_StartsAChildThatDialsThatBoard_AndCloseAllEndsIt()
+    {
+        var window = TestApp.Start();
+        using var board = new LocalBoard("\x1b[2JHello from the board\r\n");
         try
         {
-            // Options ▸ Separate Window per BBS.
-            window.FindControl<MenuItem>("MenuMultiWindow")!.IsChecked = true;
-            Assert.True(SavedSettings()["multiWindow"]!.GetValue<bool>());
-
-            var entry = board.Entry();
-            App.PhonebookService.Add(entry);
-            Click(window.FindControl<MenuItem>("MenuPhonebook")!);
-            var content = window.FindControl<ContentControl>("ContentArea")!;
-            var phonebook = (PhonebookViewModel)((Control)content.Content!).DataContext!;
-            phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
-            phonebook.ConnectToSelectedCommand.Execute(null);
-
-            // The lobby itself does not dial.
-            Assert.IsNotType<TerminalView>(content.Content);
-            Assert.Equal(ConnectionState.Disconnected, App.ConnectionManager.State);
-
-            Assert.True(await TestApp.Until(() => File.Exists(argsFile) && File.ReadAllText(argsFile).Length > 0));
-            var args = File.ReadAllLines(argsFile);
+            var (entry, args) = await DialInItsOwnWindow(window, board);
             Assert.Equal("--session", args[0]);
             var passed = JsonSerializer.Deserialize<SavedConnection>(Convert.FromBase64String(args[1]))!;
             Assert.Equal((entry.Id, "127.0.0.1", board.Port, ConnectionProtocol.Raw),
@@ -95,10 +111,6 @@ public class LookAndSettingsJobTests
             Assert.Equal(4, cascade.Length);
             Assert.DoesNotContain("--focus", args);
 
-            // The child reads those arguments and dials the board: its call is counted in the
-            // shared settings.json.
-            Assert.True(await TestApp.Until(() => SavedSettings()["totalCalls"]!.GetValue<int>() == 1, 40));
-
             // Closing the lobby asks first, naming the open window; CLOSE ALL ends the child,
             // which saves where it was (the cascade the lobby gave it) under the board's id.
             window.Close();
@@ -106,9 +118,32 @@ public class LookAndSettingsJobTests
             Assert.True(await TestApp.Until(() => (prompt = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Close TERMinator")) != null));
             Assert.Contains(prompt!.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "1 BBS window is still open");
             Press(prompt.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "CLOSE ALL"));
-            Assert.True(await TestApp.Until(() => SavedSettings()["sessionWindowBounds"]?[entry.Id] != null, 30));
-            var bounds = SavedSettings()["sessionWindowBounds"]![entry.Id]!.AsArray().Select(n => n!.GetValue<int>()).ToArray();
-            Assert.Equal(cascade[..2], bounds[..2]);
+            Assert.True(await TestApp.Until(() => SavedSessionBounds(entry.Id) != null, 30));
+            Assert.Equal(cascade[..2], SavedSessionBounds(entry.Id)![..2]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("APPIMAGE", null);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task SeparateWindowPerBoard_TheChildClosesWhenTheBoardHangsUp()
+    {
+        var window = TestApp.Start();
+        using var board = new LocalBoard("\x1b[2JHello from the board\r\n");
+        try
+        {
+            var (entry, _) = await DialInItsOwnWindow(window, board);
+            board.HangUp();
+            // The child shows its "Disconnected" box (it closes itself after 10 s), then closes,
+            // saving its place.
+            Assert.True(await TestApp.Until(() => SavedSessionBounds(entry.Id) != null, 40));
+            // With no child left, the lobby closes without asking.
+            await TestApp.Until(() => false, 1);
+            window.Close();
+            Assert.True(await TestApp.Until(() => !window.IsVisible, 5));
+            Assert.DoesNotContain(TestApp.Desktop.Windows, w => w.Title == "Close TERMinator");
         }
         finally
         {
@@ -174,6 +209,11 @@ public class LookAndSettingsJobTests
         // Live: the program's settings already hold the change before anything is saved.
         Assert.Equal(("Worn Out Tube", true), (App.SettingsService.Settings.Crt.Preset, App.SettingsService.Settings.Crt.Enabled));
         Assert.False(SavedSettings()["crt"]?["enabled"]?.GetValue<bool>() ?? false);
+
+        // RESET brings the factory look back but keeps the switch; the preset is chosen again.
+        Press(crt.FindControl<Button>("ResetButton")!);
+        Assert.Equal((CrtSettings.Factory().Preset, true), (App.SettingsService.Settings.Crt.Preset, App.SettingsService.Settings.Crt.Enabled));
+        preset.SelectedItem = "Worn Out Tube";
 
         Press(crt.FindControl<Button>("DoneButton")!);
         Assert.True(await TestApp.Until(() => !TestApp.Desktop.Windows.Contains(crt)));
@@ -392,5 +432,20 @@ public class LookAndSettingsJobTests
         Assert.False(File.Exists(module));
         Assert.False(File.Exists(module + ".json"));
         Assert.Empty(((SettingsViewModel)view.DataContext!).TraceCacheItems);
+
+        // CLEAR CACHE empties the cache, sidecars included; a door's saved game is not cache.
+        File.WriteAllBytes(Path.Combine(cache, "def.bin"), new byte[2048]);
+        File.WriteAllText(Path.Combine(cache, "def.bin.json"), """{"module":"demo","kind":"asset","size":2048,"bbs":"Local Board"}""");
+        var store = TraceModules.StorePath("demo");
+        Directory.CreateDirectory(Path.GetDirectoryName(store)!);
+        File.WriteAllBytes(store, [1]);
+        var vm = (SettingsViewModel)view.DataContext!;
+        vm.RefreshCacheSize();
+        Assert.Equal("2 KB (1 module)", vm.TraceCacheDisplay);
+        Assert.Equal("demo · data · 2 KB · Local Board · used today", Assert.Single(vm.TraceCacheItems).Text);
+        Press(view.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.ClearTraceCacheCommand));
+        Assert.Empty(Directory.GetFiles(cache));
+        Assert.True(File.Exists(store));
+        Assert.Equal("0 KB (0 modules)", vm.TraceCacheDisplay);
     }
 }
