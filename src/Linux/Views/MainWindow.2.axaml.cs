@@ -527,6 +527,7 @@ namespace TERMinator.Linux.Views
             _settingsVm.Reload();
             _settingsVm.RefreshCacheSize();
             ContentArea.Content = _settingsView;
+            ApplyPhosphor(null);
             SetAppTitle();
             UpdateMenuState(false);
         }

@@ -111,6 +111,11 @@ public class LookAndSettingsJobTests
             Assert.Equal(4, cascade.Length);
             Assert.DoesNotContain("--focus", args);
 
+            // The lobby takes in what the child wrote when it is activated.
+            Assert.Equal(0, App.SettingsService.Settings.TotalCalls);
+            window.Activate();
+            Assert.True(await TestApp.Until(() => App.SettingsService.Settings.TotalCalls == 1, 5));
+
             // Closing the lobby asks first, naming the open window; CLOSE ALL ends the child,
             // which saves where it was (the cascade the lobby gave it) under the board's id.
             window.Close();
@@ -186,6 +191,10 @@ public class LookAndSettingsJobTests
         var tinted = Pixels(window.CaptureRenderedFrame()!, area);
         Assert.DoesNotContain(tinted, p => p.B > 24);
         Assert.Contains(tinted, p => p.R > 150 && p.G > 100);
+
+        // The Preferences screen opened from Home is seen through the same glass.
+        OpenPreferences(window);
+        Assert.DoesNotContain(Pixels(window.CaptureRenderedFrame()!, area), p => p.B > 24);
     }
 
     // ---- L46 -------------------------------------------------------------
@@ -195,8 +204,9 @@ public class LookAndSettingsJobTests
     {
         var window = TestApp.Start();
         Click(window.FindControl<MenuItem>("MenuCrt")!);
-        Click(window.FindControl<MenuItem>("MenuCrt")!);
-        // One window, however often it is asked for.
+        var home = (HomeView)window.FindControl<ContentControl>("ContentArea")!.Content!;
+        Press(home.GetVisualDescendants().OfType<Button>().Single(b => b.Command == ((HomeViewModel)home.DataContext!).OpenCrtCommand));
+        // One window, from the menu or Home's CRT MODE, however often it is asked for.
         var crt = Assert.Single(TestApp.Desktop.Windows.OfType<CrtSettingsWindow>());
         Assert.Equal("CRT & Scanline Effects", crt.Title);
 
