@@ -364,6 +364,11 @@ public class LookAndSettingsJobTests
         Assert.True(vm.BrowseDownloadDirCommand.ExecutionTask!.IsCompletedSuccessfully);
         Assert.Equal("/tmp/terminator-downloads", vm.DownloadDirectory);
 
+        // TEST SOUND hands the chosen bell to the audio bridge's bell channel.
+        Press(ButtonIn(view, "TEST SOUND"));
+        var heard = new short[2048];
+        Assert.True(NativeBridge.audio_bridge_get_pcm_snapshot(4, heard, 1024) > 0 && heard.Any(v => v != 0));
+
         Press(ButtonIn(view, "SAVE"));
 
         var saved = SavedSettings();
