@@ -286,6 +286,27 @@ public class LookAndSettingsJobTests
         Assert.Equal("Q3 Budget Forecast.xlsx - Excel", window.Title);
     }
 
+    [AvaloniaFact]
+    public async Task BossKey_MutesTheBoardsBell_UntilItIsDismissed()
+    {
+        var window = TestApp.Start();
+        using var board = new LocalBoard("\x1b[2JWelcome\r\n");
+        await board.Dial(window, board.Entry());
+        // The bell channel of the audio bridge, quiet before each bell.
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) == 0));
+
+        window.KeyPress(Key.Pause, RawInputModifiers.None, PhysicalKey.Pause, null);
+        window.KeyRelease(Key.Pause, RawInputModifiers.None, PhysicalKey.Pause, null);
+        board.Send("\a");
+        Assert.False(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0, 1.5));
+
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        window.KeyRelease(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(App.BossKeyActive);
+        board.Send("\a");
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0, 5));
+    }
+
     // ---- L49 -------------------------------------------------------------
 
     [AvaloniaFact]
