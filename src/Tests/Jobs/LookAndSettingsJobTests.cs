@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -62,7 +60,7 @@ public class LookAndSettingsJobTests
         var launcher = Path.Combine(TestApp.DataDir, "TERMinator.AppImage");
         var argsFile = launcher + ".args";
         File.WriteAllText(launcher,
-            $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{argsFile}'\nexec timeout 60 xvfb-run -a '{program}' \"$@\" >/dev/null 2>&1\n");
+            $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{argsFile}'\nexec timeout 60 xvfb-run -a -s '-screen 0 1920x1200x24' '{program}' \"$@\" >/dev/null 2>&1\n");
         File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("APPIMAGE", launcher);
 
@@ -446,7 +444,7 @@ public class LookAndSettingsJobTests
     // ---- L52 -------------------------------------------------------------
 
     [AvaloniaFact]
-    public void TraceCache_ListsACachedModule_DeleteRemovesItAndItsSidecar()
+    public void TraceCache_ListsDeletesAndClearsCachedFiles_AndRaisesTheOldLimitOnce()
     {
         var window = TestApp.Start();
         var cache = Path.Combine(TestApp.DataDir, "trace", "cache");
@@ -483,5 +481,13 @@ public class LookAndSettingsJobTests
         Assert.Empty(Directory.GetFiles(cache));
         Assert.True(File.Exists(store));
         Assert.Equal("0 KB (0 modules)", vm.TraceCacheDisplay);
+
+        // The start-up load raises an old 250 MB limit to 500, once: a later 250 stays.
+        var file = Path.Combine(TestApp.DataDir, "settings.json");
+        File.WriteAllText(file, """{"traceCacheLimitMb": 250}""");
+        Assert.Equal(500, new SettingsService().Settings.TraceCacheLimitMb);
+        Assert.Equal((500, true), (SavedSettings()["traceCacheLimitMb"]!.GetValue<int>(), SavedSettings()["traceCache500Done"]!.GetValue<bool>()));
+        File.WriteAllText(file, """{"traceCacheLimitMb": 250, "traceCache500Done": true}""");
+        Assert.Equal(250, new SettingsService().Settings.TraceCacheLimitMb);
     }
 }
