@@ -282,6 +282,8 @@ public class LookAndSettingsJobTests
         // View ▸ Boss Hide does the same.
         Click(window.FindControl<MenuItem>("MenuBossHide")!);
         Assert.Equal("Q3 Budget Forecast.xlsx - Excel", window.Title);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(App.BossKeyActive);
     }
 
     [AvaloniaFact]
@@ -303,6 +305,13 @@ public class LookAndSettingsJobTests
         Assert.False(App.BossKeyActive);
         board.Send("\a");
         Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0, 5));
+
+        // The call ends here, not after the test, so its "Disconnected" box is not left behind.
+        board.HangUp();
+        Window? box = null;
+        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == window && w.Title == "Disconnected")) != null));
+        box!.Close();
+        Assert.True(await TestApp.Until(() => window.FindControl<ContentControl>("ContentArea")!.Content is HomeView));
     }
 
     // ---- L49 -------------------------------------------------------------
