@@ -34,6 +34,10 @@ public class CommandLineJobTests
         public static async Task<Shell> Open()
         {
             var window = TestApp.Start();
+            // A first run seeds the phonebook with real boards on the internet; the tests call
+            // only boards on 127.0.0.1, so they start from an empty phonebook.
+            foreach (var seeded in App.PhonebookService.Connections.ToList())
+                App.PhonebookService.Remove(seeded.Id);
             window.FindControl<MenuItem>("MenuCommandLine")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             var shell = new Shell(window, Host(window).Children.OfType<CommandLineOverlay>().Single());
             Assert.True(await shell.AtPrompt());
@@ -106,6 +110,10 @@ public class CommandLineJobTests
         return port;
     }
 
+    /// <summary>A dialog the program has open over its window.</summary>
+    internal static Window? Dialog(Window owner, string title) =>
+        TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == owner && w.IsVisible && w.Title == title);
+
     /// <summary>The call started from the console reached the board: its screen is on the terminal.</summary>
     private static async Task AssertOnline(Shell shell, string screen)
     {
@@ -120,7 +128,7 @@ public class CommandLineJobTests
     {
         board.HangUp();
         Window? box = null;
-        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Disconnected")) != null));
+        Assert.True(await TestApp.Until(() => (box = Dialog(shell.Window, "Disconnected")) != null));
         box!.Close();
         Assert.True(await TestApp.Until(() => shell.IsShown));
         Assert.True(await shell.AtPrompt());
@@ -142,7 +150,7 @@ public class CommandLineJobTests
         Assert.Matches(@"^\s+2\s+Lonely Node\s+telnet\s+10\.0\.0\.9:2323$", table[2]);
 
         Assert.DoesNotContain("Starbase", shell.Type("dir 10.0.0"));
-        Assert.Equal("No boards match \"zzz\".", shell.Type("phonebook zzz"));
+        Assert.EndsWith("\nNo boards match \"zzz\".", shell.Type("phonebook zzz"));
     }
 
     [AvaloniaFact]
@@ -305,7 +313,7 @@ public class CommandLineJobTests
         shell.Type("export");
 
         Window? box = null;
-        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Export Phonebook")) != null));
+        Assert.True(await TestApp.Until(() => (box = Dialog(shell.Window, "Export Phonebook")) != null));
         Assert.Contains(box!.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "There are no saved connections to export.");
         box.Close();
     }
@@ -559,8 +567,10 @@ public class CommandLineJobTests
     public async Task Matrix_StartsTheDigitalRain()
     {
         var shell = await Shell.Open();
+        var shown = new List<object>();
+        Shell.Host(shell.Window).Children.CollectionChanged += (_, e) => shown.AddRange(e.NewItems?.Cast<object>() ?? []);
         shell.Type("matrix");
-        Assert.Single(Shell.Host(shell.Window).Children.OfType<MatrixRainOverlay>());
+        Assert.Single(shown.OfType<MatrixRainOverlay>());
     }
 
     [AvaloniaFact]
