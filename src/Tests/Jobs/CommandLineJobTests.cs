@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless;
@@ -20,7 +19,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Job L53: the command line mode, one case per verb it offers.</summary>
+/// <summary>Job L53: the command line mode: one case per verb it offers, its keys, and a call from it returning to it.</summary>
 public class CommandLineJobTests
 {
     /// <summary>The command line as a user opens it: View ▸ Command Line Mode on Home.</summary>
@@ -182,6 +181,8 @@ public class CommandLineJobTests
         Assert.Equal(expected, shell.Type("info #1"));
         Assert.Equal(expected, shell.Type("info star"));
         Assert.Equal("There is no board #2. The phonebook has 1.", shell.Type("info 2"));
+        AddEntry("Starlight", port: 2424);
+        Assert.Equal("\"star\" matches 2 boards:\n  Starbase\n  Starlight", shell.Type("info star"));
     }
 
     [AvaloniaFact]
@@ -243,6 +244,19 @@ public class CommandLineJobTests
         Assert.Equal($"ATDT 127.0.0.1:{board.Port}  (dial, raw)", shell.Type($"dial 127.0.0.1:{board.Port} raw"));
         await AssertOnline(shell, "Dialed direct");
         Assert.Empty(App.PhonebookService.Connections);
+    }
+
+    [AvaloniaFact]
+    public async Task Dial_ToNothing_ComesBackSayingItCouldNotConnect()
+    {
+        var shell = await Shell.Open();
+        shell.Type($"dial 127.0.0.1:{ClosedPort()} raw");
+
+        Window? box = null;
+        Assert.True(await TestApp.Until(() => (box = Dialog(shell.Window, "CONNECTION FAILED")) != null));
+        box!.Close();
+        Assert.True(await TestApp.Until(() => shell.IsShown));
+        Assert.Equal("Couldn't connect to 127.0.0.1", shell.Lines[^1]);
     }
 
     [AvaloniaFact]
@@ -578,6 +592,42 @@ public class CommandLineJobTests
     {
         var shell = await Shell.Open();
         Assert.Equal("nice try.", shell.Type("sudo rm -rf /"));
+    }
+
+    // ------------------------------------------------------------------ Keys
+
+    [AvaloniaFact]
+    public async Task Keys_CompleteRecallClearAndCancel()
+    {
+        var shell = await Shell.Open();
+        AddEntry("Starbase");
+        var input = shell.Overlay.GetVisualDescendants().OfType<TextBox>().Single();
+        void Press(Key key, RawInputModifiers modifiers = RawInputModifiers.None) =>
+            shell.Window.KeyPress(key, modifiers, PhysicalKey.None, null);
+
+        shell.Window.KeyTextInput("wh");
+        Press(Key.Tab);
+        Assert.Equal("whoami ", input.Text);
+        Press(Key.Escape);
+        Assert.Equal("", input.Text);
+
+        shell.Window.KeyTextInput("info st");
+        Press(Key.Tab);
+        Assert.Equal("info Starbase", input.Text);
+        input.Text = "";
+
+        shell.Type("ver");
+        Press(Key.Up);
+        Assert.Equal("ver", input.Text);
+        input.Text = "";
+
+        shell.Type("hack 1");
+        Assert.Equal("busy. Press Ctrl+C to cancel.", shell.Type("ver"));
+        Press(Key.C, RawInputModifiers.Control);
+        Assert.True(await TestApp.Until(() => shell.Lines[^1] == "^C  cancelled"));
+
+        Press(Key.L, RawInputModifiers.Control);
+        Assert.Empty(shell.Lines);
     }
 
     // ------------------------------------------------------------------ Errors
