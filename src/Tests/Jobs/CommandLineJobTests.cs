@@ -122,7 +122,10 @@ public class CommandLineJobTests
         Assert.IsType<TerminalView>(shell.Window.FindControl<ContentControl>("ContentArea")!.Content);
     }
 
-    /// <summary>The board hangs up; once the "Disconnected" box is closed the console returns.</summary>
+    /// <summary>
+    /// The board hangs up; once the "Disconnected" box is closed the console returns. (Every call
+    /// a test makes ends here, so no box is left open for a later test to find.)
+    /// </summary>
     private static async Task HangUpToShell(Shell shell, LocalBoard board)
     {
         board.HangUp();
@@ -233,6 +236,7 @@ public class CommandLineJobTests
 
         Assert.Equal($"ATDT 127.0.0.1:{board.Port}  (Local Board, raw)", shell.Type("redial"));
         await AssertOnline(shell, "Called again");
+        await HangUpToShell(shell, board);
     }
 
     [AvaloniaFact]
@@ -244,6 +248,7 @@ public class CommandLineJobTests
         Assert.Equal($"ATDT 127.0.0.1:{board.Port}  (dial, raw)", shell.Type($"dial 127.0.0.1:{board.Port} raw"));
         await AssertOnline(shell, "Dialed direct");
         Assert.Empty(App.PhonebookService.Connections);
+        await HangUpToShell(shell, board);
     }
 
     [AvaloniaFact]

@@ -133,5 +133,10 @@ public class HelpJobTests
         Assert.Contains("Installing hangs up this call.\nPress Install again to go ahead.", Text(update));
         Assert.Equal(ConnectionState.Connected, App.ConnectionManager.State);
         update.Close();
+
+        // The call ends as calls do, so no box is left open for a later test.
+        board.HangUp();
+        var box = await Opened(window, "Disconnected");
+        box.Close();
     }
 }
