@@ -83,11 +83,9 @@ void xfer_kill_locked(void)
 
 void xfer_reset_locked(void)
 {
+    /* A running transfer is stopped. An ended one keeps its state and error for the dialog that
+       is still reading them; syncterm_transfer_reset clears them before the next transfer. */
     xfer_kill_locked();
-    if (!x_active) x_state = X_IDLE;
-    x_cur = x_total = 0;
-    x_index = x_count = 0;
-    x_fname[0] = x_err[0] = 0;
 }
 
 /* lrzsz program by its plain name or Debian's/others' l-prefixed name; NULL if missing. */

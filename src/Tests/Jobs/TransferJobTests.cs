@@ -204,9 +204,7 @@ public class TransferJobTests : IDisposable
         await HangUp();
     }
 
-    [AvaloniaFact(Skip = "Fault, not mended (stand-in engine): the link's loss makes syncterm_is_connected 0, the poll loop's "
-        + "teardown (destroy/init) puts the ended transfer's state back to 0 before the dialog reads 4, and the dialog "
-        + "shows \"Sending...\" with Cancel live for good; the error is only in its log.")]
+    [AvaloniaFact]
     public async Task BoardHangingUpMidDownload_FailsTheTransfer_AndEndsTheCall()
     {
         var window = await Connect();
