@@ -1,0 +1,418 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.VisualTree;
+using TERMinator.Linux;
+using TERMinator.Linux.Controls;
+using TERMinator.Linux.Models;
+using TERMinator.Linux.RainwireWm;
+using TERMinator.Linux.Services;
+using TERMinator.Linux.Views;
+using Xunit;
+
+namespace TERMinator.Tests.Jobs;
+
+/// <summary>Jobs L33–L43: what the board's bytes make the program do (bell, TAP+ sound and pictures, PIC, UI overlay, desk and drops, TRACE, clipboard, notifications, linked windows).</summary>
+public class BoardDrivenJobTests
+{
+    const string Esc = "\x1b";
+
+    static string Osc(string body) => Esc + "]" + body + "\x07";
+    static string Apc(string body) => Esc + "_" + body + Esc + "\\";
+
+    static string Got(LocalBoard board) => Encoding.Latin1.GetString(board.Received);
+
+    static async Task<(MainWindow, TerminalView, LocalBoard)> Call(string screen = "\x1b[2JReady\r\n")
+    {
+        var window = TestApp.Start();
+        var board = new LocalBoard(screen);
+        var terminal = await board.Dial(window, board.Entry());
+        Assert.True(await TestApp.Until(() => SessionJobTests.Row(0) == "Ready"));
+        return (window, terminal, board);
+    }
+
+    /// <summary>The latest samples the audio stand-in was given on a channel.</summary>
+    static short[] Snapshot(int channel)
+    {
+        var buffer = new short[4096];
+        int n = NativeBridge.audio_bridge_get_pcm_snapshot(channel, buffer, 2048);
+        return buffer.Take(Math.Max(0, n)).ToArray();
+    }
+
+    static byte[] Png(int w, int h)
+    {
+        var bmp = new WriteableBitmap(new PixelSize(w, h), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+        using (var fb = bmp.Lock())
+            for (int i = 0; i < w * h; i++) Marshal.WriteInt32(fb.Address, i * 4, unchecked((int)0xFF20C040));
+        var ms = new MemoryStream();
+        bmp.Save(ms);
+        return ms.ToArray();
+    }
+
+    static byte[] Wav(double seconds)
+    {
+        int rate = 8000, frames = (int)(rate * seconds);
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVEfmt "u8); w.Write(16);
+        w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(frames * 2);
+        for (int i = 0; i < frames; i++) w.Write((short)(Math.Sin(i * 0.3) * 8000));
+        return ms.ToArray();
+    }
+
+    /// <summary>A web server on 127.0.0.1 serving files by name, as a board's media host.</summary>
+    static string Serve(Dictionary<string, byte[]> files)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var ctx = await http.GetContextAsync();
+                if (files.TryGetValue(ctx.Request.Url!.AbsolutePath.TrimStart('/'), out var data))
+                    await ctx.Response.OutputStream.WriteAsync(data);
+                else
+                    ctx.Response.StatusCode = 404;
+                ctx.Response.Close();
+            }
+        });
+        return $"http://127.0.0.1:{port}/";
+    }
+
+    static IEnumerable<Image> ShownImages(Visual root, int pixelWidth) =>
+        root.GetVisualDescendants().OfType<Image>().Where(i => i.IsEffectivelyVisible
+            && i.Source is Bitmap b && b.PixelSize.Width == pixelWidth);
+
+    static string Script(string body)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("terminator-bin-").FullName, "run");
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return path;
+    }
+
+    // ── L33 ──
+
+    [AvaloniaFact]
+    public async Task Bell_FromTheBoard_PlaysATone_OnlyWhileTheSettingIsOn()
+    {
+        var (_, _, board) = await Call();
+        using var _b = board;
+        Assert.True(await TestApp.Until(() => Snapshot(4).Length > 0));   // the start-up warm-up: silence
+
+        App.SettingsService.Settings.PlayBellSound = false;
+        board.Send("\x07");
+        await TestApp.Until(() => false, 1);
+        Assert.All(Snapshot(4), s => Assert.Equal(0, s));
+
+        App.SettingsService.Settings.PlayBellSound = true;
+        board.Send("\x07");
+        Assert.True(await TestApp.Until(() => Snapshot(4).Any(s => s != 0)));
+        Assert.NotEqual(0, NativeBridge.audio_bridge_is_playing(4));
+    }
+
+    // ── L34 ──
+
+    [AvaloniaFact]
+    public async Task Osc800_CachesTheBoardsSong_ThenPlaysAndStopsIt()
+    {
+        var song = Wav(3);
+        var host = Serve(new() { ["song.wav"] = song });
+        var (_, _, board) = await Call();
+        using var _b = board;
+
+        board.Send(Osc($"800;cache;{host}song.wav;song.wav"));
+        var cached = Path.Combine(TestApp.DataDir, "soundtracks", "song.wav");
+        Assert.True(await TestApp.Until(() => File.Exists(cached)));
+        Assert.Equal(song, File.ReadAllBytes(cached));
+
+        board.Send(Osc("800;play;song.wav;0;1"));
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(1) != 0));
+
+        board.Send(Osc("800;stop;1"));
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(1) == 0));
+    }
+
+    // ── L35 ──
+
+    [AvaloniaFact]
+    public async Task Osc800_ShowsTheBoardsPicture_AndAnswersTapquery()
+    {
+        var host = Serve(new() { ["pic.png"] = Png(37, 21) });
+        var (_, terminal, board) = await Call();
+        using var _b = board;
+
+        board.Send(Osc($"800;cache;{host}pic.png;pic.png") + Osc("800;imgshow;pic.png;1"));
+        Assert.True(await TestApp.Until(() => ShownImages(terminal, 37).Any()));
+
+        board.Send(Osc("800;imghide;1"));
+        Assert.True(await TestApp.Until(() => !ShownImages(terminal, 37).Any()));
+
+        board.Send(Osc("800;tapquery"));
+        Assert.True(await TestApp.Until(() => Got(board).Contains(Esc + "]800;tapreply" + Esc + "\\")));
+    }
+
+    // ── L36 ──
+
+    [AvaloniaFact]
+    public async Task Osc9_9_ShowsThePictureOverItsCells_AndHidesIt()
+    {
+        var (_, terminal, board) = await Call();
+        using var _b = board;
+        var dir = Directory.CreateDirectory(Path.Combine(TestApp.DataDir, "cache", "Local Board")).FullName;
+        var pic = Path.Combine(dir, "logo.png");
+        File.WriteAllBytes(pic, Png(41, 17));
+
+        board.Send(Osc($"9;9;Show;id=2;rect=2,3,6,20;path={pic}"));
+        Assert.True(await TestApp.Until(() => ShownImages(terminal, 41).Any()));
+
+        board.Send(Osc("9;9;Hide;id=2"));
+        Assert.True(await TestApp.Until(() => !ShownImages(terminal, 41).Any()));
+    }
+
+    // ── L37 ──
+
+    /// <summary>A Rainwire:UI payload, built the way RainwireMenu.Handle reads it.</summary>
+    sealed class Msg
+    {
+        readonly List<byte> _b = [0, 0, 0, 0];
+        public Msg U8(int v) { _b.Add((byte)v); return this; }
+        public Msg U16(int v) { _b.Add((byte)v); _b.Add((byte)(v >> 8)); return this; }
+        public Msg U32(uint v) { U16((int)(v & 0xFFFF)); return U16((int)(v >> 16)); }
+        public Msg Str(string s) { _b.AddRange(Encoding.UTF8.GetBytes(s)); return this; }
+        public Msg Zero(int n) { for (int i = 0; i < n; i++) _b.Add(0); return this; }
+        public Msg At(int o, int v) { _b[o] = (byte)v; return this; }
+        public string As(string type) => Osc("9;8;" + type + ";b64=" + Convert.ToBase64String(_b.ToArray()));
+    }
+
+    const uint Label = 0xFF00FF;
+
+    static string Menu(int count, int flags = 0)
+    {
+        var m = new Msg().U16(0).U16(count).U8(4).U8(0).U8(0).U8(0).U8(0).U8(flags);
+        m.Zero(84 - 10).At(4 + 14, 28).At(4 + 80, 25).At(4 + 81, 0);
+        for (int i = 0; i < 28; i++) m.U32(i == 22 ? Label : i == 18 ? 0x202020u : 0x808080u);
+        return m.Str("Main").As("Menu");
+    }
+
+    static string Items(params (char key, string text)[] items)
+    {
+        var m = new Msg().U16(0).U16(items.Length);
+        foreach (var (key, text) in items)
+            m.U32(key).U32(0xFF000000).U32(0xFF000000).U8(0).U8(1).U8(0).U8(0)
+             .U32(0xFF000000).U32(0xFF000000).U8(0).U8(Encoding.UTF8.GetByteCount(text)).Str(text);
+        return m.As("Items");
+    }
+
+    static readonly string NoFade = new Msg().U8(0).U8(1).U16(0).U8(23).U8(0).U16(0).As("Style");
+
+    static int LabelPixels(Window w)
+    {
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        using var fb = w.CaptureRenderedFrame()!.Lock();
+        int n = 0;
+        for (int y = 0; y < fb.Size.Height; y++)
+            for (int x = 0; x < fb.Size.Width; x++)
+            {
+                int p = Marshal.ReadInt32(fb.Address, y * fb.RowBytes + x * 4);
+                if ((byte)(p >> 16) > 200 && (byte)(p >> 8) < 40 && (byte)p > 200) n++;
+            }
+        return n;
+    }
+
+    [AvaloniaFact]
+    public async Task Osc9_8_Menu_ShowsOverTheTerminal_AndTheUsersPickGoesToTheBoard()
+    {
+        var (window, _, board) = await Call();
+        using var _b = board;
+        var menu = window.GetVisualDescendants().OfType<RainwireMenu>().Single();
+
+        board.Send(Menu(2) + Items(('a', "Alpha"), ('b', "Bravo")) + NoFade + Osc("9;8;Show"));
+        Assert.True(await TestApp.Until(() => menu.IsUp));
+        Assert.True(LabelPixels(window) > 20);
+
+        window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Assert.True(await TestApp.Until(() => Got(board).Contains(Apc("Rainwire:UI;Pick;i=1"))));
+    }
+
+    [AvaloniaFact]
+    public async Task Osc9_8_Form_TakesTheUsersTypedText_AndSendsIt()
+    {
+        var (window, _, board) = await Call();
+        using var _b = board;
+        var menu = window.GetVisualDescendants().OfType<RainwireMenu>().Single();
+        var head = new Msg().U8(1).U8(0).U8(0).U8(0).U8(0).Zero(3);
+        var body = new Msg().U16(0).U16(1).U8(0).U8(4).U16(0).U16(0).U16(0).U8(0).U8(0).U8(0).U8(0).Str("Name");
+
+        board.Send(Menu(0, 0xC0) + head.As("Form") + body.As("FormFields") + Osc("9;8;Show"));
+        Assert.True(await TestApp.Until(() => menu.IsUp));
+
+        window.KeyTextInput("Ada");
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        string? reply = null;
+        Assert.True(await TestApp.Until(() => (reply = Got(board).Split(Esc + "_Rainwire:UI;").Skip(1)
+            .FirstOrDefault(r => r.StartsWith("FormDone;b64="))) != null));
+        var b = Convert.FromBase64String(reply!["FormDone;b64=".Length..reply!.IndexOf(Esc)]);
+        Assert.Equal("Ada", Encoding.UTF8.GetString(b, 10, b[8] | b[9] << 8));
+        Assert.DoesNotContain("Ada", Got(board).Replace(reply, ""));
+    }
+
+    // ── L38, L39 ──
+
+    [AvaloniaFact]
+    public async Task RainwireWm_OpensTheBoardsWindowWithItsText_AndADroppedFileIsOffered()
+    {
+        var (window, _, board) = await Call();
+        using var _b = board;
+
+        board.Send(Apc("Rainwire:WM;Hello;v=1;mode=desk")
+            + Apc("Rainwire:WM;Open;id=1;x=2;y=1;w=30;h=8;title=Chat")
+            + Apc("Rainwire:WM;Data;id=1;b64=" + Convert.ToBase64String("Hi from the board"u8.ToArray())));
+        RainwireWindowFrame? frame = null;
+        Assert.True(await TestApp.Until(() => (frame = window.GetVisualDescendants().OfType<RainwireWindowFrame>()
+            .FirstOrDefault(f => f.Id == 1)) != null && frame.Surface.Window.Terminal.RowText(0) == "Hi from the board"));
+        Assert.True(frame!.IsEffectivelyVisible);
+
+        // L39: the drop as the X11 drop target hands it over (the program's private drop handler:
+        // a headless test has no XDND source).
+        var file = Path.Combine(Directory.CreateTempSubdirectory("terminator-drop-").FullName, "upload.txt");
+        File.WriteAllText(file, "hello");
+        var drops = (RainwireFileDrops)typeof(MainWindow).GetField("_fileDrops", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var at = frame.TranslatePoint(new Point(frame.Bounds.Width / 2, frame.Bounds.Height / 2), window)!.Value;
+        Assert.True(drops.CanTake(window, at));
+        Assert.True(drops.Drop(window, at, [file]));
+        Assert.True(await TestApp.Until(() => Got(board).Contains(Esc + "_Rainwire:WM;FileOffer;")));
+        var offer = Got(board)[Got(board).IndexOf(Esc + "_Rainwire:WM;FileOffer;")..];
+        offer = offer[..offer.IndexOf(Esc + "\\")];
+        Assert.Contains(";n=1;", offer + ";");
+        Assert.Contains("name=upload.txt", offer);
+        Assert.Contains("size=5", offer);
+    }
+
+    // ── L40 ──
+
+    [AvaloniaFact]
+    public async Task TraceOpen_IsRefusedWhileOff_ThenTheBoardsModuleIsFetchedIntoTheCache()
+    {
+        var module = "\0asm\x01\0\0\0"u8.ToArray();
+        var sha = Convert.ToHexString(SHA256.HashData(module)).ToLowerInvariant();
+        Environment.SetEnvironmentVariable("TERMINATOR_TRACE_HOST", Script("exit 0"));
+        try
+        {
+            var (_, _, board) = await Call();
+            using var _b = board;
+            var open = Apc($"Trace;Open;module=chess;wasm={sha};size={module.Length}");
+
+            board.Send(open);
+            Assert.True(await TestApp.Until(() => Got(board).Contains(Apc("TERMinator:TRACE;Closed;module=chess;code=-1;error=disabled"))));
+
+            // Preferences ▸ TRACE Graphics on.
+            App.SettingsService.Settings.TraceEnabled = true;
+            App.SettingsService.Save();
+            board.Send(open);
+            Assert.True(await TestApp.Until(() => Got(board).Contains(Apc($"TERMinator:TRACE;Need;module=chess;wasm={sha}"))));
+
+            board.Send(Apc($"Trace;Put;module=chess;offset=0;data={Convert.ToBase64String(module)}") + Apc("Trace;PutDone;module=chess"));
+            var cached = Path.Combine(TestApp.DataDir, "trace", "cache", sha + ".wasm");
+            Assert.True(await TestApp.Until(() => File.Exists(cached)));
+            Assert.Equal(module, File.ReadAllBytes(cached));
+        }
+        finally { Environment.SetEnvironmentVariable("TERMINATOR_TRACE_HOST", null); }
+    }
+
+    // ── L41 ──
+
+    [AvaloniaFact]
+    public async Task Osc52_PutsTheBoardsTextOnTheClipboard()
+    {
+        var (window, _, board) = await Call();
+        using var _b = board;
+
+        board.Send(Osc("52;c;" + Convert.ToBase64String("Copied from the board"u8.ToArray())));
+        string? text = null;
+        Assert.True(await TestApp.Until(() =>
+        {
+            var t = window.Clipboard!.GetTextAsync();
+            return t.IsCompleted && (text = t.Result) == "Copied from the board";
+        }));
+    }
+
+    // ── L42 ──
+
+    [AvaloniaFact]
+    public async Task BoardNotification_CallsNotifySend_WithTheBoardNameForAnUntitledNote()
+    {
+        var log = Path.Combine(Directory.CreateTempSubdirectory("terminator-notify-").FullName, "args");
+        var script = Script($"printf '%s\\n' \"$@\" > '{log}'\necho 7");
+        File.Move(script, Path.Combine(Path.GetDirectoryName(script)!, "notify-send"));
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(script) + ":" + path);
+        try
+        {
+            App.SettingsService.Settings.BoardNotifications = true;
+            App.SettingsService.Save();
+            var (window, _, board) = await Call();
+            using var _b = board;
+            window.WindowState = WindowState.Minimized;     // the user is elsewhere
+
+            board.Send(Osc("9;The sysop is paging you"));
+            Assert.True(await TestApp.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("paging")));
+            var args = File.ReadAllLines(log);
+            Assert.Equal(["-a", "TERMinator"], args[..2]);
+            Assert.Equal(["--", "Local Board", "The sysop is paging you"], args[^3..]);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    // ── L43 ──
+
+    [AvaloniaFact]
+    public async Task LinkRequest_AfterAKeyPress_StartsALinkedSessionOfTheSameBoard()
+    {
+        var log = Path.Combine(Directory.CreateTempSubdirectory("terminator-link-").FullName, "args");
+        Environment.SetEnvironmentVariable("APPIMAGE", Script($"printf '%s\\n' \"$@\" > '{log}'"));
+        try
+        {
+            var (window, terminal, board) = await Call();
+            using var _b = board;
+            var request = Osc("1400;open;kind=chat;token=tok-12345678;title=Chat");
+
+            // No gesture: the board alone cannot open a window.
+            board.Send(request);
+            await TestApp.Until(() => false, 1);
+            Assert.False(File.Exists(log));
+
+            Assert.True(await TestApp.Until(() => terminal.TerminalCanvas.IsFocused));
+            window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+            board.Send(request);
+            Assert.True(await TestApp.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("--parent")));
+            var args = File.ReadAllLines(log);
+            var session = JsonSerializer.Deserialize<SavedConnection>(
+                Convert.FromBase64String(args[Array.IndexOf(args, "--session") + 1]))!;
+            Assert.True(session.Linked);
+            Assert.Equal("tok-12345678", session.LinkToken);
+            Assert.Equal("Local Board — Chat", session.Name);
+            Assert.Equal(("127.0.0.1", board.Port), (session.Host, session.Port));
+        }
+        finally { Environment.SetEnvironmentVariable("APPIMAGE", null); }
+    }
+}
