@@ -366,6 +366,12 @@ public partial class MainWindow : Window, ICommandLineHost
         // passes on to it.
         if (_swallowBossText || _bossOverlay != null)
             e.Handled = true;
+        // Typed text goes to the Rainwire menu while it is up over the terminal.
+        else if (_rainwireMenu.IsUp && ContentArea.Content == _terminalView)
+        {
+            _rainwireMenu.HandleText(e.Text);
+            e.Handled = true;
+        }
     }
 
     // ---- Boot screen, screensaver, idle watch ---------------------------------

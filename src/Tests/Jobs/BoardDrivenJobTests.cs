@@ -116,17 +116,16 @@ public class BoardDrivenJobTests
     {
         var (_, _, board) = await Call();
         using var _b = board;
-        Assert.True(await TestApp.Until(() => Snapshot(4).Length > 0));   // the start-up warm-up: silence
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) == 0));
 
         App.SettingsService.Settings.PlayBellSound = false;
         board.Send("\x07");
-        await TestApp.Until(() => false, 1);
-        Assert.All(Snapshot(4), s => Assert.Equal(0, s));
+        Assert.False(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0, 1));
 
         App.SettingsService.Settings.PlayBellSound = true;
         board.Send("\x07");
-        Assert.True(await TestApp.Until(() => Snapshot(4).Any(s => s != 0)));
-        Assert.NotEqual(0, NativeBridge.audio_bridge_is_playing(4));
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0));
+        Assert.Contains(Snapshot(4), s => s != 0);
     }
 
     // ── L34 ──
@@ -247,7 +246,7 @@ public class BoardDrivenJobTests
 
         board.Send(Menu(2) + Items(('a', "Alpha"), ('b', "Bravo")) + NoFade + Osc("9;8;Show"));
         Assert.True(await TestApp.Until(() => menu.IsUp));
-        Assert.True(LabelPixels(window) > 20);
+        Assert.True(await TestApp.Until(() => LabelPixels(window) > 20));
 
         window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
@@ -271,7 +270,7 @@ public class BoardDrivenJobTests
         string? reply = null;
         Assert.True(await TestApp.Until(() => (reply = Got(board).Split(Esc + "_Rainwire:UI;").Skip(1)
             .FirstOrDefault(r => r.StartsWith("FormDone;b64="))) != null));
-        var b = Convert.FromBase64String(reply!["FormDone;b64=".Length..reply!.IndexOf(Esc)]);
+        var b = Convert.FromBase64String(reply!["FormDone;b64=".Length..reply!.IndexOf('\x1b')]);
         Assert.Equal("Ada", Encoding.UTF8.GetString(b, 10, b[8] | b[9] << 8));
         Assert.DoesNotContain("Ada", Got(board).Replace(reply, ""));
     }
@@ -289,8 +288,8 @@ public class BoardDrivenJobTests
             + Apc("Rainwire:WM;Data;id=1;b64=" + Convert.ToBase64String("Hi from the board"u8.ToArray())));
         RainwireWindowFrame? frame = null;
         Assert.True(await TestApp.Until(() => (frame = window.GetVisualDescendants().OfType<RainwireWindowFrame>()
-            .FirstOrDefault(f => f.Id == 1)) != null && frame.Surface.Window.Terminal.RowText(0) == "Hi from the board"));
-        Assert.True(frame!.IsEffectivelyVisible);
+            .FirstOrDefault(f => f.Id == 1)) != null && frame.Surface.Window.Terminal.RowText(0) == "Hi from the board"
+            && frame.IsEffectivelyVisible && frame.Bounds.Width > 0));
 
         // L39: the drop as the X11 drop target hands it over (the program's private drop handler:
         // a headless test has no XDND source).
@@ -301,8 +300,8 @@ public class BoardDrivenJobTests
         Assert.True(drops.CanTake(window, at));
         Assert.True(drops.Drop(window, at, [file]));
         Assert.True(await TestApp.Until(() => Got(board).Contains(Esc + "_Rainwire:WM;FileOffer;")));
-        var offer = Got(board)[Got(board).IndexOf(Esc + "_Rainwire:WM;FileOffer;")..];
-        offer = offer[..offer.IndexOf(Esc + "\\")];
+        var offer = Got(board)[Got(board).IndexOf(Esc + "_Rainwire:WM;FileOffer;", StringComparison.Ordinal)..];
+        offer = offer[..offer.IndexOf('\x1b', 1)];
         Assert.Contains(";n=1;", offer + ";");
         Assert.Contains("name=upload.txt", offer);
         Assert.Contains("size=5", offer);
