@@ -278,7 +278,7 @@ public class BoardDrivenJobTests
     // ── L38, L39 ──
 
     [AvaloniaFact]
-    public async Task RainwireWm_OpensTheBoardsWindowWithItsText_AndADroppedFileIsOffered()
+    public async Task RainwireWm_OpensTheBoardsWindowWithItsText_AndADroppedFileIsOfferedAndUploaded()
     {
         var (window, _, board) = await Call();
         using var _b = board;
@@ -297,7 +297,7 @@ public class BoardDrivenJobTests
         File.WriteAllText(file, "hello");
         var drops = (RainwireFileDrops)typeof(MainWindow).GetField("_fileDrops", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
         var at = frame.TranslatePoint(new Point(frame.Bounds.Width / 2, frame.Bounds.Height / 2), window)!.Value;
-        Assert.True(drops.CanTake(window, at));
+        Assert.True(await TestApp.Until(() => drops.CanTake(window, at)));     // as the drag moves over it
         Assert.True(drops.Drop(window, at, [file]));
         Assert.True(await TestApp.Until(() => Got(board).Contains(Esc + "_Rainwire:WM;FileOffer;")));
         var offer = Got(board)[Got(board).IndexOf(Esc + "_Rainwire:WM;FileOffer;", StringComparison.Ordinal)..];
@@ -305,6 +305,32 @@ public class BoardDrivenJobTests
         Assert.Contains(";n=1;", offer + ";");
         Assert.Contains("name=upload.txt", offer);
         Assert.Contains("size=5", offer);
+
+        // The board takes it and runs rz: the file goes up by ZMODEM into the board's folder.
+        board.Send(Apc("Rainwire:WM;FileGo;n=1"));
+        var inbox = Directory.CreateTempSubdirectory("terminator-inbox-").FullName;
+        using var rz = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rz", "-y")
+            { WorkingDirectory = inbox, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        int relayed = board.Received.Length;
+        _ = Task.Run(async () =>
+        {
+            var buf = new byte[4096];
+            int n;
+            while ((n = await rz.StandardOutput.BaseStream.ReadAsync(buf)) > 0) board.Send(buf[..n]);
+        });
+        var uploaded = Path.Combine(inbox, "upload.txt");
+        Assert.True(await TestApp.Until(() =>
+        {
+            var got = board.Received;
+            if (got.Length > relayed && !rz.HasExited)
+            {
+                rz.StandardInput.BaseStream.Write(got, relayed, got.Length - relayed);
+                rz.StandardInput.BaseStream.Flush();
+                relayed = got.Length;
+            }
+            return File.Exists(uploaded) && File.ReadAllText(uploaded) == "hello";
+        }, 30));
+        foreach (var w in TestApp.Desktop.Windows.Where(w => w != window).ToList()) w.Close();
     }
 
     // ── L40 ──
@@ -413,5 +439,24 @@ public class BoardDrivenJobTests
             Assert.Equal(("127.0.0.1", board.Port), (session.Host, session.Port));
         }
         finally { Environment.SetEnvironmentVariable("APPIMAGE", null); }
+    }
+
+    [AvaloniaFact]
+    public async Task BoardTitle_JoinsTheTitleOfALinkedWindow()
+    {
+        // This program as a linked window starts it: App reads it from "--session" at start-up,
+        // which a test's program has already passed, so it is set through its private setter.
+        var session = typeof(App).GetProperty(nameof(App.SessionConnection))!;
+        try
+        {
+            var (window, _, board) = await Call();
+            using var _b = board;
+            session.SetValue(null, new SavedConnection { Name = "Local Board — Chat", Host = "127.0.0.1",
+                Port = board.Port, Linked = true, LinkToken = "tok-12345678", LinkBoard = "Local Board" });
+
+            board.Send(Osc("2;Chat Room"));
+            Assert.True(await TestApp.Until(() => window.Title == "Local Board — Chat Room - TERMinator"));
+        }
+        finally { session.SetValue(null, null); }
     }
 }
