@@ -123,9 +123,31 @@ public class BoardDrivenJobTests
         Assert.False(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0, 1));
 
         App.SettingsService.Settings.PlayBellSound = true;
+        App.BossKeyActive = true;                       // the boss screen is up
+        try
+        {
+            board.Send("\x07");
+            Assert.False(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0, 1));
+        }
+        finally { App.BossKeyActive = false; }
         board.Send("\x07");
         Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0));
         Assert.Contains(Snapshot(4), s => s != 0);
+    }
+
+    [AvaloniaFact]
+    public async Task BellTestSound_InPreferences_PlaysWithoutACall()
+    {
+        var window = TestApp.Start();
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) == 0));
+        window.FindControl<MenuItem>("MenuSettings")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Button? test = null;
+        Assert.True(await TestApp.Until(() => (test = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(window)
+            .OfType<Button>().FirstOrDefault(b => b.Content as string == "TEST SOUND")) != null));
+
+        test!.Command!.Execute(test.CommandParameter);
+
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0));
     }
 
     // ── L34 ──
@@ -387,7 +409,7 @@ public class BoardDrivenJobTests
     public async Task BoardNotification_CallsNotifySend_WithTheBoardNameForAnUntitledNote()
     {
         var log = Path.Combine(Directory.CreateTempSubdirectory("terminator-notify-").FullName, "args");
-        var script = Script($"printf '%s\\n' \"$@\" > '{log}'\necho 7");
+        var script = Script($"printf '%s\\n' \"$@\" > '{log}'\necho 7\necho default");
         File.Move(script, Path.Combine(Path.GetDirectoryName(script)!, "notify-send"));
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(script) + ":" + path);
@@ -404,6 +426,9 @@ public class BoardDrivenJobTests
             var args = File.ReadAllLines(log);
             Assert.Equal(["-a", "TERMinator"], args[..2]);
             Assert.Equal(["--", "Local Board", "The sysop is paging you"], args[^3..]);
+
+            // The user clicks the notification: the session window comes back.
+            Assert.True(await TestApp.Until(() => window.WindowState != WindowState.Minimized));
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
