@@ -203,7 +203,17 @@ public class BoardDrivenJobTests
         File.WriteAllBytes(pic, Png(41, 17));
 
         board.Send(Osc($"9;9;Show;id=2;rect=2,3,6,20;path={pic}"));
-        Assert.True(await TestApp.Until(() => ShownImages(terminal, 41).Any()));
+        Assert.True(await TestApp.Until(() => ShownImages(terminal, 41).Any(i => i.Bounds.Width > 0)));
+
+        // Fitted into rows 2–6, columns 3–20, touching two of its sides.
+        var canvas = terminal.TerminalCanvas;
+        var screen = canvas.GetBbsScreenRect();
+        double cw = screen.Width / canvas.Columns, ch = screen.Height / canvas.Rows;
+        var cells = new Rect(screen.X + 2 * cw, screen.Y + ch, 18 * cw, 5 * ch);
+        var image = ShownImages(terminal, 41).Single();
+        var shown = new Rect(image.Bounds.Size).TransformToAABB(image.TransformToVisual(canvas)!.Value);
+        Assert.True(cells.Inflate(0.5).Contains(shown), $"{shown} outside {cells}");
+        Assert.True(Math.Abs(shown.Width - cells.Width) < 0.5 || Math.Abs(shown.Height - cells.Height) < 0.5, $"{shown} in {cells}");
 
         board.Send(Osc("9;9;Hide;id=2"));
         Assert.True(await TestApp.Until(() => !ShownImages(terminal, 41).Any()));
