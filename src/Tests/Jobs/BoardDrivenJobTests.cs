@@ -72,6 +72,19 @@ public class BoardDrivenJobTests
         return ms.ToArray();
     }
 
+    /// <summary>A four-channel ProTracker module: one looped square-wave sample held at C-2.</summary>
+    static byte[] Mod()
+    {
+        var m = new byte[20 + 31 * 30 + 2 + 128 + 4 + 1024 + 2000];
+        m[20 + 22] = 1000 >> 8; m[20 + 23] = 1000 & 0xFF;           // sample 1: 1000 words
+        m[20 + 25] = 64; m[20 + 28] = 1000 >> 8; m[20 + 29] = 1000 & 0xFF;   // volume 64, looped whole
+        m[950] = 1; m[951] = 127;                                   // one order: pattern 0
+        "M.K."u8.CopyTo(m.AsSpan(1080));
+        m[1084] = 0x01; m[1085] = 0xAC; m[1086] = 0x10;             // row 0: sample 1, period 428
+        for (int i = 0; i < 2000; i++) m[2108 + i] = (byte)(i / 20 % 2 == 0 ? 0x60 : 0xA0);
+        return m;
+    }
+
     /// <summary>A web server on 127.0.0.1 serving files by name, as a board's media host.</summary>
     static string Serve(Dictionary<string, byte[]> files)
     {
@@ -156,7 +169,7 @@ public class BoardDrivenJobTests
     public async Task Osc800_CachesTheBoardsSong_ThenPlaysAndStopsIt()
     {
         var song = Wav(3);
-        var host = Serve(new() { ["song.wav"] = song });
+        var host = Serve(new() { ["song.wav"] = song, ["tune.mod"] = Mod() });
         var (_, _, board) = await Call();
         using var _b = board;
 
@@ -170,6 +183,14 @@ public class BoardDrivenJobTests
 
         board.Send(Osc("800;stop;1"));
         Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(1) == 0));
+
+        // A tracker module plays through the engine's player into channel 0.
+        board.Send(Osc($"800;cache;{host}tune.mod;tune.mod") + Osc("800;play;tune.mod;0;0"));
+        Assert.True(await TestApp.Until(() => NativeBridge.syncterm_mod_is_playing() != 0
+            && Snapshot(0).Any(s => s != 0)));
+        board.Send(Osc("800;stop"));
+        Assert.True(await TestApp.Until(() => NativeBridge.syncterm_mod_is_playing() == 0
+            && NativeBridge.audio_bridge_is_playing(0) == 0));
     }
 
     // ── L35 ──
