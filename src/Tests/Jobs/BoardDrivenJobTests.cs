@@ -208,6 +208,11 @@ public class BoardDrivenJobTests
         board.Send(Osc("800;imghide;1"));
         Assert.True(await TestApp.Until(() => !ShownImages(terminal, 37).Any()));
 
+        // With TAP+ Multimedia off the board's query goes unanswered; on, it is answered.
+        App.SettingsService.Settings.SoundtrackEnabled = false;
+        board.Send(Osc("800;tapquery"));
+        Assert.False(await TestApp.Until(() => Got(board).Contains("tapreply"), 1));
+        App.SettingsService.Settings.SoundtrackEnabled = true;
         board.Send(Osc("800;tapquery"));
         Assert.True(await TestApp.Until(() => Got(board).Contains(Esc + "]800;tapreply" + Esc + "\\")));
     }
