@@ -472,15 +472,15 @@ public class BoardDrivenJobTests
     // ── L43 ──
 
     [AvaloniaFact]
-    public async Task LinkRequest_AfterAKeyPress_StartsALinkedSessionOfTheSameBoard()
+    public async Task LinkRequest_AfterAKeyPress_StartsALinkedSessionBelow_ThatTheBoardCanRaise()
     {
         var log = Path.Combine(Directory.CreateTempSubdirectory("terminator-link-").FullName, "args");
-        Environment.SetEnvironmentVariable("APPIMAGE", Script($"printf '%s\\n' \"$@\" > '{log}'"));
+        Environment.SetEnvironmentVariable("APPIMAGE", Script($"printf '%s\\n' $$ \"$@\" > '{log}'\nexec sleep 10"));
         try
         {
             var (window, terminal, board) = await Call();
             using var _b = board;
-            var request = Osc("1400;open;kind=chat;token=tok-12345678;title=Chat");
+            var request = Osc("1400;open;kind=chat;token=tok-12345678;title=Chat;place=below");
 
             // No gesture: the board alone cannot open a window.
             board.Send(request);
@@ -498,6 +498,15 @@ public class BoardDrivenJobTests
             Assert.Equal("tok-12345678", session.LinkToken);
             Assert.Equal("Local Board — Chat", session.Name);
             Assert.Equal(("127.0.0.1", board.Port), (session.Host, session.Port));
+            // Placed right below this window, at its size.
+            var (x, y, w, h) = (window.Position.X, window.Position.Y, (int)window.Bounds.Width, (int)window.Bounds.Height);
+            Assert.Equal($"{x},{y + h},{x + w},{y + 2 * h}", args[Array.IndexOf(args, "--cascade") + 1]);
+
+            // The board raises the window of that kind: the signal goes to that one process.
+            var raise = Path.Combine(Path.GetTempPath(), "TERMinator-Raise-" + args[0]);
+            board.Send(Osc("1400;raise;kind=chat"));
+            Assert.True(await TestApp.Until(() => File.Exists(raise)));
+            File.Delete(raise);
         }
         finally { Environment.SetEnvironmentVariable("APPIMAGE", null); }
     }
