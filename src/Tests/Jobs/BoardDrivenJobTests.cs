@@ -309,6 +309,12 @@ public class BoardDrivenJobTests
         window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         Assert.True(await TestApp.Until(() => Got(board).Contains(Apc("Rainwire:UI;Pick;i=1"))));
+
+        // The board's UI channel also writes the clipboard and plays its short sounds.
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) == 0));
+        board.Send(Osc("9;8;Clipboard;b64=" + Convert.ToBase64String("from the menu"u8.ToArray())) + Osc("9;8;Sound;name=ping"));
+        Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0));
+        Assert.True(await TestApp.Until(() => window.Clipboard!.GetTextAsync() is { IsCompleted: true } t && t.Result == "from the menu"));
     }
 
     [AvaloniaFact]
@@ -338,8 +344,9 @@ public class BoardDrivenJobTests
     [AvaloniaFact]
     public async Task RainwireWm_OpensTheBoardsWindowWithItsText_AndADroppedFileIsOfferedAndUploaded()
     {
-        var (window, _, board) = await Call();
+        var (window, terminal, board) = await Call();
         using var _b = board;
+        Assert.True(await TestApp.Until(() => terminal.TerminalCanvas.IsFocused));   // the connect log has made way
 
         board.Send(Apc("Rainwire:WM;Hello;v=1;mode=desk")
             + Apc("Rainwire:WM;Open;id=1;x=2;y=1;w=30;h=8;title=Chat")
@@ -348,6 +355,10 @@ public class BoardDrivenJobTests
         Assert.True(await TestApp.Until(() => (frame = window.GetVisualDescendants().OfType<RainwireWindowFrame>()
             .FirstOrDefault(f => f.Id == 1)) != null && frame.Surface.Window.Terminal.RowText(0) == "Hi from the board"
             && frame.IsEffectivelyVisible && frame.Bounds.Width > 0));
+
+        // Typing goes to the board's window as its input (values %-escape '=').
+        window.KeyTextInput("x");
+        Assert.True(await TestApp.Until(() => Got(board).Contains(Apc("Rainwire:WM;Input;id=1;b64=eA%3d%3d"))));
 
         // L39: the drop as the X11 drop target hands it over (the program's private drop handler:
         // a headless test has no XDND source).
@@ -431,12 +442,7 @@ public class BoardDrivenJobTests
         using var _b = board;
 
         board.Send(Osc("52;c;" + Convert.ToBase64String("Copied from the board"u8.ToArray())));
-        string? text = null;
-        Assert.True(await TestApp.Until(() =>
-        {
-            var t = window.Clipboard!.GetTextAsync();
-            return t.IsCompleted && (text = t.Result) == "Copied from the board";
-        }));
+        Assert.True(await TestApp.Until(() => window.Clipboard!.GetTextAsync() is { IsCompleted: true } t && t.Result == "Copied from the board"));
     }
 
     // ── L42 ──
