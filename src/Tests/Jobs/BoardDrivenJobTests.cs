@@ -405,11 +405,12 @@ public class BoardDrivenJobTests
     // ── L40 ──
 
     [AvaloniaFact]
-    public async Task TraceOpen_IsRefusedWhileOff_ThenTheBoardsModuleIsFetchedIntoTheCache()
+    public async Task TraceOpen_IsRefusedWhileOff_ThenTheBoardsModuleIsCachedAndRunByTheRuntime()
     {
         var module = "\0asm\x01\0\0\0"u8.ToArray();
         var sha = Convert.ToHexString(SHA256.HashData(module)).ToLowerInvariant();
-        Environment.SetEnvironmentVariable("TERMINATOR_TRACE_HOST", Script("exit 0"));
+        var hostLog = Path.Combine(Directory.CreateTempSubdirectory("terminator-trace-").FullName, "args");
+        Environment.SetEnvironmentVariable("TERMINATOR_TRACE_HOST", Script($"printf '%s\\n' \"$@\" > '{hostLog}'"));
         try
         {
             var (_, _, board) = await Call();
@@ -429,6 +430,13 @@ public class BoardDrivenJobTests
             var cached = Path.Combine(TestApp.DataDir, "trace", "cache", sha + ".wasm");
             Assert.True(await TestApp.Until(() => File.Exists(cached)));
             Assert.Equal(module, File.ReadAllBytes(cached));
+
+            // The upload replays the Open: the runtime starts on the cached module, the door is
+            // Ready, and its end is told to the board.
+            Assert.True(await TestApp.Until(() => Got(board).Contains(Apc("TERMinator:TRACE;Ready;module=chess"))));
+            Assert.True(await TestApp.Until(() => Got(board).Contains(Apc("TERMinator:TRACE;Closed;module=chess;code=0"))));
+            var args = File.ReadAllLines(hostLog);
+            Assert.Equal(cached, args[Array.IndexOf(args, "-module") + 1]);
         }
         finally { Environment.SetEnvironmentVariable("TERMINATOR_TRACE_HOST", null); }
     }
