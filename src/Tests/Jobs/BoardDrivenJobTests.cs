@@ -42,6 +42,23 @@ public class BoardDrivenJobTests
         return (window, terminal, board);
     }
 
+    /// <summary>
+    /// Ends the call at the end of a test: the board hangs up and the program has cleaned up
+    /// after it (the engine is process-wide, so the next test's call must not meet this one's).
+    /// </summary>
+    static IAsyncDisposable Ending(LocalBoard board) => new HangUpAtEnd(board);
+
+    sealed class HangUpAtEnd(LocalBoard board) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            board.HangUp();
+            await TestApp.Until(() => App.ConnectionManager.State == ConnectionState.Disconnected);
+            foreach (var w in TestApp.Desktop.Windows.Where(w => w != TestApp.Desktop.MainWindow).ToList()) w.Close();
+            board.Dispose();
+        }
+    }
+
     /// <summary>The latest samples the audio stand-in was given on a channel.</summary>
     static short[] Snapshot(int channel)
     {
@@ -128,7 +145,7 @@ public class BoardDrivenJobTests
     public async Task Bell_FromTheBoard_PlaysATone_OnlyWhileTheSettingIsOn()
     {
         var (_, _, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
         Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) == 0));
 
         App.SettingsService.Settings.PlayBellSound = false;
@@ -171,7 +188,7 @@ public class BoardDrivenJobTests
         var song = Wav(3);
         var host = Serve(new() { ["song.wav"] = song, ["tune.mod"] = Mod() });
         var (_, _, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
 
         board.Send(Osc($"800;cache;{host}song.wav;song.wav"));
         var cached = Path.Combine(TestApp.DataDir, "soundtracks", "song.wav");
@@ -200,7 +217,7 @@ public class BoardDrivenJobTests
     {
         var host = Serve(new() { ["pic.png"] = Png(37, 21) });
         var (_, terminal, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
 
         board.Send(Osc($"800;cache;{host}pic.png;pic.png") + Osc("800;imgshow;pic.png;1"));
         Assert.True(await TestApp.Until(() => ShownImages(terminal, 37).Any()));
@@ -223,7 +240,7 @@ public class BoardDrivenJobTests
     public async Task Osc9_9_ShowsThePictureOverItsCells_AndHidesIt()
     {
         var (_, terminal, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
         var dir = Directory.CreateDirectory(Path.Combine(TestApp.DataDir, "cache", "Local Board")).FullName;
         var pic = Path.Combine(dir, "logo.png");
         File.WriteAllBytes(pic, Png(41, 17));
@@ -299,7 +316,7 @@ public class BoardDrivenJobTests
     public async Task Osc9_8_Menu_ShowsOverTheTerminal_AndTheUsersPickGoesToTheBoard()
     {
         var (window, _, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
         var menu = window.GetVisualDescendants().OfType<RainwireMenu>().Single();
 
         board.Send(Menu(2) + Items(('a', "Alpha"), ('b', "Bravo")) + NoFade + Osc("9;8;Show"));
@@ -321,7 +338,7 @@ public class BoardDrivenJobTests
     public async Task Osc9_8_Form_TakesTheUsersTypedText_AndSendsIt()
     {
         var (window, _, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
         var menu = window.GetVisualDescendants().OfType<RainwireMenu>().Single();
         var head = new Msg().U8(1).U8(0).U8(0).U8(0).U8(0).Zero(3);
         var body = new Msg().U16(0).U16(1).U8(0).U8(4).U16(0).U16(0).U16(0).U8(0).U8(0).U8(0).U8(0).Str("Name");
@@ -345,7 +362,7 @@ public class BoardDrivenJobTests
     public async Task RainwireWm_OpensTheBoardsWindowWithItsText_AndADroppedFileIsOfferedAndUploaded()
     {
         var (window, terminal, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
         Assert.True(await TestApp.Until(() => terminal.TerminalCanvas.IsFocused));   // the connect log has made way
 
         board.Send(Apc("Rainwire:WM;Hello;v=1;mode=desk")
@@ -399,7 +416,6 @@ public class BoardDrivenJobTests
             }
             return File.Exists(uploaded) && File.ReadAllText(uploaded) == "hello";
         }, 30));
-        foreach (var w in TestApp.Desktop.Windows.Where(w => w != window).ToList()) w.Close();
     }
 
     // ── L40 ──
@@ -414,7 +430,7 @@ public class BoardDrivenJobTests
         try
         {
             var (_, _, board) = await Call();
-            using var _b = board;
+            await using var _b = Ending(board);
             var open = Apc($"Trace;Open;module=chess;wasm={sha};size={module.Length}");
 
             board.Send(open);
@@ -447,7 +463,7 @@ public class BoardDrivenJobTests
     public async Task Osc52_PutsTheBoardsTextOnTheClipboard()
     {
         var (window, _, board) = await Call();
-        using var _b = board;
+        await using var _b = Ending(board);
 
         board.Send(Osc("52;c;" + Convert.ToBase64String("Copied from the board"u8.ToArray())));
         Assert.True(await TestApp.Until(() => window.Clipboard!.GetTextAsync() is { IsCompleted: true } t && t.Result == "Copied from the board"));
@@ -468,7 +484,7 @@ public class BoardDrivenJobTests
             App.SettingsService.Settings.BoardNotifications = true;
             App.SettingsService.Save();
             var (window, _, board) = await Call();
-            using var _b = board;
+            await using var _b = Ending(board);
             window.WindowState = WindowState.Minimized;     // the user is elsewhere
 
             board.Send(Osc("9;The sysop is paging you"));
@@ -493,7 +509,7 @@ public class BoardDrivenJobTests
         try
         {
             var (window, terminal, board) = await Call();
-            using var _b = board;
+            await using var _b = Ending(board);
             var request = Osc("1400;open;kind=chat;token=tok-12345678;title=Chat;place=below");
 
             // No gesture: the board alone cannot open a window.
@@ -534,7 +550,7 @@ public class BoardDrivenJobTests
         try
         {
             var (window, _, board) = await Call();
-            using var _b = board;
+            await using var _b = Ending(board);
             session.SetValue(null, new SavedConnection { Name = "Local Board — Chat", Host = "127.0.0.1",
                 Port = board.Port, Linked = true, LinkToken = "tok-12345678", LinkBoard = "Local Board" });
 
