@@ -1,8 +1,10 @@
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using TERMinator.Linux;
 using TERMinator.Linux.Views;
@@ -78,6 +80,14 @@ public static class TestApp
         }
         return window;
     }
+
+    /// <summary>settings.json as the program last saved it.</summary>
+    public static JsonNode SavedSettings() =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "settings.json")))!;
+
+    /// <summary>Clicks the window's named menu item.</summary>
+    public static void Click(MainWindow window, string menuItem) =>
+        window.FindControl<MenuItem>(menuItem)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
     /// <summary>Runs the UI loop until the condition holds or the time is up.</summary>
     public static async Task<bool> Until(Func<bool> condition, double seconds = 10)

@@ -67,6 +67,7 @@ int term_width(void);
 int term_height(void);
 
 /* ---- transfers (xfer.c) ---- */
+void xfer_wait_idle(void);      /* unlocked: until the running transfer has ended */
 void xfer_reset_locked(void);   /* on init/destroy: stops a running transfer */
 void xfer_kill_locked(void);    /* end any child */
 int xfer_active_locked(void);

@@ -470,6 +470,7 @@ EXPORT void syncterm_destroy(void)
     xfer_kill_locked();
     UNLOCK();
     close_socket();
+    xfer_wait_idle(); /* a transfer still running would read the next session's socket */
     LOCK();
     reset_session_locked();
     g_inited = 0;

@@ -88,6 +88,19 @@ void xfer_reset_locked(void)
     xfer_kill_locked();
 }
 
+/* Waits (up to 6 s) until no transfer runs, so a stopped one has let go of the connection. */
+void xfer_wait_idle(void)
+{
+    for (int i = 0; i < 60; i++) {
+        LOCK();
+        int active = x_active;
+        UNLOCK();
+        if (!active) return;
+        struct timespec ts = { 0, 100000000L };
+        nanosleep(&ts, NULL);
+    }
+}
+
 /* lrzsz program by its plain name or Debian's/others' l-prefixed name; NULL if missing. */
 static const char *find_prog(const char *name, char *out, size_t cap)
 {

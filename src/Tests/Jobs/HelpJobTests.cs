@@ -17,9 +17,6 @@ namespace TERMinator.Tests.Jobs;
 /// <summary>Jobs L54–L57: the Help window, About (credits, cracktro, music), the Changelog, Check for Updates.</summary>
 public class HelpJobTests
 {
-    private static void Click(MainWindow window, string menuItem) =>
-        window.FindControl<MenuItem>(menuItem)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-
     private static async Task<Window> Opened(Window owner, string title)
     {
         Window? dialog = null;
@@ -42,12 +39,12 @@ public class HelpJobTests
     public async Task Help_OpensTheManual_AndOnlyOnce()
     {
         var window = TestApp.Start();
-        Click(window, "MenuHelp");
+        TestApp.Click(window, "MenuHelp");
         var help = Assert.IsType<HelpWindow>(await Opened(window, "TERMinator Help"));
         Assert.Contains("TERMINATOR HELP", Text(help));
         Assert.Contains("Alt+Enter - toggle full screen", Text(help));
 
-        Click(window, "MenuHelp");
+        TestApp.Click(window, "MenuHelp");
         Assert.Single(TestApp.Desktop.Windows.OfType<HelpWindow>(), w => w.Owner == window && w.IsVisible);
         help.Close();
     }
@@ -56,7 +53,7 @@ public class HelpJobTests
     public async Task About_ShowsCreditsAndCracktro_AndPlaysItsMusicUntilClosed()
     {
         var window = TestApp.Start();
-        Click(window, "MenuAbout");
+        TestApp.Click(window, "MenuAbout");
         var about = await Opened(window, "About TERMinator");
 
         Assert.Single(about.GetLogicalDescendants().OfType<CracktroScroller>());
@@ -89,7 +86,7 @@ public class HelpJobTests
     public async Task Changelog_ShowsEveryRelease()
     {
         var window = TestApp.Start();
-        Click(window, "MenuChangelog");
+        TestApp.Click(window, "MenuChangelog");
         var changelog = await Opened(window, "Changelog");
         var text = Text(changelog);
         Assert.Contains("─── What's New ───", text);
@@ -124,7 +121,7 @@ public class HelpJobTests
         using var board = new LocalBoard("Online\r\n");
         await board.Dial(window, board.Entry());
 
-        Click(window, "MenuCheckUpdates");
+        TestApp.Click(window, "MenuCheckUpdates");
         var update = await Opened(window, "Check for Updates");
         Assert.True(await TestApp.Until(() => Text(update).Contains("Version 99.0 is available.")));
 

@@ -21,9 +21,6 @@ namespace TERMinator.Tests.Jobs;
 /// <summary>Jobs L6–L13: Quick Connect slots, Home layouts and extras, Matrix rain, the phonebook (browse, edit, export, seeding).</summary>
 public class HomeAndPhonebookJobTests
 {
-    internal static JsonNode SettingsFile() =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")))!;
-
     internal static JsonArray PhonebookFile() =>
         JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "phonebook.json")))!.AsArray();
 
@@ -73,7 +70,7 @@ public class HomeAndPhonebookJobTests
         Press(ButtonIn(picker, "SELECT"));
         Assert.True(await TestApp.Until(() => !picker.IsVisible));
 
-        Assert.Equal(entry.Id, (string?)SettingsFile()["quickConnect1Id"]);
+        Assert.Equal(entry.Id, (string?)TestApp.SavedSettings()["quickConnect1Id"]);
         Assert.Equal("Quick Board", vm.QuickConnect1?.Name);
 
         Press(buttons.First(b => b.Command == vm.ConnectQuick1Command));
@@ -86,7 +83,7 @@ public class HomeAndPhonebookJobTests
         picker = await Dialog("Select Connection");
         Press(ButtonIn(picker, "CLEAR"));
         Assert.True(await TestApp.Until(() => !picker.IsVisible));
-        Assert.Null((string?)SettingsFile()["quickConnect1Id"]);
+        Assert.Null((string?)TestApp.SavedSettings()["quickConnect1Id"]);
         Assert.Null(vm.QuickConnect1);
     }
 
@@ -101,14 +98,14 @@ public class HomeAndPhonebookJobTests
 
         menu.IsChecked = !before;
         Assert.Equal(!before, row2.IsVisible);
-        Assert.Equal(!before, (bool?)SettingsFile()["homeSideBySide"]);
+        Assert.Equal(!before, (bool?)TestApp.SavedSettings()["homeSideBySide"]);
 
         // Home's own LAYOUT shortcut switches it back.
         var home = Home(window);
         Press(home.GetLogicalDescendants().OfType<Button>().First(b => b.Command == ((HomeViewModel)home.DataContext!).ToggleLayoutCommand));
         Assert.Equal(before, menu.IsChecked);
         Assert.Equal(before, row2.IsVisible);
-        Assert.Equal(before, (bool?)SettingsFile()["homeSideBySide"]);
+        Assert.Equal(before, (bool?)TestApp.SavedSettings()["homeSideBySide"]);
     }
 
     [AvaloniaFact]
@@ -219,7 +216,7 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(custom, vm.Connections.Select(c => c.Name));
 
         Press(ButtonIn(view, "VIEW"));
-        Assert.Equal(vm.ViewMode, (int?)SettingsFile()["phonebookViewMode"]);
+        Assert.Equal(vm.ViewMode, (int?)TestApp.SavedSettings()["phonebookViewMode"]);
         Assert.NotEqual(1, vm.ViewMode);
 
         // A drop moves the tile: the last board to the top, in the file too.

@@ -76,7 +76,7 @@ public class LifecycleJobTests
 
         // Options ▸ Boot Sequence on Startup turns it off for the next start.
         window.FindControl<MenuItem>("MenuBootSequence")!.IsChecked = false;
-        Assert.False((bool?)SettingsFile()["showBootSequence"]);
+        Assert.False((bool?)TestApp.SavedSettings()["showBootSequence"]);
     }
 
     [AvaloniaFact]
@@ -105,7 +105,7 @@ public class LifecycleJobTests
         window.FindControl<MenuItem>("MenuExit")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.True(await TestApp.Until(() => !window.IsVisible));
         Assert.Equal(ConnectionState.Disconnected, App.ConnectionManager.State);
-        var saved = SettingsFile()["windowBounds"]!.AsArray().Select(n => (int)n!).ToArray();
+        var saved = TestApp.SavedSettings()["windowBounds"]!.AsArray().Select(n => (int)n!).ToArray();
         Assert.Equal(new[] { 120, 80, 120 + width, 80 + height }, saved);
 
         // L4: the next start opens where the last one closed.

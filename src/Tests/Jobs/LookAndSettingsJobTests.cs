@@ -24,9 +24,6 @@ namespace TERMinator.Tests.Jobs;
 /// <summary>Jobs L44–L52: a window per board, phosphor, CRT window, screensaver, boss key, key clicks, Preferences, TAP+ and TRACE caches.</summary>
 public class LookAndSettingsJobTests
 {
-    private static JsonNode SavedSettings() =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")))!;
-
     private static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
     /// <summary>Presses a button as a click does: its command, or its click handler.</summary>
@@ -66,7 +63,7 @@ public class LookAndSettingsJobTests
 
         // Options ▸ Separate Window per BBS.
         window.FindControl<MenuItem>("MenuMultiWindow")!.IsChecked = true;
-        Assert.True(SavedSettings()["multiWindow"]!.GetValue<bool>());
+        Assert.True(TestApp.SavedSettings()["multiWindow"]!.GetValue<bool>());
 
         var entry = board.Entry();
         App.PhonebookService.Add(entry);
@@ -84,12 +81,12 @@ public class LookAndSettingsJobTests
 
         // The child reads its arguments and dials the board: its call is counted in the shared
         // settings.json.
-        Assert.True(await TestApp.Until(() => SavedSettings()["totalCalls"]?.GetValue<int>() == 1, 40));
+        Assert.True(await TestApp.Until(() => TestApp.SavedSettings()["totalCalls"]?.GetValue<int>() == 1, 40));
         return (entry, args);
     }
 
     private static int[]? SavedSessionBounds(string id) =>
-        SavedSettings()["sessionWindowBounds"]?[id]?.AsArray().Select(n => n!.GetValue<int>()).ToArray();
+        TestApp.SavedSettings()["sessionWindowBounds"]?[id]?.AsArray().Select(n => n!.GetValue<int>()).ToArray();
 
     [AvaloniaFact]
     public async Task SeparateWindowPerBoard_StartsAChildThatDialsThatBoard_AndCloseAllEndsIt()
@@ -183,7 +180,7 @@ public class LookAndSettingsJobTests
 
         Click(window.FindControl<MenuItem>("MenuPhosphorAmber")!);
 
-        Assert.Equal("Amber", SavedSettings()["phosphor"]!.GetValue<string>());
+        Assert.Equal("Amber", TestApp.SavedSettings()["phosphor"]!.GetValue<string>());
         Assert.True(window.FindControl<MenuItem>("MenuPhosphorAmber")!.IsChecked);
         Assert.False(window.FindControl<MenuItem>("MenuPhosphorColor")!.IsChecked);
         var tinted = Pixels(window.CaptureRenderedFrame()!, area);
@@ -216,7 +213,7 @@ public class LookAndSettingsJobTests
 
         // Live: the program's settings already hold the change before anything is saved.
         Assert.Equal(("Worn Out Tube", true), (App.SettingsService.Settings.Crt.Preset, App.SettingsService.Settings.Crt.Enabled));
-        Assert.False(SavedSettings()["crt"]?["enabled"]?.GetValue<bool>() ?? false);
+        Assert.False(TestApp.SavedSettings()["crt"]?["enabled"]?.GetValue<bool>() ?? false);
 
         // RESET brings the factory look back but keeps the switch; the preset is chosen again.
         Press(crt.FindControl<Button>("ResetButton")!);
@@ -225,7 +222,7 @@ public class LookAndSettingsJobTests
 
         Press(crt.FindControl<Button>("DoneButton")!);
         Assert.True(await TestApp.Until(() => !TestApp.Desktop.Windows.Contains(crt)));
-        var saved = SavedSettings()["crt"]!;
+        var saved = TestApp.SavedSettings()["crt"]!;
         Assert.True(saved["enabled"]!.GetValue<bool>());
         Assert.Equal("Worn Out Tube", saved["preset"]!.GetValue<string>());
         Assert.Equal(CrtSettings.FromPreset("Worn Out Tube").Curvature, saved["curvature"]!.GetValue<double>());
@@ -238,7 +235,7 @@ public class LookAndSettingsJobTests
     {
         var window = TestApp.Start();
         window.FindControl<MenuItem>("MenuScreensaver")!.IsChecked = true;
-        Assert.True(SavedSettings()["screensaverEnabled"]!.GetValue<bool>());
+        Assert.True(TestApp.SavedSettings()["screensaverEnabled"]!.GetValue<bool>());
 
         var settings = OpenPreferences(window);
         Press(ButtonIn(settings, "TEST"));
@@ -322,7 +319,7 @@ public class LookAndSettingsJobTests
         var window = TestApp.Start();
         window.FindControl<MenuItem>("MenuKeyClicks")!.IsChecked = true;
 
-        Assert.True(SavedSettings()["keyClicksEnabled"]!.GetValue<bool>());
+        Assert.True(TestApp.SavedSettings()["keyClicksEnabled"]!.GetValue<bool>());
         Assert.True(App.SettingsService.Settings.KeyClicksEnabled);
         // Eight key samples and two space-bar samples, decoded from the WAV assets.
         Assert.All(Enumerable.Range(0, 10), clip => Assert.Equal(1, NativeBridge.audio_bridge_play_clip(clip, 0f)));
@@ -399,7 +396,7 @@ public class LookAndSettingsJobTests
 
         Press(ButtonIn(view, "SAVE"));
 
-        var saved = SavedSettings();
+        var saved = TestApp.SavedSettings();
         foreach (var (key, value) in flipped)
             Assert.True(saved[key]!.GetValue<bool>() == value, key);
         Assert.Equal(3, saved["bellSoundIndex"]!.GetValue<int>());
@@ -495,7 +492,7 @@ public class LookAndSettingsJobTests
         var file = Path.Combine(TestApp.DataDir, "settings.json");
         File.WriteAllText(file, """{"traceCacheLimitMb": 250}""");
         Assert.Equal(500, new SettingsService().Settings.TraceCacheLimitMb);
-        Assert.Equal((500, true), (SavedSettings()["traceCacheLimitMb"]!.GetValue<int>(), SavedSettings()["traceCache500Done"]!.GetValue<bool>()));
+        Assert.Equal((500, true), (TestApp.SavedSettings()["traceCacheLimitMb"]!.GetValue<int>(), TestApp.SavedSettings()["traceCache500Done"]!.GetValue<bool>()));
         File.WriteAllText(file, """{"traceCacheLimitMb": 250, "traceCache500Done": true}""");
         Assert.Equal(250, new SettingsService().Settings.TraceCacheLimitMb);
     }

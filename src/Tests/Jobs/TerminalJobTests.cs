@@ -29,13 +29,7 @@ namespace TERMinator.Tests.Jobs;
 /// </summary>
 public class TerminalJobTests
 {
-    private static void Click(MainWindow window, string menu) =>
-        window.FindControl<MenuItem>(menu)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-
     private static string Received(LocalBoard board) => Encoding.Latin1.GetString(board.Received);
-
-    private static JsonNode SettingsJson() =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")))!;
 
     /// <summary>Dials the board and waits until the connected terminal has the keyboard.</summary>
     private static async Task<TerminalView> Call(MainWindow window, LocalBoard board, SavedConnection? entry = null)
@@ -91,7 +85,7 @@ public class TerminalJobTests
 
         Assert.True(window.FindControl<MenuItem>("MenuSendLogin")!.IsEnabled);
         var started = Stopwatch.StartNew();
-        Click(window, "MenuSendLogin");
+        TestApp.Click(window, "MenuSendLogin");
         Assert.True(await TestApp.Until(() => Received(board).EndsWith("sysop\r")));
         var userDone = started.Elapsed;
         Assert.True(await TestApp.Until(() => Received(board).EndsWith("sysop\rs3cret\r")));
@@ -111,19 +105,19 @@ public class TerminalJobTests
         Assert.True(await TestApp.Until(() => Row(1) == "Second line"));
 
         await window.Clipboard!.SetTextAsync("pasted to the board");
-        Click(window, "MenuPaste");
+        TestApp.Click(window, "MenuPaste");
         Assert.True(await TestApp.Until(() => Received(board).EndsWith("pasted to the board")));
 
         // A drag over "First" selects it; Copy takes just that.
         window.MouseDown(CellPoint(canvas, window, 0, 0), MouseButton.Left);
         window.MouseMove(CellPoint(canvas, window, 4, 0));
         window.MouseUp(CellPoint(canvas, window, 4, 0), MouseButton.Left);
-        Click(window, "MenuCopy");
+        TestApp.Click(window, "MenuCopy");
         Assert.True(await ClipboardHolds(window, t => t == "First"));
 
         // Select All, then Copy: the whole screen.
-        Click(window, "MenuSelectAll");
-        Click(window, "MenuCopy");
+        TestApp.Click(window, "MenuSelectAll");
+        TestApp.Click(window, "MenuCopy");
         Assert.True(await ClipboardHolds(window, t => t.StartsWith("First line here\nSecond line\n")));
         await HangUp(window);
     }
@@ -137,10 +131,10 @@ public class TerminalJobTests
         var terminal = await Call(window, board);
         Assert.True(await TestApp.Until(() => Row(23) == "line 40"));
 
-        Click(window, "MenuScrollback");
+        TestApp.Click(window, "MenuScrollback");
         Assert.True(terminal.TerminalCanvas.IsScrolledBack);
         Assert.Equal("Scrollback: mouse wheel scrolls, any key returns", terminal.FindControl<TextBlock>("ToastText")!.Text);
-        Click(window, "MenuCopy");
+        TestApp.Click(window, "MenuCopy");
         Assert.True(await ClipboardHolds(window, t => t.StartsWith("line 01\nline 02\n")));
 
         // Any key returns to the live screen, and goes to the board.
@@ -233,7 +227,7 @@ public class TerminalJobTests
 
         var speed = window.FindControl<MenuItem>("MenuModemSpeed")!.Items.OfType<MenuItem>().Single(m => m.Tag is 300);
         speed.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Assert.Equal(300, (int)SettingsJson()["emulatedBaud"]!);
+        Assert.Equal(300, (int)TestApp.SavedSettings()["emulatedBaud"]!);
         Assert.True(speed.IsChecked);
         Assert.True(await TestApp.Until(() => Lit(terminal) == "OH TR MR"));
 
@@ -247,7 +241,7 @@ public class TerminalJobTests
 
         // View ▸ Modem Lights off: saved, and the strip goes.
         window.FindControl<MenuItem>("MenuModemLights")!.IsChecked = false;
-        Assert.False((bool)SettingsJson()["showModemLights"]!);
+        Assert.False((bool)TestApp.SavedSettings()["showModemLights"]!);
         Assert.False(terminal.FindControl<ModemLights>("ModemPanel")!.IsVisible);
         await HangUp(window);
     }
@@ -260,12 +254,12 @@ public class TerminalJobTests
         var terminal = await Call(window, board);
         Assert.True(await TestApp.Until(() => Row(0) == "Before the log"));
 
-        Click(window, "MenuLogSession");
+        TestApp.Click(window, "MenuLogSession");
         Assert.True(window.FindControl<MenuItem>("MenuLogSession")!.IsChecked);
         Assert.True(await TestApp.Until(() => terminal.FindControl<TextBlock>("LoggingIndicator")!.Text == "LOGGING"));
         board.Send("\x1b[1;32mWelcome to the log\x1b[0m\r\nSecond logged line\r\n");
         Assert.True(await TestApp.Until(() => Row(2) == "Second logged line"));
-        Click(window, "MenuLogSession");
+        TestApp.Click(window, "MenuLogSession");
 
         var log = Assert.Single(Directory.GetFiles(Path.Combine(TestApp.DataDir, "logs"), "session_*.log"));
         Assert.Equal("Welcome to the log\r\nSecond logged line\r\n", File.ReadAllText(log));
@@ -296,7 +290,7 @@ public class TerminalJobTests
         using var board = new LocalBoard("");
         var entry = board.Entry("SSH Board", ConnectionProtocol.SSH);
         App.PhonebookService.Add(entry);
-        Click(window, "MenuPhonebook");
+        TestApp.Click(window, "MenuPhonebook");
         var phonebook = (PhonebookViewModel)((Control)window.FindControl<ContentControl>("ContentArea")!.Content!).DataContext!;
         phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
         phonebook.ConnectToSelectedCommand.Execute(null);
@@ -309,7 +303,7 @@ public class TerminalJobTests
         log.Close();
         Assert.True(await Home(window));
 
-        Click(window, "MenuSshLog");
+        TestApp.Click(window, "MenuSshLog");
         Assert.True(await TestApp.Until(() => (log = TestApp.Desktop.Windows.OfType<SshDebugWindow>().FirstOrDefault(w => w.Owner == window)) != null));
         Assert.Contains("ERROR: SSH is not available", log!.FindControl<TextBox>("LogTextBox")!.Text);
         log.Close();
@@ -375,19 +369,19 @@ public class TerminalJobTests
         {
             // The same phonebook entry, now answering on the second board's port.
             App.PhonebookService.UpdateEntry(entry.Id, c => c.Port = second.Port);
-            Click(window, "MenuPhonebook");
+            TestApp.Click(window, "MenuPhonebook");
             var phonebook = (PhonebookViewModel)((Control)window.FindControl<ContentControl>("ContentArea")!.Content!).DataContext!;
             phonebook.SelectedConnection = phonebook.Connections.Single(c => c.Id == entry.Id);
             phonebook.ConnectToSelectedCommand.Execute(null);
             Assert.True(await TestApp.Until(() => Row(0) == "Call two"));
             await HangUp(window, "Stats Board");
         }
-        Assert.Equal(2, (int)SettingsJson()["totalCalls"]!);
+        Assert.Equal(2, (int)TestApp.SavedSettings()["totalCalls"]!);
         var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "phonebook.json")))!.AsArray()
             .Single(c => (string)c!["id"]! == entry.Id)!;
         Assert.Equal(DateTime.Today, ((DateTime)saved["lastConnected"]!).Date);
 
-        Click(window, "MenuCommandLine");
+        TestApp.Click(window, "MenuCommandLine");
         var console = window.FindControl<Panel>("FxOverlayHost")!.Children.OfType<CommandLineOverlay>().Single();
         var input = console.GetLogicalDescendants().OfType<TextBox>().Single();
         foreach (var command in new[] { "stats", "stats Stats Board", "rank" })

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using TERMinator.Linux;
+using TERMinator.Linux.Services;
 using TERMinator.Linux.ViewModels;
 using TERMinator.Linux.Views;
 using Xunit;
@@ -39,8 +40,9 @@ public class TransferJobTests : IDisposable
     {
         _board!.HangUp();
         Window? box = null;
-        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Disconnected")) != null));
+        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == TestApp.Desktop.MainWindow && w.Title == "Disconnected")) != null));
         box!.Close();
+        Assert.True(await TestApp.Until(() => App.ConnectionManager.State == ConnectionState.Disconnected));
     }
 
     /// <summary>Whether a transfer has begun writing the file.</summary>
@@ -218,8 +220,9 @@ public class TransferJobTests : IDisposable
         Window? box = null;
         _board.HangUp();
         Assert.True(await TestApp.Until(() => vm.StatusText.StartsWith("Connection lost during the transfer"), 10), vm.StatusText);
-        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Title == "Disconnected")) != null));
+        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == window && w.Title == "Disconnected")) != null));
         box!.Close();
         dialog.Close();
+        Assert.True(await TestApp.Until(() => App.ConnectionManager.State == ConnectionState.Disconnected));
     }
 }
