@@ -46,6 +46,9 @@ public static class TestApp
     /// <summary>A fresh data folder with the settings the tests want, before the program starts.</summary>
     private static void NewDataDir()
     {
+        // The previous test's program lets go of the shared engine as its shutdown does, so its
+        // poll loop can't raise a call's end into the next test's program.
+        App.ConnectionManager?.Dispose();
         // The previous test's program is done with its folder; the one holding the process's
         // AppDataLock file (fixed at its first use) stays.
         if (DataDir.Length > 0 && !File.Exists(Path.Combine(DataDir, "appdata.lock")))

@@ -199,10 +199,13 @@ public class TransferJobTests : IDisposable
         Assert.False(vm.IsTransferring);
         dialog.Close();
 
-        // The terminal shows the board again once the transfer has let go of the connection.
+        // The terminal shows the board again once the transfer has let go of the connection
+        // (the engine reports it cancelled) and the board's rx is gone.
+        Assert.True(await TestApp.Until(() => NativeBridge.syncterm_get_transfer_state() == 5));
+        rx.Kill();
+        rx.WaitForExit();
         _board.Send("\x1b[2J\x1b[HBack at the prompt");
         Assert.True(await TestApp.Until(() => SessionJobTests.Row(0) == "Back at the prompt"));
-        rx.Kill();
         await HangUp();
     }
 
