@@ -77,17 +77,21 @@ public class TransferJobTests : IDisposable
         item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
     }
 
+    /// <summary>This test's transfer dialogs (an earlier test's program may have left one open).</summary>
+    private static IEnumerable<TransferDialog> Dialogs() =>
+        TestApp.Desktop.Windows.OfType<TransferDialog>().Where(d => d.Owner == TestApp.Desktop.MainWindow);
+
     /// <summary>Waits for the transfer dialog to report success and the board's program to end well; closes the dialog.</summary>
     private static async Task<TransferViewModel> Finish(Process board)
     {
         TransferDialog? dialog = null;
-        Assert.True(await TestApp.Until(() => (dialog = TestApp.Desktop.Windows.OfType<TransferDialog>().FirstOrDefault()) != null));
+        Assert.True(await TestApp.Until(() => (dialog = Dialogs().FirstOrDefault()) != null));
         var vm = (TransferViewModel)dialog!.DataContext!;
         Assert.True(await TestApp.Until(() => vm.StatusText.StartsWith("Transfer complete"), 60), vm.StatusText);
         Assert.True(await TestApp.Until(() => board.HasExited, 10));
         Assert.Equal(0, board.ExitCode);
         dialog.Close();
-        Assert.True(await TestApp.Until(() => !TestApp.Desktop.Windows.OfType<TransferDialog>().Any()));
+        Assert.True(await TestApp.Until(() => !Dialogs().Any()));
         return vm;
     }
 
@@ -190,7 +194,7 @@ public class TransferJobTests : IDisposable
         var window = await Connect();
         var rx = _board!.Run(_boardDir, "rx", "-c", "big.bin");
         AfterPicker(window, d => d.StartXmodemSend(Local("big.bin", Data(256 * 1024)), 1060));
-        var dialog = TestApp.Desktop.Windows.OfType<TransferDialog>().Single();
+        var dialog = Dialogs().Single();
         var vm = (TransferViewModel)dialog.DataContext!;
         Assert.True(await TestApp.Until(() => Arrived(Path.Combine(_boardDir, "big.bin")), 20));
 
@@ -215,7 +219,7 @@ public class TransferJobTests : IDisposable
         var window = await Connect();
         var sb = _board!.Run(_boardDir, "sb", Path.GetFileName(OnBoard("big.bin", Data(1024 * 1024))));
         Click(window, "MenuRecvYmodem");
-        var dialog = TestApp.Desktop.Windows.OfType<TransferDialog>().Single();
+        var dialog = Dialogs().Single();
         var vm = (TransferViewModel)dialog.DataContext!;
         Assert.True(await TestApp.Until(() => Arrived(Path.Combine(_downloads, "big.bin")), 20));
 
