@@ -79,6 +79,8 @@ public static class TestApp
         if (!window.IsVisible)
         {
             window.Show();
+            // A program just started is the window the keyboard goes to.
+            window.Activate();
             Dispatcher.UIThread.RunJobs();
         }
         return window;
