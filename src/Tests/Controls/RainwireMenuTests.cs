@@ -14,11 +14,11 @@ namespace TERMinator.Tests.Controls;
 
 public class RainwireMenuTests
 {
-    const uint Label = 0xFF00FF;          // the menu-label colour, to find drawn items by
+    internal const uint Label = 0xFF00FF;          // the menu-label colour, to find drawn items by
 
     // ── the board's UI messages, built the way RainwireMenu.Handle reads them ──
 
-    sealed class Msg
+    internal sealed class Msg
     {
         readonly List<byte> _b = [0, 0, 0, 0];     // every payload starts with a 4-byte header
         public Msg U8(int v) { _b.Add((byte)v); return this; }
@@ -31,7 +31,7 @@ public class RainwireMenuTests
     }
 
     // A menu head: flags, screen kind and item count, with a palette whose label colour is Label.
-    static string Menu(int count, int flags = 0, int screen = 0, string title = "Main")
+    internal static string Menu(int count, int flags = 0, int screen = 0, string title = "Main")
     {
         var m = new Msg().U16(0).U16(count).U8(Encoding.UTF8.GetByteCount(title)).U8(0).U8(0).U8(0).U8(0).U8(flags);
         m.Zero(84 - 10).At(4 + 14, 28).At(4 + 80, 25).At(4 + 81, screen);
@@ -40,9 +40,9 @@ public class RainwireMenuTests
     }
 
     // A style whose only setting (23) turns the fade-in off, so the first frame shows the menu whole.
-    static readonly string NoFade = new Msg().U8(0).U8(1).U16(0).U8(23).U8(0).U16(0).As("Style");
+    internal static readonly string NoFade = new Msg().U8(0).U8(1).U16(0).U8(23).U8(0).U16(0).As("Style");
 
-    static string Items(params (char key, string text)[] items)
+    internal static string Items(params (char key, string text)[] items)
     {
         var m = new Msg().U16(0).U16(items.Length);
         foreach (var (key, text) in items)
@@ -52,7 +52,7 @@ public class RainwireMenuTests
     }
 
     // A form of text fields (label, max characters, submit word).
-    static string[] Form(params (string label, int max, string submitIf)[] fields)
+    internal static string[] Form(params (string label, int max, string submitIf)[] fields)
     {
         var head = new Msg().U8(fields.Length).U8(0).U8(0).U8(0).U8(0).Zero(3);
         var body = new Msg().U16(0).U16(fields.Length);

@@ -19,6 +19,7 @@ using TERMinator.Linux.Models;
 using TERMinator.Linux.RainwireWm;
 using TERMinator.Linux.Services;
 using TERMinator.Linux.Views;
+using TERMinator.Tests.Controls;
 using Xunit;
 
 namespace TERMinator.Tests.Jobs;
@@ -264,39 +265,8 @@ public class BoardDrivenJobTests
 
     // ── L37 ──
 
-    /// <summary>A Rainwire:UI payload, built the way RainwireMenu.Handle reads it.</summary>
-    sealed class Msg
-    {
-        readonly List<byte> _b = [0, 0, 0, 0];
-        public Msg U8(int v) { _b.Add((byte)v); return this; }
-        public Msg U16(int v) { _b.Add((byte)v); _b.Add((byte)(v >> 8)); return this; }
-        public Msg U32(uint v) { U16((int)(v & 0xFFFF)); return U16((int)(v >> 16)); }
-        public Msg Str(string s) { _b.AddRange(Encoding.UTF8.GetBytes(s)); return this; }
-        public Msg Zero(int n) { for (int i = 0; i < n; i++) _b.Add(0); return this; }
-        public Msg At(int o, int v) { _b[o] = (byte)v; return this; }
-        public string As(string type) => Osc("9;8;" + type + ";b64=" + Convert.ToBase64String(_b.ToArray()));
-    }
-
-    const uint Label = 0xFF00FF;
-
-    static string Menu(int count, int flags = 0)
-    {
-        var m = new Msg().U16(0).U16(count).U8(4).U8(0).U8(0).U8(0).U8(0).U8(flags);
-        m.Zero(84 - 10).At(4 + 14, 28).At(4 + 80, 25).At(4 + 81, 0);
-        for (int i = 0; i < 28; i++) m.U32(i == 22 ? Label : i == 18 ? 0x202020u : 0x808080u);
-        return m.Str("Main").As("Menu");
-    }
-
-    static string Items(params (char key, string text)[] items)
-    {
-        var m = new Msg().U16(0).U16(items.Length);
-        foreach (var (key, text) in items)
-            m.U32(key).U32(0xFF000000).U32(0xFF000000).U8(0).U8(1).U8(0).U8(0)
-             .U32(0xFF000000).U32(0xFF000000).U8(0).U8(Encoding.UTF8.GetByteCount(text)).Str(text);
-        return m.As("Items");
-    }
-
-    static readonly string NoFade = new Msg().U8(0).U8(1).U16(0).U8(23).U8(0).U16(0).As("Style");
+    /// <summary>Rainwire:UI messages (built as in RainwireMenuTests), each in its OSC 9;8.</summary>
+    static string Ui(params string[] messages) => string.Concat(messages.Select(m => Osc("9;8;" + m)));
 
     static int LabelPixels(Window w)
     {
@@ -319,7 +289,7 @@ public class BoardDrivenJobTests
         await using var _b = Ending(board);
         var menu = window.GetVisualDescendants().OfType<RainwireMenu>().Single();
 
-        board.Send(Menu(2) + Items(('a', "Alpha"), ('b', "Bravo")) + NoFade + Osc("9;8;Show"));
+        board.Send(Ui(RainwireMenuTests.Menu(2), RainwireMenuTests.Items(('a', "Alpha"), ('b', "Bravo")), RainwireMenuTests.NoFade, "Show"));
         Assert.True(await TestApp.Until(() => menu.IsUp));
         Assert.True(await TestApp.Until(() => LabelPixels(window) > 20));
 
@@ -340,10 +310,7 @@ public class BoardDrivenJobTests
         var (window, _, board) = await Call();
         await using var _b = Ending(board);
         var menu = window.GetVisualDescendants().OfType<RainwireMenu>().Single();
-        var head = new Msg().U8(1).U8(0).U8(0).U8(0).U8(0).Zero(3);
-        var body = new Msg().U16(0).U16(1).U8(0).U8(4).U16(0).U16(0).U16(0).U8(0).U8(0).U8(0).U8(0).Str("Name");
-
-        board.Send(Menu(0, 0xC0) + head.As("Form") + body.As("FormFields") + Osc("9;8;Show"));
+        board.Send(Ui(RainwireMenuTests.Form(("Name", 0, ""))));
         Assert.True(await TestApp.Until(() => menu.IsUp));
 
         window.KeyTextInput("Ada");
@@ -395,27 +362,9 @@ public class BoardDrivenJobTests
         // The board takes it and runs rz: the file goes up by ZMODEM into the board's folder.
         board.Send(Apc("Rainwire:WM;FileGo;n=1"));
         var inbox = Directory.CreateTempSubdirectory("terminator-inbox-").FullName;
-        using var rz = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rz", "-y")
-            { WorkingDirectory = inbox, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        int relayed = board.Received.Length;
-        _ = Task.Run(async () =>
-        {
-            var buf = new byte[4096];
-            int n;
-            while ((n = await rz.StandardOutput.BaseStream.ReadAsync(buf)) > 0) board.Send(buf[..n]);
-        });
+        using var rz = board.Run(inbox, "rz", "-y");
         var uploaded = Path.Combine(inbox, "upload.txt");
-        Assert.True(await TestApp.Until(() =>
-        {
-            var got = board.Received;
-            if (got.Length > relayed && !rz.HasExited)
-            {
-                rz.StandardInput.BaseStream.Write(got, relayed, got.Length - relayed);
-                rz.StandardInput.BaseStream.Flush();
-                relayed = got.Length;
-            }
-            return File.Exists(uploaded) && File.ReadAllText(uploaded) == "hello";
-        }, 30));
+        Assert.True(await TestApp.Until(() => File.Exists(uploaded) && File.ReadAllText(uploaded) == "hello", 30));
     }
 
     // ── L40 ──

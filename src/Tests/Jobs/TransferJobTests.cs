@@ -39,9 +39,7 @@ public class TransferJobTests : IDisposable
     private async Task HangUp()
     {
         _board!.HangUp();
-        Window? box = null;
-        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == TestApp.Desktop.MainWindow && w.Title == "Disconnected")) != null));
-        box!.Close();
+        await SessionJobTests.CloseBox((MainWindow)TestApp.Desktop.MainWindow!, "Disconnected", "Disconnected from Local Board.");
         Assert.True(await TestApp.Until(() => App.ConnectionManager.State == ConnectionState.Disconnected));
     }
 
@@ -224,11 +222,9 @@ public class TransferJobTests : IDisposable
         Assert.True(await TestApp.Until(() => Arrived(Path.Combine(_downloads, "big.bin")), 20));
 
         sb.Kill();
-        Window? box = null;
         _board.HangUp();
         Assert.True(await TestApp.Until(() => vm.StatusText.StartsWith("Connection lost during the transfer"), 10), vm.StatusText);
-        Assert.True(await TestApp.Until(() => (box = TestApp.Desktop.Windows.FirstOrDefault(w => w.Owner == window && w.Title == "Disconnected")) != null));
-        box!.Close();
+        await SessionJobTests.CloseBox(window, "Disconnected", "Disconnected from Local Board.");
         dialog.Close();
         Assert.True(await TestApp.Until(() => App.ConnectionManager.State == ConnectionState.Disconnected));
     }
