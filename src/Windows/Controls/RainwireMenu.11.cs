@@ -446,7 +446,7 @@ public sealed partial class RainwireMenu : Grid
         b.Scroll = Math.Clamp(b.Scroll, 0d, b.ScrollMax);
         ScrollPosApply(b);
         dc.PushClip(new RectangleGeometry(y));
-        b.PicRect = DrawFitted(dc, bmp, iw, ih, R(dx, dy - b.Scroll, dw, dh), BitmapScalingMode.HighQuality, sx < 1d);
+        b.PicRect = DrawFitted(dc, bmp, iw, ih, R(dx, dy - b.Scroll, dw, dh), 2, sx < 1d);
         dc.Pop();
         SScrollbar(dc, y, b.Scroll, b.ScrollMax, false, s, b);
     }

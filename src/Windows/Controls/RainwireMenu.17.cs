@@ -184,7 +184,7 @@ public sealed partial class RainwireMenu : Grid
         public DrawingGroup? DrawCache;
         public List<(int, Geometry)>? DrawTags;
         public Rect PicRect, Plot;
-        public List<(int, int)>? VLines;
+        public List<(int s, int e)>? VLines;
         public double WrapSize;
         public Typeface? WrapFace;
         public Rect Box, Inner, Clip;

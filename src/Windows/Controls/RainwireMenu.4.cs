@@ -344,7 +344,7 @@ namespace TERMinator.Windows.Controls
 
         // A small panel by the pointer: a title line over lines with coloured marks, kept inside
         // the w by h area.
-        private void Tooltip(DrawingContext dc, double w, double h, (string, Color?)[] lines)
+        private void Tooltip(DrawingContext dc, double w, double h, params (string, Color?)[] lines)
         {
             double u = _u, lh = FontH(Ui, 11) + 3 * u;
             double tw = 0;

@@ -255,12 +255,12 @@ public sealed partial class RainwireMenu : Grid {
             string show = shown;
             // The caret's x is measured from the start of its own wrapped line, not from the start
             // of the value.
-            int lstart = vl[L].Start;
+            int lstart = vl[L].s;
             double lineW = TextW(show[lstart..caret_shown], Ui, size);
             for (int i = 0; i < vl.Count; i++) {
                 double ly = ty + i * line - b.Scroll;
                 if (ly + line < r.Y || ly > r.Bottom) continue;  // scrolled off
-                dc.DrawText(Text(show[vl[i].Start..vl[i].End], Ui, size, ink),
+                dc.DrawText(Text(show[vl[i].s..vl[i].e], Ui, size, ink),
                     new Point(area.X, ly));
             }
             if (caret) dc.DrawRectangle(B(Scol(Sc.Focus)), null,

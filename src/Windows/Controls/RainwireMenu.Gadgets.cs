@@ -31,15 +31,15 @@ public sealed partial class RainwireMenu : Grid
     readonly HashSet<string> _gClosed = [], _gWide = [];
     readonly Dictionary<string, GPlace> _gPlace = [];
     readonly Dictionary<string, GPlace> _gBoard = [];
-    readonly Dictionary<string, (uint, uint, bool)> _gState = [];
-    readonly List<(string, Rect)> _gStrips = [], _gPills = [];
+    readonly Dictionary<string, (uint, uint, bool Ack)> _gState = [];
+    readonly List<(string Name, Rect Box)> _gStrips = [], _gPills = [];
     readonly List<string> _gMovedLater = [];
     Rect _gArea;
-    (string, int)? _widgetBtnHot;
+    (string Name, int Btn)? _widgetBtnHot;
     bool _overWidget;
     string? _gTag;
     SGadget? _gFocus;
-    (string, bool, Point, Rect, Rect, bool)? _gDrag;
+    (string Name, bool Resize, Point Start, Rect Initial, Rect Cur, bool Tear)? _gDrag;
 
     bool Wide(string name) => _gWide.Contains(name);
 
