@@ -138,7 +138,7 @@ public partial class App : Application
             SettingsService = new SettingsService();
             // Normalize the emulated speed loaded from the settings file.
             SettingsService.Settings.EmulatedBaud =
-                TERMinator.Windows.Services.ModemSpeeds.Normalize(
+                TERMinator.Windows.Models.ModemSpeeds.Normalize(
                     SettingsService.Settings.EmulatedBaud);
             PhonebookService = new PhonebookService();
             CredentialService = new CredentialService();

@@ -27,7 +27,7 @@ public static class EliteRank
     /// The next nick up and the call count it is earned at, or null once the ladder is
     /// climbed out.
     /// </summary>
-    public static (string Name, int Remaining)? NextFor(int calls)
+    public static (string Name, int Calls)? NextFor(int calls)
     {
         // Returns the threshold itself, not the difference: 37 calls gives ("ELITE", 50). From 150
         // calls on, it returns null.

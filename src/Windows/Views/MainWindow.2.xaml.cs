@@ -315,22 +315,21 @@ public partial class MainWindow : Window, ICommandLineHost
         ConnectionProtocol previousProtocol = connection.Protocol;
         // Swaps the port only when moving between the Telnet family and any other protocol, and
         // only if the port still equals the old protocol's default. Telnet on 23 to SSH gives 22.
-        // SSH on 22 to RLogin keeps 22. Telnet to TelnetSSL keeps 23. A custom port such as 2323
+        // SSH on 22 to Raw keeps 22. Telnet to TelnetS keeps 23. A custom port such as 2323
         // is never touched.
         protoCombo.SelectionChanged += (_, _) =>
         {
             if (protoCombo.SelectedItem is not ConnectionProtocol newProto) return;
-            bool wasTelnet = previousProtocol == ConnectionProtocol.Telnet || previousProtocol == ConnectionProtocol.TelnetSSL;
-            bool isTelnet = newProto == ConnectionProtocol.Telnet || newProto == ConnectionProtocol.TelnetSSL;
+            bool wasTelnet = previousProtocol == ConnectionProtocol.Telnet || previousProtocol == ConnectionProtocol.TelnetS;
+            bool isTelnet = newProto == ConnectionProtocol.Telnet || newProto == ConnectionProtocol.TelnetS;
             if (wasTelnet != isTelnet && int.TryParse(portBox.Text.Trim(), out int currentPort))
             {
                 int oldDefault = previousProtocol switch
                 {
                     ConnectionProtocol.Telnet => 23,
                     ConnectionProtocol.SSH => 22,
-                    ConnectionProtocol.RLogin => 513,
-                    ConnectionProtocol.TelnetSSL => 992,
-                    ConnectionProtocol.RawTCP => 23,
+                    ConnectionProtocol.TelnetS => 992,
+                    ConnectionProtocol.Raw => 23,
                     _ => 23,
                 };
                 if (currentPort == oldDefault)
@@ -339,9 +338,8 @@ public partial class MainWindow : Window, ICommandLineHost
                     {
                         ConnectionProtocol.Telnet => 23,
                         ConnectionProtocol.SSH => 22,
-                        ConnectionProtocol.RLogin => 513,
-                        ConnectionProtocol.TelnetSSL => 992,
-                        ConnectionProtocol.RawTCP => 23,
+                            ConnectionProtocol.TelnetS => 992,
+                        ConnectionProtocol.Raw => 23,
                         _ => 23,
                     };
                     portBox.Text = newDefault.ToString();
