@@ -338,7 +338,7 @@ public partial class MainWindow : Window, ICommandLineHost
                     {
                         ConnectionProtocol.Telnet => 23,
                         ConnectionProtocol.SSH => 22,
-                            ConnectionProtocol.TelnetS => 992,
+                        ConnectionProtocol.TelnetS => 992,
                         ConnectionProtocol.Raw => 23,
                         _ => 23,
                     };
