@@ -97,6 +97,9 @@ public partial class HomeViewModel : ObservableObject
         return $"{protocol} // {connection.Host}:{connection.Port}";
     }
 
+    /// <summary>The user's choice to hide the terminal cursor, set from the terminal's context menu.</summary>
+    [ObservableProperty] private bool _hideCursor;
+
     public HomeViewModel(PhonebookService phonebook, SettingsService settings)
     {
         _phonebook = phonebook;

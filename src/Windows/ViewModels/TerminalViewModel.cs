@@ -219,8 +219,11 @@ public partial class TerminalViewModel : ObservableObject
         }
     }
 
+    /// <summary>Sends text to the remote as typed (the context menu's Paste).</summary>
+    public void SendString(string text) => _connectionManager.SendString(text);
+
     [RelayCommand]
-    private void ToggleLogging()
+    public void ToggleLogging()
     {
         if (_sessionLogger.IsEnabled)
         {
