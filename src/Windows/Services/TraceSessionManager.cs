@@ -534,6 +534,38 @@ public sealed class TraceSessionManager
         finally { _importAsking = false; }
     }
 
+    /// <summary>Files a drop-receive from the Rainwire desk has brought down
+    /// into <paramref name="folder"/> (received files → Rainwire Drive): each
+    /// is kept as the player's own copy, granted to this board, so its doors
+    /// can use it (Import) without the player choosing it again. The files in
+    /// the folder are only read.</summary>
+    public void DesktopFileInbox(string folder) => _ = InboxAsync(folder);
+
+    private async Task InboxAsync(string folder)
+    {
+        if (!_enabled()) return;
+        var bbsKey = _bbsKey() ?? "unknown";
+        var board = _bbsName() ?? bbsKey;
+        string[] files;
+        try { files = Directory.GetFiles(folder); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return; }
+        foreach (var file in files)
+        {
+            string hash;
+            try
+            {
+                using var stream = File.OpenRead(file);
+                hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
+            // The import copies the file into the store under its hash, checking it again.
+            var (h, ok) = await TraceModules.ImportFileAsync(file, [hash]);
+            if (ok && h is not null)
+                TraceModules.RecordImport(TraceModules.CachedAssetPath(h),
+                    Path.GetFileName(file), bbsKey, board);
+        }
+    }
+
     /// <summary>One player question, answered yes or not; shared by the
     /// import prompts so they all look and behave alike.</summary>
     private bool Ask(string title, string message, string yes, string no)

@@ -15,6 +15,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
 using WpfAnimatedGif;
+using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 using TERMinator.Windows.Controls;
 using TERMinator.Windows.Effects;
 using TERMinator.Windows.Models;
@@ -654,14 +655,14 @@ namespace TERMinator.Windows.Views
             bool cdGlitch = effectiveBaud != 0 && effectiveBaud < 9600;
 
             ModemPanel.Set(
-                carrierDetect: !cdGlitch,
-                offHook: false,
-                dataReady: true,
-                terminalReady: true,
-                rxData: rxLedOn,
-                txData: txLedOn,
-                requestToSend: true,
-                clearToSend: true);
+                cd: !cdGlitch,
+                oh: false,
+                mr: true,
+                tr: true,
+                rd: rxLedOn,
+                sd: txLedOn,
+                hs: !cdGlitch,
+                aa: false);
         }
 
         // ==================== Event Handlers ====================
