@@ -51,20 +51,18 @@ public sealed class ModemLights : StackPanel
     }
 
     /// <summary>
-    /// Writes all eight lamps, and Light skips those whose state is unchanged. The arguments are
-    /// named after the line signals the lamps show: RTS on HS, CTS on AA, DTR on TR, DSR on MR.
+    /// Writes all eight lamps, and Light skips those whose state is unchanged.
     /// </summary>
-    public void Set(bool requestToSend, bool clearToSend, bool carrierDetect, bool offHook,
-                    bool rxData, bool txData, bool terminalReady, bool dataReady)
+    public void Set(bool hs, bool aa, bool cd, bool oh, bool rd, bool sd, bool tr, bool mr)
     {
-        Light(0, requestToSend);
-        Light(1, clearToSend);
-        Light(2, carrierDetect);
-        Light(3, offHook);
-        Light(4, rxData);
-        Light(5, txData);
-        Light(6, terminalReady);
-        Light(7, dataReady);
+        Light(0, hs);
+        Light(1, aa);
+        Light(2, cd);
+        Light(3, oh);
+        Light(4, rd);
+        Light(5, sd);
+        Light(6, tr);
+        Light(7, mr);
     }
 
     public void AllOff() => Set(false, false, false, false, false, false, false, false);
