@@ -179,10 +179,10 @@ public sealed partial class RainwireMenu : Panel
 		}
 
 		/// <summary>
-		/// Every point counts as a hit, so pointer events arrive even over areas where nothing is
-		/// drawn.
+		/// Every point on the surface counts as a hit, so pointer events arrive even over areas
+		/// where nothing is drawn; Avalonia also asks about points outside it, which are not hits.
 		/// </summary>
-		public bool HitTest(Point point) => true;
+		public bool HitTest(Point point) => new Rect(Bounds.Size).Contains(point);
 
 		public override void Render(DrawingContext dc) => _m.Draw(dc, Bounds.Width, Bounds.Height);
 	}

@@ -558,7 +558,7 @@ namespace TERMinator.Linux.Views
 
         private void UpdateMenuState(bool connected)
         {
-            RainwireMenuHost.IsVisible = connected;
+            RainwireMenuHost.IsVisible = RainwireDeskHost.IsVisible = connected;
             MenuDisconnect.IsEnabled = connected;
             MenuCopy.IsEnabled = connected;
             MenuPaste.IsEnabled = connected;

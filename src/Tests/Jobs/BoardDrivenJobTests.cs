@@ -302,6 +302,15 @@ public class BoardDrivenJobTests
         board.Send(Osc("9;8;Clipboard;b64=" + Convert.ToBase64String("from the menu"u8.ToArray())) + Osc("9;8;Sound;name=ping"));
         Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0));
         Assert.True(await TestApp.Until(() => window.Clipboard!.GetTextAsync() is { IsCompleted: true } t && t.Result == "from the menu"));
+
+        // With the menu up, a click on the window's menu bar still opens its menu.
+        Assert.True(menu.IsUp);
+        var file = window.FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>().First();
+        var at = file.TranslatePoint(new Point(file.Bounds.Width / 2, file.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Assert.True(await TestApp.Until(() => file.IsSubMenuOpen));
+        file.Close();
     }
 
     [AvaloniaFact]
@@ -343,6 +352,12 @@ public class BoardDrivenJobTests
         // Typing goes to the board's window as its input (values %-escape '=').
         window.KeyTextInput("x");
         Assert.True(await TestApp.Until(() => Got(board).Contains(Apc("Rainwire:WM;Input;id=1;b64=eA%3d%3d"))));
+
+        // Preferences during the call covers the board's windows; back from it they show again.
+        TestApp.Click(window, "MenuSettings");
+        Assert.False(frame.IsEffectivelyVisible);
+        HomeAndPhonebookJobTests.Press(HomeAndPhonebookJobTests.ButtonIn(window, "CANCEL"));
+        Assert.True(frame.IsEffectivelyVisible);
 
         // L39: the drop as the X11 drop target hands it over (the program's private drop handler:
         // a headless test has no XDND source).
