@@ -37,7 +37,7 @@ public partial class PhonebookView : UserControl
         }
 
         TileList.DoubleTapped += TileList_DoubleTapped;
-        TileList.PointerPressed += TileList_PointerPressed;
+        TileList.AddHandler(PointerPressedEvent, TileList_PointerPressed, handledEventsToo: true);
         TileList.PointerMoved += TileList_PointerMoved;
         // Direct plus Bubble lets the handler see drag events raised on the list itself and on the
         // item visuals inside it.

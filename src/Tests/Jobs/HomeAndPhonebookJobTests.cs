@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TERMinator.Linux;
 using TERMinator.Linux.Controls;
@@ -202,7 +203,7 @@ public class HomeAndPhonebookJobTests
     }
 
     [AvaloniaFact]
-    public void Phonebook_SortViewAndDragReorder_AreSaved()
+    public async Task Phonebook_SortViewAndDragReorder_AreSaved()
     {
         var window = TestApp.Start();
         var view = OpenPhonebook(window);
@@ -219,9 +220,20 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(vm.ViewMode, (int?)TestApp.SavedSettings()["phonebookViewMode"]);
         Assert.NotEqual(1, vm.ViewMode);
 
-        // A drop moves the tile: the last board to the top, in the file too.
-        vm.MoveConnectionTo(vm.Connections[^1].Id, 0);
-        Assert.Equal(custom[^1..].Concat(custom[..^1]), Names());
+        // Dragging the third tile onto the first dims it while it moves and puts it at the top, in
+        // the file too.
+        Assert.True(await TestApp.Until(() => window.FindControl<Control>("ContentHost")!.RenderTransform == null));
+        var tiles = view.FindControl<ListBox>("TileList")!.GetVisualDescendants().OfType<ListBoxItem>().ToList();
+        Point Mid(Control c) => c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), window)!.Value;
+        var dimmed = false;
+        tiles[2].PropertyChanged += (_, e) => dimmed |= e.Property == Visual.OpacityProperty && tiles[2].Opacity < 1;
+        window.MouseDown(Mid(tiles[2]), MouseButton.Left);
+        window.MouseMove(Mid(tiles[2]) + new Point(20, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(Mid(tiles[0]), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(Mid(tiles[0]), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(dimmed);
+        Assert.Equal(new[] { custom[2], custom[0], custom[1] }.Concat(custom[3..]), Names());
     }
 
     [AvaloniaFact]
