@@ -71,11 +71,11 @@ public partial class SessionLogger : IDisposable
         AnsiEscapeRegex().Replace(input, string.Empty);
 
     /// <summary>
-    /// This matches CSI sequences (ESC [ params letter), OSC sequences ending in BEL, and charset
+    /// This matches CSI sequences (ESC [ params letter), OSC sequences ending in BEL or ESC \, and charset
     /// selects (ESC ( or ESC ) plus one character). A sequence split across two drains is not
     /// matched.
     /// </summary>
-    [GeneratedRegex(@"\x1b\[[0-9;]*[A-Za-z]|\x1b\][^\x07]*\x07|\x1b[()][0-9A-B]")]
+    [GeneratedRegex(@"\x1b\[[0-9;]*[A-Za-z]|\x1b\][^\x07\x1b]*(?:\x07|\x1b\\)|\x1b[()][0-9A-B]")]
     private static partial Regex AnsiEscapeRegex();
 
     public void Dispose()

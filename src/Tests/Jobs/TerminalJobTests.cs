@@ -257,12 +257,13 @@ public class TerminalJobTests
         TestApp.Click(window, "MenuLogSession");
         Assert.True(window.FindControl<MenuItem>("MenuLogSession")!.IsChecked);
         Assert.True(await TestApp.Until(() => terminal.FindControl<TextBlock>("LoggingIndicator")!.Text == "LOGGING"));
-        board.Send("\x1b[1;32mWelcome to the log\x1b[0m\r\nSecond logged line\r\n");
-        Assert.True(await TestApp.Until(() => Row(2) == "Second logged line"));
+        // An OSC 8 link ended by ESC \ and a title ended by BEL in the same chunk: only the OSCs go.
+        board.Send("\x1b[1;32mWelcome to the log\x1b[0m\r\n\x1b]8;;http://127.0.0.1/\x1b\\Link\x1b]8;;\x1b\\ kept\x1b]2;Title\x07\r\nSecond logged line\r\n");
+        Assert.True(await TestApp.Until(() => Row(3) == "Second logged line"));
         TestApp.Click(window, "MenuLogSession");
 
         var log = Assert.Single(Directory.GetFiles(Path.Combine(TestApp.DataDir, "logs"), "session_*.log"));
-        Assert.Equal("Welcome to the log\r\nSecond logged line\r\n", File.ReadAllText(log));
+        Assert.Equal("Welcome to the log\r\nLink kept\r\nSecond logged line\r\n", File.ReadAllText(log));
         await HangUp(window);
     }
 
