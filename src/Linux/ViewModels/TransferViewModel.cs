@@ -87,6 +87,9 @@ public partial class TransferViewModel : ObservableObject, IDisposable
         _pollCts?.Cancel();
         StatusText = "Cancelled";
         IsTransferring = false;
+        // The poll's Cancelled branch will not run now: the dialog is ended here as it would be.
+        TransferFailed?.Invoke("Cancelled");
+        StartAutoClose("Cancelled");
     }
 
     /// <summary>A failure to even start the transfer - the start call itself throwing, or
@@ -625,6 +628,7 @@ public partial class TransferViewModel : ObservableObject, IDisposable
                         {
                             StatusText = "Cancelled";
                             IsTransferring = false;
+                            TransferFailed?.Invoke("Cancelled");
                             StartAutoClose("Cancelled");
                         });
                         return;

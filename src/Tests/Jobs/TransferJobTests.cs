@@ -199,7 +199,12 @@ public class TransferJobTests : IDisposable
         vm.CancelTransferCommand.Execute(null);
         Assert.StartsWith("Cancelled", vm.StatusText);
         Assert.False(vm.IsTransferring);
-        dialog.Close();
+        // As after a finished transfer: CLOSE in CANCEL's place, and the countdown runs.
+        var close = dialog.FindControl<Button>("CloseButton")!;
+        Assert.True(await TestApp.Until(() => close.IsVisible && !dialog.FindControl<Button>("CancelButton")!.IsVisible));
+        Assert.True(await TestApp.Until(() => vm.StatusText.StartsWith("Cancelled (closing in")), vm.StatusText);
+        close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(await TestApp.Until(() => !Dialogs().Any()));
 
         // The terminal shows the board again once the transfer has let go of the connection
         // (the engine reports it cancelled) and the board's rx is gone.
