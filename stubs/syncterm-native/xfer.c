@@ -34,6 +34,7 @@ enum { X_IDLE, X_RECV, X_SEND, X_DONE, X_ERROR, X_CANCELLED };
 static int x_state, x_active, x_cancel, x_index, x_count;
 static pid_t x_pid;
 static int64_t x_cur, x_total, x_sum;
+static unsigned int x_rxblock;   /* largest ZMODEM data subpacket rz reported (zrdat32/zrdata) */
 static char x_fname[512], x_err[512];
 static bbuf x_log;
 static int z8k;
@@ -150,8 +151,13 @@ static void download_dir(char *out, size_t cap)
 static void child_line(char *s, int sending)
 {
     long long a, b;
+    unsigned long n;
     while (*s == ' ') s++;
     if (!*s) return;
+    for (const char *z = s; (z = strstr(z, "zrdat")); z += 5)   /* rz -vvv glues these to other lines */
+        if (sscanf(z, "zrdat32: %lu", &n) == 1 || sscanf(z, "zrdata: %lu", &n) == 1) {
+            LOCK(); if (n > x_rxblock) x_rxblock = (unsigned int)n; UNLOCK();
+        }
     if (!strncmp(s, "Bytes Sent:", 11) || !strncmp(s, "Bytes received:", 15)) {
         const char *v = s + (s[6] == 'S' ? 11 : 15);
         int k = sscanf(v, " %lld/ %lld", &a, &b);
@@ -164,9 +170,11 @@ static void child_line(char *s, int sending)
     }
     if (!strncmp(s, "Sending: ", 9) || !strncmp(s, "Receiving: ", 11)) {
         const char *name = s + (s[0] == 'S' ? 9 : 11);
+        if (!*name) return;   /* sb's empty batch end: nothing more is sent */
         LOCK();
         x_sum += x_cur;
-        x_cur = x_total = 0;
+        x_cur = 0;
+        if (x_index) x_total = 0;   /* the first file keeps the size the caller set (sb) */
         snprintf(x_fname, sizeof x_fname, "%s", name);
         x_index++;
         UNLOCK();
@@ -174,7 +182,12 @@ static void child_line(char *s, int sending)
         else xlog('S', "Incoming: %s (lrzsz)", name);
         return;
     }
-    if (!strncmp(s, "Blocks received:", 16) || !strncmp(s, "Blocks sent:", 12)) return; /* X/YMODEM chatter */
+    /* X/YMODEM: rx/rb count blocks but not their size, so 128 bytes a block is what surely
+       arrived; sx/sb count 128-byte sectors */
+    if (sscanf(s, "Blocks received: %lld", &a) == 1 || sscanf(s, "%*cmodem sectors/kbytes sent: %lld", &a) == 1) {
+        LOCK(); if (a > 0) x_cur = a * 128; UNLOCK();
+        return;
+    }
     if (strstr(s, "skipped")) xlog('W', "File skipped by receiver: %s", s);
     else xlog('G', "%s", s);
 }
@@ -385,8 +398,7 @@ EXPORT void syncterm_set_download_dir(const char *dir)
 
 EXPORT void syncterm_zmodem_set_8k(int enable) { LOCK(); z8k = enable != 0; UNLOCK(); }
 
-/* lrzsz does not report the receiver's block size. */
-EXPORT unsigned int syncterm_zmodem_largest_rx_block(void) { return 0; }
+EXPORT unsigned int syncterm_zmodem_largest_rx_block(void) { LOCK(); unsigned int r = x_rxblock; UNLOCK(); return r; }
 
 EXPORT int syncterm_zmodem_receive(void)
 {
@@ -596,6 +608,7 @@ EXPORT void syncterm_transfer_reset(void)
     if (!x_active) {
         x_state = X_IDLE;
         x_cur = x_total = 0;
+        x_rxblock = 0;
         x_index = x_count = 0;
         x_fname[0] = x_err[0] = 0;
     }

@@ -110,17 +110,19 @@ public class TransferJobTests : IDisposable
     {
         var window = await Connect();
 
-        // L29 auto-detected: the board's sz opens the receive dialog by itself.
+        // L29 auto-detected: the board's sz opens the receive dialog by itself; its 8K blocks name the title.
         var first = Data(40000);
-        await Finish(_board!.Run(_boardDir, "sz", "-b", Path.GetFileName(OnBoard("first.bin", first))));
+        var vm = await Finish(_board!.Run(_boardDir, "sz", "-b", "-8", Path.GetFileName(OnBoard("first.bin", first))));
         Assert.Equal(first, File.ReadAllBytes(Path.Combine(_downloads, "first.bin")));
+        Assert.Equal("ZMODEM 8K FILE TRANSFER", vm.ProtocolTitle);
 
         // L29 by the menu: Transfer ▸ Receive File (ZMODEM), with auto-detect off.
         App.SettingsService.Update(s => s.AutoDetectZmodem = false);
         var second = Data(5000);
         Click(window, "MenuReceiveFile");
-        await Finish(_board.Run(_boardDir, "sz", "-b", Path.GetFileName(OnBoard("second.bin", second))));
+        vm = await Finish(_board.Run(_boardDir, "sz", "-b", Path.GetFileName(OnBoard("second.bin", second))));
         Assert.Equal(second, File.ReadAllBytes(Path.Combine(_downloads, "second.bin")));
+        Assert.Equal("ZMODEM FILE TRANSFER", vm.ProtocolTitle);
         await HangUp();
     }
 
@@ -157,8 +159,9 @@ public class TransferJobTests : IDisposable
             var local = Local($"up{mode}.bin", data);
             var board = program == "rx" ? _board!.Run(_boardDir, "rx", "-c", $"up{mode}.bin") : _board!.Run(_boardDir, "rb");
             AfterPicker(window, d => d.StartXmodemSend(local, mode));
-            await Finish(board);
+            var vm = await Finish(board);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_boardDir, $"up{mode}.bin")));
+            Assert.Equal($"{size / 1024.0:F1} KB of {size / 1024.0:F1} KB", vm.BytesText);
         }
         await HangUp();
     }
@@ -225,6 +228,8 @@ public class TransferJobTests : IDisposable
         var dialog = Dialogs().Single();
         var vm = (TransferViewModel)dialog.DataContext!;
         Assert.True(await TestApp.Until(() => Arrived(Path.Combine(_downloads, "big.bin")), 20));
+        // The count of blocks arrived so far shows while the file comes in.
+        Assert.True(await TestApp.Until(() => vm.BytesText.EndsWith(" KB")), vm.BytesText);
 
         sb.Kill();
         _board.HangUp();
