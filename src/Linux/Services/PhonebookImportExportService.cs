@@ -12,7 +12,8 @@ namespace TERMinator.Linux.Services;
 /// <summary>
 /// Phonebook files for File > Export / Import, chosen by extension: a ".xml" path is Connections
 /// XML, anything else a TERMinator phonebook zip holding phonebook.json (the same JSON as the
-/// phonebook's own file). Passwords are kept apart by CredentialService and never exported.
+/// phonebook's own file) and the snapshot images under snapshots/. Passwords are kept apart by
+/// CredentialService and never exported.
 /// </summary>
 public static class PhonebookImportExportService
 {
@@ -30,6 +31,8 @@ public static class PhonebookImportExportService
         else
         {
             using var zip = new ZipArchive(file, ZipArchiveMode.Create);
+            foreach (var c in connections.Where(c => File.Exists(c.SnapshotPath)))
+                zip.CreateEntryFromFile(c.SnapshotPath!, SnapshotEntry(c));
             using var entry = zip.CreateEntry(ZipEntry).Open();
             JsonSerializer.Serialize(entry, connections, JsonOptions);
         }
@@ -69,8 +72,18 @@ public static class PhonebookImportExportService
         using var zip = new ZipArchive(file, ZipArchiveMode.Read);
         if (zip.GetEntry(ZipEntry) is not { } entry) return new();
         using var stream = entry.Open();
-        return JsonSerializer.Deserialize<List<SavedConnection>>(stream, JsonOptions) ?? new();
+        var connections = JsonSerializer.Deserialize<List<SavedConnection>>(stream, JsonOptions) ?? new();
+        // The snapshots come into this machine's snapshots folder, and the entries point at them.
+        foreach (var c in connections)
+            if (zip.GetEntry(SnapshotEntry(c)) is { } image)
+            {
+                c.SnapshotPath = Path.Combine(SnapshotService.GetSnapshotsDir(), image.Name);
+                image.ExtractToFile(c.SnapshotPath, true);
+            }
+        return connections;
     }
+
+    private static string SnapshotEntry(SavedConnection c) => $"snapshots/snapshot_{c.Id}.png";
 
     private static bool IsXml(string path) =>
         string.Equals(Path.GetExtension(path), ".xml", StringComparison.OrdinalIgnoreCase);

@@ -11,13 +11,17 @@ public class PhonebookImportExportServiceTests
         book.Connections.Select(c => $"{c.Id}|{c.Name}|{c.Host}|{c.Port}|{c.Protocol}|{c.Username}").ToArray();
 
     [Theory]
-    [InlineData("book.zip")]
-    [InlineData("book.xml")]
-    public void ExportedPhonebookImportsBackIntoAnEmptyOne(string file)
+    [InlineData("book.zip", true)]
+    [InlineData("book.xml", false)]
+    public void ExportedPhonebookImportsBackIntoAnEmptyOne(string file, bool carriesSnapshots)
     {
         var path = Path.Combine(TempAppData.Use(), file);
         var source = new PhonebookService();
-        source.Add(new SavedConnection { Name = "Local", Host = "127.0.0.1", Port = 2222, Protocol = ConnectionProtocol.SSH, Username = "sysop" });
+        var local = new SavedConnection { Name = "Local", Host = "127.0.0.1", Port = 2222, Protocol = ConnectionProtocol.SSH, Username = "sysop" };
+        local.SnapshotPath = Path.Combine(SnapshotService.GetSnapshotsDir(), "taken here.png");
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3];
+        File.WriteAllBytes(local.SnapshotPath, png);
+        source.Add(local);
         Assert.Equal(source.Connections.Count, PhonebookImportExportService.Export(source, path));
 
         TempAppData.Use();
@@ -25,6 +29,10 @@ public class PhonebookImportExportServiceTests
         foreach (var c in target.Connections.ToList()) target.Remove(c.Id);
         Assert.Equal(source.Connections.Count, PhonebookImportExportService.Import(target, path, replace: false));
         Assert.Equal(Entries(source), Entries(target));
+
+        // The zip brings the snapshot into this machine's snapshots folder and points the entry at it.
+        var snapshot = target.GetById(local.Id)!.SnapshotPath!;
+        Assert.Equal(carriesSnapshots, snapshot.StartsWith(SnapshotService.GetSnapshotsDir()) && File.Exists(snapshot) && File.ReadAllBytes(snapshot).SequenceEqual(png));
     }
 
     [Fact]
