@@ -88,9 +88,10 @@ public partial class MainWindow : Window, ICommandLineHost
 
     public void SetQuickConnect(int slot, SavedConnection board) => _homeVm.SetQuickConnect(slot, board);
 
-    void ICommandLineHost.ExportPhonebook() => _ = ExportPhonebook();
+    // The console takes the keyboard back once the picker and the box are gone.
+    async void ICommandLineHost.ExportPhonebook() { await ExportPhonebook(); _commandLine?.FocusInput(); }
 
-    void ICommandLineHost.ImportPhonebook() => _ = ImportPhonebook();
+    async void ICommandLineHost.ImportPhonebook() { await ImportPhonebook(); _commandLine?.FocusInput(); }
 
     /// The pseudo-BIOS script the boot screen and the console's "boot" type out.
     public IReadOnlyList<string> BootLines =>

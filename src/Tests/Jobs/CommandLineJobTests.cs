@@ -334,7 +334,16 @@ public class CommandLineJobTests
         Window? box = null;
         Assert.True(await TestApp.Until(() => (box = Dialog(shell.Window, "Export Phonebook")) != null));
         Assert.Contains(box!.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "There are no saved connections to export.");
+        // Closing it, the desktop may hand the window no activation back (X11 without a window
+        // manager does not): the console takes the keyboard back itself.
+        var activated = typeof(Avalonia.Platform.IWindowBaseImpl).GetProperty("Activated")!;
+        var onActivated = activated.GetValue(shell.Window.PlatformImpl);
+        activated.SetValue(shell.Window.PlatformImpl, null);
         box.Close();
+        await TestApp.Until(() => false, 0.2);
+        activated.SetValue(shell.Window.PlatformImpl, onActivated);
+        Assert.True(await shell.AtPrompt());
+        Assert.Equal("TERMinator v" + AppInfoText.Version, shell.Type("ver"));
     }
 
     [AvaloniaFact]
