@@ -309,8 +309,12 @@ public partial class MainWindow : Window, ICommandLineHost
     {
         App.SettingsService.Update(s => s.HomeSideBySide = on);
         _homeView?.SetSideBySide(on);
+        // The window takes the shape of the new layout once it is laid out, not the old one's.
         if (_homeView != null && ContentArea.Content == _homeView)
-            ConformWindowToHome();
+        {
+            _homeView.UpdateLayout();
+            FitWindowToHome();
+        }
     }
 
     private void SetKeyClicksEnabled(bool on)

@@ -96,10 +96,19 @@ public class HomeAndPhonebookJobTests
         var menu = window.FindControl<MenuItem>("MenuSideBySideHome")!;
         bool before = menu.IsChecked;
         Assert.Equal(before, row2.IsVisible);
+        // The window takes the shape of the layout shown.
+        void AssertShapeFits()
+        {
+            Dispatcher.UIThread.RunJobs();
+            var area = window.FindControl<ContentControl>("ContentArea")!.Bounds;
+            var natural = Home(window).NaturalLayoutSize;
+            Assert.Equal(natural.Width / natural.Height, area.Width / area.Height, 0.05);
+        }
 
         menu.IsChecked = !before;
         Assert.Equal(!before, row2.IsVisible);
         Assert.Equal(!before, (bool?)TestApp.SavedSettings()["homeSideBySide"]);
+        AssertShapeFits();
 
         // Home's own LAYOUT shortcut switches it back.
         var home = Home(window);
@@ -107,6 +116,7 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(before, menu.IsChecked);
         Assert.Equal(before, row2.IsVisible);
         Assert.Equal(before, (bool?)TestApp.SavedSettings()["homeSideBySide"]);
+        AssertShapeFits();
     }
 
     [AvaloniaFact]
