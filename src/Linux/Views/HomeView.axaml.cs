@@ -63,6 +63,10 @@ public partial class HomeView : UserControl
         InitializeComponent();
         AttachedToVisualTree += OnAttachedToVisualTree;
         DetachedFromVisualTree += OnDetachedFromVisualTree;
+        // Home holds the keyboard while it is shown, so its keys (the Konami code's arrows) stay
+        // out of the menu bar.
+        Focusable = true;
+        Loaded += (_, _) => Focus();
         FactsTicker.FactsRequested += (_, _) => ShowFactsOverlay();
         FactsOverlay.KeyDown += FactsOverlay_KeyDown;
         FactsBackdrop.PointerPressed += FactsBackdrop_PointerPressed;

@@ -166,9 +166,8 @@ public class HomeAndPhonebookJobTests
         var host = window.FindControl<Panel>("FxOverlayHost")!;
         var shown = new List<Control>();
         host.Children.CollectionChanged += (_, e) => shown.AddRange(e.NewItems?.OfType<Control>() ?? []);
-        // Typed once Home has the keyboard (with nothing focused, the first arrow moves into the menu bar).
-        var home = Home(window);
-        home.GetLogicalDescendants().OfType<Button>().First(b => b.Command == ((HomeViewModel)home.DataContext!).PickQuickConnect1Command).Focus();
+        // Typed on Home as it comes up: its arrows stay out of the menu bar.
+        Dispatcher.UIThread.RunJobs();
 
         Key[] code = [Key.Up, Key.Up, Key.Down, Key.Down, Key.Left, Key.Right, Key.Left, Key.Right, Key.B, Key.A];
         foreach (var key in code)
@@ -180,6 +179,7 @@ public class HomeAndPhonebookJobTests
         // Headless timers run at once, so the rain's own auto-close has already taken it down.
         Assert.IsType<MatrixRainOverlay>(Assert.Single(shown));
         Assert.True(await TestApp.Until(() => host.Children.Count == 0));
+        Assert.DoesNotContain(window.FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>(), m => m.IsSubMenuOpen);
     }
 
     [AvaloniaFact]
