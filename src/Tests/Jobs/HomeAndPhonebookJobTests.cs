@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -66,6 +67,8 @@ public class HomeAndPhonebookJobTests
 
         Press(buttons.First(b => b.Command == vm.PickQuickConnect1Command));
         var picker = await Dialog("Select Connection");
+        // Its buttons are light on its dark background, whatever the desktop's theme.
+        Assert.True(((ISolidColorBrush)ButtonIn(picker, "SELECT").Foreground!).Color.G > 0x80);
         var list = picker.GetLogicalDescendants().OfType<ListBox>().Single();
         list.SelectedItem = list.Items.OfType<ListBoxItem>().Single(i => ((SavedConnection)i.Tag!).Id == entry.Id);
         Press(ButtonIn(picker, "SELECT"));
