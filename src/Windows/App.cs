@@ -103,8 +103,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        // Arguments and services are set here, before WPF creates the StartupUri window, so that
-        // window's constructor can read them.
+        // Arguments and services are set here, before the main window is created at the end of
+        // the start-up below, so that window's constructor can read them.
         ReadArguments(e.Args);
 
         DispatcherUnhandledException += (_, args) =>
@@ -169,6 +169,8 @@ public partial class App : Application
                     MessageBoxImage.Error);
                 Shutdown(1);
             }
+            else
+                new Views.MainWindow().Show();
         }
         catch (DllNotFoundException dllEx)
         {
