@@ -191,27 +191,27 @@ public partial class MainWindow : Window, Controls.ICommandLineHost
         var magenta = new SolidColorBrush(Color.FromRgb(0xFF, 0x55, 0xFF));
         var cyan    = new SolidColorBrush(Color.FromRgb(0x55, 0xFF, 0xFF));
 
-        tb.Inlines.Add(Run("TERM", magenta, true));
-        tb.Inlines.Add(Run("inator", cyan, true));
-        tb.Inlines.Add(Run(" - BBS Terminal\n", tb.Foreground, false));
+        tb.Inlines.Add(MakeRun("TERM", magenta, true));
+        tb.Inlines.Add(MakeRun("inator", cyan, true));
+        tb.Inlines.Add(MakeRun(" - BBS Terminal\n", tb.Foreground, false));
         // The version text is repeated in the about box and must change together with it.
-        tb.Inlines.Add(Run("Version 1.1.7\n\n", dim, false));
-        tb.Inlines.Add(Run("─── What's New ───\n\n", amber, true));
+        tb.Inlines.Add(MakeRun("Version 1.1.7\n\n", dim, false));
+        tb.Inlines.Add(MakeRun("─── What's New ───\n\n", amber, true));
 
         foreach (var line in AppInfoText.Changelog)
         {
             // Any line beginning with 'v' is treated as a version header. Only the exact "• "
             // prefix gets the split colouring.
             if (line.StartsWith('v'))
-                tb.Inlines.Add(Run(line + "\n", amber, true));
+                tb.Inlines.Add(MakeRun(line + "\n", amber, true));
             else if (line.StartsWith("• "))
             {
-                tb.Inlines.Add(Run("• ", amber, false));
+                tb.Inlines.Add(MakeRun("• ", amber, false));
                 // [2..] drops the two-character "• " prefix that was drawn separately in amber.
-                tb.Inlines.Add(Run(line[2..] + "\n", green, false));
+                tb.Inlines.Add(MakeRun(line[2..] + "\n", green, false));
             }
             else
-                tb.Inlines.Add(Run(line + "\n", green, false));
+                tb.Inlines.Add(MakeRun(line + "\n", green, false));
         }
 
         changelogDialog.Content = new ScrollViewer
@@ -274,7 +274,7 @@ public partial class MainWindow : Window, Controls.ICommandLineHost
 
         // A null brush falls back to the green used for credit text.
         void AddRun(TextBlock target, string text, Brush? brush, bool bold) =>
-            target.Inlines.Add(Run(text, brush ?? green, bold));
+            target.Inlines.Add(MakeRun(text, brush ?? green, bold));
 
         var root = new StackPanel();
         root.Children.Add(new Controls.CracktroScroller(
@@ -416,75 +416,75 @@ public partial class MainWindow : Window, Controls.ICommandLineHost
             Foreground = (Brush)FindResource("TextPrimaryBrush"),
         };
 
-        Run(tb, "TERMinator includes the following open source software:\n\n");
+        AddText(tb, "TERMinator includes the following open source software:\n\n");
 
-        Run(tb, "SyncTERM 1.8b\n");
-        Run(tb, "Copyright 2007 Stephen Hurd\n");
-        Run(tb, "License: GNU GPL v2\n");
+        AddText(tb, "SyncTERM 1.8b\n");
+        AddText(tb, "Copyright 2007 Stephen Hurd\n");
+        AddText(tb, "License: GNU GPL v2\n");
         Link(tb, "syncterm.net", "https://syncterm.net");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "cryptlib\n");
-        Run(tb, "Copyright 1992-2023 Peter Gutmann\n");
-        Run(tb, "License: Sleepycat License\n");
+        AddText(tb, "cryptlib\n");
+        AddText(tb, "Copyright 1992-2023 Peter Gutmann\n");
+        AddText(tb, "License: Sleepycat License\n");
         Link(tb, "cryptlib.com", "https://www.cryptlib.com");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "libxmp 4.6.0\n");
-        Run(tb, "Copyright 1996-2024 Claudio Matsuoka & Hipolito Carraro Jr\n");
-        Run(tb, "License: MIT\n");
+        AddText(tb, "libxmp 4.6.0\n");
+        AddText(tb, "Copyright 1996-2024 Claudio Matsuoka & Hipolito Carraro Jr\n");
+        AddText(tb, "License: MIT\n");
         Link(tb, "github.com/libxmp/libxmp", "https://github.com/libxmp/libxmp");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "LibVLC / LibVLCSharp / VideoLAN.LibVLC.Windows\n");
-        Run(tb, "Copyright VideoLAN\n");
-        Run(tb, "License: LGPL 2.1\n");
-        Run(tb, "Source: ");
+        AddText(tb, "LibVLC / LibVLCSharp / VideoLAN.LibVLC.Windows\n");
+        AddText(tb, "Copyright VideoLAN\n");
+        AddText(tb, "License: LGPL 2.1\n");
+        AddText(tb, "Source: ");
         Link(tb, "code.videolan.org/videolan/LibVLCSharp", "https://code.videolan.org/videolan/LibVLCSharp");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "libsndfile 1.2.2\n");
-        Run(tb, "Copyright 1999-2023 Erik de Castro Lopo and contributors\n");
-        Run(tb, "License: GNU LGPL 2.1 (bundles libogg, libvorbis, FLAC, Opus under BSD; mpg123, LAME under LGPL)\n");
+        AddText(tb, "libsndfile 1.2.2\n");
+        AddText(tb, "Copyright 1999-2023 Erik de Castro Lopo and contributors\n");
+        AddText(tb, "License: GNU LGPL 2.1 (bundles libogg, libvorbis, FLAC, Opus under BSD; mpg123, LAME under LGPL)\n");
         Link(tb, "github.com/libsndfile/libsndfile", "https://github.com/libsndfile/libsndfile");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "libjxl 0.12.0 (JPEG XL)\n");
-        Run(tb, "Copyright the JPEG XL Project Authors\n");
-        Run(tb, "License: BSD 3-Clause. Bundled with Brotli, Highway, Little CMS, the GCC runtime and winpthreads; license texts are in the jxl\\licenses folder\n");
+        AddText(tb, "libjxl 0.12.0 (JPEG XL)\n");
+        AddText(tb, "Copyright the JPEG XL Project Authors\n");
+        AddText(tb, "License: BSD 3-Clause. Bundled with Brotli, Highway, Little CMS, the GCC runtime and winpthreads; license texts are in the jxl\\licenses folder\n");
         Link(tb, "github.com/libjxl/libjxl", "https://github.com/libjxl/libjxl");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "NAudio\n");
-        Run(tb, "Copyright Mark Heath\n");
-        Run(tb, "License: MIT\n");
+        AddText(tb, "NAudio\n");
+        AddText(tb, "Copyright Mark Heath\n");
+        AddText(tb, "License: MIT\n");
         Link(tb, "github.com/naudio/NAudio", "https://github.com/naudio/NAudio");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "CommunityToolkit.Mvvm\n");
-        Run(tb, "Copyright Microsoft\n");
-        Run(tb, "License: MIT\n");
+        AddText(tb, "CommunityToolkit.Mvvm\n");
+        AddText(tb, "Copyright Microsoft\n");
+        AddText(tb, "License: MIT\n");
         Link(tb, "github.com/CommunityToolkit/dotnet", "https://github.com/CommunityToolkit/dotnet");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "WpfAnimatedGif\n");
-        Run(tb, "Copyright Thomas Levesque\n");
-        Run(tb, "License: Apache 2.0\n");
+        AddText(tb, "WpfAnimatedGif\n");
+        AddText(tb, "Copyright Thomas Levesque\n");
+        AddText(tb, "License: Apache 2.0\n");
         Link(tb, "github.com/XamlAnimatedGif/WpfAnimatedGif", "https://github.com/XamlAnimatedGif/WpfAnimatedGif");
 
-        Run(tb, "\n\n────────────────────────────────────────\n\n");
+        AddText(tb, "\n\n────────────────────────────────────────\n\n");
 
-        Run(tb, "System.Security.Cryptography.ProtectedData\n");
-        Run(tb, "Copyright Microsoft / .NET Foundation\n");
-        Run(tb, "License: MIT\n");
+        AddText(tb, "System.Security.Cryptography.ProtectedData\n");
+        AddText(tb, "Copyright Microsoft / .NET Foundation\n");
+        AddText(tb, "License: MIT\n");
         Link(tb, "github.com/dotnet/runtime", "https://github.com/dotnet/runtime");
 
         var scroll = new ScrollViewer

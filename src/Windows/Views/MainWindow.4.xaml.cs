@@ -119,7 +119,7 @@ namespace TERMinator.Windows.Views
             _terminalView?.ApplyModemLightsSetting();
         }
 
-        private void SetEmulatedBaud(int bps)
+        public void SetEmulatedBaud(int bps)
         {
             App.SettingsService.Settings.EmulatedBaud = bps;
             App.SettingsService.Save();

@@ -123,7 +123,7 @@ public partial class MainWindow : Window, ICommandLineHost
         MenuPhosphorGreen  = NewMenuItem("Green");
         MenuPhosphorAmber  = NewMenuItem("Amber");
         MenuPhosphorWhite  = NewMenuItem("White");
-        MenuPhosphorColor  = NewMenuItem("Phosphor Color", MenuPhosphorGreen, MenuPhosphorAmber, MenuPhosphorWhite);
+        MenuPhosphorColor  = NewMenuItem("Color");
         MenuCrt            = NewMenuItem("CRT Effect");
         MenuModemLights    = NewMenuItem("Modem Lights");
         MenuAlwaysOnTop    = NewMenuItem("Always on _Top");
@@ -141,6 +141,12 @@ public partial class MainWindow : Window, ICommandLineHost
         MenuDiagDumb        = NewMenuItem("Dumb");
         MenuDiag            = NewMenuItem("Diagnostics", MenuDiagTerminator, MenuDiagSyncterm,
                                           MenuDiagOldSyncterm, MenuDiagAnsi, MenuDiagDumb);
+        // Each diagnostic item's Tag is its mode, its index in DiagModeNames.
+        (MenuDiagTerminator.Tag, MenuDiagSyncterm.Tag, MenuDiagOldSyncterm.Tag, MenuDiagAnsi.Tag, MenuDiagDumb.Tag) = ("0", "1", "2", "3", "4");
+        // The toggles tick and untick themselves on a click, raising Checked/Unchecked.
+        foreach (var toggle in new[] { MenuZmodem8k, MenuSideBySideHome, MenuModemLights, MenuAlwaysOnTop, MenuBootSequence,
+                                       MenuScreensaver, MenuKeyClicks, MenuMultiWindow, MenuLinkedWindows })
+            toggle.IsCheckable = true;
 
         MenuHelp         = NewMenuItem("_Help");
         MenuChangelog    = NewMenuItem("_Changelog");
@@ -156,7 +162,8 @@ public partial class MainWindow : Window, ICommandLineHost
         MainMenu.Items.Add(NewMenuItem("_Transfer", MenuSendFile, MenuReceiveFile, MenuZmodem8k,
             new Separator(), MenuSendXY, MenuReceiveXY));
         MainMenu.Items.Add(NewMenuItem("_View", MenuFullScreen, MenuBossKey, MenuScrollback, MenuCommandLine,
-            MenuSideBySideHome, new Separator(), MenuPhosphorColor, MenuCrt, MenuModemLights, MenuAlwaysOnTop));
+            MenuSideBySideHome, new Separator(),
+            NewMenuItem("_Phosphor", MenuPhosphorColor, MenuPhosphorGreen, MenuPhosphorAmber, MenuPhosphorWhite), MenuCrt, MenuModemLights, MenuAlwaysOnTop));
         MainMenu.Items.Add(NewMenuItem("_Options", MenuSettings, MenuBootSequence, MenuScreensaver,
             MenuKeyClicks, MenuMultiWindow, MenuLinkedWindows, MenuDiag));
         MainMenu.Items.Add(NewMenuItem("_Help", MenuHelp, MenuChangelog, MenuCheckUpdates,
@@ -290,7 +297,7 @@ public partial class MainWindow : Window, ICommandLineHost
             Environment.Exit(0);
     }
 
-    private void ExportPhonebook()
+    public void ExportPhonebook()
     {
         // With an empty phonebook, no save dialog is shown.
         if (App.PhonebookService.Connections.Count == 0)
@@ -323,7 +330,7 @@ public partial class MainWindow : Window, ICommandLineHost
         }
     }
 
-    private void ImportPhonebook()
+    public void ImportPhonebook()
     {
         var dlg = new Microsoft.Win32.OpenFileDialog
         {

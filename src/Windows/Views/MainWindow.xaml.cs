@@ -11,7 +11,7 @@ using TERMinator.Windows.Controls;
 using TERMinator.Windows.Models;
 using TERMinator.Windows.RainwireWm;
 using TERMinator.Windows.Services;
-using TERMinator.Windows.Services.OscExtras;
+using static TERMinator.Windows.Services.OscExtras;
 using TERMinator.Windows.ViewModels;
 
 namespace TERMinator.Windows.Views;
@@ -467,7 +467,7 @@ public partial class MainWindow : Window, ICommandLineHost
             }
             // Sessions return here and skip home navigation, the fit-to-home step and the boot
             // sequence.
-            ContentRendered += rc;
+            ContentRendered += OnSessionContentRendered;
             return;
         }
         else
@@ -488,7 +488,7 @@ public partial class MainWindow : Window, ICommandLineHost
         {
             // Start collapsed; ContentRendered pops it.
             ContentArea.RenderTransform = new ScaleTransform(0, 0);
-            ContentRendered += re;
+            ContentRendered += OnPowerOnContentRendered;
         }
     }
 }
