@@ -169,8 +169,6 @@ public partial class App : Application
                     MessageBoxImage.Error);
                 Shutdown(1);
             }
-            else
-                new Views.MainWindow().Show();
         }
         catch (DllNotFoundException dllEx)
         {
