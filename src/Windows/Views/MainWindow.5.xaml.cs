@@ -147,6 +147,8 @@ public partial class MainWindow : Window, ICommandLineHost
         foreach (var toggle in new[] { MenuZmodem8k, MenuSideBySideHome, MenuModemLights, MenuAlwaysOnTop, MenuBootSequence,
                                        MenuScreensaver, MenuKeyClicks, MenuMultiWindow, MenuLinkedWindows })
             toggle.IsCheckable = true;
+        // Only a linked window shows Always on Top (SetUpSessionWindow).
+        MenuAlwaysOnTop.Visibility = Visibility.Collapsed;
 
         MenuHelp         = NewMenuItem("_Help");
         MenuChangelog    = NewMenuItem("_Changelog");
