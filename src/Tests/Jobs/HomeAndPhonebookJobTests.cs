@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -66,6 +67,8 @@ public class HomeAndPhonebookJobTests
 
         Press(buttons.First(b => b.Command == vm.PickQuickConnect1Command));
         var picker = await Dialog("Select Connection");
+        // Its buttons are light on its dark background, whatever the desktop's theme.
+        Assert.True(((ISolidColorBrush)ButtonIn(picker, "SELECT").Foreground!).Color.G > 0x80);
         var list = picker.GetLogicalDescendants().OfType<ListBox>().Single();
         list.SelectedItem = list.Items.OfType<ListBoxItem>().Single(i => ((SavedConnection)i.Tag!).Id == entry.Id);
         Press(ButtonIn(picker, "SELECT"));
@@ -96,10 +99,19 @@ public class HomeAndPhonebookJobTests
         var menu = window.FindControl<MenuItem>("MenuSideBySideHome")!;
         bool before = menu.IsChecked;
         Assert.Equal(before, row2.IsVisible);
+        // The window takes the shape of the layout shown.
+        void AssertShapeFits()
+        {
+            Dispatcher.UIThread.RunJobs();
+            var area = window.FindControl<ContentControl>("ContentArea")!.Bounds;
+            var natural = Home(window).NaturalLayoutSize;
+            Assert.Equal(natural.Width / natural.Height, area.Width / area.Height, 0.05);
+        }
 
         menu.IsChecked = !before;
         Assert.Equal(!before, row2.IsVisible);
         Assert.Equal(!before, (bool?)TestApp.SavedSettings()["homeSideBySide"]);
+        AssertShapeFits();
 
         // Home's own LAYOUT shortcut switches it back.
         var home = Home(window);
@@ -107,6 +119,7 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(before, menu.IsChecked);
         Assert.Equal(before, row2.IsVisible);
         Assert.Equal(before, (bool?)TestApp.SavedSettings()["homeSideBySide"]);
+        AssertShapeFits();
     }
 
     [AvaloniaFact]
@@ -156,9 +169,8 @@ public class HomeAndPhonebookJobTests
         var host = window.FindControl<Panel>("FxOverlayHost")!;
         var shown = new List<Control>();
         host.Children.CollectionChanged += (_, e) => shown.AddRange(e.NewItems?.OfType<Control>() ?? []);
-        // Typed once Home has the keyboard (with nothing focused, the first arrow moves into the menu bar).
-        var home = Home(window);
-        home.GetLogicalDescendants().OfType<Button>().First(b => b.Command == ((HomeViewModel)home.DataContext!).PickQuickConnect1Command).Focus();
+        // Typed on Home as it comes up: its arrows stay out of the menu bar.
+        Dispatcher.UIThread.RunJobs();
 
         Key[] code = [Key.Up, Key.Up, Key.Down, Key.Down, Key.Left, Key.Right, Key.Left, Key.Right, Key.B, Key.A];
         foreach (var key in code)
@@ -170,6 +182,7 @@ public class HomeAndPhonebookJobTests
         // Headless timers run at once, so the rain's own auto-close has already taken it down.
         Assert.IsType<MatrixRainOverlay>(Assert.Single(shown));
         Assert.True(await TestApp.Until(() => host.Children.Count == 0));
+        Assert.DoesNotContain(window.FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>(), m => m.IsSubMenuOpen);
     }
 
     [AvaloniaFact]
