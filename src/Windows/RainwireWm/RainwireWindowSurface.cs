@@ -235,10 +235,7 @@ public sealed class RainwireWindowSurface : FrameworkElement
             return;
         _layer.MoveDragLabel(_dragAt);
         // Past the edge of the program's window the drag is the host's to carry on, if it will.
-        // The window's first visual child is its client area.
-        if (System.Windows.Window.GetWindow(this) is { } top && VisualTreeHelper.GetChildrenCount(top) > 0
-            && VisualTreeHelper.GetChild(top, 0) is UIElement client
-            && !new Rect(client.RenderSize).Contains(e.GetPosition(client))
+        if (RainwireFileDrops.PointerOutsideWindow(this)
             && _layer.DragOutOfWindow?.Invoke(Window.Id, grab.Col, grab.Row, _dragLabel) == true)
             EndGrab();
     }
