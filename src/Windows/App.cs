@@ -169,6 +169,8 @@ public partial class App : Application
                     MessageBoxImage.Error);
                 Shutdown(1);
             }
+            else
+                new Views.MainWindow().Show();
         }
         catch (DllNotFoundException dllEx)
         {
