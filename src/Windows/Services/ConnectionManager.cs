@@ -724,7 +724,9 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
                         else LinkRaise?.Invoke(lreq.Kind);
                     }
 
-					NativeBridge.syncterm_get_logged_data(_logBuffer, _logBuffer.Length);
+					// Drained so the native log queue cannot grow, except while the session logger reads it.
+					if (!App.SessionLogger.IsEnabled)
+						NativeBridge.syncterm_get_logged_data(_logBuffer, _logBuffer.Length);
 
 					// Only positive counts mark the session as having received data. Zero or any
 					// negative code ends the burst.

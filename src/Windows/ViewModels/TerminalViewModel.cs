@@ -263,7 +263,9 @@ public partial class TerminalViewModel : ObservableObject
         var fileName = $"{safeName}_{DateTime.Now:yyyyMMdd_HHmmss}.log";
         var path = Path.Combine(logDir, fileName);
         _sessionLogger.Start(path);
-        IsLogging = true;
+        // ConnectTo calls this on a pool thread; the handlers of IsLogging change controls on the
+        // UI thread.
+        App.Current?.Dispatcher.InvokeAsync(() => IsLogging = true);
     }
 
     private void StopLogging()
