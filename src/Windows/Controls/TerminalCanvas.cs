@@ -477,11 +477,7 @@ public class TerminalCanvas : FrameworkElement
     /// </summary>
     private static void OpenLink(string url)
     {
-        if (url.Length > 2048 || url.Any(c => c <= ' ' || char.IsControl(c))
-            || !Uri.TryCreate(url, UriKind.Absolute, out var uri)
-            || !(uri.Scheme == Uri.UriSchemeMailto
-                 || (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
-                    && uri.Host.Length > 0 && uri.UserInfo.Length == 0)) return;
+        if (!OscExtras.IsAllowedUri(url)) return;
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch { /* no handler for the scheme: nothing to do */ }
     }
