@@ -20,7 +20,7 @@ public partial class HomeView : UserControl
     private bool _animating;
     private Window? _hostWindow;
 
-    internal const string OriginalMarqueeText = ">>> You're looking at a fresh zero day drop from ByteSmith <<< TERMinator, a fresh new BBS terminal app for people who live their life 64K at a time. Greetings to all the crews still pushing pixels in 16 colors, all the SysOps who never sleep, and anyone still rocking a 1084S monitor like it's 1989. Special thx to pIXELwRAITH (pXw) for providing his excellent skillz and for making textmode look like pixel CG! If this thing breaks, you get to keep both pieces. Send fixes, not complaints. >>> end of line <<<";
+    public const string OriginalMarqueeText = ">>> You're looking at a fresh zero day drop from ByteSmith <<< TERMinator, a fresh new BBS terminal app for people who live their life 64K at a time. Greetings to all the crews still pushing pixels in 16 colors, all the SysOps who never sleep, and anyone still rocking a 1084S monitor like it's 1989. Special thx to pIXELwRAITH (pXw) for providing his excellent skillz and for making textmode look like pixel CG! If this thing breaks, you get to keep both pieces. Send fixes, not complaints. >>> end of line <<<";
     private DispatcherTimer? _marqueeJitterTimer;
     private DispatcherTimer? _marqueeCaseFlipTimer;
     private DispatcherTimer? _marqueeGlitchScheduleTimer;
