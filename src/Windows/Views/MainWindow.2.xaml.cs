@@ -154,6 +154,7 @@ public partial class MainWindow : Window, ICommandLineHost
         {
             if (restored) return;
             restored = true;
+            _trace.TransferEnded();
             NativeBridge.syncterm_set_download_dir(null);
             if (ok) _trace.DesktopFileInbox(folder);   // received files → Rainwire Drive
             done(ok);
@@ -163,6 +164,7 @@ public partial class MainWindow : Window, ICommandLineHost
         {
             if (restored) return;
             restored = true;
+            _trace.TransferEnded();
             NativeBridge.syncterm_set_download_dir(null);
             done(false);
         };
