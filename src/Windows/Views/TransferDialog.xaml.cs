@@ -107,7 +107,8 @@ public partial class TransferDialog : Window
     private void CloseButton_Click(object sender, RoutedEventArgs e)
     {
         _viewModel.CancelAutoClose();
-        DialogResult = true;
+        try { DialogResult = true; }
+        catch (InvalidOperationException) { /* Window not shown via ShowDialog */ }
         Close();
     }
 
