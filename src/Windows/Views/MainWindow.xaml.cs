@@ -192,6 +192,7 @@ public partial class MainWindow : Window, ICommandLineHost
                 }
             });
         _rainwireDesk.ApplySmoothing(App.SettingsService.Settings.FontSmoothing);
+        _rainwireMenu.SmoothPixels = App.SettingsService.Settings.FontSmoothing;
         _rainwireDesk.ApplyLook(App.SettingsService.Settings.RainwireGraphicalWindows);
         _fileDrops = new RainwireFileDrops(
             _rainwireDesk.Session,
