@@ -35,7 +35,11 @@ public class TerminalJobTests
     private static async Task<TerminalView> Call(MainWindow window, LocalBoard board, SavedConnection? entry = null)
     {
         var terminal = await board.Dial(window, entry ?? board.Entry());
-        Assert.True(await TestApp.Until(() => terminal.TerminalCanvas.IsFocused));
+        // The call is up once the connect log has gone; the window then takes the terminal's shape
+        // (posted), and only after that do screen cells stay where the test measures them.
+        var connecting = terminal.FindControl<Border>("ConnectingOverlay")!;
+        Assert.True(await TestApp.Until(() => !connecting.IsVisible && terminal.TerminalCanvas.IsFocused));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         return terminal;
     }
 
