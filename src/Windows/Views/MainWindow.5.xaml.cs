@@ -514,15 +514,14 @@ public partial class MainWindow : Window, ICommandLineHost
 
         menu.Items.Add(new Separator());
 
-        Add("Send File (ZMODEM)...", connected,
-            () => _ = TransferZmodemRz("ZMODEM", "Send file(s) to remote"));
+        Add("Send File (ZMODEM)...", connected, ShowSendFileDialog);
 
         menu.Items.Add(new Separator());
 
         Add("Save Screenshot...", connected, SaveScreenshot);
         // Not offered on a linked window.
         if (!IsLinked)
-            Add("Take BBS Snapshot", connected, OnBbsSnapshotClick);
+            Add("Take BBS Snapshot", connected, CaptureBbsSnapshot);
 
         menu.Items.Add(new Separator());
 
