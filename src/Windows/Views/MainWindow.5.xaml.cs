@@ -86,6 +86,7 @@ public partial class MainWindow : Window, ICommandLineHost
     /// </summary>
     public void InitializeComponent()
     {
+        Style = (Style)FindResource("RetroWindow");
         MenuPhonebook       = NewMenuItem("_Phonebook");
         MenuImportPhonebook = NewMenuItem("_Import Phonebook...");
         MenuExportPhonebook = NewMenuItem("_Export Phonebook...");
