@@ -15,9 +15,9 @@ namespace TERMinator.Windows.Controls;
 /// The board's screen. The engine's cells (packed char/attr/index ints plus 0xRRGGBB colours per
 /// cell) are drawn with the engine's bitmap font into one screen bitmap, 8 pixels per column and
 /// the font's height per row, together with the cursor, the selection, the TAP+ tile map and any
-/// sixel picture. The bitmap is shown scaled into the largest rect of its own shape that fits;
-/// the CRT look is a pixel-shader Effect the view sets on this element. Keys and typed text go
-/// out as the bytes a BBS terminal sends.
+/// sixel picture. The bitmap is shown scaled into the largest rect of its own shape (or of
+/// DisplayAspect) that fits; the CRT look is a pixel-shader Effect the view sets on this element.
+/// Keys and typed text go out as the bytes a BBS terminal sends (PETSCII for a Commodore board).
 /// </summary>
 public class TerminalCanvas : FrameworkElement
 {
@@ -45,6 +45,7 @@ public class TerminalCanvas : FrameworkElement
     private int _fontHeight = 16;
     private WriteableBitmap? _bitmap;
     private Rect _lastRenderRect;
+    private double? _displayAspect;
 
     private int _cursorX, _cursorY, _cursorType = 2, _cursorStart = 14, _cursorEnd = 15, _cursorColor = 0xAAAAAA;
     private bool _cursorVisible, _blinkOn = true, _userHideCursor;
@@ -85,6 +86,21 @@ public class TerminalCanvas : FrameworkElement
     public int FontDataHeight => _fontHeight;
     public int BitmapWidth => _cols * GlyphWidth;
     public int BitmapHeight => _rows * _fontHeight;
+
+    /// <summary>Width over height of the shown picture; null keeps the bitmap's own shape.</summary>
+    public double? DisplayAspect
+    {
+        get => _displayAspect;
+        set
+        {
+            _displayAspect = value;
+            InvalidateVisual();
+            CheckRenderRect();
+        }
+    }
+
+    /// <summary>Commodore boards: keys go out as PETSCII and letters swap case.</summary>
+    public bool PetsciiMode { get; set; }
 
     public bool UserHideCursor
     {
@@ -199,7 +215,7 @@ public class TerminalCanvas : FrameworkElement
     /// <summary>Where the screen picture is drawn inside the canvas.</summary>
     public Rect GetBbsScreenRect()
     {
-        double aspect = (double)BitmapWidth / BitmapHeight;
+        double aspect = _displayAspect ?? (double)BitmapWidth / BitmapHeight;
         double w = ActualWidth, h = ActualHeight;
         if (w / h > aspect) w = h * aspect;
         else h = w / aspect;
@@ -569,6 +585,29 @@ public class TerminalCanvas : FrameworkElement
         [Key.F12] = "\x1B[24~"u8.ToArray(),
     };
 
+    // Commodore keys: RETURN, DEL, INST, HOME, RUN/STOP, the cursor keys and F1-F8.
+    private static readonly Dictionary<Key, byte[]> PetsciiKeys = new()
+    {
+        [Key.Enter] = new byte[] { 0x0D },
+        [Key.Back] = new byte[] { 0x14 },
+        [Key.Delete] = new byte[] { 0x14 },
+        [Key.Insert] = new byte[] { 0x94 },
+        [Key.Home] = new byte[] { 0x13 },
+        [Key.Escape] = new byte[] { 0x03 },
+        [Key.Up] = new byte[] { 0x91 },
+        [Key.Down] = new byte[] { 0x11 },
+        [Key.Right] = new byte[] { 0x1D },
+        [Key.Left] = new byte[] { 0x9D },
+        [Key.F1] = new byte[] { 0x85 },
+        [Key.F2] = new byte[] { 0x89 },
+        [Key.F3] = new byte[] { 0x86 },
+        [Key.F4] = new byte[] { 0x8A },
+        [Key.F5] = new byte[] { 0x87 },
+        [Key.F6] = new byte[] { 0x8B },
+        [Key.F7] = new byte[] { 0x88 },
+        [Key.F8] = new byte[] { 0x8C },
+    };
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
@@ -576,7 +615,7 @@ public class TerminalCanvas : FrameworkElement
         // Ctrl+letter is the letter's control code, sent to the board untouched.
         var bytes = (Keyboard.Modifiers & ModifierKeys.Control) != 0 && e.Key is >= Key.A and <= Key.Z
             ? new[] { (byte)(e.Key - Key.A + 1) }
-            : AnsiKeys.GetValueOrDefault(e.Key);
+            : (PetsciiMode ? PetsciiKeys : AnsiKeys).GetValueOrDefault(e.Key);
         if (bytes == null) return;
         Send(bytes);
         e.Handled = true;
@@ -589,7 +628,9 @@ public class TerminalCanvas : FrameworkElement
         // Control characters come through the key events, not as text.
         var text = new string(e.Text.Where(c => c >= ' ' && c != 127).ToArray());
         if (text.Length == 0) return;
-        Send(Cp437Encoding.GetBytes(text));
+        Send(PetsciiMode
+            ? text.Select(c => (byte)(char.IsAsciiLetter(c) ? c ^ 0x20 : c < 128 ? c : '?')).ToArray()
+            : Cp437Encoding.GetBytes(text));
         e.Handled = true;
     }
 
