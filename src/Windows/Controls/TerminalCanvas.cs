@@ -612,10 +612,14 @@ public class TerminalCanvas : FrameworkElement
     {
         base.OnKeyDown(e);
         if (e.Handled) return;
-        // Ctrl+letter is the letter's control code, sent to the board untouched.
-        var bytes = (Keyboard.Modifiers & ModifierKeys.Control) != 0 && e.Key is >= Key.A and <= Key.Z
-            ? new[] { (byte)(e.Key - Key.A + 1) }
-            : (PetsciiMode ? PetsciiKeys : AnsiKeys).GetValueOrDefault(e.Key);
+        // F10 arrives as Key.System, the key itself in SystemKey.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        // Ctrl+letter is the letter's control code, sent to the board untouched. AltGr comes as
+        // Ctrl+Alt and is left to type its character.
+        var bytes = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) == ModifierKeys.Control
+                    && key is >= Key.A and <= Key.Z
+            ? new[] { (byte)(key - Key.A + 1) }
+            : (PetsciiMode ? PetsciiKeys : AnsiKeys).GetValueOrDefault(key);
         if (bytes == null) return;
         Send(bytes);
         e.Handled = true;

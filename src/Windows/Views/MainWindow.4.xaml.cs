@@ -225,8 +225,11 @@ namespace TERMinator.Windows.Views
                 CaptureBbsSnapshot();
                 e.Handled = true;
             }
-            else if (_terminalView != null && ContentArea.Content == _terminalView && e.Key == Key.System)
+            else if (_terminalView != null && ContentArea.Content == _terminalView && e.Key == Key.System
+                     && e.SystemKey != Key.F10)
             {
+                // Alt and Alt+key are kept from the menu bar during a call. F10 goes on to the board
+                // or desk window; OnWindowPreviewKeyUp keeps its key-up from the menu bar.
                 if (_terminalVm.IsConnected)
                     e.Handled = true;
             }
