@@ -467,6 +467,8 @@ namespace TERMinator.Linux.Views
             _viewModel.ConnectionManager.FontChanged += OnFontChanged;
             _viewModel.TapPlusCommandReceived += OnTapPlusCommand;
             _viewModel.ConnectionManager.PicCommandReceived += OnPicCommand;
+            if (_viewModel.IsConnected)
+                _statusTimer.Start();
             FocusTerminal();
         }
 

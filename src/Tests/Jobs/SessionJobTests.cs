@@ -43,6 +43,13 @@ public class SessionJobTests
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         Assert.True(await TestApp.Until(() => Encoding.Latin1.GetString(board.Received).EndsWith("hi\r")));
 
+        // The status bar's call clock runs on after a visit to Preferences.
+        TestApp.Click(window, "MenuSettings");
+        HomeAndPhonebookJobTests.Press(HomeAndPhonebookJobTests.ButtonIn(window, "CANCEL"));
+        var clock = terminal.FindControl<TextBlock>("StatusTime")!;
+        var shown = clock.Text;
+        Assert.True(await TestApp.Until(() => clock.Text != shown, 3), shown);
+
         // L16: the board hangs up; the call ends with a box that says so, then Home returns.
         board.HangUp();
         await CloseBox(window, "Disconnected", "Disconnected from Local Board.");

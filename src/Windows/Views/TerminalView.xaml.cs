@@ -680,6 +680,8 @@ namespace TERMinator.Windows.Views
             _viewModel.ConnectionManager.FontChanged += OnFontChanged;
             _viewModel.TapPlusCommandReceived += OnTapPlusCommand;
             _viewModel.ConnectionManager.PicCommandReceived += OnPicCommand;
+            if (_viewModel.IsConnected)
+                _statusTimer.Start();
 
             FocusTerminal();
         }
