@@ -24,18 +24,6 @@ public partial class PhonebookView : UserControl
     {
         InitializeComponent();
         AttachedToVisualTree += PhonebookView_AttachedToVisualTree;
-    }
-
-    private void PhonebookView_AttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
-    {
-        // Subscribing here means the first view mode is applied once the view is in the tree with
-        // its view model.
-        if (DataContext is PhonebookViewModel vm)
-        {
-            vm.PropertyChanged += ViewModel_PropertyChanged;
-            ApplyViewMode(vm.ViewMode);
-        }
-
         TileList.DoubleTapped += TileList_DoubleTapped;
         TileList.AddHandler(PointerPressedEvent, TileList_PointerPressed, handledEventsToo: true);
         TileList.PointerMoved += TileList_PointerMoved;
@@ -44,6 +32,18 @@ public partial class PhonebookView : UserControl
         TileList.AddHandler(DragDrop.DragOverEvent, TileList_DragOver, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
         TileList.AddHandler(DragDrop.DropEvent, TileList_Drop, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
         DragDrop.SetAllowDrop(TileList, true);
+    }
+
+    private void PhonebookView_AttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        // Subscribing here means the first view mode is applied once the view is in the tree with
+        // its view model; the view is kept and shown again, so it subscribes once.
+        if (DataContext is PhonebookViewModel vm)
+        {
+            vm.PropertyChanged -= ViewModel_PropertyChanged;
+            vm.PropertyChanged += ViewModel_PropertyChanged;
+            ApplyViewMode(vm.ViewMode);
+        }
     }
 
     private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -293,6 +293,23 @@ public class HomeAndPhonebookJobTests
         Assert.True(await TestApp.Until(() => !dialog.IsVisible));
         Assert.Null(App.CredentialService.GetPassword(entry.Id));
         Assert.False((bool)PhonebookFile().Single(e => (string?)e!["id"] == entry.Id)!["saveCredentials"]!);
+
+        // The kept phonebook, shown a third time: a double-click on a tile opens one editor.
+        for (int i = 0; i < 2; i++)
+        {
+            Press(ButtonIn(view, "BACK"));
+            Assert.Same(view, OpenPhonebook(window));
+        }
+        Assert.True(await TestApp.Until(() => window.FindControl<Control>("ContentHost")!.RenderTransform == null));
+        var tile = view.FindControl<ListBox>("TileList")!.GetVisualDescendants().OfType<ListBoxItem>().First();
+        var at = tile.TranslatePoint(new Point(tile.Bounds.Width / 2, tile.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        dialog = await Dialog("Edit Connection");
+        Assert.Single(TestApp.Desktop.Windows, w => w.Title == "Edit Connection" && w.IsVisible);
+        dialog.Close();
     }
 
     [AvaloniaFact]
