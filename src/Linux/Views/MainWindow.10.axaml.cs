@@ -315,6 +315,8 @@ public partial class MainWindow : Window, ICommandLineHost
             _homeView.UpdateLayout();
             FitWindowToHome();
         }
+        else
+            _fitHomeOnReturn = true;
     }
 
     private void SetKeyClicksEnabled(bool on)

@@ -482,6 +482,11 @@ namespace TERMinator.Linux.Views
             ApplyPhosphor(null);
             ContentArea.Content = _homeView;
             _lastHomeBounds = default;
+            if (_fitHomeOnReturn)
+            {
+                _fitHomeOnReturn = false;
+                FitWindowToHome();
+            }
             SetAppTitle();
             UpdateMenuState(false);
 

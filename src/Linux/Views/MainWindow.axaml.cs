@@ -56,6 +56,9 @@ namespace TERMinator.Linux.Views
         // Reentrancy guard while the window is being fitted.
         private bool _fitting;
 
+        // The Home layout was switched while Home was away: fit the window to it when Home is back.
+        private bool _fitHomeOnReturn;
+
         private Rect _lastHomeBounds;
 
         /// <summary>

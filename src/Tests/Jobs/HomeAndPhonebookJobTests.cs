@@ -92,7 +92,7 @@ public class HomeAndPhonebookJobTests
     }
 
     [AvaloniaFact]
-    public void SideBySideMenu_SwitchesTheLayout_AndSavesIt()
+    public async Task SideBySideMenu_SwitchesTheLayout_AndSavesIt()
     {
         var window = TestApp.Start();
         var row2 = Home(window).FindControl<StackPanel>("QuickConnectRow2")!;
@@ -119,6 +119,18 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(before, menu.IsChecked);
         Assert.Equal(before, row2.IsVisible);
         Assert.Equal(before, (bool?)TestApp.SavedSettings()["homeSideBySide"]);
+        AssertShapeFits();
+
+        // Switched while the phonebook is shown, or during a call: Home takes the new layout's
+        // shape when it is back.
+        var phonebook = OpenPhonebook(window);
+        menu.IsChecked = !before;
+        Press(ButtonIn(phonebook, "BACK"));
+        AssertShapeFits();
+        using var board = new LocalBoard("");
+        await board.Dial(window, board.Entry());
+        menu.IsChecked = before;
+        await SessionJobTests.HangUp(window);
         AssertShapeFits();
     }
 
