@@ -131,6 +131,8 @@ public partial class MainWindow : Window, ICommandLineHost
     {
         CloseCommandLine();
         NavigateToHome();
+        // Home lay under the console and doesn't load again, so it takes the keyboard here.
+        _homeView?.Focus();
     }
 
     public void QuitApp() => Close();

@@ -547,6 +547,14 @@ public class CommandLineJobTests
         shell.Type("exit");
         Assert.False(shell.IsShown);
         Assert.IsType<HomeView>(shell.Window.FindControl<ContentControl>("ContentArea")!.Content);
+
+        // Home holds the keyboard: the Konami code's arrows stay out of the menu bar.
+        foreach (var key in new[] { Key.Up, Key.Up, Key.Down, Key.Down, Key.Left, Key.Right, Key.Left, Key.Right })
+        {
+            shell.Window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
+            shell.Window.KeyRelease(key, RawInputModifiers.None, PhysicalKey.None, null);
+        }
+        Assert.DoesNotContain(shell.Window.FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>(), m => m.IsSubMenuOpen);
     }
 
     [AvaloniaFact]
