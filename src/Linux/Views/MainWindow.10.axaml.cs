@@ -131,6 +131,8 @@ public partial class MainWindow : Window, ICommandLineHost
     {
         CloseCommandLine();
         NavigateToHome();
+        // Home lay under the console and doesn't load again, so it takes the keyboard here.
+        _homeView?.Focus();
     }
 
     public void QuitApp() => Close();
@@ -315,6 +317,8 @@ public partial class MainWindow : Window, ICommandLineHost
             _homeView.UpdateLayout();
             FitWindowToHome();
         }
+        else
+            _fitHomeOnReturn = true;
     }
 
     private void SetKeyClicksEnabled(bool on)
