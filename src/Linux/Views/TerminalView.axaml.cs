@@ -462,11 +462,13 @@ namespace TERMinator.Linux.Views
             _viewModel.ConnectionManager.FontChanged -= OnFontChanged;
             _viewModel.TapPlusCommandReceived -= OnTapPlusCommand;
             _viewModel.ConnectionManager.PicCommandReceived -= OnPicCommand;
+            Terminal.ScrollbackChanged -= OnScrollbackChanged;
             Terminal.InputGenerated += OnTerminalInput;
             _viewModel.ScreenUpdatedEvent += OnScreenUpdated;
             _viewModel.ConnectionManager.FontChanged += OnFontChanged;
             _viewModel.TapPlusCommandReceived += OnTapPlusCommand;
             _viewModel.ConnectionManager.PicCommandReceived += OnPicCommand;
+            Terminal.ScrollbackChanged += OnScrollbackChanged;
             if (_viewModel.IsConnected)
                 _statusTimer.Start();
             FocusTerminal();
