@@ -75,7 +75,7 @@ public partial class SessionLogger : IDisposable
     /// selects (ESC ( or ESC ) plus one character). A sequence split across two drains is not
     /// matched.
     /// </summary>
-    [GeneratedRegex(@"\x1b\[[0-9;]*[A-Za-z]|\x1b\][^\x07\x1b]*(?:\x07|\x1b\\)|\x1b[()][0-9A-B]")]
+    [GeneratedRegex(@"\x1b\[[?=<>]?[0-9;]*[A-Za-z]|\x1b\][^\x07\x1b]*(?:\x07|\x1b\\)|\x1b[()][0-9A-B]")]
     private static partial Regex AnsiEscapeRegex();
 
     public void Dispose()

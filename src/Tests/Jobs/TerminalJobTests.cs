@@ -261,8 +261,9 @@ public class TerminalJobTests
         TestApp.Click(window, "MenuLogSession");
         Assert.True(window.FindControl<MenuItem>("MenuLogSession")!.IsChecked);
         Assert.True(await TestApp.Until(() => terminal.FindControl<TextBlock>("LoggingIndicator")!.Text == "LOGGING"));
-        // An OSC 8 link ended by ESC \ and a title ended by BEL in the same chunk: only the OSCs go.
-        board.Send("\x1b[1;32mWelcome to the log\x1b[0m\r\n\x1b]8;;http://127.0.0.1/\x1b\\Link\x1b]8;;\x1b\\ kept\x1b]2;Title\x07\r\nSecond logged line\r\n");
+        // An OSC 8 link ended by ESC \ and a title ended by BEL in the same chunk: only the OSCs go,
+        // as do the private-mode CSIs (cursor off and on, ESC [ = 1 h).
+        board.Send("\x1b[?25l\x1b[1;32mWelcome to the log\x1b[0m\r\n\x1b]8;;http://127.0.0.1/\x1b\\Link\x1b]8;;\x1b\\ kept\x1b]2;Title\x07\r\n\x1b[=1hSecond logged line\r\n\x1b[?25h");
         Assert.True(await TestApp.Until(() => Row(3) == "Second logged line"));
         TestApp.Click(window, "MenuLogSession");
 
