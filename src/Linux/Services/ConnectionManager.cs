@@ -798,8 +798,9 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
                     }
 
                     // The result is discarded. The call runs every chunk so the native log queue
-                    // is drained and cannot grow, except while the session logger reads it.
-                    if (!App.SessionLogger.IsEnabled)
+                    // is drained and cannot grow, except while the session logger reads it or is
+                    // about to open the automatic log (which then takes the opening screen).
+                    if (!App.SessionLogger.IsEnabled && !App.SettingsService.Settings.EnableSessionLogging)
                         NativeBridge.syncterm_get_logged_data(_logBuffer, _logBuffer.Length);
 
                     if (rawR > 0)

@@ -289,6 +289,26 @@ public class TerminalJobTests
     }
 
     [AvaloniaFact]
+    public async Task L24_EnableSessionLogging_TheOpeningScreenWaitsForTheLog()
+    {
+        // ConnectTo opens the automatic log only once the line is up and the poll loop runs, so
+        // the board's opening screen can be shown before the log file is open.
+        TestApp.Start();
+        App.SettingsService.Update(s => s.EnableSessionLogging = true);
+        using var board = new LocalBoard("\x1b[2J\x1b[33mOpening screen\x1b[0m\r\n");
+        Assert.True(App.ConnectionManager.Connect(board.Entry()));
+        Assert.True(await TestApp.Until(() => Row(0) == "Opening screen"));
+
+        var log = Path.Combine(TestApp.DataDir, "logs", "late.log");
+        App.SessionLogger.Start(log);
+        board.Send("Next line\r\n");
+        Assert.True(await TestApp.Until(() => Row(1) == "Next line"));
+        App.SessionLogger.Stop();
+        App.ConnectionManager.Disconnect();
+        Assert.Equal("Opening screen\r\nNext line\r\n", File.ReadAllText(log));
+    }
+
+    [AvaloniaFact]
     public async Task L25_SshCallFails_DebugLogWindowShowsTheNegotiation_AndTheMenuReopensIt()
     {
         // The stand-in engine carries no SSH: the call fails, as a refused SSH login would.

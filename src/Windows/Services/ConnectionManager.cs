@@ -724,8 +724,9 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
                         else LinkRaise?.Invoke(lreq.Kind);
                     }
 
-					// Drained so the native log queue cannot grow, except while the session logger reads it.
-					if (!App.SessionLogger.IsEnabled)
+					// Drained so the native log queue cannot grow, except while the session logger reads it
+					// or is about to open the automatic log (which then takes the opening screen).
+					if (!App.SessionLogger.IsEnabled && !App.SettingsService.Settings.EnableSessionLogging)
 						NativeBridge.syncterm_get_logged_data(_logBuffer, _logBuffer.Length);
 
 					// Only positive counts mark the session as having received data. Zero or any
