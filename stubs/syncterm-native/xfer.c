@@ -36,6 +36,7 @@ static pid_t x_pid;
 static int64_t x_cur, x_total, x_sum;
 static unsigned int x_rxblock;   /* largest ZMODEM data subpacket rz reported (zrdat32/zrdata) */
 static char x_fname[512], x_err[512];
+static char x_dir[1024];         /* where rx/rb write the file they receive (their working folder) */
 static bbuf x_log;
 static int z8k;
 static char **uq;
@@ -182,9 +183,18 @@ static void child_line(char *s, int sending)
         else xlog('S', "Incoming: %s (lrzsz)", name);
         return;
     }
-    /* X/YMODEM: rx/rb count blocks but not their size, so 128 bytes a block is what surely
-       arrived; sx/sb count 128-byte sectors */
-    if (sscanf(s, "Blocks received: %lld", &a) == 1 || sscanf(s, "%*cmodem sectors/kbytes sent: %lld", &a) == 1) {
+    /* X/YMODEM: rx/rb print the block number (8 bits, it wraps) but not the block size, so
+       what arrived is the size of the file they write; sx/sb count 128-byte sectors */
+    if (sscanf(s, "Blocks received: %lld", &a) == 1) {
+        char p[2048];
+        struct stat st;
+        LOCK();
+        snprintf(p, sizeof p, "%s/%s", x_dir, strrchr(x_fname, '/') ? strrchr(x_fname, '/') + 1 : x_fname);
+        if (a > 0 && !stat(p, &st)) x_cur = st.st_size;
+        UNLOCK();
+        return;
+    }
+    if (sscanf(s, "%*cmodem sectors/kbytes sent: %lld", &a) == 1) {
         LOCK(); if (a > 0) x_cur = a * 128; UNLOCK();
         return;
     }
@@ -226,6 +236,7 @@ static int run_transfer(const char *prog, char *const argv[], const char *cwd, i
     x_cur = x_sum = 0;     /* x_total / x_fname may have been set by the caller */
     x_index = 0;
     x_err[0] = 0;
+    snprintf(x_dir, sizeof x_dir, "%s", cwd ? cwd : ".");
     /* what arrived before the child: the caught ZMODEM header, then unshown input */
     if (feed_zbuf && g_zbuf.len) bb_add(&to_child, g_zbuf.p, g_zbuf.len);
     bb_reset(&g_zbuf);

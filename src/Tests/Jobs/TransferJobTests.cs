@@ -228,7 +228,7 @@ public class TransferJobTests : IDisposable
         var dialog = Dialogs().Single();
         var vm = (TransferViewModel)dialog.DataContext!;
         Assert.True(await TestApp.Until(() => Arrived(Path.Combine(_downloads, "big.bin")), 20));
-        // The count of blocks arrived so far shows while the file comes in.
+        // What has been written of the file so far shows while it comes in.
         Assert.True(await TestApp.Until(() => vm.BytesText.EndsWith(" KB")), vm.BytesText);
 
         sb.Kill();
