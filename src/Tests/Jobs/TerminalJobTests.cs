@@ -261,8 +261,9 @@ public class TerminalJobTests
         TestApp.Click(window, "MenuLogSession");
         Assert.True(window.FindControl<MenuItem>("MenuLogSession")!.IsChecked);
         Assert.True(await TestApp.Until(() => terminal.FindControl<TextBlock>("LoggingIndicator")!.Text == "LOGGING"));
-        // An OSC 8 link ended by ESC \ and a title ended by BEL in the same chunk: only the OSCs go.
-        board.Send("\x1b[1;32mWelcome to the log\x1b[0m\r\n\x1b]8;;http://127.0.0.1/\x1b\\Link\x1b]8;;\x1b\\ kept\x1b]2;Title\x07\r\nSecond logged line\r\n");
+        // An OSC 8 link ended by ESC \ and a title ended by BEL in the same chunk: only the OSCs go,
+        // as do the private-mode CSIs (cursor off and on, ESC [ = 1 h).
+        board.Send("\x1b[?25l\x1b[1;32mWelcome to the log\x1b[0m\r\n\x1b]8;;http://127.0.0.1/\x1b\\Link\x1b]8;;\x1b\\ kept\x1b]2;Title\x07\r\n\x1b[=1hSecond logged line\r\n\x1b[?25h");
         Assert.True(await TestApp.Until(() => Row(3) == "Second logged line"));
         TestApp.Click(window, "MenuLogSession");
 
@@ -285,6 +286,26 @@ public class TerminalJobTests
 
         var log = Assert.Single(Directory.GetFiles(Path.Combine(TestApp.DataDir, "logs"), "Auto_Log Board_*.log"));
         Assert.Equal("Logged from the start\r\n", File.ReadAllText(log));
+    }
+
+    [AvaloniaFact]
+    public async Task L24_EnableSessionLogging_TheOpeningScreenWaitsForTheLog()
+    {
+        // ConnectTo opens the automatic log only once the line is up and the poll loop runs, so
+        // the board's opening screen can be shown before the log file is open.
+        TestApp.Start();
+        App.SettingsService.Update(s => s.EnableSessionLogging = true);
+        using var board = new LocalBoard("\x1b[2J\x1b[33mOpening screen\x1b[0m\r\n");
+        Assert.True(App.ConnectionManager.Connect(board.Entry()));
+        Assert.True(await TestApp.Until(() => Row(0) == "Opening screen"));
+
+        var log = Path.Combine(TestApp.DataDir, "logs", "late.log");
+        App.SessionLogger.Start(log);
+        board.Send("Next line\r\n");
+        Assert.True(await TestApp.Until(() => Row(1) == "Next line"));
+        App.SessionLogger.Stop();
+        App.ConnectionManager.Disconnect();
+        Assert.Equal("Opening screen\r\nNext line\r\n", File.ReadAllText(log));
     }
 
     [AvaloniaFact]
