@@ -806,8 +806,7 @@ EXPORT int syncterm_get_effective_bps(void) { LOCK(); int b = g_bps; UNLOCK(); r
 EXPORT void syncterm_set_logging_enabled(int enabled)
 {
     LOCK();
-    g_logging = enabled != 0;
-    if (!g_logging) bb_reset(&g_logq);
+    g_logging = enabled != 0;   /* what is queued stays for the logger's last drain */
     UNLOCK();
 }
 

@@ -16,10 +16,10 @@ public partial class SessionLogger : IDisposable
     public bool IsEnabled => _enabled;
 
     /// <summary>
-    /// Matches CSI sequences (ESC [ params letter), OSC strings ending in BEL, and charset selects
+    /// Matches CSI sequences (ESC [ params letter), OSC strings ending in BEL or ESC \, and charset selects
     /// ESC ( or ) plus one char. A sequence split across two flushes is not matched.
     /// </summary>
-    [GeneratedRegex(@"\x1b\[[?=<>]?[0-9;]*[A-Za-z]|\x1b\][^\x07]*\x07|\x1b[()][0-9A-B]")]
+    [GeneratedRegex(@"\x1b\[[?=<>]?[0-9;]*[A-Za-z]|\x1b\][^\x07\x1b]*(?:\x07|\x1b\\)|\x1b[()][0-9A-B]")]
     private static partial Regex AnsiEscapeRegex();
 
     public void Start(string filePath)
