@@ -106,7 +106,7 @@ public sealed partial class RainwireMenu : Panel
 
     // ── menu state ──
 
-    Head? _head;
+    Head _head = new();
     Style _st = new();
     readonly List<Item> _items = [];
     int _want;                   // items the frame declared

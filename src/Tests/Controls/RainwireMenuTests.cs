@@ -275,6 +275,23 @@ public class RainwireMenuTests
         Assert.Equal(["Press;id=2", "Press;id=3"], sent.Where(s => s != "Shown"));
     }
 
+    [AvaloniaFact]
+    public void TrayGadget_BeforeAnyMenu_ShowsItsPillInItsScenesColour()
+    {
+        var m = new RainwireMenu();
+        var w = new Window { Width = 800, Height = 620, Content = new Panel { Children = { m, m.Tray } } };
+        w.Show();
+        var scene = new Msg().U8(0).Zero(3).Zero(5).U8(0).U16(0).U16(0).U8(7).U8(0);   // slot 0: no blocks, 7 colours
+        for (int i = 0; i < 7; i++) scene.U32(i == 6 ? 0x00FF00u : 0);
+
+        m.Handle(new Msg().U8(0).U8(128).U8(1).U8(5).U8(0).Zero(3).Str("clock").As("Gadget"));   // a tray gadget
+        m.Handle(scene.As("GadgetScene"));
+        m.Handle(new Msg().U8(0).U8(0).Zero(2).U32(0).U32(0).As("GadgetState"));
+
+        Assert.True(m.Tray.IsVisible);
+        Assert.True(CountPixels(Frame(w), (r, g, b) => r < 40 && g > 200 && b < 40) > 20);
+    }
+
     static void Click(Window w, double x, double y)
     {
         w.MouseMove(new Point(x, y));

@@ -71,7 +71,7 @@ public sealed partial class RainwireMenu : Grid
 
     // ── menu state ──
 
-    Head? _head;
+    Head _head = new();
     Style _st = new();
     readonly List<Item> _items = new();
     int _want;                   // items the frame declared
