@@ -232,7 +232,7 @@ namespace TERMinator.Linux.RainwireWm
             SetTop(frame, g.Origin.Y + frame.CellY * g.CellH);
         }
 
-        private void Relayout()
+        public void Relayout()
         {
             var g = Metrics();
             double cw = g.CellW, ch = g.CellH;

@@ -528,6 +528,8 @@ namespace TERMinator.Linux.Views
             ApplyPhosphor(null);
             SetAppTitle();
             UpdateMenuState(true);
+            // The desk was laid out without a terminal while another screen was shown.
+            _rainwireDesk?.Layer.Relayout();
             _terminalView.FocusTerminal();
         }
 

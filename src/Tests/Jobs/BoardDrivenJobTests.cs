@@ -359,6 +359,23 @@ public class BoardDrivenJobTests
         HomeAndPhonebookJobTests.Press(HomeAndPhonebookJobTests.ButtonIn(window, "CANCEL"));
         Assert.True(frame.IsEffectivelyVisible);
 
+        // A window the board opens while Preferences is shown, and the taskbar after its SAVE,
+        // come back on the board's screen, in its cells.
+        TestApp.Click(window, "MenuSettings");
+        board.Send(Apc("Rainwire:WM;Open;id=2;x=40;y=1;w=30;h=8;title=News"));
+        RainwireWindowFrame? second = null;
+        Assert.True(await TestApp.Until(() => (second = window.GetVisualDescendants().OfType<RainwireWindowFrame>()
+            .FirstOrDefault(f => f.Id == 2)) != null));
+        HomeAndPhonebookJobTests.Press(HomeAndPhonebookJobTests.ButtonIn(window, "SAVE"));
+        Assert.True(await TestApp.Until(() => second.IsEffectivelyVisible && second.Bounds.Width > 0));
+        Rect InWindow(Visual v) => new Rect(v.Bounds.Size).TransformToAABB(v.TransformToVisual(window)!.Value);
+        var canvas = terminal.TerminalCanvas;
+        var screen = canvas.GetBbsScreenRect().TransformToAABB(canvas.TransformToVisual(window)!.Value);
+        var bar = InWindow(((RainwireDeskLayer)frame.Parent!).Children.OfType<WmCellView>().First());   // the taskbar
+        Assert.True(Math.Abs(bar.X - screen.X) < 1 && Math.Abs(bar.Bottom - screen.Bottom) < 1, $"taskbar {bar} on {screen}");
+        Assert.True(Math.Abs(InWindow(second).Width - InWindow(frame).Width) < 1
+            && Math.Abs(InWindow(second).Height - InWindow(frame).Height) < 1, $"{InWindow(second)} beside {InWindow(frame)}");
+
         // L39: the drop as the X11 drop target hands it over (the program's private drop handler:
         // a headless test has no XDND source).
         var file = Path.Combine(Directory.CreateTempSubdirectory("terminator-drop-").FullName, "upload.txt");
