@@ -241,7 +241,7 @@ public sealed class RainwireDeskLayer : Canvas
         Canvas.SetTop(frame, m.origin.Y + frame.CellY * m.cellH);
     }
 
-    private void Relayout()
+    public void Relayout()
     {
         var m = Metrics();
         foreach (var f in _frames.Values)
