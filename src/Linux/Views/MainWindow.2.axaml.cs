@@ -528,8 +528,8 @@ namespace TERMinator.Linux.Views
             ApplyPhosphor(null);
             SetAppTitle();
             UpdateMenuState(true);
-            // The desk was laid out without a terminal while another screen was shown.
-            _rainwireDesk?.Layer.Relayout();
+            // A desk that is up was laid out without a terminal while another screen was shown.
+            if (_rainwireDesk?.Session.Active == true) _rainwireDesk.Layer.Relayout();
             _terminalView.FocusTerminal();
         }
 
