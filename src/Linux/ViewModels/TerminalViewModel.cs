@@ -280,8 +280,8 @@ public partial class TerminalViewModel : ObservableObject
         var path = Path.Combine(dir, filename);
         _sessionLogger.Start(path);
         // ConnectTo calls this on a pool thread; the views bound to IsLogging change on the UI
-        // thread, where what the board sent before the log opened is written out.
-        Dispatcher.UIThread.Post(() => { IsLogging = true; _sessionLogger.Flush(); });
+        // thread.
+        Dispatcher.UIThread.Post(() => IsLogging = true);
     }
 
     private void StopLogging()

@@ -264,8 +264,8 @@ public partial class TerminalViewModel : ObservableObject
         var path = Path.Combine(logDir, fileName);
         _sessionLogger.Start(path);
         // ConnectTo calls this on a pool thread; the handlers of IsLogging change controls on the
-        // UI thread, where what the board sent before the log opened is written out.
-        App.Current?.Dispatcher.InvokeAsync(() => { IsLogging = true; _sessionLogger.Flush(); });
+        // UI thread.
+        App.Current?.Dispatcher.InvokeAsync(() => IsLogging = true);
     }
 
     private void StopLogging()
