@@ -151,10 +151,12 @@ public class TraceSessionManagerTests
 
         // The stand-in echoes Data back and switches its text input on when told "text=1".
         rig.Trace.Handle("Data;module=chat;text=1");
-        rig.WaitFor(() => rig.Trace.TakesText, "text input");
+        // It sends the text switch before the echo, so both are waited for.
+        var echo = "\x1b_TERMinator:TRACE;Data;module=chat;b64="
+            + Convert.ToBase64String(Encoding.ASCII.GetBytes("text=1")) + "\x1b\\";
+        rig.WaitFor(() => rig.Trace.TakesText && rig.Sent.Contains(echo), "text input and the echo");
         Assert.True(rig.Trace.OwnsKeyboard);
-        Assert.Contains("\x1b_TERMinator:TRACE;Data;module=chat;b64="
-            + Convert.ToBase64String(Encoding.ASCII.GetBytes("text=1")) + "\x1b\\", rig.Sent);
+        Assert.Contains(echo, rig.Sent);
 
         // Typed text goes to the focused control, which the layer has become; each character
         // lengthens the stand-in's bottom bar by 8 frame pixels.
