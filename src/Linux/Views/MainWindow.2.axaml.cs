@@ -553,8 +553,8 @@ namespace TERMinator.Linux.Views
         // Back to the terminal if there is a connection, otherwise home.
         private void NavigateAfterSettings()
         {
-            // Checks the live connection state, not the view, so settings opened during a session
-            // return to the terminal.
+            // Checks the live connection state, not the view, so settings or the phonebook opened
+            // during a session return to the terminal.
             if (App.ConnectionManager.State == ConnectionState.Connected)
                 NavigateToTerminal();
             else

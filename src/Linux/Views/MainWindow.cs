@@ -57,7 +57,7 @@ public partial class MainWindow : Window, ICommandLineHost
 
         _phonebookVm.ConnectRequested += OnConnectRequested;
         _phonebookVm.EditRequested += OnEditConnection;
-        _phonebookVm.BackRequested += () => NavigateToHome();
+        _phonebookVm.BackRequested += () => NavigateAfterSettings();
         _phonebookVm.ConfirmDeleteRequested += OnConfirmDelete;
 
         // Every callback reads the current connection and settings at call time, so the manager

@@ -43,6 +43,12 @@ public class SessionJobTests
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         Assert.True(await TestApp.Until(() => Encoding.Latin1.GetString(board.Received).EndsWith("hi\r")));
 
+        // The phonebook opened during the call goes BACK to the call, its menu items live.
+        TestApp.Click(window, "MenuPhonebook");
+        HomeAndPhonebookJobTests.Press(HomeAndPhonebookJobTests.ButtonIn(window, "BACK"));
+        Assert.Same(terminal, window.FindControl<ContentControl>("ContentArea")!.Content);
+        Assert.True(window.FindControl<MenuItem>("MenuDisconnect")!.IsEnabled);
+
         // The status bar's call clock runs on after a visit to Preferences.
         TestApp.Click(window, "MenuSettings");
         HomeAndPhonebookJobTests.Press(HomeAndPhonebookJobTests.ButtonIn(window, "CANCEL"));

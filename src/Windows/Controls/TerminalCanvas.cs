@@ -612,8 +612,9 @@ public class TerminalCanvas : FrameworkElement
     {
         base.OnKeyDown(e);
         if (e.Handled) return;
-        // F10 arrives as Key.System, the key itself in SystemKey.
-        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        // F10 arrives as Key.System, the key itself in SystemKey. Other Alt keys stay Key.System
+        // and are left to the window (Alt+F4 closes it).
+        var key = e.Key == Key.System && e.SystemKey == Key.F10 ? Key.F10 : e.Key;
         // Ctrl+letter is the letter's control code, sent to the board untouched. AltGr comes as
         // Ctrl+Alt and is left to type its character.
         var bytes = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) == ModifierKeys.Control

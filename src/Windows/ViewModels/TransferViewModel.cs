@@ -198,14 +198,17 @@ public partial class TransferViewModel : ObservableObject, IDisposable
     private string UpdateSpeed(int fileIndex, long current, long total)
     {
         var now = Environment.TickCount64;
-        // A change of file index resets the rate, the smoothing state and the display high-water
-        // mark. Both the speed and the bar start fresh for the next file in a batch.
+        // A change of file index resets the rate, the smoothing state, the display high-water
+        // mark and the resend and confirm-wait baselines. The speed, the bar and the notes start
+        // fresh for the next file in a batch.
         if (fileIndex != _speedFileIndex)
         {
             _speedFileIndex = fileIndex;
             _speedStartTicks = 0;
             _speedCps = 0;
             _displayHighWater = 0;
+            _lastRawPosition = 0;
+            _confirmWaitStartTicks = 0;
         }
 
         if (current <= 0)

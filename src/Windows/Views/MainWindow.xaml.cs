@@ -64,7 +64,7 @@ public partial class MainWindow : Window, ICommandLineHost
 
         _phonebookVm.ConnectRequested += OnConnectRequested;
         _phonebookVm.EditRequested += OnEditConnection;
-        _phonebookVm.BackRequested += () => NavigateToHome();
+        _phonebookVm.BackRequested += () => NavigateAfterSettings();
 
         // Every callback is evaluated when the trace manager calls it, so it sees the current
         // view, settings and connection. The last one builds a key such as " MyBoard.Net " on port
