@@ -78,7 +78,7 @@ int xfer_active_locked(void) { return x_active; }
 void xfer_kill_locked(void)
 {
     if (x_active) {
-        x_cancel = 1;
+        if (conn_is_up_locked()) x_cancel = 1; /* after the board hung up it ends as a lost connection */
         if (x_pid > 0) kill(x_pid, SIGTERM);
     }
 }
