@@ -41,6 +41,7 @@ public class CrtImage : Control
     static CrtImage()
     {
         AffectsRender<CrtImage>(SourceProperty);
+        AffectsMeasure<CrtImage>(SourceProperty);
         SourceProperty.Changed.AddClassHandler<CrtImage>((img, _) => img.RebuildSkImage());
     }
 
