@@ -146,8 +146,9 @@ public sealed class DigitalRain : Canvas
         _fallTimer = null;
         _mutateTimer?.Stop();
         _mutateTimer = null;
-        // The columns stay in Children after stopping, and _fallTimer is null again, so a later
-        // Start adds a second set of columns.
+        // The columns leave Children on stopping, so a later Start builds one fresh set.
+        foreach (var col in _columns) Children.Remove(col.Block);
+        _columns.Clear();
         _clock.Stop();
     }
 
