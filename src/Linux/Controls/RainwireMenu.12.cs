@@ -351,8 +351,8 @@ public sealed partial class RainwireMenu : Panel
             {
                 // Without wrap data, the raw newlines around the caret decide whether the caret
                 // can still move within the text.
-                if (ml && key == Key.Up && b.Value[..b.Cur].Contains('\n')) return false;
-                if (ml && key == Key.Down && b.Value[b.Cur..].Contains('\n')) return false;
+                if (ml && key == Key.Up && b.Value[..Math.Min(b.Cur, b.Value.Length)].Contains('\n')) return false;
+                if (ml && key == Key.Down && b.Value[Math.Min(b.Cur, b.Value.Length)..].Contains('\n')) return false;
             }
             // The key is swallowed even with empty history, so it never falls through as caret
             // movement.

@@ -243,8 +243,8 @@ public sealed partial class RainwireMenu : Grid
                 {
                     // Without a wrap yet, real newlines decide whether the caret is on the first
                     // or last line.
-                    if (key == Key.Up && b.Value[..b.Cur].Contains('\n')) return false;
-                    if (key == Key.Down && b.Value[b.Cur..].Contains('\n')) return false;
+                    if (key == Key.Up && b.Value[..Math.Min(b.Cur, b.Value.Length)].Contains('\n')) return false;
+                    if (key == Key.Down && b.Value[Math.Min(b.Cur, b.Value.Length)..].Contains('\n')) return false;
                 }
             }
             // Up/Down are still consumed when the history is empty so the caret does not jump.
