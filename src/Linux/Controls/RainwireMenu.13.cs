@@ -168,9 +168,12 @@ public sealed partial class RainwireMenu : Panel
                     && b.RowY.Count > 0)
                 {
                     b.SeenSent = true;
-                    // The first row reported is the anchor row (0 when there is none); the last is
-                    // the final row whose top still starts above the bottom of the view.
-                    int lo = Math.Max(b.AnchorRow, 0), hi = lo;
+                    // The first row reported is the anchor row (when there is none, the row at the
+                    // top of the scrolled view); the last is the final row whose top still starts
+                    // above the bottom of the view.
+                    int lo = b.AnchorRow;
+                    if (lo < 0) { lo = 0; while (lo + 1 < b.RowY.Count && b.RowY[lo + 1] <= b.Scroll) lo++; }
+                    int hi = lo;
                     while (hi + 1 < b.RowY.Count && b.RowY[hi + 1] < b.Scroll + b.View) hi++;
                     Reply($"Seen;id={b.Id};first={lo};last={hi};bottom={(b.AtEnd ? 1 : 0)}");
                 }

@@ -463,9 +463,12 @@ public sealed partial class RainwireMenu : Grid
                   && (now - b.SeenAt).TotalMilliseconds >= 300 && b.RowY.Count > 0)
                 {
                     b.SeenSent = true;
-                    // The first visible row is the scroll anchor; last grows while the next row
-                    // starts above the view's bottom edge.
-                    int first = Math.Max(b.AnchorRow, 0), last = first;
+                    // The first visible row is the scroll anchor (without one, the row at the top
+                    // of the scrolled view); last grows while the next row starts above the view's
+                    // bottom edge.
+                    int first = b.AnchorRow;
+                    if (first < 0) { first = 0; while (first + 1 < b.RowY.Count && b.RowY[first + 1] <= b.Scroll) first++; }
+                    int last = first;
                     while (last + 1 < b.RowY.Count
                       && b.RowY[last + 1] < b.Scroll + b.View) last++;
                     Reply($"Seen;id={b.Id};first={first};last={last};bottom={(b.AtEnd ? 1 : 0)}");
