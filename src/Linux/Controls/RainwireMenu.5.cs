@@ -104,7 +104,7 @@ public sealed partial class RainwireMenu : Panel
             // text spans, tag and help.
             var it = new Item { Key = (int)U32(p, off), KeyFg = U32(p, off + 4),
                                 KeyBg = U32(p, off + 8), Flags = p[off + 12] };
-            int text = p[off + 13], tag = p[off + IcHeart], help = p[off + IcCheck];
+            int text = p[off + 13], tag = p[off + 14], help = p[off + 15];
             off += 16;
             it.Spans = ReadSpans(p, ref off, text);
             it.Tag = Str(p, ref off, tag);
