@@ -34,9 +34,9 @@ public sealed partial class RainwireMenu : Panel
         }
         if (max <= 0)
             max = 1;
-        // Label column fits the widest label, but stays at least 60 units and at most 35% of the
-        // width.
-        labelW = Math.Clamp(labelW + 12 * _u, 60 * _u, w * 0.35);
+        // Label column fits the widest label, but stays at least 60 units (or 35% of the width if
+        // that is less) and at most 35% of the width.
+        labelW = Math.Clamp(labelW + 12 * _u, Math.Min(60 * _u, w * 0.35), w * 0.35);
         double rowH = Math.Clamp(h / count, 16 * _u, 30 * _u);
         // Value column is sized for a sample "000000 100%" so all rows share one width.
         double valueW = TextW("000000 100%", Ui, 13) + 12 * _u;
