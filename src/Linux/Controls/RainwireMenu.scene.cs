@@ -433,10 +433,12 @@ public sealed partial class RainwireMenu
         // are drawn later by DrawPops.
         if (b.Pass != s.Pass || !Overlaps(b.Box, clip) || IsPop(b.Kind) || HoverHidden(b)) return;
         var pushed = AnimPush(dc, b);
+        DrawingContext.PushedState? op = null;
+        try {
         DrawDecor(dc, b);
         // Disabled blocks are drawn at 45% opacity, except kind 26 when slot 146 is set but not a
         // valid color.
-        DrawingContext.PushedState? op = b.Flag(2) && (b.Kind != 26 || !b.Has(146) || Ucol(b, 146).HasValue) ? dc.PushOpacity(.45) : null;
+        op = b.Flag(2) && (b.Kind != 26 || !b.Has(146) || Ucol(b, 146).HasValue) ? dc.PushOpacity(.45) : null;
         // Container and control kinds are left out here because they paint their own background.
         if (Ucol(b, 12) is Color bg && b.Kind is not (1 or 2 or 3 or 4 or 6 or 14 or 20 or 21 or 22 or 23 or 24))
             dc.DrawRectangle(B(bg), null, b.Box);
@@ -492,9 +494,12 @@ public sealed partial class RainwireMenu
             case 25: break;
             default: DrawSText(dc, b); break;
         }
-        if (op.HasValue) op.Value.Dispose();
+        if (op.HasValue) { op.Value.Dispose(); op = null; }
         AnimAfter(dc, b);
-        AnimUnpush(pushed);
+        } finally {
+            if (op.HasValue) op.Value.Dispose();
+            AnimUnpush(pushed);
+        }
     }
 
     private void DrawKids(DrawingContext dc, SceneTree s, SBlock b, Rect clip) {
