@@ -219,8 +219,8 @@ public sealed class RainwireFileDrops
             _batch = null;
         if (send.Count == 0)
             return;
-        // Replaces any earlier pending send rather than adding to it.
-        _pendingSend = send.ToArray();
+        // Adds to any earlier pending send rather than replacing it.
+        _pendingSend = _pendingSend == null ? send.ToArray() : [.. _pendingSend, .. send];
         _pendingSendAt = DateTime.UtcNow;
     }
 

@@ -309,8 +309,8 @@ public sealed class RainwireFileDrops
         if (b.Answered.Count >= b.Paths.Length) _batch = null;
         if (picked.Count == 0) return;
         // The picked paths wait here for the daemon's ZMODEM run. Tidy drops them after BatchLife
-        // if no run comes.
-        _pendingSend = picked.ToArray();
+        // if no run comes. Files accepted in a later message of the same batch join them.
+        _pendingSend = _pendingSend == null ? picked.ToArray() : [.. _pendingSend, .. picked];
         _pendingSendAt = DateTime.UtcNow;
     }
 
