@@ -405,7 +405,7 @@ public sealed class WmTerminal
                 }
                 // Height only grows for bands that set a bit. A trailing '-' with no sixels after
                 // it adds no empty rows.
-                if (bits != 0) h = Math.Max(h, band * 6 + 6);
+                if (bits != 0) h = Math.Max(h, Math.Min(band * 6 + 6, 2048));
             }
         }
 
