@@ -34,6 +34,8 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
     private bool _initialized;
     private bool _disposed;
     private volatile bool _transferInProgress;
+    // Serializes native engine use between the poll loop and Disconnect.
+    private readonly object _nativeLock = new object();
 
     // Polling interval while a connection is active.
     private const int ActivePollMs = 16;   // ~60fps
@@ -409,8 +411,11 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
     public void Disconnect()
     {
         StopPolling();
-        SnapshotSessionBytes();
-        CleanupNativeState();
+        lock (_nativeLock)
+        {
+            SnapshotSessionBytes();
+            CleanupNativeState();
+        }
 
         State = ConnectionState.Disconnected;
         StatusText = "Disconnected";
@@ -665,6 +670,9 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
         {
             try
             {
+                Monitor.Enter(_nativeLock);
+                if (ct.IsCancellationRequested)
+                    break;
                 // Check if still connected
                 var connected = NativeBridge.syncterm_is_connected();
                 // Connection loss is detected only here, at the top of each pass. A negative
@@ -673,7 +681,9 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
                 if (connected != 1)
                 {
                     // Let any queued redraw reach the UI thread before cleanup.
+                    Monitor.Exit(_nativeLock);
                     FlushQueuedRedraw();
+                    Monitor.Enter(_nativeLock);
                     // If Disconnect or ForceReset cancelled the loop while the flush was waiting,
                     // those callers own the cleanup, and running CleanupNativeState here as well
                     // would destroy native state twice.
@@ -682,6 +692,7 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
 
                     SnapshotSessionBytes();
                     CleanupNativeState();
+                    Monitor.Exit(_nativeLock);
                     State = ConnectionState.Disconnected;
                     StatusText = "Connection lost";
                     Disconnected?.Invoke();
@@ -691,6 +702,7 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
                 // Pause during SFTP/SCP transfers
                 if (_transferInProgress)
                 {
+                    Monitor.Exit(_nativeLock);
                     await Task.Delay(IdlePollMs, ct);
                     continue;
                 }
@@ -829,11 +841,14 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
                 if (!_hasReceivedData && connectionTimer.ElapsedMilliseconds > connectionTimeoutMs)
                 {
                     Log("PollLoop: connection timed out — no data received within the timeout window");
+                    Monitor.Exit(_nativeLock);
                     FlushQueuedRedraw();
+                    Monitor.Enter(_nativeLock);
                     if (ct.IsCancellationRequested)
                         break;
                     SnapshotSessionBytes();
                     CleanupNativeState();
+                    Monitor.Exit(_nativeLock);
                     State = ConnectionState.Disconnected;
                     StatusText = "Connection timed out";
                     Disconnected?.Invoke();
@@ -865,6 +880,7 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
                 {
                     // The next iteration's is_connected probe does the
                     // cleanup if the connection is gone.
+                    Monitor.Exit(_nativeLock);
                     await Task.Delay(frameInterval, ct);
                     continue;
                 }
@@ -879,6 +895,11 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
             catch (Exception)
             {
                 // Don't kill the poll loop on transient processing errors.
+            }
+            finally
+            {
+                if (Monitor.IsEntered(_nativeLock))
+                    Monitor.Exit(_nativeLock);
             }
         }
     }
