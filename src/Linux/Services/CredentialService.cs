@@ -18,6 +18,7 @@ public class CredentialService
 {
     private readonly string _filePath;
     private readonly string _legacyFilePath;
+    private bool _lastLoadFailed;
 
     public CredentialService()
     {
@@ -35,6 +36,8 @@ public class CredentialService
         // Every call does a full read-modify-write of the whole file; nothing is cached between
         // calls.
         var credentials = LoadAll();
+        if (_lastLoadFailed)
+            File.Copy(_filePath, _filePath + "." + DateTime.UtcNow.Ticks + ".unreadable");
         credentials[connectionId] = password;
         SaveAll(credentials);
     }
@@ -59,6 +62,7 @@ public class CredentialService
 
     private Dictionary<string, string> LoadAll()
     {
+        _lastLoadFailed = false;
         if (!File.Exists(_filePath))
             return new Dictionary<string, string>();
 
@@ -70,6 +74,7 @@ public class CredentialService
         }
         catch
         {
+            _lastLoadFailed = true;
             return new Dictionary<string, string>();
         }
     }
