@@ -166,14 +166,15 @@ public partial class PhonebookViewModel : ObservableObject
     [RelayCommand]
     private async Task DeleteConnection()
     {
-        if (SelectedConnection == null) return;
+        var target = SelectedConnection;
+        if (target == null) return;
         bool confirmed = true;
         if (ConfirmDeleteRequested != null)
-            confirmed = await ConfirmDeleteRequested(SelectedConnection.Name);
+            confirmed = await ConfirmDeleteRequested(target.Name);
         if (!confirmed) return;
-        // The Id is copied once confirmation is done; the stored password is removed before the
-        // phonebook entry, then the list is reloaded.
-        string id = SelectedConnection.Id;
+        // The entry was taken before the confirmation, so the one named is the one removed; the
+        // stored password is removed before the phonebook entry, then the list is reloaded.
+        string id = target.Id;
         _credentials.DeletePassword(id);
         _phonebook.Remove(id);
         Refresh();
