@@ -245,7 +245,7 @@ public partial class TransferViewModel : ObservableObject, IDisposable
         {
             // Above 100 hours the remainder is pathological rather than useful, so show nothing
             // rather than an absurd figure.
-            var eta = TimeSpan.FromSeconds((total - current) / _speedCps);
+            var eta = TimeSpan.FromSeconds(Math.Min((total - current) / _speedCps, 100 * 3600.0));
             // Example: 900 MB left at 1 MB/s is 900 s, shown as "ETA 15:00". An hour or more
             // switches to h:mm:ss.
             if (eta.TotalHours < 100)
@@ -476,6 +476,8 @@ public partial class TransferViewModel : ObservableObject, IDisposable
         // starts. Starting from a worker thread would wait on the UI thread.
         Dispatcher.UIThread.Invoke(() => LogLines.Clear());
         _transferStartTicks = Environment.TickCount64;
+        _speedFileIndex = -1;
+        _displayHighWater = 0;
         _skipped = false;
         _completedBytes = -1;
         _lastRawPosition = 0;
@@ -653,6 +655,15 @@ public partial class TransferViewModel : ObservableObject, IDisposable
             }
             catch
             {
+                // A failed pass waits like any other before the next one.
+                try
+                {
+                    await Task.Delay(200, ct);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
         }
     }
