@@ -418,7 +418,7 @@ public partial class MainWindow : Window, ICommandLineHost
         {
             Title = "Select file(s) to send",
             AllowMultiple = true,
-            FileTypeFilter = [new FilePickerFileType("All Files") { Patterns = ["*.*"] }],
+            FileTypeFilter = [new FilePickerFileType("All Files") { Patterns = ["*"] }],
         });
 
         if (files.Count > 0)
