@@ -132,16 +132,17 @@ public partial class MainWindow : Window, ICommandLineHost
         {
             // Screen modes from index 9 onward are the three PETSCII entries at the end of the
             // modes array. Reordering or inserting modes before them shifts this boundary here and
-            // at line 146.
+            // in the start-up check below.
             var isPetscii = modeCombo.SelectedIndex >= 9;
             var currentFont = isPetscii ? petsciiFont : fonts;
+            if (fontCombo.ItemsSource != petsciiFont)
+                lastAnsiFont = fontCombo.SelectedIndex;
             // Replacing ItemsSource swaps the font list between the single PETSCII font and the
             // ANSI fonts, so SelectedIndex is set again afterwards.
             fontCombo.ItemsSource = currentFont;
 
             if (isPetscii)
             {
-                lastAnsiFont = fontCombo.SelectedIndex;
                 fontCombo.SelectedIndex = 0;
             }
             else
