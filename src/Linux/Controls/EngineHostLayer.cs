@@ -434,6 +434,7 @@ public sealed class EngineHostLayer : Panel
 
     private void OnWindowActivated(object? sender, EventArgs e)
     {
+        if (_suspended) return;
         if (_exclusiveInput) _module.SendFocus(true);
     }
 

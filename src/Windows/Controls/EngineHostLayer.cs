@@ -548,6 +548,7 @@ public sealed class EngineHostLayer : Grid
 
     private void OnWindowActivated(object? sender, EventArgs e)
     {
+        if (_suspended) return;
         if (_exclusiveInput) _module.SendFocus(true);
         MouseRegained();
     }
