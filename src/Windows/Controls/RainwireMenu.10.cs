@@ -673,8 +673,9 @@ namespace TERMinator.Windows.Controls
         private static void SelShift(SBlock v, int at, int by)
         {
             if (v.Sel.Count == 0) return;
-            // Indices at or after at move by by, and any that go negative are dropped.
-            var sh = v.Sel.Select(i => i >= at ? i + by : i).Where(i => i >= 0 && (by > 0 || i < at || i >= at)).ToList();
+            // Indices at or after at move by by; on a delete, indices inside the removed span and
+            // any that go negative are dropped.
+            var sh = v.Sel.Where(i => by > 0 || i < at || i >= at - by).Select(i => i >= at ? i + by : i).Where(i => i >= 0).ToList();
             v.Sel.Clear(); foreach (var x in sh) v.Sel.Add(x);
         }
 
