@@ -456,7 +456,7 @@ public sealed partial class RainwireMenu : Panel
         }
         // An insert trimmed to nothing is reported as not handled.
         if (text.Length == 0 || !FieldInsert(b, text)) return false;
-        b.HistAt = -1; FieldChanged(b);
+        b.HistAt = -1; b.Draft = ""; FieldChanged(b);
         // Auto-completion is requested when the trigger rune (110) is typed in mode 1, or while a
         // completion menu is open and there is still a word to complete.
         if (b.U(109, 0) == 1 && b.Has(110) && text.EnumerateRunes().Any(r => r.Value == (int)b.U32(110)))

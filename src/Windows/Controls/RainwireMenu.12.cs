@@ -320,6 +320,7 @@ public sealed partial class RainwireMenu : Grid
         // browsing as it was.
         if (text.Length == 0 || !FieldInsert(b, text)) return false;
         b.HistAt = -1;
+        b.Draft = "";
         FieldChanged(b);
         // A trigger character asks for completions.
         if (b.U(109, 0) == 1 && b.Has(110)
