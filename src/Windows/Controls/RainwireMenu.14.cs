@@ -95,7 +95,7 @@ public sealed partial class RainwireMenu: Grid
                           // after the group is frozen.
                           geo.Freeze();
                           dc.DrawGeometry(closed && DCol(U(0)) is Color fk ? B(fk) : null, zw(U(4), F(8)), geo);
-                          region = geo; }
+                          region = closed && DCol(U(0)) is not null ? geo : geo.GetWidenedPathGeometry(new Pen(Brushes.Black, Math.Max(F(8), bw / 100.0))); }
                         break;
                     case 6: // text: x y size color align bold length text (y is the TOP)
                         if (rec.Length < 20) break;
