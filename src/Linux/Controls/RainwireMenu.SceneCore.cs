@@ -440,6 +440,8 @@ public sealed partial class RainwireMenu : Panel
     static void SceneUnregister(SBlock b, ref SCtx c)
     {
         c.s.ById.Remove(b.Id);
+        c.s.Count--;
+        c.s.Bytes -= b.Bytes;
         foreach (var k in b.Kids) SceneUnregister(k, ref c);
     }
 

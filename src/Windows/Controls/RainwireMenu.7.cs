@@ -828,6 +828,8 @@ public sealed partial class RainwireMenu : Grid
         {
             var x = st.Pop();
             s.ById.Remove(x.Id);
+            s.Count--;
+            s.Bytes -= x.Bytes;
             for (var i = x.Kids.Count-1; i>=0; i--)
                 st.Push(x.Kids[i]);
 
