@@ -141,11 +141,11 @@ public sealed partial class RainwireMenu
         }
         else if (freeH < 0)    // shrink blocks down to their floors
         {
-            // Zero-grow blocks give up height first; only if that leaves an overflow are growing
-            // blocks shrunk too, and never below their floors.
-            Shrink(mainv, lo, -freeH, k => k == 0);
+            // Growing blocks give up height first, as in a row; only if that leaves an overflow
+            // are the other blocks shrunk too, and never below their floors.
+            Shrink(mainv, lo, -freeH, k => GrowPoints(kids[k]) > 0);
             // This is the overflow left after the first shrink, gaps included; a positive value
-            // means the fixed blocks alone could not absorb it.
+            // means the growing blocks alone could not absorb it.
             double rem = mainv.Sum() + gap * (n - 1) - inner.Height;
             if (rem > 0) Shrink(mainv, lo, rem, _ => true);
         }
