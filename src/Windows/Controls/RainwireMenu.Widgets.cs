@@ -62,9 +62,9 @@ public sealed partial class RainwireMenu
             Rect a = this._gArea;
             // Stored sizes are fractions of the area, and a missing size falls back to 220×160
             // units. Example: W 0.3 in a 1000-wide area gives 300, which is then held between 110
-            // units and the full width.
-            double w = Math.Clamp(pl.W > 0 ? pl.W * a.Width : 220 * this._u, 110 * this._u, a.Width);
-            double h = Math.Clamp(pl.H > 0 ? pl.H * a.Height : 160 * this._u, 60 * this._u, a.Height);
+            // units (or the full width, if smaller) and the full width.
+            double w = Math.Clamp(pl.W > 0 ? pl.W * a.Width : 220 * this._u, Math.Min(110 * this._u, a.Width), a.Width);
+            double h = Math.Clamp(pl.H > 0 ? pl.H * a.Height : 160 * this._u, Math.Min(60 * this._u, a.Height), a.Height);
             // X is clamped so the right edge stays inside the area, which pulls the floater back
             // on screen after the panel shrinks.
             double x = Math.Clamp(a.X + pl.X * a.Width, a.X, a.Right - w);
