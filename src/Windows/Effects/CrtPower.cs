@@ -92,7 +92,8 @@ public static class CrtPower
         open.Completed += (_, _) =>
         {
             Remove(lineHost, parts);
-            content.RenderTransform = Transform.Identity;
+            if (content.RenderTransform == parts.Scale)
+                content.RenderTransform = Transform.Identity;
         };
 
         parts.Scale.BeginAnimation(ScaleTransform.ScaleYProperty, open);
