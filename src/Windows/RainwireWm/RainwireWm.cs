@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -36,6 +37,13 @@ internal sealed class OsFileDrag
     private const int STGM_READ = 0, STGM_SHARE_DENY_WRITE = 0x20;
 
     private bool _dropped;
+    private int _finishedOnce;
+
+    // Runs Finished at most once, whichever thread gets here first.
+    private void FinishOnce()
+    {
+        if (Interlocked.Exchange(ref _finishedOnce, 1) == 0) Finished?.Invoke();
+    }
 
     // Reports the file about to be handed over: name and size, or the empty name when the drag
     // should refuse. Receives whether the drop already happened.
@@ -74,7 +82,7 @@ internal sealed class OsFileDrag
         // When the target took the data object asynchronously, Finished fires from EndOperation
         // instead, once the target is done extracting; firing it here as well would end the drag
         // before the copy completes.
-        if (!data.InAsyncOperation) Finished?.Invoke();
+        if (!data.InAsyncOperation) FinishOnce();
         return delivered;
     }
 
@@ -360,7 +368,7 @@ internal sealed class OsFileDrag
             if (!_finished)
             {
                 _finished = true;
-                _owner.Finished?.Invoke();
+                _owner.FinishOnce();
             }
             return S_OK;
         }
