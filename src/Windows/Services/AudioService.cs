@@ -114,8 +114,10 @@ public class AudioService : IDisposable
             // 0.25.
             const float inv16 = 1f / 32768f;
             var scale = level * inv16;
-            for (var i = 0; i < wanted; i++)
+            var got = Math.Min(frames * 2, wanted);
+            for (var i = 0; i < got; i++)
                 buffer[offset + i] = _pcm[i] * scale;
+            Array.Clear(buffer, offset + got, wanted - got);
             return wanted;
         }
     }
@@ -1072,8 +1074,11 @@ public class AudioService : IDisposable
                 // A zero delay starts the next entry at once.
                 if (delaySec > 0)
                     await Task.Delay(delaySec * 1000, token);
-                if (!token.IsCancellationRequested)
-                    Play(filename, loop: false, channel: channel);
+                RunOnUi(() =>
+                {
+                    if (!token.IsCancellationRequested)
+                        Play(filename, loop: false, channel: channel);
+                });
             }
             catch (OperationCanceledException) { }
         }, token);
@@ -1207,15 +1212,24 @@ public class AudioService : IDisposable
             for (var i = 1; i <= steps; i++)
             {
                 if (ct.IsCancellationRequested) return;
-                ApplyVolume(startVol + volStep * i, channel);
+                var stepVol = startVol + volStep * i;
+                RunOnUi(() =>
+                {
+                    if (!ct.IsCancellationRequested)
+                        ApplyVolume(stepVol, channel);
+                });
                 // When the fade is cancelled, Task.Delay throws, so neither the final apply nor
                 // the stop runs.
                 await Task.Delay((int)stepDelay, ct);
             }
             // Sets the exact target, because adding steps of volStep can drift by float rounding.
-            ApplyVolume(targetVol, channel);
-            // Fading to zero stops the channel, which also clears its queue.
-            if (targetVol <= 0f) StopChannel(channel);
+            RunOnUi(() =>
+            {
+                if (ct.IsCancellationRequested) return;
+                ApplyVolume(targetVol, channel);
+                // Fading to zero stops the channel, which also clears its queue.
+                if (targetVol <= 0f) StopChannel(channel);
+            });
         }, ct);
     }
 
