@@ -43,6 +43,8 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
     private int[] _palette = new int[16];
     private int _lastFontId = -1;
     private CancellationTokenSource? _pollCts;
+    private Task? _pollTask;
+    private static readonly AsyncLocal<bool> _onPollLoop = new();
     private bool _initialized;
     private bool _disposed;
     private volatile bool _transferInProgress;
@@ -513,8 +515,9 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
         try
         {
             // This blocks the caller until the dispatcher reaches Input priority, so queued
-            // Render-priority redraws run first. A shut-down dispatcher is ignored.
-            Application.Current?.Dispatcher.Invoke(() => { }, DispatcherPriority.Input);
+            // Render-priority redraws run first. A shut-down dispatcher is ignored, and the
+            // one-second limit keeps a UI thread that waits in Disconnect from hanging both.
+            Application.Current?.Dispatcher.Invoke(() => { }, DispatcherPriority.Input, CancellationToken.None, TimeSpan.FromSeconds(1));
         }
         catch { }
     }
@@ -557,19 +560,27 @@ public sealed class ConnectionManager : INotifyPropertyChanged, IDisposable
         StopPolling();
         _pollCts = new CancellationTokenSource();
         var ct = _pollCts.Token;
-        _ = Task.Run(() => PollLoop(ct), ct);
+        _pollTask = Task.Run(() => PollLoop(ct), ct);
     }
 
     private void StopPolling()
     {
         // The loop holds its own token copy, so cancelling before disposal is what stops it.
         _pollCts?.Cancel();
+        var task = _pollTask;
+        _pollTask = null;
+        // Wait for the loop to leave native code, unless called from the loop itself.
+        if (task != null && !_onPollLoop.Value)
+        {
+            try { task.Wait(); } catch (AggregateException) { }
+        }
         _pollCts?.Dispose();
         _pollCts = null;
     }
 
 	private async Task PollLoop(CancellationToken ct)
 	{
+		_onPollLoop.Value = true;
 		var connectTimer = Stopwatch.StartNew();
 		// The timeout is read once per connection. The timer starts when polling starts, after
 		// connect returns.

@@ -67,9 +67,9 @@ public partial class TerminalViewModel : ObservableObject
 
         _connectionManager.Disconnected += () =>
         {
-            // Runs synchronously on the UI thread. With no App.Current, nothing here runs,
-            // including StopLogging and DisconnectedEvent.
-            App.Current?.Dispatcher.Invoke(() =>
+            // Posted to the UI thread, as Disconnect waits there for the poll loop to end. With no
+            // App.Current, nothing here runs, including StopLogging and DisconnectedEvent.
+            App.Current?.Dispatcher.BeginInvoke(() =>
             {
                 IsConnected = false;
                 StatusText = "Disconnected";
@@ -112,7 +112,7 @@ public partial class TerminalViewModel : ObservableObject
             // dispatcher.
             if (_settingsService.Settings.PlayBellSound && !App.BossKeyActive)
             {
-                App.Current?.Dispatcher.Invoke(() =>
+                App.Current?.Dispatcher.BeginInvoke(() =>
                 {
                     _audioService.PlayBell();
                 });
@@ -121,7 +121,7 @@ public partial class TerminalViewModel : ObservableObject
 
         _connectionManager.AudioCommandReceived += cmd =>
         {
-            App.Current?.Dispatcher.Invoke(() =>
+            App.Current?.Dispatcher.BeginInvoke(() =>
             {
                 _audioService.HandleAudioCommand(cmd);
                 // The audio service handles the command before listeners are told about it.
