@@ -13,6 +13,7 @@ namespace TERMinator.Windows.Services;
 public class CredentialService
 {
     private readonly string _filePath;
+    private bool _lastLoadFailed;
 
     public CredentialService()
     {
@@ -24,6 +25,8 @@ public class CredentialService
     {
         // Each change rewrites the whole file.
         var credentials = LoadAll();
+        if (_lastLoadFailed)
+            File.Copy(_filePath, _filePath + "." + DateTime.UtcNow.Ticks + ".unreadable");
         credentials[connectionId] = password;
         SaveAll(credentials);
     }
@@ -46,6 +49,7 @@ public class CredentialService
 
     private Dictionary<string, string> LoadAll()
     {
+        _lastLoadFailed = false;
         if (!File.Exists(_filePath))
             return new Dictionary<string, string>();
 
@@ -58,8 +62,9 @@ public class CredentialService
         }
         catch
         {
-            // A missing, unreadable, undecryptable or malformed file all read as empty, so the
-            // next save writes a file holding only the new entry.
+            // An unreadable, undecryptable or malformed file reads as empty; the next save keeps
+            // a copy of it before writing a file holding only the new entry.
+            _lastLoadFailed = true;
             return new Dictionary<string, string>();
         }
     }
