@@ -59,6 +59,7 @@ public class PhonebookService
     /// sort.
     /// </summary>
     private List<string>? _preSortOrder;
+    private bool _lastReadFailed;
 
     public IReadOnlyList<SavedConnection> Connections => _connections;
 
@@ -108,6 +109,7 @@ public class PhonebookService
     {
         // A missing file, an unreadable file and a "null" document all come back as an empty list.
         // An empty list makes the constructor seed the defaults.
+        _lastReadFailed = false;
         if (!File.Exists(_filePath)) return new List<SavedConnection>();
         try
         {
@@ -116,6 +118,7 @@ public class PhonebookService
         }
         catch
         {
+            _lastReadFailed = true;
             return new List<SavedConnection>();
         }
     }
@@ -173,6 +176,9 @@ public class PhonebookService
         using (AppDataLock.Acquire())
         {
             var disk = ReadFile();
+            // A file that can't be read is no record of deletions elsewhere: ours is the base.
+            if (_lastReadFailed)
+                disk = _connections.ToList();
             var diskById = disk.GroupBy(c => c.Id).ToDictionary(g => g.Key, g => g.First());
             var mine = _connections.Select(c => c.Id).ToHashSet();
 
@@ -187,14 +193,16 @@ public class PhonebookService
                                || seen != JsonSerializer.Serialize(c, JsonOptions);
                 if (diskById.TryGetValue(c.Id, out var d))
                 {
-                    // This keeps the later connect time whichever side recorded it. Note that it
-                    // mutates our entry before it is placed.
+                    // This keeps the later connect time whichever side recorded it, on both
+                    // copies, before one of them is placed.
+                    bool diskUnchanged = JsonSerializer.Serialize(d, JsonOptions) == seen;
                     if (d.LastConnected > c.LastConnected) c.LastConnected = d.LastConnected;
+                    else d.LastConnected = c.LastConnected;
                     // A peer edit to an entry we also changed is overwritten. An unchanged entry
-                    // replaces the disk copy only when the times match; otherwise the peer's
-                    // version stays.
+                    // replaces the disk copy only when the disk copy is unchanged too; otherwise
+                    // the peer's version stays.
                     if (changed) disk[disk.IndexOf(d)] = c;             // our edit at disk's position
-                    else if (d.LastConnected == c.LastConnected)
+                    else if (diskUnchanged)
                         disk[disk.IndexOf(d)] = c;
                 }
                 else if (changed)

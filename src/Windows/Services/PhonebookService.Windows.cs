@@ -36,6 +36,7 @@ public class PhonebookService
     private DateTime _stamp;
     private List<SavedConnection> _connections = [];
     private List<string> _preSortOrder;
+    private bool _lastReadFailed;
 
     // What this session last saw on disk, so saves can merge around entries
     // other windows added or changed (and respect deletions/reorders)
@@ -92,6 +93,7 @@ public class PhonebookService
     {
         // A missing or malformed file reads as empty, which the constructor treats as a fresh
         // install and seeds.
+        _lastReadFailed = false;
         if (!File.Exists(_filePath)) return [];
         try
         {
@@ -99,6 +101,7 @@ public class PhonebookService
         }
         catch
         {
+            _lastReadFailed = true;
             return [];
         }
     }
@@ -178,6 +181,8 @@ public class PhonebookService
             // Re-read inside the lock so that writes made by other windows since our last load are
             // the base we merge into.
             var disk = ReadFile();
+            if (_lastReadFailed)
+                disk = _connections.ToList();
             var diskById = disk.GroupBy(c => c.Id).ToDictionary(g => g.Key, g => g.First());
             var mine = _connections.Select(c => c.Id).ToHashSet();
 
@@ -194,15 +199,18 @@ public class PhonebookService
                 if (diskById.TryGetValue(mc.Id, out var dc))
                 {
                     // Last Connect is a system statistic: newest wins
+                    bool diskUnchanged = JsonSerializer.Serialize(dc, JsonOptions) == baseJson;
                     if (dc.LastConnected > mc.LastConnected)
                         mc.LastConnected = dc.LastConnected;
+                    else
+                        dc.LastConnected = mc.LastConnected;
 
                     // Ours edited this session wins; otherwise a newer disk
                     // copy (another window tweaked it via its own entry view)
                     // is preserved
                     if (edited)
                         disk[disk.IndexOf(dc)] = mc;
-                    else if (dc.LastConnected == mc.LastConnected)
+                    else if (diskUnchanged)
                         disk[disk.IndexOf(dc)] = mc;
                 }
                 else if (edited)
