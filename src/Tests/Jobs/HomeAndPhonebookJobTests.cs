@@ -245,6 +245,11 @@ public class HomeAndPhonebookJobTests
         Assert.Equal(vm.ViewMode, (int?)TestApp.SavedSettings()["phonebookViewMode"]);
         Assert.NotEqual(1, vm.ViewMode);
 
+        // Another window renames the fourth entry meanwhile: the reorder keeps that name.
+        var book = PhonebookFile();
+        book[3]!["name"] = "Renamed Elsewhere";
+        File.WriteAllText(Path.Combine(TestApp.DataDir, "phonebook.json"), book.ToJsonString());
+
         // Dragging the third tile onto the first dims it while it moves and puts it at the top, in
         // the file too.
         Assert.True(await TestApp.Until(() => window.FindControl<Control>("ContentHost")!.RenderTransform == null));
@@ -258,7 +263,7 @@ public class HomeAndPhonebookJobTests
         window.MouseUp(Mid(tiles[0]), MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
         Assert.True(dimmed);
-        Assert.Equal(new[] { custom[2], custom[0], custom[1] }.Concat(custom[3..]), Names());
+        Assert.Equal(new[] { custom[2], custom[0], custom[1], "Renamed Elsewhere" }.Concat(custom[4..]), Names());
     }
 
     [AvaloniaFact]
@@ -278,6 +283,8 @@ public class HomeAndPhonebookJobTests
             return await Dialog("Edit Connection");
         }
         TextBox Box(Window d, int i) => d.GetLogicalDescendants().OfType<TextBox>().ElementAt(i);
+        // A password file that can't be read is kept aside when the next password is saved.
+        File.WriteAllBytes(Path.Combine(TestApp.DataDir, "credentials.dat"), [1, 2, 3]);
 
         var dialog = await Edit();
         Box(dialog, 2).Text = "2323";      // port
@@ -290,6 +297,7 @@ public class HomeAndPhonebookJobTests
         Assert.Equal((2323, "sysop", true), ((int)saved["port"]!, (string?)saved["username"], (bool)saved["saveCredentials"]!));
         Assert.Equal("pa55word", App.CredentialService.GetPassword(entry.Id));
         Assert.True(File.Exists(Path.Combine(TestApp.DataDir, "credentials.dat")));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Directory.GetFiles(TestApp.DataDir, "credentials.dat.*.unreadable").Single()));
 
         // The box shows the mask; saving it unchanged keeps the password.
         dialog = await Edit();
