@@ -175,7 +175,7 @@ public sealed partial class RainwireMenu : Panel {
 		k is >= 1 and <= 6 or >= 10 and <= 16 or >= 20 and <= 32 or >= 33 and <= 36;
 
 	static bool IsControl(byte k)
-		=> k is >= IcMoon and <= 24 || k is 26 or 27 || k == 35;
+		=> k is >= 20 and <= 24 || k is 26 or 27 || k == 35;
 
 	static List<SBlock> VisibleKids(SBlock b)
 	{

@@ -311,7 +311,7 @@ public sealed partial class RainwireMenu : Panel
                 new Rect(m.Box.X + 3 * _u, m.Box.Y + 4 * _u, m.Box.Width, m.Box.Height), corner, corner);
             dc.DrawRectangle(B(fill), outl, m.Box, corner, corner);
             if (m.Kind == 28) foreach (var it in m.Kids) // menu rows keep their selection mark
-                if (it.Kind == IcMoon && it.Pass == s.Pass)
+                if (it.Kind == 20 && it.Pass == s.Pass)
                 {
                     if (it.On || IsHover(it))
                         dc.DrawRectangle(B(WithA(Scol(Sc.SelBg), 140)), null, it.Box, 5 * _u, 5 * _u);
@@ -393,7 +393,7 @@ public sealed partial class RainwireMenu : Panel
         if (PopAt(s, p) is { Kind: 28 } topm)
         {
             // a menu: the item under the pointer
-            var hit = topm.Kids.FirstOrDefault(k => k.Kind == IcMoon && k.Box.Contains(p) && !k.Off);
+            var hit = topm.Kids.FirstOrDefault(k => k.Kind == 20 && k.Box.Contains(p) && !k.Off);
             if (hit == null) return true; // a press between items is swallowed
             int anchor = topm.U(132);
             if (anchor > 0 && s.ById.TryGetValue((ushort)anchor, out var sbq) && sbq.Kind == 26)
@@ -410,7 +410,7 @@ public sealed partial class RainwireMenu : Panel
             var b = s.Order[i];
             if (b.Pass != s.Pass || b.Off || !b.Box.Contains(p) || !b.Clip.Contains(p) || HoverHidden(b)) continue;
             // a menu button: toggle its menu, below the button unless anchored
-            if (b.Kind == IcMoon && b.Flag(134))
+            if (b.Kind == 20 && b.Flag(134))
             {
                 var hit = b.Kids.FirstOrDefault(k => k.Kind == 28);
                 // OpenAt is reset, then set below the button only when no anchor is set, so an
@@ -419,9 +419,9 @@ public sealed partial class RainwireMenu : Panel
                     if (!hit.Has(132)) hit.OpenAt = new Point(b.Box.X, b.Box.Bottom); _sceneArr++; return true; }
             }
             // a drawer toggle: opens or closes the drawer it names
-            if (b.Kind == IcMoon && b.Has(139) && s.ById.TryGetValue((ushort)b.U(139), out var hm) && hm.Kind == 31)
+            if (b.Kind == 20 && b.Has(139) && s.ById.TryGetValue((ushort)b.U(139), out var hm) && hm.Kind == 31)
             { hm.Open = !hm.Open; hm.Closed = false; _sceneArr++; return true; }
-            if (b.Kind == IcMoon && b.Has(128) && b.Id != 0)
+            if (b.Kind == 20 && b.Has(128) && b.Id != 0)
             { Reply($"Sort;id={b.Id};col={b.U(128)}"); return true; }
             if (b.Kind == 30 && b.Id != 0) { ScenePress(s, b); return true; }
             if (b.Kind == 27)

@@ -213,7 +213,7 @@ public sealed partial class RainwireMenu : Panel
             try
             {
                 var body = new Rect(6, MarkW, w - 12, h - 20);
-                dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(235, 16, (byte)IcDown, 26)),
+                dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(235, 16, 18, 26)),
                                  null, new Rect(0, 0, w, h), WireRowGap, WireRowGap);
                 // Marks the draw as quiet while the menu is not up; the finally block always
                 // clears the flag, even when drawing throws, so later draws are unaffected.

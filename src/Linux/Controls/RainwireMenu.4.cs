@@ -249,11 +249,11 @@ public sealed partial class RainwireMenu : Panel
             Flags    = p[o + 9],
             Width      = U16(p, o + 10),
             TileCols   = p[o + 12], TileRows   = p[o + 13],
-            HdrRows    = p[o + IcCheck], ScreenRows = p[o + RainCols], Screen = p[o + 81],
+            HdrRows    = p[o + 15], ScreenRows = p[o + 80], Screen = p[o + 81],
         };
         // Title length and colour count are read before o moves past the fixed 84-byte head. The
         // colours start at byte 88 of the payload.
-        int ttl = p[o + 4], colors = p[o + IcHeart];
+        int ttl = p[o + 4], colors = p[o + 14];
         o += 84;
         // Only the first 28 colours are kept, each with its alpha dropped.
         int i = 0;

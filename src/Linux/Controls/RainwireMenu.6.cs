@@ -62,7 +62,7 @@ public sealed partial class RainwireMenu : Panel
         int rows = RainRows;
         // The grid is always 80 columns wide, and drops live in columns 2..77 so the frame columns
         // stay clear.
-        double cellW = cell.Width / 80, cellH = cell.Height / rows;
+        double cellW = cell.Width / RainCols, cellH = cell.Height / rows;
         double dotW = Math.Max(1, cellW * 0.14);
         var head = B(Mcol(Mc.RainHead));
         var body = B(Mcol(Mc.RainBody));

@@ -297,10 +297,10 @@ public sealed partial class RainwireMenu : Panel
     private Rect ScreenPanel(DrawingContext dc, double W, double H, double top,
         Color bg, Color border, Color title, Color foot, string edge, string footer)
     {
-        // List screens with flag 2 use a narrow 8-unit margin; all other screens use the IcHeart
+        // List screens with flag 2 use a narrow 8-unit margin; all other screens use a 14-unit
         // margin.
         double margin = (_isList && (_lflags & 2) != 0
-            ? 8 : IcHeart) * _u;
+            ? 8 : 14) * _u;
         double ml = margin;
         double panelW = Math.Max(W - 2 * margin, 1), top2 = top + MarkW * _u;
         double panelH = H - (StatusH + 8) * _u;
@@ -714,9 +714,9 @@ public sealed partial class RainwireMenu : Panel
                 }
                 for (int c = 0; c < r.Cols.Length && c < _cols.Length; c++)
                 {
-                    // Only the first column is indented by the row's nesting level, in IcHeart
-                    // units.
-                    var indent = c == 0 ? r.Indent * IcHeart * _u : 0.0;
+                    // Only the first column is indented by the row's nesting level, 14 units a
+                    // level.
+                    var indent = c == 0 ? r.Indent * 14 * _u : 0.0;
                     var tx2 = cx[c] + 4 * _u + indent;
                     var tw = cw[c] - 8 * _u - indent;
                     // Cells squeezed to 4 units or less are skipped rather than drawn as ellipsis
@@ -731,7 +731,7 @@ public sealed partial class RainwireMenu : Panel
                 if ((_lflags & 1) == 0 && r.Sub.Length > 0)
                 {
                     dc.DrawText(Fit(r.Sub, Ui, 11, sel ? fg : Lcol(Lc.Dim),
-                        iw - 30 * _u), new Point((cx.Length > 0 ? cx[0] : ix) + 4 * _u + r.Indent * IcHeart * _u, y + rowH - 2 * _u));
+                        iw - 30 * _u), new Point((cx.Length > 0 ? cx[0] : ix) + 4 * _u + r.Indent * 14 * _u, y + rowH - 2 * _u));
                 }
                 _rowHits.Add((overR, ri));
             }

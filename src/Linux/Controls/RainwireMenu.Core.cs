@@ -286,7 +286,7 @@ public sealed partial class RainwireMenu : Panel
         double content = widths.Sum();
         double boxW = content + Gap * _u * (cols.Count - 1) + 2 * Pad * _u;
         if (_head.Width > 0)
-            boxW = Math.Max(boxW, (_head.Width >= RainCols ? w : w * _head.Width / 80.0) - 20 * _u);
+            boxW = Math.Max(boxW, (_head.Width >= 80 ? w : w * _head.Width / 80.0) - 20 * _u);
         if (_st.Width > 0)
             boxW = Math.Max(boxW, w * _st.Width / 100);
         if (_head.Title.Length > 0 && _st.Title == 0)

@@ -488,10 +488,10 @@ public sealed partial class RainwireMenu
         );
         switch (icon)
         {
-            case 12:
+            case IcDot:
                 dc.DrawEllipse(brush, null, ctr, s * 0.22, s * 0.22);
                 break;
-            case 13: // star
+            case IcStar: // star
                 var pts = new Point[10];
                 for (int n = 0; n < 10; n++)
                 {
@@ -503,31 +503,31 @@ public sealed partial class RainwireMenu
                 }
                 dc.DrawGeometry(brush, null, Poly(pts));
                 break;
-            case 14:
+            case IcHeart:
                 dc.DrawEllipse(brush, null, P(-0.18, -0.12), s * 0.22, s * 0.22);
                 dc.DrawEllipse(brush, null, P(0.18, -0.12), s * 0.22, s * 0.22);
                 dc.DrawGeometry(brush, null, Poly([P(-0.39, -0.04), P(0.39, -0.04), P(0, 0.4)]));
                 break;
-            case 15: // ok
+            case IcCheck: // ok
                 dc.DrawLine(pen, P(-0.32, 0.02), P(-0.1, 0.26));
                 dc.DrawLine(pen, P(-0.1, 0.26), P(0.34, -0.26));
                 break;
-            case 16: // x
+            case IcCross: // x
                 dc.DrawLine(pen, P(-0.28, -0.28), P(0.28, 0.28));
                 dc.DrawLine(pen, P(-0.28, 0.28), P(0.28, -0.28));
                 break;
-            case 17:
+            case IcUp:
                 dc.DrawGeometry(brush, null, Poly([P(0, -0.36), P(0.36, 0.26), P(-0.36, 0.26)]));
                 break;
-            case 18:
+            case IcDown:
                 dc.DrawGeometry(brush, null, Poly([P(0, 0.36), P(0.36, -0.26), P(-0.36, -0.26)]));
                 break;
-            case 19: // clock
+            case IcClock: // clock
                 dc.DrawEllipse(null, pen, ctr, s * 0.4, s * 0.4);
                 dc.DrawLine(pen, ctr, P(0, -0.24));
                 dc.DrawLine(pen, ctr, P(0.17, 0.06));
                 break;
-            case 20:
+            case IcMoon:
                 SunOrMoon(dc, false, ctr, s * 0.5, col);
                 break;
         }

@@ -178,7 +178,7 @@ public sealed partial class RainwireMenu
                 foreach (var k in VisibleKids(b)) {
                     // Alignment 3 stretches the kid over the whole inner box; 1 centers it and 2
                     // pushes it to the bottom-right, on both axes at once.
-                    int ka = k.Has(IcHeart) ? k.U(IcHeart) : oa;
+                    int ka = k.Has(14) ? k.U(14) : oa;
                     if (ka == 3) { SArrange(s, k, inner, clip, b.Off); continue; }
                     var mk = SMeasure(k, inner.Width);
                     double kw = Math.Min(mk.Width, inner.Width), kh = Math.Min(mk.Height, inner.Height);
@@ -238,7 +238,7 @@ public sealed partial class RainwireMenu
         else {
             int n = c.kids.Count; var main = new double[n]; var min = new double[n];
             for (int i = 0; i < n; i++) {
-                var k = c.kids[i]; int kc = k.Has(IcHeart) ? k.U(IcHeart) : cross;
+                var k = c.kids[i]; int kc = k.Has(14) ? k.U(14) : cross;
                 // An explicit width is the basis; stretched kids measure at the full inner width,
                 // others at their natural width capped to it.
                 double basis = Units(k, 6) > 0 ? Units(k, 6) :
@@ -280,7 +280,7 @@ public sealed partial class RainwireMenu
         }
         double xs = horiz ? r.Height : r.Width;
         for (int i = 0; i < n; i++) {
-            var k = kids[i]; int ck = k.Has(IcHeart) ? k.U(IcHeart) : cross;
+            var k = kids[i]; int ck = k.Has(14) ? k.U(14) : cross;
             // An explicit width/height wins over the cross mode.
             double forced = Units(k, horiz ? (byte)7 : (byte)6);
             double len2 = forced > 0 ? forced : ck == 3 ? xs :

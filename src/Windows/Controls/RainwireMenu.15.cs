@@ -181,7 +181,7 @@ public sealed partial class RainwireMenu : Grid
         // The forecast is skipped when its area is shorter than HelpH or narrower than 60 units.
         if (w.Days.Count > 0 && fc.Height >= HelpH * _u && fc.Width >= 60 * _u)
         {
-            if (!forecastSide) dc.DrawRectangle(B(WithA(Xw(Wc.Border), RainCols)), null, R(fc.X, fc.Y - 4 * _u, fc.Width, Math.Max(1, _u)));
+            if (!forecastSide) dc.DrawRectangle(B(WithA(Xw(Wc.Border), 80)), null, R(fc.X, fc.Y - 4 * _u, fc.Width, Math.Max(1, _u)));
             // Cells are at least 32 units wide beside the conditions or 46 below them, and at
             // least one is shown: 200 units beside gives up to 6 days.
             int n = Math.Min(w.Days.Count, Math.Max(1, (int)(fc.Width / ((forecastSide ? 32 : 46) * _u))));

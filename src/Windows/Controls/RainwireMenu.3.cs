@@ -292,7 +292,7 @@ public sealed partial class RainwireMenu : Grid
         double content = widths.Sum();
         double boxW = content + Gap * _u * (cols.Count - 1) + 2 * P * _u;
         if (_head.Width > 0)
-            boxW = Math.Max(boxW, (_head.Width >= RainCols ? w : w * _head.Width / 80.0) - 20 * _u);
+            boxW = Math.Max(boxW, (_head.Width >= 80 ? w : w * _head.Width / 80.0) - 20 * _u);
         if (_st.Width > 0)
             boxW = Math.Max(boxW, w * _st.Width / 100);
         if (_head.Title.Length > 0 && _st.Title == 0)
@@ -636,7 +636,7 @@ public sealed partial class RainwireMenu : Grid
         if (_dropRows != RainRows || _drops.Count == 0) RainSeed();
         var area = PictureRect?.Invoke() is Rect pic && pic.Width > 0 && pic.Height > 0 ? pic : new Rect(0, 0, w, h);
         int rows = RainRows;
-        double cw = area.Width / 80;
+        double cw = area.Width / RainCols;
         double ch = area.Height / rows;
         double stroke = Math.Max(1, cw * 0.14);
         Brush head = B(Mcol(Mc.RainHead));
