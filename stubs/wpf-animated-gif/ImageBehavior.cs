@@ -1,6 +1,6 @@
 // STAND-IN for the WpfAnimatedGif package (ImageBehavior), which no package registry serves.
 // Written for this project from its callers (src/Windows Views/TerminalView.xaml.cs,
-// Controls/RainwireMenu.2.cs); it is not the package. It holds only what they call:
+// Controls/RainwireMenu.Input.cs); it is not the package. It holds only what they call:
 // SetAnimatedSource plays a GIF's frames on an Image (GifBitmapDecoder frames composed onto the
 // logical screen with their offsets and disposal methods, each shown for its own delay, as a
 // key-frame animation of Image.Source); SetRepeatBehavior sets how often that animation runs.
