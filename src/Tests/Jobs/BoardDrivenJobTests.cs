@@ -24,7 +24,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L33–L43: what the board's bytes make the program do (bell, TAP+ sound and pictures, PIC, UI overlay, desk and drops, TRACE, clipboard, notifications, linked windows).</summary>
+/// <summary>What the board's bytes make the program do (bell, TAP+ sound and pictures, PIC, UI overlay, desk and drops, TRACE, clipboard, notifications, linked windows).</summary>
 public class BoardDrivenJobTests
 {
     const string Esc = "\x1b";
@@ -140,8 +140,6 @@ public class BoardDrivenJobTests
         return path;
     }
 
-    // ── L33 ──
-
     [AvaloniaFact]
     public async Task Bell_FromTheBoard_PlaysATone_OnlyWhileTheSettingIsOn()
     {
@@ -181,8 +179,6 @@ public class BoardDrivenJobTests
         Assert.True(await TestApp.Until(() => NativeBridge.audio_bridge_is_playing(4) != 0));
     }
 
-    // ── L34 ──
-
     [AvaloniaFact]
     public async Task Osc800_CachesTheBoardsSong_ThenPlaysAndStopsIt()
     {
@@ -211,8 +207,6 @@ public class BoardDrivenJobTests
             && NativeBridge.audio_bridge_is_playing(0) == 0));
     }
 
-    // ── L35 ──
-
     [AvaloniaFact]
     public async Task Osc800_ShowsTheBoardsPicture_AndAnswersTapquery()
     {
@@ -234,8 +228,6 @@ public class BoardDrivenJobTests
         board.Send(Osc("800;tapquery"));
         Assert.True(await TestApp.Until(() => Got(board).Contains(Esc + "]800;tapreply" + Esc + "\\")));
     }
-
-    // ── L36 ──
 
     [AvaloniaFact]
     public async Task Osc9_9_ShowsThePictureOverItsCells_AndHidesIt()
@@ -262,8 +254,6 @@ public class BoardDrivenJobTests
         board.Send(Osc("9;9;Hide;id=2"));
         Assert.True(await TestApp.Until(() => !ShownImages(terminal, 41).Any()));
     }
-
-    // ── L37 ──
 
     /// <summary>Rainwire:UI messages (built as in RainwireMenuTests), each in its OSC 9;8.</summary>
     static string Ui(params string[] messages) => string.Concat(messages.Select(m => Osc("9;8;" + m)));
@@ -332,8 +322,6 @@ public class BoardDrivenJobTests
         Assert.DoesNotContain("Ada", Got(board).Replace(reply, ""));
     }
 
-    // ── L38, L39 ──
-
     [AvaloniaFact]
     public async Task RainwireWm_OpensTheBoardsWindowWithItsText_AndADroppedFileIsOfferedAndUploaded()
     {
@@ -376,7 +364,7 @@ public class BoardDrivenJobTests
         Assert.True(Math.Abs(InWindow(second).Width - InWindow(frame).Width) < 1
             && Math.Abs(InWindow(second).Height - InWindow(frame).Height) < 1, $"{InWindow(second)} beside {InWindow(frame)}");
 
-        // L39: the drop as the X11 drop target hands it over (the program's private drop handler:
+        // The drop as the X11 drop target hands it over (the program's private drop handler:
         // a headless test has no XDND source).
         var file = Path.Combine(Directory.CreateTempSubdirectory("terminator-drop-").FullName, "upload.txt");
         File.WriteAllText(file, "hello");
@@ -398,8 +386,6 @@ public class BoardDrivenJobTests
         var uploaded = Path.Combine(inbox, "upload.txt");
         Assert.True(await TestApp.Until(() => File.Exists(uploaded) && File.ReadAllText(uploaded) == "hello", 30));
     }
-
-    // ── L40 ──
 
     [AvaloniaFact]
     public async Task TraceOpen_IsRefusedWhileOff_ThenTheBoardsModuleIsCachedAndRunByTheRuntime()
@@ -438,8 +424,6 @@ public class BoardDrivenJobTests
         finally { Environment.SetEnvironmentVariable("TERMINATOR_TRACE_HOST", null); }
     }
 
-    // ── L41 ──
-
     [AvaloniaFact]
     public async Task Osc52_PutsTheBoardsTextOnTheClipboard()
     {
@@ -449,8 +433,6 @@ public class BoardDrivenJobTests
         board.Send(Osc("52;c;" + Convert.ToBase64String("Copied from the board"u8.ToArray())));
         Assert.True(await TestApp.Until(() => window.Clipboard!.GetTextAsync() is { IsCompleted: true } t && t.Result == "Copied from the board"));
     }
-
-    // ── L42 ──
 
     [AvaloniaFact]
     public async Task BoardNotification_CallsNotifySend_WithTheBoardNameForAnUntitledNote()
@@ -479,8 +461,6 @@ public class BoardDrivenJobTests
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
-
-    // ── L43 ──
 
     [AvaloniaFact]
     public async Task LinkRequest_AfterAKeyPress_StartsALinkedSessionBelow_ThatTheBoardCanRaise()

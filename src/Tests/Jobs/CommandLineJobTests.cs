@@ -19,7 +19,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Job L53: the command line mode: one case per verb it offers, its keys, and a call from it returning to it.</summary>
+/// <summary>The command line mode: one case per verb it offers, its keys, and a call from it returning to it.</summary>
 public class CommandLineJobTests
 {
     /// <summary>The command line as a user opens it: View ▸ Command Line Mode on Home.</summary>

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L54–L57: the Help window, About (credits, cracktro, music), the Changelog, Check for Updates.</summary>
+/// <summary>The Help window, About (credits, cracktro, music), the Changelog, Check for Updates.</summary>
 public class HelpJobTests
 {
     private static async Task<Window> Opened(Window owner, string title)

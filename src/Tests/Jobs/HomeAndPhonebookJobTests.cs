@@ -20,7 +20,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L6–L13: Quick Connect slots, Home layouts and extras, Matrix rain, the phonebook (browse, edit, export, seeding).</summary>
+/// <summary>Quick Connect slots, Home layouts and extras, Matrix rain, the phonebook (browse, edit, export, seeding).</summary>
 public class HomeAndPhonebookJobTests
 {
     internal static JsonArray PhonebookFile() =>

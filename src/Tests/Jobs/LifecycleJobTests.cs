@@ -14,7 +14,7 @@ using static TERMinator.Tests.Jobs.HomeAndPhonebookJobTests;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L1–L5: start-up error dialog, power-on and boot sequence, quit, window size and place, full screen.</summary>
+/// <summary>Start-up error dialog, power-on and boot sequence, quit, window size and place, full screen.</summary>
 public class LifecycleJobTests
 {
     /// <summary>
@@ -108,7 +108,7 @@ public class LifecycleJobTests
         var saved = TestApp.SavedSettings()["windowBounds"]!.AsArray().Select(n => (int)n!).ToArray();
         Assert.Equal(new[] { 120, 80, 120 + width, 80 + height }, saved);
 
-        // L4: the next start opens where the last one closed.
+        // The next start opens where the last one closed.
         var next = Restart();
         Assert.Equal(new PixelPoint(120, 80), next.Position);
         Assert.Equal((width, height), ((int)next.Width, (int)next.Height));

@@ -21,7 +21,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L44–L52: a window per board, phosphor, CRT window, screensaver, boss key, key clicks, Preferences, TAP+ and TRACE caches.</summary>
+/// <summary>A window per board, phosphor, CRT window, screensaver, boss key, key clicks, Preferences, TAP+ and TRACE caches.</summary>
 public class LookAndSettingsJobTests
 {
     private static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
@@ -43,8 +43,6 @@ public class LookAndSettingsJobTests
         Dispatcher.UIThread.RunJobs();
         return view;
     }
-
-    // ---- L44 -------------------------------------------------------------
 
     /// <summary>
     /// With Separate Window per BBS on, dials the board from the phonebook. The lobby starts its
@@ -151,8 +149,6 @@ public class LookAndSettingsJobTests
         }
     }
 
-    // ---- L45 -------------------------------------------------------------
-
     /// <summary>The colours of a rendered frame's pixels in an area, as (r, g, b).</summary>
     private static (int R, int G, int B)[] Pixels(Bitmap bitmap, PixelRect area)
     {
@@ -192,8 +188,6 @@ public class LookAndSettingsJobTests
         Assert.DoesNotContain(Pixels(window.CaptureRenderedFrame()!, area), p => p.B > 24);
     }
 
-    // ---- L46 -------------------------------------------------------------
-
     [AvaloniaFact]
     public async Task CrtWindow_EnableAndPreset_ApplyLive_AndAreSavedOnDone()
     {
@@ -228,8 +222,6 @@ public class LookAndSettingsJobTests
         Assert.Equal(CrtSettings.FromPreset("Worn Out Tube").Curvature, saved["curvature"]!.GetValue<double>());
     }
 
-    // ---- L47 -------------------------------------------------------------
-
     [AvaloniaFact]
     public async Task Screensaver_TestShowsIt_AMouseMoveDismissesIt_AndTheToggleIsSaved()
     {
@@ -251,8 +243,6 @@ public class LookAndSettingsJobTests
         window.MouseMove(new Point(220, 220));
         Assert.True(await TestApp.Until(() => !host.Children.Contains(saver), 5));
     }
-
-    // ---- L48 -------------------------------------------------------------
 
     [AvaloniaFact]
     public void BossKey_PauseShowsTheSpreadsheet_AnyKeyBringsTheProgramBack()
@@ -311,8 +301,6 @@ public class LookAndSettingsJobTests
         Assert.True(await TestApp.Until(() => window.FindControl<ContentControl>("ContentArea")!.Content is HomeView));
     }
 
-    // ---- L49 -------------------------------------------------------------
-
     [AvaloniaFact]
     public void KeyClicks_TheToggleIsSaved_AndLoadsTheClickSamplesIntoTheAudioBridge()
     {
@@ -328,8 +316,6 @@ public class LookAndSettingsJobTests
         var settings = OpenPreferences(window);
         Press(ButtonIn(settings, "TEST CLICK"));
     }
-
-    // ---- L50 -------------------------------------------------------------
 
     [AvaloniaFact]
     public async Task Preferences_SaveWritesEveryShownSetting_AndAppliesIt_CancelWritesNothing()
@@ -426,8 +412,6 @@ public class LookAndSettingsJobTests
         Assert.Equal(4, ((ICommandLineHost)window).CreateConnection("bbs.example", 23, ConnectionProtocol.Telnet, "")!.ScreenMode);
     }
 
-    // ---- L51 -------------------------------------------------------------
-
     [AvaloniaFact]
     public void TapCache_SizeIsShown_ClearCacheEmptiesTheFolder()
     {
@@ -446,8 +430,6 @@ public class LookAndSettingsJobTests
         Assert.Empty(Directory.GetFiles(cache));
         Assert.Equal("0 KB", ((SettingsViewModel)view.DataContext!).CacheSizeDisplay);
     }
-
-    // ---- L52 -------------------------------------------------------------
 
     [AvaloniaFact]
     public void TraceCache_ListsDeletesAndClearsCachedFiles_AndRaisesTheOldLimitOnce()

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L14–L16: dial a board (and fail, time out or cancel), use the terminal, hang up.</summary>
+/// <summary>Dial a board (and fail, time out or cancel), use the terminal, hang up.</summary>
 public class SessionJobTests
 {
     /// <summary>The text of one screen row, as the engine hands it to the program.</summary>
@@ -33,7 +33,7 @@ public class SessionJobTests
         using var board = new LocalBoard("\x1b[2J\x1b[1;31mWelcome to the Local Board\r\n");
         var terminal = await board.Dial(window, board.Entry());
 
-        // L15: the board's screen, in its colour.
+        // The board's screen, in its colour.
         Assert.True(await TestApp.Until(() => Row(0) == "Welcome to the Local Board"));
         Assert.Equal(0xFF5555, App.ConnectionManager.ScreenFg[0] & 0xFFFFFF);
 
@@ -56,7 +56,7 @@ public class SessionJobTests
         var shown = clock.Text;
         Assert.True(await TestApp.Until(() => clock.Text != shown, 3), shown);
 
-        // L16: the board hangs up; the call ends with a box that says so, then Home returns.
+        // The board hangs up; the call ends with a box that says so, then Home returns.
         board.HangUp();
         await CloseBox(window, "Disconnected", "Disconnected from Local Board.");
         var content = window.FindControl<ContentControl>("ContentArea")!;

@@ -23,7 +23,7 @@ using static TERMinator.Tests.Jobs.SessionJobTests;
 namespace TERMinator.Tests.Jobs;
 
 /// <summary>
-/// Jobs L16–L28 on a live call: a lost line, sending the saved login, copy/paste/select all,
+/// Jobs on a live call: a lost line, sending the saved login, copy/paste/select all,
 /// scrollback, hiding the cursor, OSC 8 links, modem speed and lights, session log, the SSH
 /// debug log, screenshot, BBS snapshot, call statistics and rank.
 /// </summary>
@@ -146,7 +146,7 @@ public class TerminalJobTests
         Assert.False(terminal.TerminalCanvas.IsScrolledBack);
         Assert.True(await TestApp.Until(() => Received(board).EndsWith("x")));
 
-        // L16: Alt+H hangs up on request.
+        // Alt+H hangs up on request.
         window.KeyPress(Key.H, RawInputModifiers.Alt, PhysicalKey.H, "h");
         await CloseBox(window, "Disconnected", "Disconnected from Local Board.");
         Assert.True(await Home(window));

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TERMinator.Tests.Jobs;
 
-/// <summary>Jobs L29–L32: ZMODEM, XMODEM and YMODEM downloads and uploads with a board running lrzsz.</summary>
+/// <summary>ZMODEM, XMODEM and YMODEM downloads and uploads with a board running lrzsz.</summary>
 public class TransferJobTests : IDisposable
 {
     private readonly string _downloads = Directory.CreateTempSubdirectory("terminator-dl-").FullName;
@@ -110,13 +110,13 @@ public class TransferJobTests : IDisposable
     {
         var window = await Connect();
 
-        // L29 auto-detected: the board's sz opens the receive dialog by itself; its 8K blocks name the title.
+        // Auto-detected: the board's sz opens the receive dialog by itself; its 8K blocks name the title.
         var first = Data(40000);
         var vm = await Finish(_board!.Run(_boardDir, "sz", "-b", "-8", Path.GetFileName(OnBoard("first.bin", first))));
         Assert.Equal(first, File.ReadAllBytes(Path.Combine(_downloads, "first.bin")));
         Assert.Equal("ZMODEM 8K FILE TRANSFER", vm.ProtocolTitle);
 
-        // L29 by the menu: Transfer ▸ Receive File (ZMODEM), with auto-detect off.
+        // By the menu: Transfer ▸ Receive File (ZMODEM), with auto-detect off.
         App.SettingsService.Update(s => s.AutoDetectZmodem = false);
         var second = Data(5000);
         Click(window, "MenuReceiveFile");
@@ -131,7 +131,7 @@ public class TransferJobTests : IDisposable
     {
         var window = await Connect();
 
-        // L30: Transfer ▸ ZMODEM 8K Blocks, saved.
+        // Transfer ▸ ZMODEM 8K Blocks, saved.
         // (A raised Click event does not toggle a check item headless; the check is set as a click sets it.)
         window.FindControl<MenuItem>("MenuZmodem8k")!.IsChecked = true;
         var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(TestApp.DataDir, "settings.json")))!;
