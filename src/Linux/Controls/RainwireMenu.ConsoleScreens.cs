@@ -639,7 +639,7 @@ public sealed partial class RainwireMenu : Panel
                 if (sel)
                 {
                     // SEL_WAITING: the live row DIMS while the launcher runs.
-                    var alpha = _waiting ? (byte)170 : (byte)SlotWeather;
+                    var alpha = _waiting ? (byte)170 : (byte)255;
                     switch (_st.Sel)
                     {
                         case 1:  // BOX_BORDER: a solid border, the fill untouched
@@ -651,17 +651,17 @@ public sealed partial class RainwireMenu : Panel
                         case 2:  // BOX_SOFTSHADOW: a diffuse 3-step accent halo + solid fill
                         {
                             var glow = alpha;
-                            // The halo and fill alphas scale with alpha relative to SlotWeather,
+                            // The halo and fill alphas scale with alpha relative to 255,
                             // so the waiting dim applies to them too.
-                            dc.DrawRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(55 * glow / SlotWeather))), null,
+                            dc.DrawRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(55 * glow / 255))), null,
                                 new Rect(selR.X - 3 * _u, selR.Y - 3 * _u,
                                     selR.Width + 6 * _u, selR.Height + 6 * _u),
                                 sr + 3 * _u, sr + 3 * _u);
-                            dc.DrawRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(150 * glow / SlotWeather))), null,
+                            dc.DrawRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(150 * glow / 255))), null,
                                 selR, sr, sr);
                             // rowBg records the colour beneath the label, so the text effects
                             // blend toward what is actually underneath.
-                            rowBg = Mix(rowBg, Mcol(Mc.SelBg), 150.0 / SlotWeather);
+                            rowBg = Mix(rowBg, Mcol(Mc.SelBg), 150.0 / 255);
                             break;
                         }
                         case 3:  // BOX_CLASSIC: a 2 px accent strip under the row

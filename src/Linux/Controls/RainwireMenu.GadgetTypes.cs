@@ -160,7 +160,7 @@ public sealed partial class RainwireMenu : Panel
                 var pill = new Rect(x, 0, w, 20);
                 // Before a gadget has a compiled tree its pill uses a fixed fallback colour; after
                 // that, it uses entry 6 of the tree's colours.
-                var col = g.Tree is null ? Color.FromRgb(85, 170, (byte)SlotWeather) : C(g.Tree.Colors[6]);
+                var col = g.Tree is null ? Color.FromRgb(85, 170, 255) : C(g.Tree.Colors[6]);
                 // A flashing pill's fill alpha swings between 120 and 220 with the wall clock,
                 // using |sin| of ticks over 4,000,000 (0.4 s); steady pills stay at 70. The
                 // half-second timer repaints to move the swing along.

@@ -445,8 +445,8 @@ public sealed partial class RainwireMenu
             string name = S(),
                 hi = S(),
                 lo = S();
-            // A slot equal to SlotWeather is stored as -1.
-            w.Days.Add(new(k, n == SlotWeather ? -1 : n, name, hi, lo));
+            // A chance of 255 (no value) is stored as -1.
+            w.Days.Add(new(k, n == 255 ? -1 : n, name, hi, lo));
         }
         _wx = w;
         Redraw();

@@ -227,7 +227,7 @@ public sealed partial class RainwireMenu : Panel
             var len = b.U(105, 0) > 0 ? Utf8Len(b.Value) : Chars(b.Value);
             // The default warning starts at 90% of the limit, e.g. 180 of 200.
             var warn = b.Has(108) ? b.U(108, 0) : maxBytes * 9 / 10;
-            var cc = len >= maxBytes ? Color.FromRgb(SlotWeather, 0x55, 0x55) : len >= warn ? Color.FromRgb(SlotWeather, 0xb8, 0x4d) : Scol(Sc.Dim);
+            var cc = len >= maxBytes ? Color.FromRgb(255, 0x55, 0x55) : len >= warn ? Color.FromRgb(255, 0xb8, 0x4d) : Scol(Sc.Dim);
             var cnt = Text($"{len}/{maxBytes}", Ui, SmallSize, cc);
             dc.DrawText(cnt, new Point(rstart - cnt.Width, ml ? box.Bottom - cnt.Height - 0.25 * u : MidY(cnt, Ui, SmallSize, box.Y, box.Height)));
             rstart -= cnt.Width + 0.5 * u;
