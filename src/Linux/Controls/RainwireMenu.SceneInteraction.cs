@@ -497,8 +497,8 @@ public sealed partial class RainwireMenu : Panel
         int n = VTotal(v); if (n == 0) return false;
         int cur = Math.Clamp(v.SelCur, 0, n - 1);
         // Page size is the number of rows that fit in the view, less one, and at least 1; rows are
-        // 1.6 units tall unless MaxItems says otherwise.
-        int pg = Math.Max((int)(v.View / Math.Max((v.Has(MaxItems) ? v.F(MaxItems) : 1.6) * SU, 1)) - 1, 1);
+        // 1.6 units tall unless PRowH says otherwise.
+        int pg = Math.Max((int)(v.View / Math.Max((v.Has(PRowH) ? v.F(PRowH) : 1.6) * SU, 1)) - 1, 1);
         int np = key switch { Key.Up => cur - 1, Key.Down => cur + 1, Key.Home => 0,
             Key.End => n - 1, Key.PageUp => cur - pg, Key.PageDown => cur + pg, _ => int.MinValue };
         if (key == Key.A && ctrl && v.U(125) == 2)
