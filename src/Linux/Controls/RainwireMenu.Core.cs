@@ -65,12 +65,6 @@ public sealed partial class RainwireMenu : Panel
         public const string Wrap = "";
     }
 
-    // The block properties the scene input reads by name.
-    static class Fl
-    {
-        public const byte HIDDEN = 1, TIP = 3, HOTKEY = 74, FIELDS = 75, IMMEDIATE = 80, OWNER = 102, ROSTER = 114;
-    }
-
     // Style values: title 0 on the border, 1 as a bar inside, 2 none; vertical alignment 1 top, 3 bottom.
     static class Rw
     {

@@ -61,7 +61,7 @@ public sealed partial class RainwireMenu
         double ty = 0, selY = -1;                  // virtual row tops, shared by all of a block's columns
         foreach (var (it, i) in items.Select((it, i) => (it, i)))
         {
-            if (it.Flag(Fl.HIDDEN))
+            if (it.Flag(PHidden))
                 continue;
             if (i == b.Index)
                 selY = ty;
@@ -91,7 +91,7 @@ public sealed partial class RainwireMenu
             for (var i = 0; i < items.Count; i++)
             {
                 var it = items[i];
-                if (it.Flag(Fl.HIDDEN))
+                if (it.Flag(PHidden))
                     continue;
                 // vy advances before the visibility test, so rows skipped off screen still take
                 // their place.
@@ -210,7 +210,7 @@ public sealed partial class RainwireMenu
         for (var i = s.Order.Count - 1; i >= 0 && tip is null; i--)
         {
             var b = s.Order[i];
-            if (b.Pass == s.Pass && b.Has(Fl.TIP) && b.Box.Contains(this._mouse)
+            if (b.Pass == s.Pass && b.Has(PTooltip) && b.Box.Contains(this._mouse)
                 && b.Clip.Contains(this._mouse))
                 tip = b;
         }
@@ -242,8 +242,8 @@ public sealed partial class RainwireMenu
     // drive through their own selection; the key panel, images, shapes etc take none.
     static bool SFocusable(SceneTree s, SBlock b) =>
         b.Id != 0 && b.Pass == s.Pass && !b.Off && (IsControl(b.Kind)
-            ? b.Kind != 27 || b.U(125, 0) != 0 || b.Flag(Fl.OWNER)
-            : b.Kind == 5 && b.Flag(Fl.OWNER));
+            ? b.Kind != 27 || b.U(125, 0) != 0 || b.Flag(PPane)
+            : b.Kind == 5 && b.Flag(PPane));
     static SBlock SceneFocused(SceneTree s) =>
         s.Focus != 0 && s.ById.TryGetValue(s.Focus, out var b) && SFocusable(s, b) ? b : null;
     static List<SBlock> Focusables(SceneTree s) => s.Order.Where(b => SFocusable(s, b)).ToList();
@@ -323,7 +323,7 @@ public sealed partial class RainwireMenu
     {
         foreach (var b in s.Order)
             if (b.Kind == 20 && b.Pass == s.Pass && !b.Off && b.Id != 0
-                && b.Has(Fl.HOTKEY) && KeyMatch(b.U(Fl.HOTKEY, 0), cp))
+                && b.Has(PKey) && KeyMatch(b.U(PKey, 0), cp))
                 return b;
         return null;
     }
@@ -383,7 +383,7 @@ public sealed partial class RainwireMenu
         if (this._waiting || b.Off || b.Id == 0)
             return;
         this.SceneWait(b.Id);
-        this.Reply($"Press;id={b.Id}" + (b.Flag(Fl.FIELDS) ? ";b64=" + SceneFieldsB64(s) : ""));
+        this.Reply($"Press;id={b.Id}" + (b.Flag(PSubmit) ? ";b64=" + SceneFieldsB64(s) : ""));
     }
 
     // Submit from a field, with all named fields.
@@ -458,10 +458,10 @@ public sealed partial class RainwireMenu
     private void FieldChanged(SBlock b)
     {
         b.ChangedAt = DateTime.UtcNow;
-        if (!b.Flag(Fl.IMMEDIATE) || b.Id == 0)
+        if (!b.Flag(PLive) || b.Id == 0)
             return;
-        // Roster fields defer their Change; the pending flag is left for other code to send.
-        if (b.Has(Fl.ROSTER))
+        // Debounced fields defer their Change; the pending flag is left for other code to send.
+        if (b.Has(PDebounce))
             b.ChangePending = true;
         else
             this.Reply($"Change;id={b.Id};b64="

@@ -139,7 +139,7 @@ public sealed partial class RainwireMenu : Panel
     }
 
     // A hidden item or a group header is never selected.
-    static bool ItemOk(SBlock it) => !it.Flag(Fl.HIDDEN) && (it.U(88, 0) & 4) == 0;
+    static bool ItemOk(SBlock it) => !it.Flag(PHidden) && (it.U(88, 0) & 4) == 0;
 
     /// <summary>Column spans - the head's widths in units, else a natural equal share.</summary>
     (double[] xs, double[] ws) SListCols(SBlock b, double x, double w, int n)
