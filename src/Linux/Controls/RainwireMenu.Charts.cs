@@ -65,7 +65,7 @@ namespace TERMinator.Linux.Controls
             else if (_head.Title.Length > 0 && _st.Title == Rw.TitleBar)
             {
                 dc.DrawText(Text(_head.Title, UiBold, 17, Fcol(Fc.Title)), new Point(bx + pad, y - 4 * _u));
-                y += LineH(UiBold, 17) + WireRowGap * _u;
+                y += LineH(UiBold, 17) + 10 * _u;
             }
 
             double fx = bx + pad, mx = fx + label + Gap * _u;
@@ -112,7 +112,7 @@ namespace TERMinator.Linux.Controls
                     }
                     if (active)
                     {
-                        dc.DrawRectangle(B(Fcol(Fc.Marker)), null, new Rect(mx - WireRowGap * _u, ry + 4 * _u, 3 * _u, Math.Max(rh - 8 * _u, 1)));
+                        dc.DrawRectangle(B(Fcol(Fc.Marker)), null, new Rect(mx - 10 * _u, ry + 4 * _u, 3 * _u, Math.Max(rh - 8 * _u, 1)));
                     }
                 }
                 else
@@ -127,7 +127,7 @@ namespace TERMinator.Linux.Controls
                     string cut = f.Secret ? new string('•', Chars(f.Value[..f.Cur])) : f.Value[..f.Cur];
                     // Horizontal scroll keeps the caret inside the clipped text area. Example: tw
                     // = 200 and caret x w = 250 gives scroll = 250 - 196 = 54.
-                    double tx2 = mx + WireRowGap * _u, tw = mw - 20 * _u, w = TextW(cut, Ui, 13), scroll = w > tw - 4 * _u ? w - (tw - 4 * _u) : 0;
+                    double tx2 = mx + 10 * _u, tw = mw - 20 * _u, w = TextW(cut, Ui, 13), scroll = w > tw - 4 * _u ? w - (tw - 4 * _u) : 0;
                     var ft = Text(shown, Ui, 13, Fcol(Fc.FieldText));
                     using (dc.PushClip(new Rect(tx2, ry, Math.Max(tw, 0), rh)))
                     {
@@ -216,13 +216,13 @@ namespace TERMinator.Linux.Controls
                 y += lh;
                 h -= lh;
             }
-            if (_heads.Length > 0) { y += WireRowGap * _u; h -= WireRowGap * _u; }
+            if (_heads.Length > 0) { y += 10 * _u; h -= 10 * _u; }
             // The footer notes are anchored to the bottom of the remaining area, and the chart or
             // image gets the height above them.
-            double foot = _notes.Length > 0 ? _notes.Length * lh + WireRowGap * _u : 0;
+            double foot = _notes.Length > 0 ? _notes.Length * lh + 10 * _u : 0;
             for (int i = 0; i < _notes.Length; i++)
             {
-                DrawSLine(dc, MonoReg, 12, _notes[i], x, y + h - foot + WireRowGap * _u + i * lh, w, lh, Xcol(Xc.Dim), panel);
+                DrawSLine(dc, MonoReg, 12, _notes[i], x, y + h - foot + 10 * _u + i * lh, w, lh, Xcol(Xc.Dim), panel);
             }
 
             // Chart beats image.
@@ -378,8 +378,8 @@ namespace TERMinator.Linux.Controls
             double lh = LineH(Ui, 11);
             // The gutter fits the widest axis number, which is the top label because the scale
             // starts at zero.
-            double gutter = TextW(Num(maxv), Ui, 11) + WireRowGap * _u;
-            double xal = lh + 6 * _u, legH = c.Series.Length > 1 ? LineH(Ui, 13) + WireRowGap * _u : 0;
+            double gutter = TextW(Num(maxv), Ui, 11) + 10 * _u;
+            double xal = lh + 6 * _u, legH = c.Series.Length > 1 ? LineH(Ui, 13) + 10 * _u : 0;
             double px = x + gutter, pw = w - gutter, py = y + 6 * _u, ph = h - xal - 6 * _u - legH;
             // Gives up when the plot area after gutter, axis labels and legend would be under 20
             // scaled pixels either way.
@@ -417,7 +417,7 @@ namespace TERMinator.Linux.Controls
                         if (i > 0) { dc.DrawLine(pen, new Point(lastx, lasty), new Point(cx, cy)); }
                         // Point dots are drawn when slots are wide enough, and always on the
                         // hovered point.
-                        if (slot >= WireRowGap * _u || i == hot)
+                        if (slot >= 10 * _u || i == hot)
                         {
                             double r = (i == hot ? 4.5 : 2.5) * _u;
                             dc.DrawEllipse(B(col), null, new Point(cx, cy), r, r);
@@ -478,7 +478,7 @@ namespace TERMinator.Linux.Controls
                 double lx = px + (pw - lw) / 2, ly = py + ph + xal + 6 * _u, llh = LineH(Ui, 13);
                 foreach (var (col, label, _) in c.Series)
                 {
-                    dc.DrawRectangle(B(col), null, new Rect(lx, ly + llh / 2 - 5 * _u, WireRowGap * _u, WireRowGap * _u), 2 * _u, 2 * _u);
+                    dc.DrawRectangle(B(col), null, new Rect(lx, ly + llh / 2 - 5 * _u, 10 * _u, 10 * _u), 2 * _u, 2 * _u);
                     var t = Text(label, Ui, 13, Xcol(Xc.Text));
                     dc.DrawText(t, new Point(lx + 16 * _u, ly));
                     lx += 16 * _u + t.WidthIncludingTrailingWhitespace + Gap * _u;

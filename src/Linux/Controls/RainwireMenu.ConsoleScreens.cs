@@ -18,7 +18,7 @@ public sealed partial class RainwireMenu : Panel
     {
         // The weather row (NewsFooter): a 3-D dot-rule frame, a known step tall,
         // pinned above the bottom rule. Absent, the box grows down to meet it.
-        double footH = _stats.Length != 0 ? (_stats.Length * StatH + WireRowGap) * _u : 0;
+        double footH = _stats.Length != 0 ? (_stats.Length * StatH + 10) * _u : 0;
         double ml = MarkW * _u;
 
         double rightEnd = W - 28 * _u;
@@ -176,7 +176,7 @@ public sealed partial class RainwireMenu : Panel
             var wrect = new Rect(ml, panelH + 8 * _u, Math.Max(rightEnd, 1), footH);
             dc.DrawRectangle(B(WithA(bg, BoxA)), _st.Border > 0
                 ? new Pen(B(WithA(Ncol(Nc.Border), 120)), 1 * _u, null, PenLineCap.Flat,
-                    PenLineJoin.Miter, WireRowGap) : null, wrect, radius, radius);
+                    PenLineJoin.Miter, 10) : null, wrect, radius, radius);
             // Each stats row is centred on the box's horizontal midpoint and stepped down by
             // StatH.
             for (int i = 0; i < _stats!.Length; i++)
@@ -596,7 +596,7 @@ public sealed partial class RainwireMenu : Panel
         ScrollEase();
 
         // The rows clip 10 px wide of the body on either side.
-        using (dc.PushClip(new Rect(ix - WireRowGap * _u, iy, iw + 20 * _u, viewH)))
+        using (dc.PushClip(new Rect(ix - 10 * _u, iy, iw + 20 * _u, viewH)))
         {
             for (int ri = 0; ri < _rows.Count; ri++)
             {
@@ -645,7 +645,7 @@ public sealed partial class RainwireMenu : Panel
                         case 1:  // BOX_BORDER: a solid border, the fill untouched
                             dc.DrawRectangle(null,
                                 new Pen(B(WithA(Mcol(Mc.SelBg), alpha)), 1.5 * _u, null, PenLineCap.Flat,
-                                    PenLineJoin.Miter, WireRowGap),
+                                    PenLineJoin.Miter, 10),
                                 selR, sr, sr);
                             break;
                         case 2:  // BOX_SOFTSHADOW: a diffuse 3-step accent halo + solid fill

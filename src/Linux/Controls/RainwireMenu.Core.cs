@@ -164,7 +164,7 @@ public sealed partial class RainwireMenu : Panel
 
     double TitleInside => _st.Title != 1 || _head!.Title.Length <= 0
         ? 0
-        : Text(_head.Title, UiBold, 17, Colors.White).Height + WireRowGap * _u;
+        : Text(_head.Title, UiBold, 17, Colors.White).Height + 10 * _u;
 
     double LabelW(Item it) => it.Spans.Sum(s => TextW(s.Text, LabelFace, LabelSize));
 
@@ -294,7 +294,7 @@ public sealed partial class RainwireMenu : Panel
         double spare = (boxW - 2 * Pad * _u - Gap * _u * (cols.Count - 1) - content) / cols.Count;
         double title = TitleInside;
         double boxH = rows * (_rowH + gap) - gap + 2 * Pad * _u + title;
-        double x = _head.Position == 1 ? WireRowGap * _u : _head.Position == 2 ? w - boxW - WireRowGap * _u : (w - boxW) / 2;
+        double x = _head.Position == 1 ? 10 * _u : _head.Position == 2 ? w - boxW - 10 * _u : (w - boxW) / 2;
         _box = new Rect(x, top + 6 * _u, Math.Max(boxW, 0), Math.Max(boxH, 0));
 
         double left = _box.X + Pad * _u;
@@ -312,7 +312,7 @@ public sealed partial class RainwireMenu : Panel
     {
         double tileW = (_head!.TileCols > 0 ? _head.TileCols : 18) * 9 * _u;
         double tileH = (_head.TileRows > 0 ? _head.TileRows : 5) * 13 * _u;
-        double gap = WireRowGap * _u;
+        double gap = 10 * _u;
         // Columns of tiles that fit after padding and a 20-unit margin each side, always at least
         // one.
         int perRow = Math.Max(1, (int)((w - (2 * Pad + 40) * _u) / (tileW + gap)));

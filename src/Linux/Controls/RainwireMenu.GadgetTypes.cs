@@ -167,8 +167,8 @@ public sealed partial class RainwireMenu : Panel
                 byte bg = st.Flash ? (byte)(120 + 100 * Math.Abs(Math.Sin(DateTime.UtcNow.Ticks / 4_000_000.0))) : (byte)70;
                 dc.DrawRectangle(new Avalonia.Media.SolidColorBrush(Color.FromArgb(bg, col.R, col.G, col.B)),
                                  new Avalonia.Media.Pen(new Avalonia.Media.SolidColorBrush(col)),
-                                 pill, WireRowGap, WireRowGap);
-                dc.DrawText(t, new Point(x + WireRowGap, (20 - t.Height) / 2));
+                                 pill, 10, 10);
+                dc.DrawText(t, new Point(x + 10, (20 - t.Height) / 2));
                 if (st.Badge > 0)
                 {
                     // Counts above 99 show as "99+" so the badge keeps a bounded width.
@@ -214,7 +214,7 @@ public sealed partial class RainwireMenu : Panel
             {
                 var body = new Rect(6, MarkW, w - 12, h - 20);
                 dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(235, 16, 18, 26)),
-                                 null, new Rect(0, 0, w, h), WireRowGap, WireRowGap);
+                                 null, new Rect(0, 0, w, h), 10, 10);
                 // Marks the draw as quiet while the menu is not up; the finally block always
                 // clears the flag, even when drawing throws, so later draws are unaffected.
                 _m._trayQuiet = !_m.IsUp;

@@ -319,7 +319,7 @@ public sealed partial class RainwireMenu : Panel
         double aw = 0; FormattedText? bf = null;
         // The badge shows 999+ above 999. aw reserves its width so that the patch of background on
         // the border covers the badge too.
-        if (msgs > 0) { bf = Text(msgs > 999 ? "999+" : msgs.ToString(), UiBold, WireTagSize, Colors.Black); aw = bf.Width + WireRowGap * _u + 6 * _u; }
+        if (msgs > 0) { bf = Text(msgs > 999 ? "999+" : msgs.ToString(), UiBold, WireTagSize, Colors.Black); aw = bf.Width + 10 * _u + 6 * _u; }
         if (onBorder && _st.Border > 0)
             dc.DrawRectangle(B(WithA(bg, WireA)), null, R(x - 6 * _u, y - 2 * _u, tf.Width + aw + 12 * _u, 4 * _u));
         dc.DrawText(tf, new Point(x, y - tf.Height / 2));
@@ -330,9 +330,9 @@ public sealed partial class RainwireMenu : Panel
             // used.
             var c = (tag2 & None) == 0 ? C(tag2) : Mcol(Mc.Accent);
             double h = bf.Height + 2 * _u, ax = x + 6 * _u;
-            dc.DrawRectangle(B(c), null, R(ax, y - h / 2, bf.Width + WireRowGap * _u, h), h / 2, h / 2);
+            dc.DrawRectangle(B(c), null, R(ax, y - h / 2, bf.Width + 10 * _u, h), h / 2, h / 2);
             dc.DrawText(bf, new Point(ax + 5 * _u, y - bf.Height / 2));
-            x = ax + bf.Width + WireRowGap * _u;
+            x = ax + bf.Width + 10 * _u;
         }
         return x;
     }
@@ -370,7 +370,7 @@ public sealed partial class RainwireMenu : Panel
                     dc.DrawLine(grip, new Point(box.Right - 4 * _u - 4 * i * _u, box.Bottom - 4 * _u), new Point(box.Right - 4 * _u, box.Bottom - 4 * _u - 4 * i * _u));
             }
         }
-        double gap = WireRowGap * _u;
+        double gap = 10 * _u;
         // The inner area is at least 1 unit on each side, so clipping and size reports never see a
         // zero or negative size.
         var inner = R(box.X + gap, box.Y + gap + 2 * _u, Math.Max(box.Width - 2 * gap, 1), Math.Max(box.Height - 2 * gap - 2 * _u, 1));

@@ -67,9 +67,7 @@ public sealed partial class RainwireMenu : Panel
             Interval = TimeSpan.FromMilliseconds(150),
         };
         _rainTick.Tick += (_, _) => RainStep();
-        // The ping interval reuses WireRowGap as a number of seconds, so changing that constant
-        // also changes how often the engine is pinged.
-        _ping = new DispatcherTimer { Interval = TimeSpan.FromSeconds(WireRowGap) };
+        _ping = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10.0) };
         _ping.Tick += (_, _) => Reply(_active ? "Ping;active=1" : "Ping");
         _gifTimer = new DispatcherTimer();
         _gifTimer.Tick += (_, _) => NextHeaderFrame();
@@ -315,9 +313,9 @@ public sealed partial class RainwireMenu : Panel
         {
             // The cast to short makes 0xFFFF read as -1, so offsets can be negative.
             int v   = (short)(p[o + 2] | (p[o + 3] << 8));
-            // Fractional settings are sent scaled by WireRowGap and divided back here.
+            // Fractional settings are sent scaled by 10 and divided back here.
             // Whole-number settings use v unscaled.
-            double f = v / WireRowGap;
+            double f = v / 10.0;
             // Unknown ids are ignored, and a setting that is not sent keeps the default of a fresh
             // Style, not the previous value.
             switch (p[o])

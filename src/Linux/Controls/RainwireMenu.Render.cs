@@ -33,7 +33,7 @@ public sealed partial class RainwireMenu
             cols = Math.Max(cols, Math.Min(it.Strs(87).Length, 16));
 
         // The row width leaves room for the vertical scrollbar track on the right.
-        var avail = Math.Max(view.Width - WireRowGap * u, 1.0);
+        var avail = Math.Max(view.Width - 10.0 * u, 1.0);
         var (pos, extent) = this.SListCols(b, view.X, avail, cols);
 
         var y = view.Y;
@@ -158,8 +158,8 @@ public sealed partial class RainwireMenu
         var u = this._u;
         var tr = this.Scol(Sc.Border);
         var track = horiz
-            ? R(view.X, view.Bottom - WireRowGap * u, view.Width, WireRowGap * u)
-            : R(view.Right - WireRowGap * u, view.Y, WireRowGap * u, view.Height);
+            ? R(view.X, view.Bottom - 10.0 * u, view.Width, 10.0 * u)
+            : R(view.Right - 10.0 * u, view.Y, 10.0 * u, view.Height);
         // The bar counts as being dragged only when the drag refers to this exact scene and block.
         // This keeps it wide and accent-coloured even after the pointer leaves the track.
         var drag = this._barDrag is { } bd && ReferenceEquals(bd.Item1, s) && ReferenceEquals(bd.Item2, b);
@@ -221,13 +221,13 @@ public sealed partial class RainwireMenu
         var t = Text(tip.S(3), Ui, 13.0, this.Scol(Sc.Text));
         t.MaxTextWidth = Math.Max(Math.Min(400.0 * u, w - 40.0 * u), 1.0);
         var bw = t.Width + 16.0 * u;
-        var bh = t.Height + WireRowGap * u;
+        var bh = t.Height + 10.0 * u;
         var x = this._mouse.X + MarkW * u;
         var y = this._mouse.Y + Gap * u;
         // A tooltip that would overrun the right or bottom edge flips to the other side of the
         // pointer, but never closer than 4 units to the left or top edge.
         if (x + bw > w - 4.0 * u)
-            x = Math.Max(this._mouse.X - bw - WireRowGap * u, 4.0 * u);
+            x = Math.Max(this._mouse.X - bw - 10.0 * u, 4.0 * u);
         if (y + bh > h - 4.0 * u)
             y = Math.Max(this._mouse.Y - bh - 6.0 * u, 4.0 * u);
         dc.DrawRectangle(B(Color.FromArgb(90, 0, 0, 0)), null, new Rect(x + 2.0 * u, y + 3.0 * u, bw, bh),

@@ -257,7 +257,7 @@ public sealed partial class RainwireMenu : Panel
             }
             var natural = SMeasure(m, Math.Min(space.Width * 0.6, 40 * su));
             // menus get a minimum width
-            double w2 = Math.Max(natural.Width, m.Kind == 28 ? WireRowGap * su : 0), h = Math.Min(natural.Height, space.Height - su);
+            double w2 = Math.Max(natural.Width, m.Kind == 28 ? 10 * su : 0), h = Math.Min(natural.Height, space.Height - su);
             // Placement order: the anchor block's box when an anchor is set and present, else the
             // point where it was opened, else the parent's box, else the whole space.
             var anchor = m.Has(132) && s.ById.TryGetValue((ushort)m.U(132), out var t) ? t.Box

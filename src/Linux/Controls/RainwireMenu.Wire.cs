@@ -193,7 +193,7 @@ public sealed partial class RainwireMenu : Panel
         if (_wire == null || (_wireLaidW == _wireList.Width && _wireLaidU == _u)) return;
         _wireLaidW = _wireList.Width;
         _wireLaidU = _u;
-        double thumb = WireThumbW, body = _wireList.Width - (thumb > 0 ? thumb + WireRowGap * _u : 0);
+        double thumb = WireThumbW, body = _wireList.Width - (thumb > 0 ? thumb + 10 * _u : 0);
         double y = 0;
         foreach (var s in _wire.Stories)
         {
@@ -252,7 +252,7 @@ public sealed partial class RainwireMenu : Panel
 
         using (dc.PushClip(_wireList))
         {
-            double thumb = WireThumbW, body = _wireList.Width - (thumb > 0 ? thumb + WireRowGap * _u : 0);
+            double thumb = WireThumbW, body = _wireList.Width - (thumb > 0 ? thumb + 10 * _u : 0);
             // With looping, a second copy is drawn one pitch below, so the top of the list follows
             // its bottom without a blank gap as the offset wraps.
             int passes = looping ? 2 : 1;
@@ -290,7 +290,7 @@ public sealed partial class RainwireMenu : Panel
         {
             Color h = Wcol(Wc.Hover);
             dc.DrawRectangle(B(Color.FromArgb(70, h.R, h.G, h.B)), null,
-                R(x - 5 * _u, y - 4 * _u, _wireList.Width + WireRowGap * _u, s.H + 8 * _u), 4 * _u, 4 * _u);
+                R(x - 5 * _u, y - 4 * _u, _wireList.Width + 10 * _u, s.H + 8 * _u), 4 * _u, 4 * _u);
         }
         // The thumbnail: the story's picture, or the seed-derived grid.
         if (tw > 0)
@@ -301,14 +301,14 @@ public sealed partial class RainwireMenu : Panel
                 if (s.Picture != null) dc.DrawImage(s.Picture, Cover(tr, s.Picture.PixelSize.Width, s.Picture.PixelSize.Height));
                 else Mosaic(dc, tr, i, SectionColor(s.Section), s.HasPicture);
             }
-            x += tw + WireRowGap * _u;
+            x += tw + 10 * _u;
         }
         var tag = Text(WireSection(s.Section), UiBold, WireTagSize, SectionColor(s.Section));
         dc.DrawText(tag, new Point(x, y));
         var src = Text("  " + (s.Source.Length > 0 ? s.Source + " · " : "") + WireAgo(s.Published),
             Ui, WireTagSize, Wcol(Wc.Dim));
         // The age never clips the headline out of the width the tags were wrapped to.
-        src.MaxTextWidth = Math.Max(textW - tag.Width, WireRowGap);
+        src.MaxTextWidth = Math.Max(textW - tag.Width, 10);
         src.MaxLineCount = 1; src.Trimming = TextTrimming.CharacterEllipsis;
         dc.DrawText(src, new Point(x + tag.Width, y));
         var head = WireHeadline(s, textW, i == _wireHover ? Colors.White : Wcol(Wc.Text));

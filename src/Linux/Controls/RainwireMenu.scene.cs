@@ -298,7 +298,7 @@ public sealed partial class RainwireMenu
         b.ScrollMax = 0;
         if (kid == null) return;
         Rect childClip = Isect(clip, view);
-        double bar = WireRowGap * _u;
+        double bar = 10 * _u;
         if (b.U(37) == 1) {
             // Horizontal pane: the kid measures at natural width, and overflow
             // reserves a bottom band for the bar.
