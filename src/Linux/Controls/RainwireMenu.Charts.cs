@@ -205,8 +205,8 @@ namespace TERMinator.Linux.Controls
                     tx += bw + 8 * _u;
                 }
                 // Reserves the tab strip's height and a gap before the header lines start.
-                y += ty + MarkW * _u;
-                h -= ty + MarkW * _u;
+                y += ty + 14 * _u;
+                h -= ty + 14 * _u;
             }
 
             double lh = PicLH;

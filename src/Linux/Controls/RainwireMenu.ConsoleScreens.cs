@@ -19,21 +19,21 @@ public sealed partial class RainwireMenu : Panel
         // The weather row (NewsFooter): a 3-D dot-rule frame, a known step tall,
         // pinned above the bottom rule. Absent, the box grows down to meet it.
         double footH = _stats.Length != 0 ? (_stats.Length * StatH + 10) * _u : 0;
-        double ml = MarkW * _u;
+        double ml = 14 * _u;
 
         double rightEnd = W - 28 * _u;
 
         // The status rule: the box pulls down clear of it.
-        double top2 = top + MarkW * _u;
+        double top2 = top + 14 * _u;
         // The footer height and its 8-unit gap come off the bottom before the box is sized, so the
         // footer frame below never overlaps the box.
         double panelH = H - (StatusH + 8) * _u - footH - (footH > 0 ? 8 * _u : 0);
         // On a short window the box top moves up so the box is always at least 80 units tall. It
-        // never rises above the mark width, so on very small windows the box can still be shorter
+        // never rises above 14 units, so on very small windows the box can still be shorter
         // than 80.
         if (panelH - top2 < 80 * _u)  // keep the flag whatever the window
         {
-            top2 = Math.Max(panelH - 80 * _u, MarkW * _u);
+            top2 = Math.Max(panelH - 80 * _u, 14 * _u);
         }
 
         double boxY = top2, boxH = Math.Max(panelH - top2, 1), radius = _st.Radius * 8.0 / 6.0 * _u;
@@ -302,11 +302,11 @@ public sealed partial class RainwireMenu : Panel
         double margin = (_isList && (_lflags & 2) != 0
             ? 8 : 14) * _u;
         double ml = margin;
-        double panelW = Math.Max(W - 2 * margin, 1), top2 = top + MarkW * _u;
+        double panelW = Math.Max(W - 2 * margin, 1), top2 = top + 14 * _u;
         double panelH = H - (StatusH + 8) * _u;
         if (panelH - top2 < 80 * _u)
         {
-            top2 = Math.Max(panelH - 80 * _u, MarkW * _u);
+            top2 = Math.Max(panelH - 80 * _u, 14 * _u);
         }
 
         double panelTop = top2, boxH = Math.Max(panelH - top2, 1);

@@ -175,11 +175,11 @@ public sealed partial class RainwireMenu : Panel
                     var n = new FormattedText(st.Badge > 99 ? "99+" : st.Badge.ToString(),
                         System.Globalization.CultureInfo.InvariantCulture,
                         FlowDirection.LeftToRight, UiBold, WireTagSize, Black);
-                    // The badge is at least MarkW wide and grows with its text plus 8 for one- or
+                    // The badge is at least 14 wide and grows with its text plus 8 for one- or
                     // two-digit counts.
-                    var badge = new Rect(x + MarkW + t.Width, 3, Math.Max(n.Width + 8, MarkW), MarkW);
+                    var badge = new Rect(x + 14 + t.Width, 3, Math.Max(n.Width + 8, 14), 14);
                     dc.DrawRectangle(White, null, badge, 7, 7);
-                    dc.DrawText(n, new Point(badge.X + (badge.Width - n.Width) / 2, badge.Y + (MarkW - n.Height) / 2));
+                    dc.DrawText(n, new Point(badge.X + (badge.Width - n.Width) / 2, badge.Y + (14 - n.Height) / 2));
                 }
                 _pills.Add((pill, g));
                 x += w + 6;
@@ -212,7 +212,7 @@ public sealed partial class RainwireMenu : Panel
             double ou = _m._u; if (ou <= 0) _m._u = 1;   // drawing assumes a layout pass has set _u
             try
             {
-                var body = new Rect(6, MarkW, w - 12, h - 20);
+                var body = new Rect(6, 14, w - 12, h - 20);
                 dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(235, 16, 18, 26)),
                                  null, new Rect(0, 0, w, h), 10, 10);
                 // Marks the draw as quiet while the menu is not up; the finally block always

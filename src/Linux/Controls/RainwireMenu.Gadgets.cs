@@ -359,7 +359,7 @@ public sealed partial class RainwireMenu : Panel
         var pen = _st.Border > 0 || _gFocus == g ? new Pen(B(_gFocus == g ? Mcol(Mc.Accent) : brd), Math.Max(_st.Border, 1) * _u) : null;
         dc.DrawRectangle(B(WithA(bg, WireA)), pen, box, r, r);
         if (g.Title.Length > 0)
-            DrawGTitle(dc, g.Name, bg, tc, box.X + MarkW * _u, box.Y, true);
+            DrawGTitle(dc, g.Name, bg, tc, box.X + 14 * _u, box.Y, true);
         if (buttons)
         {
             DrawWidgetButtons(dc, box, g.Name, g.Flags, bg, brd, tc, false);

@@ -317,7 +317,7 @@ public sealed partial class RainwireMenu : Panel
                 var face = Luma(key) > 140
                     ? Color.FromRgb(16, 16, 16) : Colors.White;
                 var k = Text(keyCh, UiBold, 13, face);
-                double pillW = k.Width + MarkW * _u;
+                double pillW = k.Width + 14 * _u;
                 double pillH = k.Height + 4 * _u;
                 dc.DrawRectangle(B(key), null,
                     new Rect(cell.X + (cell.Width - pillW) / 2, cell.Y + 4 * _u,
@@ -476,7 +476,7 @@ public sealed partial class RainwireMenu : Panel
             }
             if (i == 1) // граница перед прежними новостями
             {
-                y += MarkW * _u;
+                y += 14 * _u;
                 string head = _earlier;
                 double w2 = head.Length > 0 ? TextW(head, UiBold, 13) + 16 * _u : 0;
                 if (w2 > 0) Put(head, UiBold, 13, 0, y, _nc[2]);

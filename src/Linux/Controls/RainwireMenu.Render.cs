@@ -222,7 +222,7 @@ public sealed partial class RainwireMenu
         t.MaxTextWidth = Math.Max(Math.Min(400.0 * u, w - 40.0 * u), 1.0);
         var bw = t.Width + 16.0 * u;
         var bh = t.Height + 10.0 * u;
-        var x = this._mouse.X + MarkW * u;
+        var x = this._mouse.X + 14.0 * u;
         var y = this._mouse.Y + Gap * u;
         // A tooltip that would overrun the right or bottom edge flips to the other side of the
         // pointer, but never closer than 4 units to the left or top edge.

@@ -550,7 +550,7 @@ public sealed partial class RainwireMenu
         if (_wxHot)
             dc.DrawRectangle(B(WithA(Xw(Wc.Hover), 40)), null, box, rr, rr);
         var title = Text(w.Title.ToUpperInvariant(), UiBold, 12, Xw(Wc.Title));
-        double tX = box.X + MarkW * _u;
+        double tX = box.X + 14 * _u;
         // A patch in the background colour behind the title breaks the border line, so the title
         // sits on the edge.
         if (_st.Border > 0)

@@ -114,7 +114,7 @@ public sealed partial class RainwireMenu : Panel
                         var c = b.Cells[y][x];
                         if (c.Ch <= 0x20 || c.Ch >= 0x7F) continue;
                         var vf = (c.Fg & None) != 0 ? Color.FromRgb(0xAA, 0xAA, 0xAA) : C(c.Fg);
-                        var vt = new FormattedText(((char)c.Ch).ToString(), Inv, FlowDirection.LeftToRight, MonoReg, MarkW, B(vf));
+                        var vt = new FormattedText(((char)c.Ch).ToString(), Inv, FlowDirection.LeftToRight, MonoReg, 14, B(vf));
                         dc.DrawText(vt, new Point(x * cw + (cw - vt.Width) / 2, y * ch + (ch - vt.Height) / 2));
                     }
             }
@@ -761,7 +761,7 @@ public sealed partial class RainwireMenu : Panel
         double gh = (hf != null ? 44 : 26) * u;
         // The ghost sits below-right of the cursor but is clamped to stay inside the surface.
         double x = Math.Clamp(_mouse.X + 16 * u, 0, Math.Max(w - gw, 0));
-        double y = Math.Clamp(_mouse.Y + MarkW * u, 0, Math.Max(h - gh, 0));
+        double y = Math.Clamp(_mouse.Y + 14 * u, 0, Math.Max(h - gh, 0));
         var body = Scol(Sc.ButtonBg);
         dc.DrawRectangle(B(Color.FromArgb(_dragOk ? (byte)235 : (byte)150, body.R, body.G, body.B)), null, R(x, y, gw, gh), 6 * u, 6 * u);
         dc.DrawText(tf, new Point(x + 12 * u, y + 4 * u));

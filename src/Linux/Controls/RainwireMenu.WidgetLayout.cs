@@ -168,8 +168,8 @@ namespace TERMinator.Linux.Controls
             double pad = 8 * _u;
             double gap = Gap * _u;
             double colW = hr.Width * pct / 100;
-            double top = hr.Y + MarkW * _u;
-            double avail = hr.Height - MarkW * _u - pad;
+            double top = hr.Y + 14 * _u;
+            double avail = hr.Height - 14 * _u - pad;
             int open = col.Count(IsOpenEntry);
             double strips = col.Count(IsStripEntry) * StripH;
             double room = avail - gap * (col.Count - 1) - strips;
@@ -210,7 +210,7 @@ namespace TERMinator.Linux.Controls
         // Title-bar buttons sit right-aligned, one slot per present button.
         private Rect WidgetButton(Rect box, int btn, byte flags, bool strip)
         {
-            double size = MarkW * _u;
+            double size = 14 * _u;
             double x = box.Right - 12 * _u - size;
             // Lower-numbered buttons sit furthest right. Each present button before this one
             // shifts it left by one slot, and absent buttons take no slot.
@@ -319,7 +319,7 @@ namespace TERMinator.Linux.Controls
                 if (!strip && (flags & 32) != 0)
                 {
                     var grip = floating
-                        ? R(box.Right - MarkW * _u, box.Bottom - MarkW * _u, 16 * _u, 16 * _u)
+                        ? R(box.Right - 14 * _u, box.Bottom - 14 * _u, 16 * _u, 16 * _u)
                         : R(box.X, box.Bottom - 4 * _u, box.Width, 9 * _u);
                     if (grip.Contains(p))
                         return (name, true, box);

@@ -230,7 +230,7 @@ public sealed partial class RainwireMenu : Panel
         var bg = Wcol(Wc.Bg);
         dc.DrawRectangle(B(WithA(bg, wireA)), edge, box, radius, radius);
         var title = Text(_wire.Title.ToUpperInvariant(), UiBold, 12, Wcol(Wc.Title));
-        double tx = box.X + MarkW * _u;
+        double tx = box.X + 14 * _u;
         // Mask the border behind the title.
         if (_st.Border > 0) dc.DrawRectangle(B(WithA(bg, wireA)), null, R(tx - 6 * _u, box.Y - 2 * _u, title.Width + 12 * _u, 4 * _u));
         dc.DrawText(title, new Point(tx, box.Y - title.Height / 2));
