@@ -92,7 +92,7 @@ public sealed class DigitalRain : Canvas
         _clock.Restart();
         _fallTimer = new DispatcherTimer(DispatcherPriority.Render)
         {
-            Interval = TimeSpan.FromMilliseconds(ColumnWidth),
+            Interval = TimeSpan.FromMilliseconds(16.0),
         };
         _fallTimer.Tick += (_, _) => FallTick();
         _fallTimer.Start();

@@ -395,7 +395,7 @@ namespace TERMinator.Linux.Controls
             }
 
             // The bar width is a fraction of each label slot and never thinner than 1 pixel.
-            double slot = pw / n, barw = Math.Max(slot * GadgetScale, 1);
+            double slot = pw / n, barw = Math.Max(slot * 0.72, 1);
             var plot = new Rect(px, py, pw, ph + xal);
             // The plot rectangle includes the x-label strip, so hovering labels also picks a slot.
             // The clamp guards the right edge, where the division can reach n.

@@ -172,9 +172,9 @@ public sealed partial class RainwireMenu : Panel
             if (s.Fg != None)
             {
                 fg = C(s.Fg);
-                // A span colour too close in luma to the selection background, under the MaxNews
-                // threshold, falls back to the plain selected colour so the text stays readable.
-                if (sel && Math.Abs(Luma(fg) - Luma(selBg)) < MaxNews) fg = plain;
+                // A span colour too close in luma to the selection background, under a threshold
+                // of 60, falls back to the plain selected colour so the text stays readable.
+                if (sel && Math.Abs(Luma(fg) - Luma(selBg)) < 60) fg = plain;
             }
             double w = TextW(s.Text, LabelFace, LabelSize);
 

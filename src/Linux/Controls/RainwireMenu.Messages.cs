@@ -324,7 +324,7 @@ public sealed partial class RainwireMenu : Panel
                 case 2:  s.X        = Math.Clamp(f, -50, 50); break;
                 case 3:  s.Y        = Math.Clamp(f, -50, 50); break;
                 case 4:  s.Width    = Math.Clamp(f, 0, 100);  break;
-                case 5:  s.Radius   = Math.Clamp(f, 0, StatH); break;
+                case 5:  s.Radius   = Math.Clamp(f, 0, 24); break;
                 case 6:  s.Border   = Math.Clamp(f, 0, 4);    break;
                 case 7:  s.Padding  = Math.Clamp(f, 4, 40);   break;
                 case 8:  s.Opacity  = Math.Clamp(f, 30, 100); break;

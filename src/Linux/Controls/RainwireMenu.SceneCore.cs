@@ -812,7 +812,7 @@ public sealed partial class RainwireMenu : Panel
                 var bounds = run.Bounds;
                 // The band's position cycles every 1.8 periods and moves over the run plus 60
                 // units of run-off, so the gap between sweeps has no band.
-                double x = bounds.X + Now / 1400.0 % 1.8 * (bounds.Width + 60 * _u) - KeyW * _u;
+                double x = bounds.X + Now / 1400.0 % 1.8 * (bounds.Width + 60 * _u) - 30 * _u;
                 ft.SetForegroundBrush(new LinearGradientBrush
                 {
                     StartPoint = new RelativePoint(x - StatH * _u, 0, RelativeUnit.Absolute),

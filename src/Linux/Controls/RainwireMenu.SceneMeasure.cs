@@ -296,7 +296,7 @@ public sealed partial class RainwireMenu : Panel {
 				double x = 0, y = 1.6 * u;
 				foreach (var r in places) {
 					x = Math.Max(x, r.Right);
-					y = Math.Max(y, r.Bottom + Dim * u);
+					y = Math.Max(y, r.Bottom + 0.10 * u);
 				}
 				return new Size(x, y);
 			}

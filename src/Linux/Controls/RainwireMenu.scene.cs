@@ -97,7 +97,7 @@ public sealed partial class RainwireMenu
     private List<Rect> PillPlaces(SBlock b, double w) {
         // The local copy of SU avoids reading the property on every pill.
         double SU = this.SU;
-        double cx = 0, y = Dim * SU, hP = 1.4 * SU, gx = 0.4 * SU;
+        double cx = 0, y = 0.10 * SU, hP = 1.4 * SU, gx = 0.4 * SU;
         var r = new List<Rect>();
         foreach (var p in b.Strs(82)) {
             double pw = TextW(p, Ui, SSize) + 1.2 * SU;
