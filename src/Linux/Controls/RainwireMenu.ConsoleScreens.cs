@@ -41,7 +41,7 @@ public sealed partial class RainwireMenu : Panel
         var bg = Ncol(Nc.PanelBg);
         Panel(dc, panelRect, bg, Ncol(Nc.Border), radius);
 
-        double innerL = ml + StatH * _u, innerW = Math.Max(rightEnd - 58 * _u, 1);
+        double innerL = ml + 24 * _u, innerW = Math.Max(rightEnd - 58 * _u, 1);
         double innerT = boxY + 22 * _u, innerH = Math.Max(boxH - 40 * _u, 1);
         _viewH = innerH;
         _vTop = innerT; _vBot = innerT + innerH;
@@ -114,10 +114,10 @@ public sealed partial class RainwireMenu : Panel
         if (_scrollMax > 0)
         {
             // The thumb length is the visible share of the content. For example, innerH 400 with
-            // scrollMax 400 gives 200. It never goes below StatH (or the track height if that is
+            // scrollMax 400 gives 200. It never goes below 24 units (or the track height if that is
             // smaller) and never above the track.
             var barH = Math.Clamp(innerH * innerH / (innerH + _scrollMax),
-                Math.Min(StatH * _u, innerH), innerH);
+                Math.Min(24 * _u, innerH), innerH);
             // The thumb travels over the track length minus its own length, in proportion to
             // scroll / scrollMax. scrollMax is known to be above 0 here.
             var barY = innerT + (innerH - barH) * (_scroll / _scrollMax);
@@ -258,7 +258,7 @@ public sealed partial class RainwireMenu : Panel
                         var g = rune.ToString();
                         var gw = TextW(g, face, size);
                         var k = 1 - Math.Clamp(Math.Abs(cx + gw / 2 - x - cur)
-                            / (StatH * _u), 0.0, 1.0);
+                            / (24 * _u), 0.0, 1.0);
                         var gt = Text(g, face, size, Mix(fg, Colors.White, k * 0.85));
                         dc.DrawText(gt, new Point(cx, y + (h - gt.Height) / 2));
                         cx += gw;
@@ -377,10 +377,10 @@ public sealed partial class RainwireMenu : Panel
         if (_scroll < _scrollMax - 1)
         {
             dc.DrawRectangle(VFade(bg, 0, 220), null,
-                new Rect(inner.X - 8 * _u, inner.Bottom - StatH * _u, inner.Width + 16 * _u, StatH * _u));
+                new Rect(inner.X - 8 * _u, inner.Bottom - 24 * _u, inner.Width + 16 * _u, 24 * _u));
         }
         var barH = Math.Clamp(inner.Height * inner.Height / (inner.Height + _scrollMax),
-            Math.Min(StatH * _u, inner.Height), inner.Height);
+            Math.Min(24 * _u, inner.Height), inner.Height);
         var barY = inner.Y + (inner.Height - barH) * (_scroll / _scrollMax);
         dc.DrawRectangle(B(WithA(border, 50)), null,
             new Rect(inner.Right + 12 * _u, inner.Y, 4 * _u, inner.Height), 2 * _u, 2 * _u);

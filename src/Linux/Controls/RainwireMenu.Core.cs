@@ -333,8 +333,8 @@ public sealed partial class RainwireMenu : Panel
                 }
                 if (it.Spans.Length != 0)
                 {
-                    placed.Add((it, new Rect(0, y, 1, StatH * _u)));
-                    y += HelpH * _u;
+                    placed.Add((it, new Rect(0, y, 1, 24 * _u)));
+                    y += 28 * _u;
                 }
             }
             else
@@ -476,14 +476,14 @@ public sealed partial class RainwireMenu : Panel
     {
         // The dark veil dims everything behind the dialog.
         dc.DrawRectangle(B(Color.FromArgb(110, 0, 0, 0)), null, new Rect(0, 0, w, h));
-        double lineH = StatH * _u;
+        double lineH = 24 * _u;
         double padX = 28 * _u;
         double padY = 22 * _u;
         double textW = d.Lines.Length == 0 ? 0 : d.Lines.Max(l => l.Sum(s => TextW(s.Text, Ui, 16)));
         var foot = Text(d.Foot, Ui, 13, C(d.FootFg));
         var title = Text(d.Title, UiBold, 17, Mcol(Mc.PanelTitle));
-        double boxW = Math.Min(Math.Max(Math.Max(textW, foot.Width), title.Width + 40 * _u) + 2 * padX, w - StatH * _u);
-        double boxH = Math.Min(d.Lines.Length * lineH + 2 * padY + foot.Height + 8 * _u, h - StatH * _u);
+        double boxW = Math.Min(Math.Max(Math.Max(textW, foot.Width), title.Width + 40 * _u) + 2 * padX, w - 24 * _u);
+        double boxH = Math.Min(d.Lines.Length * lineH + 2 * padY + foot.Height + 8 * _u, h - 24 * _u);
         var box = R((w - boxW) / 2, (h - boxH) / 2, boxW, boxH);
         double radius = _st.Radius * _u;
 

@@ -202,8 +202,8 @@ public sealed partial class RainwireMenu : Panel
                     var ch = rune.ToString();
                     double cw = TextW(ch, LabelFace, LabelSize);
                     // Highlight strength falls linearly from 1 at the glyph centre to 0 at a
-                    // distance of StatH units.
-                    double d = 1 - Math.Clamp(Math.Abs(cx + cw / 2 - x - head) / (StatH * _u), 0, 1);
+                    // distance of 24 units.
+                    double d = 1 - Math.Clamp(Math.Abs(cx + cw / 2 - x - head) / (24 * _u), 0, 1);
                     var glyph = Text(ch, LabelFace, LabelSize, Mix(fg, Colors.White, d * 0.85));
                     dc.DrawText(glyph, new Point(cx, MidY(glyph, LabelFace, LabelSize, row.Y, row.Height)));
                     cx += cw;

@@ -171,9 +171,9 @@ public sealed partial class RainwireMenu
         {
             var size = view.Width;
             // Thumb length is proportional to the visible share of the content: size 200 and max
-            // 200 give 200*200/400 = 100. It is never shorter than StatH*u, and never longer than
+            // 200 give 200*200/400 = 100. It is never shorter than 24*u, and never longer than
             // the track.
-            var len = Math.Clamp(size * size / (size + max), Math.Min(StatH * u, size), size);
+            var len = Math.Clamp(size * size / (size + max), Math.Min(24.0 * u, size), size);
             // The thumb start moves linearly over the free travel size-len. Scroll 0 puts it at
             // the track start, and scroll == max puts it at the end. max > 0 is guaranteed by the
             // early return, so there is no division by zero.
@@ -189,7 +189,7 @@ public sealed partial class RainwireMenu
         else
         {
             var size = view.Height;
-            var len = Math.Clamp(size * size / (size + max), Math.Min(StatH * u, size), size);
+            var len = Math.Clamp(size * size / (size + max), Math.Min(24.0 * u, size), size);
             var pos = view.Y + (size - len) * (scroll / max);
             dc.DrawRectangle(B(WithA(tr, (byte)(over ? 80 : 50))), null,
                 R(view.Right - tt, view.Y, th, size), rad, rad);

@@ -757,7 +757,7 @@ public sealed partial class RainwireMenu : Panel
         tf.MaxTextWidth = 360 * u; tf.MaxLineCount = 1; // a long name ends in an ellipsis
         tf.Trimming = TextTrimming.CharacterEllipsis;
         var hf = _dragHint is { Length: > 0 } hint ? Text(hint, Ui, SmallSize, Scol(Sc.Dim)) : null;
-        double gw = Math.Max(tf.Width, hf?.Width ?? 0) + StatH * u;
+        double gw = Math.Max(tf.Width, hf?.Width ?? 0) + 24 * u;
         double gh = (hf != null ? 44 : 26) * u;
         // The ghost sits below-right of the cursor but is clamped to stay inside the surface.
         double x = Math.Clamp(_mouse.X + 16 * u, 0, Math.Max(w - gw, 0));
@@ -765,7 +765,7 @@ public sealed partial class RainwireMenu : Panel
         var body = Scol(Sc.ButtonBg);
         dc.DrawRectangle(B(Color.FromArgb(_dragOk ? (byte)235 : (byte)150, body.R, body.G, body.B)), null, R(x, y, gw, gh), 6 * u, 6 * u);
         dc.DrawText(tf, new Point(x + 12 * u, y + 4 * u));
-        if (hf != null) dc.DrawText(hf, new Point(x + 12 * u, y + StatH * u)); // under the name
+        if (hf != null) dc.DrawText(hf, new Point(x + 12 * u, y + 24 * u)); // under the name
     }
 
     void DrawSceneDrop(DrawingContext dc)
@@ -815,8 +815,8 @@ public sealed partial class RainwireMenu : Panel
                 double x = bounds.X + Now / 1400.0 % 1.8 * (bounds.Width + 60 * _u) - 30 * _u;
                 ft.SetForegroundBrush(new LinearGradientBrush
                 {
-                    StartPoint = new RelativePoint(x - StatH * _u, 0, RelativeUnit.Absolute),
-                    EndPoint = new RelativePoint(x + StatH * _u, 0, RelativeUnit.Absolute),
+                    StartPoint = new RelativePoint(x - 24 * _u, 0, RelativeUnit.Absolute),
+                    EndPoint = new RelativePoint(x + 24 * _u, 0, RelativeUnit.Absolute),
                     GradientStops = { new GradientStop(fg, 0), new GradientStop(Mix(fg, Colors.White, .85), .5), new GradientStop(fg, 1) },
                 }, start, len);
             }

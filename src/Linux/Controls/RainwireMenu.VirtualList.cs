@@ -25,10 +25,10 @@ public sealed partial class RainwireMenu
                                                    : 1.8 * U);
             }
             case 27:
-                return new Size(double.IsInfinity(inner) ? StatH * U : inner,
+                return new Size(double.IsInfinity(inner) ? 24 * U : inner,
                                 fixH > 0 ? fixH : 8 * U);
             case 32:
-                return new Size(double.IsInfinity(inner) ? StatH * U : inner,
+                return new Size(double.IsInfinity(inner) ? 24 * U : inner,
                                 fixH > 0 ? fixH : 12 * U);
             case 30:
                 return ChipSize(b);

@@ -10,7 +10,7 @@ namespace TERMinator.Linux.Controls
     public sealed partial class RainwireMenu
     {
         // Height of a collapsed widget strip.
-        private double StripH => StatH * _u;
+        private double StripH => 24 * _u;
 
         // Places every open widget: docked left/right columns, floating boxes,
         // collapsed strips, and (with a status bar) pills for collapsed ones.
@@ -104,8 +104,8 @@ namespace TERMinator.Linux.Controls
             // Pills must end 16*_u before the right-aligned node/clock/BBS text. This string must
             // match the one drawn there.
             double limit = bbsX - TextW($"node {_node} · {(_clock.Length > 0 ? _clock : "--:--")}{left} · ", Ui, 13) - 16 * _u;
-            // The first pill starts after the ">" mark, the title and a StatH gap.
-            double x = 12 * _u + TextW(">", UiBold, 13) + 8 * _u + TextW(_head.Title, Ui, 13) + StatH * _u;
+            // The first pill starts after the ">" mark, the title and a 24-unit gap.
+            double x = 12 * _u + TextW(">", UiBold, 13) + 8 * _u + TextW(_head.Title, Ui, 13) + 24 * _u;
             foreach (var name in names)
             {
                 double w = PillW(name);
@@ -123,7 +123,7 @@ namespace TERMinator.Linux.Controls
             // Badge room is added only when the unread count is positive. This must agree with the
             // badge test in DrawPill.
             return TextW(TitleOf(name).ToUpperInvariant(), UiBold, 11) + 22 * _u
-                + (_gState.TryGetValue(name, out var st) && st.Item1 > 0 ? StatH * _u : 0);
+                + (_gState.TryGetValue(name, out var st) && st.Item1 > 0 ? 24 * _u : 0);
         }
 
         private void DrawPill(DrawingContext dc, string name, Rect box)
