@@ -79,12 +79,12 @@ public sealed partial class RainwireMenu : Panel
 
     // A column's children and how they grow and give way: explicit grow weights, and in a scene
     // that fills its pane the top column's scrolling children take what is left.
-    sealed class oi
+    sealed class FlexKids
     {
         public List<SBlock> kids = new();
         public bool fill;
-        public double cgn(SBlock k) => k.Has(8) ? Math.Max(k.F(8, 0), 0) : fill && k.Kind is 5 or 27 or 33 ? 1 : 0;
-        public bool cgo(int i) => cgn(kids[i]) > 0;
+        public double GrowWeight(SBlock k) => k.Has(8) ? Math.Max(k.F(8, 0), 0) : fill && k.Kind is 5 or 27 or 33 ? 1 : 0;
+        public bool CanGrow(int i) => GrowWeight(kids[i]) > 0;
     }
 
     #endregion

@@ -213,7 +213,7 @@ public sealed partial class RainwireMenu
     // Main-axis arrange for rows and columns: measure, grow into leftover space,
     // and shrink toward each block's minimum when the content is too big.
     private void ArrangeFlex(SceneTree s, SBlock b, Rect inner, bool horiz, Rect clip) {
-        oi c = new(); c.kids = VisibleKids(b);
+        FlexKids c = new(); c.kids = VisibleKids(b);
         if (c.kids.Count == 0) return;
         double gap = Units(b, 32); int cross = b.Has(33) ? b.U(33) : 3;
         int pos = b.U(34);
@@ -252,12 +252,12 @@ public sealed partial class RainwireMenu
             double left = inner.Height - main.Sum() - gap * (n - 1); bool grew = false;
             c.fill = b == s.Top && (s.Flags & 1) != 0 && (s.Flags & 2) == 0;
             if (left > 0) {
-                double tot = 0; foreach (var k in c.kids) tot += c.cgn(k);
-                if (tot > 0) { for (int i = 0; i < n; i++) main[i] += left * c.cgn(c.kids[i]) / tot; grew = true; }
+                double tot = 0; foreach (var k in c.kids) tot += c.GrowWeight(k);
+                if (tot > 0) { for (int i = 0; i < n; i++) main[i] += left * c.GrowWeight(c.kids[i]) / tot; grew = true; }
             } else if (left < 0) {
                 // Shrinking first touches only kids that allow it; whatever is still over then
                 // shrinks every kid toward its minimum.
-                Shrink(main, min, -left, c.cgo);
+                Shrink(main, min, -left, c.CanGrow);
                 double still = main.Sum() + gap * (n - 1) - inner.Height;
                 if (still > 0) Shrink(main, min, still, _ => true);
             }
