@@ -124,7 +124,7 @@ public sealed partial class RainwireMenu : Panel
     };
 
     // A canvas op's stroke; null when it has no colour or no width.
-    static Pen? CPen(uint color, float width) => cav(color, width);
+    static Pen? CPen(uint color, float width) => RoundPen(color, width);
 
     // Avalonia's font metrics carry no cap height, so it is read from the face's own H.
     static double CapsHeight(Typeface face)

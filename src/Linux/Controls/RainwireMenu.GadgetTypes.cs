@@ -15,9 +15,9 @@ namespace TERMinator.Linux.Controls;
 
 public sealed partial class RainwireMenu : Panel
 {
-    /// <summary>A round-cap, round-join geometry pen for the circuit loops — so coiled
-    /// wires meet with no miter spike at their joints. Null when the pen is meant to be invisible.</summary>
-    internal static Pen? cav(uint col, double w)
+    /// <summary>A round-cap, round-join pen for a canvas op's lines, shapes and paths — so
+    /// their joints show no miter spike. Null when the pen is meant to be invisible.</summary>
+    internal static Pen? RoundPen(uint col, double w)
     {
         // A width of zero or less, or a colour that does not decode, gives no pen, so nothing is
         // stroked.
