@@ -343,13 +343,13 @@ public sealed partial class RainwireMenu : Panel
     {
         // Without weather data, such as when DrawIcon is used on its own, the built-in defaults
         // are used.
-        Color Ic(Wc x, uint def) => _wx == null ? C(def) : Xw(x);
+        Color IconColor(Wc x, uint def) => _wx == null ? C(def) : Xw(x);
         // Below 6 pixels the glyph is skipped.
         if (s < 6) return;
-        var sun = Ic(Wc.Tech, 0xF2D23C);
-        var rod = Ic(Wc.Retro, 0x5CA8F0);
-        var drop = Ic(Wc.Bbs, 0xE8F0FF);
-        var gust = Ic(Wc.Tech, 0xF2D23C);
+        var sun = IconColor(Wc.Tech, 0xF2D23C);
+        var streakColor = IconColor(Wc.Retro, 0x5CA8F0);
+        var drop = IconColor(Wc.Bbs, 0xE8F0FF);
+        var boltColor = IconColor(Wc.Tech, 0xF2D23C);
         var cloudP = day ? Color.FromRgb(220, 226, 236) : Color.FromRgb(164, 174, 192);
         var cloudD = Color.FromRgb(140, 150, 168);
         switch (kind)
@@ -393,7 +393,7 @@ public sealed partial class RainwireMenu : Panel
                         g.LineTo(new Point(c.X + s * 0.03, by + s * 0.12));
                         g.EndFigure(true);
                     }
-                    dc.DrawGeometry(B(gust), null, bolt);
+                    dc.DrawGeometry(B(boltColor), null, bolt);
                     // The bolt replaces the drops, so kind 11 leaves here.
                     break;
                 }
@@ -401,7 +401,7 @@ public sealed partial class RainwireMenu : Panel
                 // Kinds 5 and 9 have three marks, the rest four; with n at least 3 the spacing
                 // divisor is never zero.
                 int n = kind == 5 || kind == 9 ? 3 : 4;
-                var strokes = new Pen(B(rod), s * 0.065) { LineCap = PenLineCap.Round };
+                var strokes = new Pen(B(streakColor), s * 0.065) { LineCap = PenLineCap.Round };
                 for (int i = 0; i < n; i++)
                 {
                     double x = c.X - s * 0.27 + i * s * 0.54 / (n - 1);
