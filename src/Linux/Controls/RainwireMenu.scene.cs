@@ -321,7 +321,7 @@ public sealed partial class RainwireMenu
         b.ScrollMax = Math.Max(h - view.Height, 0); b.View = view.Height;
         FollowClamp(b); ScrollPosApply(b);
         // Snap the scrolled offset to physical pixels.
-        double piview = VisualRoot?.RenderScaling ?? 1, arr = Math.Round((view.Y - b.Scroll) * piview) / piview;
+        double dpi = VisualRoot?.RenderScaling ?? 1, arr = Math.Round((view.Y - b.Scroll) * dpi) / dpi;
         SArrange(s, kid, R(view.X, arr, w - bar, Math.Max(h, view.Height)), childClip, b.Off);
     }
 
@@ -519,10 +519,10 @@ public sealed partial class RainwireMenu
         if (title.Length == 0 || _st.Title == 2) return; // title style 2 hides the title
         // The title strip height grows with border width beyond 1.5 and is at least 4 units; the
         // title starts 20 units in.
-        double vy = _u, qx = Math.Max(4 + (_st.Border - 1.5), 4) * vy, ja = b.Box.X + 20 * vy;
-        var tf = Fit(title, UiBold, 17, Ucol(b, 11) ?? Scol(Sc.Title), Math.Max(b.Box.Width - 40 * vy, 1));
+        double u = _u, stripH = Math.Max(4 + (_st.Border - 1.5), 4) * u, titleX = b.Box.X + 20 * u;
+        var tf = Fit(title, UiBold, 17, Ucol(b, 11) ?? Scol(Sc.Title), Math.Max(b.Box.Width - 40 * u, 1));
         // With a border, a strip in the fill color covers the border behind the title.
-        if (_st.Border > 0) dc.DrawRectangle(B(WithA(fill, BoxA)), null, R(ja - 8 * vy, b.Box.Y - qx / 2, tf.Width + 16 * vy, qx));
-        dc.DrawText(tf, new Point(ja, b.Box.Y - tf.Height / 2));
+        if (_st.Border > 0) dc.DrawRectangle(B(WithA(fill, BoxA)), null, R(titleX - 8 * u, b.Box.Y - stripH / 2, tf.Width + 16 * u, stripH));
+        dc.DrawText(tf, new Point(titleX, b.Box.Y - tf.Height / 2));
     }
 }
