@@ -235,7 +235,7 @@ public sealed partial class RainwireMenu : Panel
         var inner = R(start, box.Y, Math.Max(rstart - start, 1), box.Height);
         // The caret stays solid for 600 ms after it last moved, then blinks on a 530 ms phase. It
         // is hidden while _waiting.
-        var cage = focused && !_waiting && ((DateTime.UtcNow - _caretAt).TotalMilliseconds < 600 || (long)(Now / 530) % 2 == 0);
+        var caretOn = focused && !_waiting && ((DateTime.UtcNow - _caretAt).TotalMilliseconds < 600 || (long)(Now / 530) % 2 == 0);
         var secure = b.Flag(78);
         var shown = secure ? new string('•', Chars(b.Value)) : b.Value;
         // In secure mode every character is shown as one bullet, so the caret index is the
@@ -288,7 +288,7 @@ public sealed partial class RainwireMenu : Panel
                 }
                 dc.DrawText(fm, new Point(inner.X - drift, y));
             }
-            if (cage) dc.DrawRectangle(B(Scol(Sc.Focus)), null, R(inner.X - drift + cx, ml ? oy + cl * lh - b.Scroll + 2 * f : box.Y + 0.3 * u, 2 * f, ml ? lh - 4 * f : box.Height - 0.6 * u));
+            if (caretOn) dc.DrawRectangle(B(Scol(Sc.Focus)), null, R(inner.X - drift + cx, ml ? oy + cl * lh - b.Scroll + 2 * f : box.Y + 0.3 * u, 2 * f, ml ? lh - 4 * f : box.Height - 0.6 * u));
             b.TextX = inner.X - drift; b.TextY = ml ? oy - b.Scroll : box.Y; b.LineH = lh;
         }
     }
