@@ -300,7 +300,6 @@ public sealed class WmTerminal
             var pixels = new Dictionary<int, int>();
             // Colour starts as palette[0], CGA black, for sixels drawn before any '#'.
             int colour = palette[0], x = 0, band = 0, w = 0, h = 0;
-            var data2 = data;
             int at = 0;
 
             int N()
@@ -308,14 +307,14 @@ public sealed class WmTerminal
                 int v = 0;
                 // Clamping every digit keeps a long digit run from overflowing int. The result is
                 // at most 99999.
-                while (at < data2.Length && data2[at] is >= (byte)'0' and <= (byte)'9')
-                    v = Math.Min(v * 10 + (data2[at++] - '0'), 99999);
+                while (at < data.Length && data[at] is >= (byte)'0' and <= (byte)'9')
+                    v = Math.Min(v * 10 + (data[at++] - '0'), 99999);
                 return v;
             }
 
-            while (at < data2.Length)
+            while (at < data.Length)
             {
-                byte c = data2[at];
+                byte c = data[at];
                 if (c == '"') // raster attributes: "Pan;Pad;Ph;Pv
                 {
                     at++;
@@ -326,7 +325,7 @@ public sealed class WmTerminal
                         // only to step past them.
                         if (i == 2) { w = Math.Max(w, Math.Min(v, 2048)); }
                         if (i == 3) { h = Math.Max(h, Math.Min(v, 2048)); }
-                        if (at >= data2.Length || data2[at] != ';') break;
+                        if (at >= data.Length || data[at] != ';') break;
                         at++;
                     }
                 }
@@ -336,7 +335,7 @@ public sealed class WmTerminal
                     // Register numbers wrap into the 256-entry palette, so #300 selects register
                     // 44.
                     int idx = N() & 255;
-                    if (at < data2.Length && data2[at] == ';')
+                    if (at < data.Length && data[at] == ';')
                     {
                         at++;
                         // Any kind other than 1 is treated as RGB. Missing components stay 0.
@@ -344,7 +343,7 @@ public sealed class WmTerminal
                         var n = new int[3];
                         for (int i = 0; i < 3; i++)
                         {
-                            if (at < data2.Length && data2[at] == ';') { at++; n[i] = N(); }
+                            if (at < data.Length && data[at] == ';') { at++; n[i] = N(); }
                         }
                         palette[idx] = kind == 1
                             ? Hls(n[0], n[1], n[2])
@@ -360,9 +359,9 @@ public sealed class WmTerminal
                     int count = Math.Min(N(), 2048);
                     // A repeat with no following sixel byte is dropped, and the byte after the
                     // count is then handled normally.
-                    if (at < data2.Length && data2[at] is >= (byte)'?' and <= (byte)'~')
+                    if (at < data.Length && data[at] is >= (byte)'?' and <= (byte)'~')
                     {
-                        Put(data2[at] - 63, count);
+                        Put(data[at] - 63, count);
                         at++;
                     }
                 }
