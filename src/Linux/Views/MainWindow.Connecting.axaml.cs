@@ -357,8 +357,8 @@ namespace TERMinator.Linux.Views
             var scale = Math.Min(1.0, Math.Min(maxW / natural.Width, maxH / natural.Height));
             if (scale <= 0 || double.IsNaN(scale) || double.IsInfinity(scale)) scale = 1.0;
 
-            var h = Math.Max(MinWidth,  natural.Width  * scale + chromeW);
-            var v = Math.Max(MinHeight, natural.Height * scale + chromeH);
+            var newW = Math.Max(MinWidth,  natural.Width  * scale + chromeW);
+            var newH = Math.Max(MinHeight, natural.Height * scale + chromeH);
 
             // Keep the window centred where it was (or on the screen), clamped to the working area.
             var frameSize = FrameSize ?? ClientSize;
@@ -368,19 +368,19 @@ namespace TERMinator.Linux.Views
             // working area.
             var homeCx = centerOnScreen || !IsVisible ? area.X + area.Width / 2.0 : Position.X + frameW / 2.0;
             var homeCy = centerOnScreen || !IsVisible ? area.Y + area.Height / 2.0 : Position.Y + frameH / 2.0;
-            var frameWv = (h + deco) * factor;
-            var frameHv = (v + decoTop) * factor;
+            var newFrameW = (newW + deco) * factor;
+            var newFrameH = (newH + decoTop) * factor;
             // Math.Max keeps the clamp's upper bound from dropping below the lower one when the
             // frame is larger than the area, which would make Clamp throw.
-            var px = (int)Math.Round(Math.Clamp(homeCx - frameWv / 2.0, area.X, Math.Max(area.X, area.Right - frameWv)));
-            var py = (int)Math.Round(Math.Clamp(homeCy - frameHv / 2.0, area.Y, Math.Max(area.Y, area.Bottom - frameHv)));
+            var px = (int)Math.Round(Math.Clamp(homeCx - newFrameW / 2.0, area.X, Math.Max(area.X, area.Right - newFrameW)));
+            var py = (int)Math.Round(Math.Clamp(homeCy - newFrameH / 2.0, area.Y, Math.Max(area.Y, area.Bottom - newFrameH)));
 
             _fitting = true;
             _adjustingSize = true;
-            Width = h;
-            Height = v;
+            Width = newW;
+            Height = newH;
             if (IsVisible && !_isFullScreen) Position = new PixelPoint(px, py);
-            _lastHomeBounds = new Rect(0, 0, h, v);
+            _lastHomeBounds = new Rect(0, 0, newW, newH);
             // Posted at Loaded priority so the flags clear and the bounds are saved only after the
             // new size has been laid out.
             Dispatcher.UIThread.Post(() => { _adjustingSize = false; _fitting = false; RememberNormalBounds(); }, DispatcherPriority.Loaded);
@@ -428,22 +428,22 @@ namespace TERMinator.Linux.Views
                 clientW = Math.Round(lines * aspect);
             }
 
-            var h = Math.Max(MinWidth, clientW + chromeW);
-            var v = Math.Max(MinHeight, lines + chromeH);
+            var newW = Math.Max(MinWidth, clientW + chromeW);
+            var newH = Math.Max(MinHeight, lines + chromeH);
             // A change of under one pixel is skipped, so rounding alone never starts another
             // resize.
-            if (Math.Abs(h - ClientSize.Width) < 1 && Math.Abs(v - ClientSize.Height) < 1) return;
+            if (Math.Abs(newW - ClientSize.Width) < 1 && Math.Abs(newH - ClientSize.Height) < 1) return;
 
-            var frameW = (h + deco) * factor;
-            var frameH = (v + decoTop) * factor;
+            var frameW = (newW + deco) * factor;
+            var frameH = (newH + decoTop) * factor;
             var px = (int)Math.Round(Math.Clamp(Position.X, area.X, Math.Max(area.X, area.Right - frameW)));
             var py = (int)Math.Round(Math.Clamp(Position.Y, area.Y, Math.Max(area.Y, area.Bottom - frameH)));
 
             _adjustingSize = true;
-            Width = h;
-            Height = v;
+            Width = newW;
+            Height = newH;
             if (px != Position.X || py != Position.Y) Position = new PixelPoint(px, py);
-            _lastHomeBounds = new Rect(0, 0, h, v);
+            _lastHomeBounds = new Rect(0, 0, newW, newH);
             Dispatcher.UIThread.Post(() => { _adjustingSize = false; RememberNormalBounds(); }, DispatcherPriority.Loaded);
         }
 
