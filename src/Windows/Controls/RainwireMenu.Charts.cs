@@ -59,7 +59,7 @@ namespace TERMinator.Windows.Controls
                 double bh = row_h * 0.6, br = row_h * 0.3;
                 dc.DrawRoundedRectangle(B(WithA(Xcol(Xc.Grid), 40)), null,
                     new Rect(bar_x, ry + row_h * 0.2, bar_max, bh), br, br);
-                if (bw > 0) dc.DrawRoundedRectangle(B(WithA(color, hot ? (byte)SlotWeather : (byte)225)), null,
+                if (bw > 0) dc.DrawRoundedRectangle(B(WithA(color, hot ? (byte)255 : (byte)225)), null,
                     new Rect(bar_x, ry + row_h * 0.2, Math.Max(bw, bh), bh), br, br);
                 // The percentage is this value's share of the sum of all rows, not of max; it
                 // shows 0% when the sum is not positive.

@@ -273,7 +273,7 @@ public sealed partial class RainwireMenu : Grid {
                 var lab = Label(g);
                 double w = lab.Width + 20 + (st.Item1 > 0 ? 26 : 0);
                 var box = new Rect(x, 0, w, 20);
-                Color col = g.Tree != null ? C(g.Tree.Colors[6]) : Color.FromRgb(85, 170, (byte)SlotWeather);
+                Color col = g.Tree != null ? C(g.Tree.Colors[6]) : Color.FromRgb(85, 170, 255);
                 // pulsing while anything awaits, as a color breathe
                 byte a = st.Item3 ? (byte)(120 + 100 * Math.Abs(Math.Sin(DateTime.UtcNow.Ticks / 4e6))) : (byte)70;
                 dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(a, col.R, col.G, col.B)), new Pen(new SolidColorBrush(col), 1), box, 10, 10);

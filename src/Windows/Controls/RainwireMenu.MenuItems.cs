@@ -148,15 +148,15 @@ namespace TERMinator.Windows.Controls
             // label's contrast is checked against.
             if(sel)
             {
-                // Slot is the alpha of the selection colour, 170 while _waiting. The glow style
-                // scales its own alphas by Slot / SlotWeather, so they dim in the same proportion.
-                byte Slot = (byte)((_waiting ? 170 : SlotWeather));
+                // selAlpha is the alpha of the selection colour, 170 while _waiting. The glow style
+                // scales its own alphas by selAlpha / 255, so they dim in the same proportion.
+                byte selAlpha = (byte)((_waiting ? 170 : 255));
                 double rad = _st.SelRadius * _u;
                 switch(_st.Sel)
                 {
                     case 1: // an outline
                     {
-                        var pn = new Pen(B(WithA(Mcol(Mc.SelBg), Slot)), 1.5 * _u); pn.Freeze();
+                        var pn = new Pen(B(WithA(Mcol(Mc.SelBg), selAlpha)), 1.5 * _u); pn.Freeze();
                             dc.DrawRoundedRectangle(null, pn, r, rad, rad);
                         // In the outline and accent-bar styles the label sits on the plain panel,
                         // so its contrast is checked against the menu background.
@@ -164,17 +164,17 @@ namespace TERMinator.Windows.Controls
                         break;
                     }
                     case 2: // a soft glow behind a translucent fill
-                        dc.DrawRoundedRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(55 * Slot / SlotWeather))), null,
+                        dc.DrawRoundedRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(55 * selAlpha / 255))), null,
                             new Rect(r.X - 3 * _u, row.Y - 2 * _u, r.Width + 6 * _u, row.Height + 4 * _u),
                             rad + 3 * _u, rad + 3 * _u);
-                        dc.DrawRoundedRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(150 * Slot / SlotWeather))), null, r, rad, rad);
+                        dc.DrawRoundedRectangle(B(WithA(Mcol(Mc.SelBg), (byte)(150 * selAlpha / 255))), null, r, rad, rad);
                         // The contrast colour is the panel mixed 150/255 of the way toward the
                         // selection fill, the same alpha the fill is drawn with.
                         selBg = Mix(Mcol(Mc.MenuBg), Mcol(Mc.SelBg), 150.0 / 255);
                         break;
                     case 3: // an accent bar under the row
                         dc.DrawRectangle(
-                            B(WithA(Mcol(Mc.SelBg), Slot)), null,
+                            B(WithA(Mcol(Mc.SelBg), selAlpha)), null,
                             new Rect(row.X + 8 * _u, row.Bottom - 3 * _u, Math.Max(row.Width - 16 * _u, 0), 2 * _u)
                         );
                         selBg = Mcol(Mc.MenuBg);
@@ -182,15 +182,15 @@ namespace TERMinator.Windows.Controls
                     default: // a fill, or a gradient when the header asks for one
                         if((_head.Flags & 1) != 0)
                         {
-                            var g = new LinearGradientBrush(WithA(Mcol(Mc.SelBg), Slot),
-                                WithA(Mcol(Mc.SelBg2), Slot), 0);
+                            var g = new LinearGradientBrush(WithA(Mcol(Mc.SelBg), selAlpha),
+                                WithA(Mcol(Mc.SelBg2), selAlpha), 0);
                             g.Freeze();
                             dc.DrawRectangle(g, null, r);
                             // A gradient band is checked against the midpoint of its two ends.
                             selBg = Mix(Mcol(Mc.SelBg), Mcol(Mc.SelBg2), 0.5);
                         }
                         else
-                            dc.DrawRoundedRectangle(B(WithA(Mcol(Mc.SelBg), Slot)), null, r, rad, rad);
+                            dc.DrawRoundedRectangle(B(WithA(Mcol(Mc.SelBg), selAlpha)), null, r, rad, rad);
                         break;
                 }
                 // The accent-bar style already marks the row along its bottom, so it gets no left
@@ -462,8 +462,8 @@ namespace TERMinator.Windows.Controls
                 for(int i = 0; i < n; i++)
                 {
                     double bx = px + slot * i + (slot - bw) / 2, baseY = ph1 + ph;
-                    // The hovered column is drawn at SlotWeather alpha and the rest at 220.
-                    byte now = i == hi ? (byte)SlotWeather : (byte)220;
+                    // The hovered column is drawn at alpha 255 and the rest at 220.
+                    byte now = i == hi ? (byte)255 : (byte)220;
                     for(int s = 0; s < c.Series.Count; s++)
                     {
                         // Values are clamped to the scale, so a value above a given Max fills the

@@ -436,7 +436,7 @@ public sealed partial class RainwireMenu : Grid
                 dc.DrawRoundedRectangle(B(Color.FromArgb(220, sh.R, sh.G, sh.B)), null,
                     new Rect(r.X + 4 * _u, r.Y + 4 * _u, r.Width, r.Height), radius, radius);
             else
-                dc.DrawRoundedRectangle(B(Color.FromArgb((byte)(90 * alpha / SlotWeather), sh.R, sh.G, sh.B)), null,
+                dc.DrawRoundedRectangle(B(Color.FromArgb((byte)(90 * alpha / 255), sh.R, sh.G, sh.B)), null,
                     new Rect(r.X + 6 * _u, r.Y + 6 * _u, r.Width, r.Height), radius, radius);
         }
         Pen? pen = null;

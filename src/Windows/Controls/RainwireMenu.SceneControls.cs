@@ -58,8 +58,8 @@ public sealed partial class RainwireMenu : Grid {
                 for (int y = 0; y < h && y < b.Cells.Count; y++)
                     for (int x = 0; x < b.Cells[y].Length && x < w; x++) {
                         var c = b.Cells[y][x];
-                        // blanks and the weather slot are left as printed
-                        if (c.Ch == 0 || c.Ch == 0x20 || c.Ch == SlotWeather) continue;
+                        // blanks, CP437's 255 among them, are left as printed
+                        if (c.Ch == 0 || c.Ch == 0x20 || c.Ch == 255) continue;
                         Color vf = (c.Fg & None) != 0
                             ? Color.FromRgb(0xAA, 0xAA, 0xAA) : C(c.Fg);
                         var vt = new FormattedText(Cp437.ToChar(c.Ch).ToString(),

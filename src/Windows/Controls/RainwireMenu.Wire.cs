@@ -42,8 +42,8 @@ public sealed partial class RainwireMenu : Grid
             int kind = Math.Min((int)p[o], 11), precip = p[o + 1];
             o += 4;
             string name = S(), hi = S(), lo = S();
-            // A precipitation byte equal to SlotWeather is stored as -1.
-            w.Days.Add(new WxDay(kind, precip == SlotWeather ? -1 : precip, name, hi, lo));
+            // A precipitation byte equal to 255 is stored as -1.
+            w.Days.Add(new WxDay(kind, precip == 255 ? -1 : precip, name, hi, lo));
         }
         _wx = w;
         Redraw();
