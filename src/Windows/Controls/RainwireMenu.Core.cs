@@ -35,8 +35,6 @@ public sealed partial class RainwireMenu : Grid
     // ── scene ──
 
     const byte SfFull = 1, SfOver = 2;
-    // Block kinds of the input family, by number.
-    const byte StStatus = 21, StDim = 22, StFade = 23, StHover = 24;
     const int SceneMaxBlocks = 5000, SceneMaxBytes = 2097152;
     const int CellsMaxCols = 400, CellsMax = 65536;
     const int VMaxRows = 1_000_000;

@@ -48,9 +48,9 @@ public sealed partial class RainwireMenu: Grid
                         if (rec.Length >= 2) tag = rec[0] | rec[1] << 8;
                         break;
                     case 2: // line
-                        // StHover is used here as a byte length; a line needs at least the four
+                        // 24 is a byte length here; a line needs at least the four
                         // coordinates, the colour at 16 and the width at 20.
-                        if (rec.Length < StHover) break;
+                        if (rec.Length < 24) break;
                         if (zw(U(16), F(20)) is Pen lp)
                         {
                             var line = new LineGeometry(new Point(F(0), F(4)), new Point(F(8), F(12)));
@@ -67,7 +67,7 @@ public sealed partial class RainwireMenu: Grid
                             // Negative width and height are clamped to 0; the corner radius at 28
                             // is used for both axes.
                             var v = new RectangleGeometry(new Rect(F(0), F(4), Math.Max(F(8), 0), Math.Max(F(12), 0)), F(28), F(28));
-                            dc.DrawGeometry(DCol(U(16)) is Color k ? B(k) : null, zw(U(20), F(StHover)), v);
+                            dc.DrawGeometry(DCol(U(16)) is Color k ? B(k) : null, zw(U(20), F(24)), v);
                             region = v;
                         }
                         break;
@@ -75,7 +75,7 @@ public sealed partial class RainwireMenu: Grid
                     case 4: // ellipse: cx cy rx ry fill outline
                         if (rec.Length < 28) break;
                         { var ve = new EllipseGeometry(new Point(F(0), F(4)), Math.Abs(F(8)), Math.Abs(F(12)));
-                          dc.DrawGeometry(DCol(U(16)) is Color kc ? B(kc) : null, zw(U(20), F(StHover)), ve); region = ve; }
+                          dc.DrawGeometry(DCol(U(16)) is Color kc ? B(kc) : null, zw(U(20), F(24)), ve); region = ve; }
                         break;
                     case 5: // polyline: fill outline closed count then xy floats
                         // Byte 12 is the closed flag, bytes 13 and 14 the point count, and the
@@ -319,8 +319,8 @@ public sealed partial class RainwireMenu: Grid
     // every other kind goes through SetScroll.
     private void ScrollBlock(SBlock b, double v)
     {
-        // StHover is compared here as a block kind and stands for kind 24.
-        if (b.Kind is StHover or 32) { b.Scroll = Math.Clamp(v, 0, b.ScrollMax); b.ShowSel = false; }
+        // 24 is compared here as a block kind, the list.
+        if (b.Kind is 24 or 32) { b.Scroll = Math.Clamp(v, 0, b.ScrollMax); b.ShowSel = false; }
         else SetScroll(b, v);
         Redraw();
     }

@@ -222,7 +222,7 @@ public sealed partial class RainwireMenu : Grid
             // Each field is written as id (2 bytes, little-endian), byte length (2 bytes,
             // little-endian) and UTF-8 text cut to 65535 bytes, so an id above 65535 loses its
             // upper bits.
-            if ((b.Kind == StStatus || b.Kind == 26) && b.Id != 0)
+            if ((b.Kind == 21 || b.Kind == 26) && b.Id != 0)
             {
                 var t = Encoding.UTF8.GetBytes(b.Value);
                 var n = Math.Min(t.Length, 0xFFFF);
@@ -360,11 +360,11 @@ public sealed partial class RainwireMenu : Grid
         {
             var handled = focus.Kind switch
             {
-                StStatus => FieldKey(s, focus, key, ctrl),
+                21 => FieldKey(s, focus, key, ctrl),
                 26 => InputKey(s, focus, key, ctrl, shift) || InputEdit(s, focus, key, ctrl, shift),
                 27 => VListKey(s, focus, key, ctrl, shift),
-                StHover => !ctrl && SListKey(focus, key),
-                StDim => !ctrl && (key is Key.Left or Key.Right) && ChoiceStep(focus, key == Key.Left ? -1 : 1),
+                24 => !ctrl && SListKey(focus, key),
+                22 => !ctrl && (key is Key.Left or Key.Right) && ChoiceStep(focus, key == Key.Left ? -1 : 1),
                 5 => !ctrl && PaneKey(s, focus, key),
                 35 => !ctrl && SliderKey(focus, key),
                 _ => false
@@ -391,7 +391,7 @@ public sealed partial class RainwireMenu : Grid
 
             case Key.Return:
                 if (focus?.Kind == 20) ScenePress(s, focus);
-                else if (focus?.Kind == StFade) CheckToggle(focus);
+                else if (focus?.Kind == 23) CheckToggle(focus);
                 else
                 {
                     var defButton = HotkeyButton(s, 13); // Enter
@@ -471,7 +471,7 @@ public sealed partial class RainwireMenu : Grid
             return;
         }
 
-        if (focus?.Kind == StStatus)
+        if (focus?.Kind == 21)
         {
             if (FieldInsert(focus, text)) FieldChanged(focus);
             _caretAt = DateTime.UtcNow;
@@ -492,7 +492,7 @@ public sealed partial class RainwireMenu : Grid
                 break;
             }
 
-            if (focus?.Kind == StFade && cp == ' ')
+            if (focus?.Kind == 23 && cp == ' ')
             {
                 CheckToggle(focus);
                 break;
@@ -504,13 +504,13 @@ public sealed partial class RainwireMenu : Grid
                 break;
             }
 
-            if (focus?.Kind == StDim && cp == ' ')
+            if (focus?.Kind == 22 && cp == ' ')
             {
                 ChoiceStep(focus, 1);
                 break;
             }
 
-            if (focus?.Kind == StDim && ChoiceLetter(focus, cp)) break;
+            if (focus?.Kind == 22 && ChoiceLetter(focus, cp)) break;
 
             SceneSendKey(s, 0, false, false, cp);
             break;
@@ -626,7 +626,7 @@ public sealed partial class RainwireMenu : Grid
             var b = s.Order[i];
             // Only kinds 5, 27 and 32 scroll here, plus hover lists when lists is true; the
             // topmost match under the point wins.
-            if (b.Kind is not (5 or 27 or 32) && !(lists && b.Kind == StHover)) continue;
+            if (b.Kind is not (5 or 27 or 32) && !(lists && b.Kind == 24)) continue;
             if (b.Pass == s.Pass && b.ScrollMax > 0 && b.Box.Contains(p) && b.Clip.Contains(p)) return b;
         }
         return null;

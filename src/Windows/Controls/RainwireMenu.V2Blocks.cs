@@ -468,7 +468,7 @@ public sealed partial class RainwireMenu : Grid
             runs.Add((i, 3, WithA(Scol(Sc.Dim), 150), null));
             var code = (v[i + 1] - '0') * 10 + (v[i + 2] - '0');
             if (code < 16) fg = code == 0 ? def : C(PipeFg[code]);
-            else if (code < StHover) bg = code == 16 ? null : C(PipeFg[code - 16]);
+            else if (code < 24) bg = code == 16 ? null : C(PipeFg[code - 16]);
             // The index skips past the two digits so the next run starts after the code.
             i += 2;
             start = i + 1;

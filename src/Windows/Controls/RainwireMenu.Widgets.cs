@@ -152,7 +152,7 @@ public sealed partial class RainwireMenu
     {
         GPlace? pl = this._gPlace.TryGetValue(col[0].Name, out GPlace? g) ? g : null;
         double Share(GEntry e) => this._gPlace.TryGetValue(e.Name, out GPlace? q) && q.H > 0 ? q.H : 0;
-        double wpct = pl is { W: > 0 } ? pl.W * 100 : this._wire?.Width ?? this._wx?.Width ?? StDim;
+        double wpct = pl is { W: > 0 } ? pl.W * 100 : this._wire?.Width ?? this._wx?.Width ?? 22;
         double pad = 8 * this._u, gap = Gap * this._u, usable = hr.Width * wpct / 100,
             y0 = hr.Y + MarkW * this._u;
         double avail = hr.Height - MarkW * this._u - pad;
@@ -352,7 +352,7 @@ public sealed partial class RainwireMenu
             {
                 this.InGadget(hot, () => MoveEvents(tr, p));
                 cur = this.InGadget(hot, () => CursorAt6(tr, p))
-                    ?? (SceneHit(tr, p) is { Off: false } t ? t.Kind == StStatus || t.Kind == 26 ? Cursors.IBeam : Cursors.Hand
+                    ?? (SceneHit(tr, p) is { Off: false } t ? t.Kind == 21 || t.Kind == 26 ? Cursors.IBeam : Cursors.Hand
                         : ((hot.Flags & 4) != 0 || this.InGadget(hot, () => SceneHandAt(tr, p)) ? Cursors.Hand : null));
             }
             this._surface.Cursor = cur;
@@ -452,7 +452,7 @@ public sealed partial class RainwireMenu
             // Where the gadget was dropped decides where it goes: near a side of the header's band it
             // joins that side's column, otherwise it floats free.
             double cx = box.X + box.Width / 2, cy = box.Y + box.Height / 2;
-            double colW = hr.Width * (this._wire?.Width ?? this._wx?.Width ?? StDim) / 100;
+            double colW = hr.Width * (this._wire?.Width ?? this._wx?.Width ?? 22) / 100;
             byte target = 2;
             // The drop band reaches 20 units below the header, so a drop just under it still
             // docks.
