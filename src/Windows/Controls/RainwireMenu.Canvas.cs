@@ -39,7 +39,7 @@ public sealed partial class RainwireMenu
     List<(int s, int e)> WrapValue(SBlock b, string v, Typeface face, double size, double width)
     {
         // U(116) caps the line width at that many "0" widths; 0/absent = unlimited.
-        width = Math.Max(width, WireRowGap * _u);
+        width = Math.Max(width, 10 * _u);
         int max = b.U(116, 0); if (max > 0) width = Math.Min(width, max * TextW("0", face, size));
         // re-wrap only when value/width/font changed.
         if (b.VLines != null && b.WrapV == v && Math.Abs(b.WrapW - width) < 0.5 && b.WrapSize == size && ReferenceEquals(b.WrapFace, face))

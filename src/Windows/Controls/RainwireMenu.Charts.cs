@@ -86,10 +86,10 @@ namespace TERMinator.Windows.Controls
             // j].
             if (c.Max <= 0) foreach (double v in c.Heat) max = Math.Max(max, v);
             if (max <= 0) max = 1;
-            double label_w = c.RowL.Max(l => TextW(l, Ui, 11)) + WireRowGap * u;
+            double label_w = c.RowL.Max(l => TextW(l, Ui, 11)) + 10 * u;
             double head_h = FontH(Ui, 11) + 6 * u;
             double cell_w = (w - label_w) / cols;
-            double cell_h = Math.Clamp((h - head_h) / rows, WireRowGap * u, 34 * u);
+            double cell_h = Math.Clamp((h - head_h) / rows, 10 * u, 34 * u);
             // Empty cells are drawn in the panel colour blended about 20% toward the grid colour,
             // so they stay visible against the panel.
             Color accent = Xcol(Xc.Accent), base_ = Mix(Xcol(Xc.PanelBg), Xcol(Xc.Grid), 50 / 255.0);
@@ -115,7 +115,7 @@ namespace TERMinator.Windows.Controls
                     var cell = new Rect(cx + u, ry + u, Math.Max(cell_w - 2 * u, .5), Math.Max(cell_h - 2 * u, .5));
                     // Corners are rounded only when cells are big enough; tiny cells stay square
                     // so the rounding does not eat them.
-                    double rad = cell_w > WireRowGap * u && cell_h > WireRowGap * u ? 3 * u : 0;
+                    double rad = cell_w > 10 * u && cell_h > 10 * u ? 3 * u : 0;
                     // Any value above zero starts at 15% toward the accent, so a small value still
                     // differs from an empty cell.
                     dc.DrawRoundedRectangle(B(Mix(base_, accent, k > 0 ? .15 + .85 * k : 0)), null, cell, rad, rad);
@@ -413,7 +413,7 @@ namespace TERMinator.Windows.Controls
                         cx += tw + 8 * u;
                     }
                     if (isact) dc.DrawRectangle(B(Fcol(Fc.Marker)), null,
-                        new Rect(xf - WireRowGap * u, ry + 4 * u, 3 * u, frh - 8 * u));
+                        new Rect(xf - 10 * u, ry + 4 * u, 3 * u, frh - 8 * u));
                 }
                 else
                 {
@@ -425,7 +425,7 @@ namespace TERMinator.Windows.Controls
                     // Cur counts UTF-16 chars, while a masked value shows one dot per rune, so the
                     // caret is mapped into dot positions.
                     int cur = fd.Secret ? RuneCount(fd.Value[..fd.Cur]) : fd.Cur;
-                    double tx0 = xf + WireRowGap * u, ww2 = wf - 20 * u;
+                    double tx0 = xf + 10 * u, ww2 = wf - 20 * u;
                     double caret_x = TextW(shown[..cur], Ui, 13);
                     // When the caret would pass the right edge, the text slides left just enough
                     // to keep it 4 units inside.

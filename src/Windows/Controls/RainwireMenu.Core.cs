@@ -273,7 +273,7 @@ public sealed partial class RainwireMenu : Grid
         _anim.Tick += FrameTick;
         _rainTick = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(150) };
         _rainTick.Tick += RainTick;
-        _ping = new DispatcherTimer { Interval = TimeSpan.FromSeconds(WireRowGap) };
+        _ping = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10d) };
         _ping.Tick += PingTick;
         // One-shot: hides the control once a Hide's slide is over, unless it came back up.
         _collapse = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };

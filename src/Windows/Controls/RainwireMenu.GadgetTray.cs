@@ -24,7 +24,7 @@ public sealed partial class RainwireMenu : Grid {
         if (i == _wireHover) {
             Color h = Wcol(Wc.Hover);
             dc.DrawRoundedRectangle(B(Color.FromArgb(70, h.R, h.G, h.B)), null,
-                R(x - 5 * _u, y - 4 * _u, _wireList.Width + WireRowGap * _u, s.H + 8 * _u), 4 * _u, 4 * _u);
+                R(x - 5 * _u, y - 4 * _u, _wireList.Width + 10 * _u, s.H + 8 * _u), 4 * _u, 4 * _u);
         }
         // The thumbnail: the story's picture, or the seed-derived grid.
         if (tw > 0) {
@@ -40,7 +40,7 @@ public sealed partial class RainwireMenu : Grid {
         var src = Text("  " + (s.Source.Length > 0 ? s.Source + " · " : "") + WireAgo(s.Published),
             Ui, WireTagSize, Wcol(Wc.Dim));
         // The age never clips the headline out of the width the tags were wrapped to.
-        src.MaxTextWidth = Math.Max(textW - tag.Width, WireRowGap);
+        src.MaxTextWidth = Math.Max(textW - tag.Width, 10);
         src.MaxLineCount = 1; src.Trimming = TextTrimming.CharacterEllipsis;
         dc.DrawText(src, new Point(x + tag.Width, y));
         var head = WireHeadline(s, textW, i == _wireHover ? Colors.White : Wcol(Wc.Text));

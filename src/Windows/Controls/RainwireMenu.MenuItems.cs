@@ -251,7 +251,7 @@ namespace TERMinator.Windows.Controls
             }
 
             // The classic row: the badge, a thin gap, the label, a tag before the right wall.
-            double tx = row.X + WireRowGap * _u;
+            double tx = row.X + 10 * _u;
             var parts = challenge
                 ? new (string t, Color c)[] { ("[", sel ? Mcol(Mc.SelFg) : Mcol(Mc.MenuBracket)), (charS, fg), ("]", sel ? Mcol(Mc.SelFg) : Mcol(Mc.MenuBracket)) }
                 : new (string t, Color c)[] { (charS, fg) };
@@ -350,11 +350,11 @@ namespace TERMinator.Windows.Controls
             double tw = 0;
             // Rows with a colour mark reserve MarkW more width.
             foreach(var (t, m) in lines) tw = Math.Max(tw, TextW(t, Ui, 11) + (m != null ? MarkW * u : 0));
-            double tip = tw + 16 * u, tiph = lines.Length * lh + WireRowGap * u;
-            double tx = _mouse.X + MarkW * u, ty = _mouse.Y + WireRowGap * u;
+            double tip = tw + 16 * u, tiph = lines.Length * lh + 10 * u;
+            double tx = _mouse.X + MarkW * u, ty = _mouse.Y + 10 * u;
             // The tip opens to the right and below the pointer, flipping left or up when it would
             // cross a 4-unit margin from the area's edge.
-            if(tx + tip > w - 4 * u) tx = _mouse.X - tip - WireRowGap * u;
+            if(tx + tip > w - 4 * u) tx = _mouse.X - tip - 10 * u;
             if(ty + tiph > h - 4 * u) ty = _mouse.Y - tiph - 6 * u;
             const double rad = 6;
             dc.DrawRoundedRectangle(B(Color.FromArgb(90, 0, 0, 0)), null, // shadow
@@ -400,8 +400,8 @@ namespace TERMinator.Windows.Controls
             // short numbers. A top of 500 gives 0, 125, 250, 375 and 500.
             top = NiceF(top);
 
-            double labW = TextW(NumStr(top), Ui, 11) + WireRowGap * u;
-            double labH = FontH(Ui, 11) + 6 * u, legH = c.Series.Count > 1 ? FontH(Ui, MonoSize) + WireRowGap * u : 0;
+            double labW = TextW(NumStr(top), Ui, 11) + 10 * u;
+            double labH = FontH(Ui, 11) + 6 * u, legH = c.Series.Count > 1 ? FontH(Ui, MonoSize) + 10 * u : 0;
             double px = x + labW;
             double pw = w - labW, ph1 = y + 6 * u;
             double ph = h - labH - 6 * u - legH;
@@ -451,7 +451,7 @@ namespace TERMinator.Windows.Controls
                     strk.Freeze();
                     dc.DrawGeometry(null, ChartPen(col, 2.2 * u), strk);
                     for(int i = 0; i < n; i++)
-                        if(slot >= WireRowGap * u || i == hi)
+                        if(slot >= 10 * u || i == hi)
                         {
                             double pr = (i == hi ? 4.5 : 2.5) * u;
                             dc.DrawEllipse(B(col), null, pts[i], pr, pr); // a vertex where there is room, and the pointer's
@@ -521,7 +521,7 @@ namespace TERMinator.Windows.Controls
                 double lx = px + (pw - lw) / 2, ly = ph1 + ph + labH + 6 * u;
                 foreach(var (col, nm, _) in c.Series)
                 {
-                    dc.DrawRoundedRectangle(B(col), null, new Rect(lx, ly + FontH(Ui, MonoSize) / 2 - 5 * u, WireRowGap * u, WireRowGap * u), 2 * u, 2 * u);
+                    dc.DrawRoundedRectangle(B(col), null, new Rect(lx, ly + FontH(Ui, MonoSize) / 2 - 5 * u, 10 * u, 10 * u), 2 * u, 2 * u);
                     var t = Text(nm, Ui, MonoSize, Xcol(Xc.Text));
                     dc.DrawText(t, new Point(lx + 16 * u, ly));
                     lx += 16 * u + t.WidthIncludingTrailingWhitespace + Gap * u;

@@ -147,7 +147,7 @@ public sealed partial class RainwireMenu : Grid
 
     double TitleInside => _st.Title != 1 || _head.Title.Length <= 0
         ? 0
-        : Text(_head.Title, UiBold, 17, Colors.White).Height + WireRowGap * _u;
+        : Text(_head.Title, UiBold, 17, Colors.White).Height + 10 * _u;
 
     /// <summary>
     /// The value is 0xRRGGBB, and the casts to byte keep only the low eight bits of each shift. For
@@ -306,7 +306,7 @@ public sealed partial class RainwireMenu : Grid
         double spare = (boxW - 2 * P * _u - Gap * _u * (cols.Count - 1) - content) / cols.Count;
         double title = TitleInside;
         double boxH = rows * (_rowH + gap) - gap + 2 * P * _u + title;
-        double x = _head.Position == 1 ? WireRowGap * _u : _head.Position == 2 ? w - boxW - WireRowGap * _u : (w - boxW) / 2;
+        double x = _head.Position == 1 ? 10 * _u : _head.Position == 2 ? w - boxW - 10 * _u : (w - boxW) / 2;
         _box = new Rect(x, top + 6 * _u, boxW, boxH);
 
         double left = _box.X + P * _u;
@@ -324,7 +324,7 @@ public sealed partial class RainwireMenu : Grid
     {
         double tileW = (_head.TileCols > 0 ? _head.TileCols : 18) * 9 * _u;
         double tileH = (_head.TileRows > 0 ? _head.TileRows : 5) * 13 * _u;
-        double gap = WireRowGap * _u;
+        double gap = 10 * _u;
         // Columns of tiles that fit after padding and a 20-unit margin each side, always at least
         // one.
         int perRow = Math.Max(1, (int)((w - (2 * P + 40) * _u) / (tileW + gap)));

@@ -25,8 +25,8 @@ public sealed partial class RainwireMenu : Grid
         var u = _u;
         var track = Scol(Sc.Border);
         var bar = horiz
-            ? R(view.X, view.Bottom - WireRowGap * u, view.Width, WireRowGap * u)
-            : R(view.Right - WireRowGap * u, view.Y, WireRowGap * u, view.Height);
+            ? R(view.X, view.Bottom - 10 * u, view.Width, 10 * u)
+            : R(view.Right - 10 * u, view.Y, 10 * u, view.Height);
         // While this bar is being dragged it stays lit and accent-coloured even after the pointer
         // leaves it.
         var styled = _barDrag is var (ds, db) && ReferenceEquals(ds, s) && ReferenceEquals(db, b);
@@ -83,13 +83,13 @@ public sealed partial class RainwireMenu : Grid
         // surface still gives a valid width.
         text.MaxTextWidth = Math.Max(Math.Min(400 * u, w - 40 * u), 1);
         var box = text.Width + 16 * u;
-        var boxH = text.Height + WireRowGap * u;
+        var boxH = text.Height + 10 * u;
 
         var x = _mouse.X + MarkW * u;
         var y = _mouse.Y + Gap * u;
         // Flips to the left of the pointer if it would overrun the right edge, but never past the
         // 4-unit margin.
-        if (x + box > w - 4 * u) x = Math.Max(_mouse.X - box - WireRowGap * u, 4 * u);
+        if (x + box > w - 4 * u) x = Math.Max(_mouse.X - box - 10 * u, 4 * u);
         if (y + boxH > h - 4 * u) y = Math.Max(_mouse.Y - boxH - 6 * u, 4 * u);
 
         var stroke = new Pen(B(Scol(Sc.Border)), 1 * u);

@@ -393,7 +393,7 @@ public sealed partial class RainwireMenu : Grid {
         // at most 16.
         int cols = Math.Max(headers.Length, Math.Max(b.F32s(0x55).Length, 1));
         foreach (var it in items) cols = Math.Max(cols, Math.Min(it.Strs(0x57).Length, 16));
-        double w = Math.Max(fr.Width - WireRowGap * u, 1);
+        double w = Math.Max(fr.Width - 10 * u, 1);
         var (xs, ws) = SListCols(b, fr.X, w, cols);
         double ry = fr.Y;
         if (headers.Length > 0) {

@@ -137,9 +137,9 @@ public sealed partial class RainwireMenu : Grid
                     else flex = true;
                 }
                 double head = b.Strs(86).Length != 0 ? 1.5 * u : 0;
-                // Unsized or missing columns add one row gap of slack; the table is never narrower
+                // Unsized or missing columns add 10 units of slack; the table is never narrower
                 // than 12 units.
-                return new Size(Math.Max(sum + (flex ? WireRowGap * u : 0), 12 * u) + 0.6 * u + WireRowGap * _u,
+                return new Size(Math.Max(sum + (flex ? 10 * u : 0), 12 * u) + 0.6 * u + 10 * _u,
                     head + 15 * u + 0.6 * u);
             }
             default:

@@ -195,7 +195,7 @@ public sealed partial class RainwireMenu
         b.ScrollMax = 0;
         if (child == null) return;
         Rect subclip = Rect.Intersect(clip, view);
-        double trackPad = WireRowGap * _u;   // reserve the overlay scrollbar track so content wraps clear of it
+        double trackPad = 10 * _u;   // reserve the overlay scrollbar track so content wraps clear of it
         if (b.U(37) == 1)   // horizontal: pan the child
         {
             double cw = SMeasure(child, double.PositiveInfinity).Width;

@@ -284,7 +284,7 @@ namespace TERMinator.Windows.Controls
 
             double rowH = _st.Height * u;
             double r2 = _st.SelRadius * u;
-            dc.PushClip(new RectangleGeometry(new Rect(x - WireRowGap * u, y, iw + 20 * u, ih)));
+            dc.PushClip(new RectangleGeometry(new Rect(x - 10 * u, y, iw + 20 * u, ih)));
             for (int i = 0; i < _rows.Count; i++)
             {
                 LRow l = _rows[i];

@@ -562,7 +562,7 @@ public sealed partial class RainwireMenu : Grid
                 continue;
             }
             var mz = SMeasure(m, Math.Min(space.Width * 0.6, 40 * SU));
-            double w = Math.Max(mz.Width, m.Kind == 28 ? WireRowGap * SU : 0);
+            double w = Math.Max(mz.Width, m.Kind == 28 ? 10 * SU : 0);
             double h = Math.Min(mz.Height, space.Height - SU);
             // A pop tied to a block opens by that block; otherwise at its press point; otherwise
             // by its parent or the whole space.

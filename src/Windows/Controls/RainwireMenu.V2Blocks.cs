@@ -188,7 +188,7 @@ public sealed partial class RainwireMenu : Grid
         var total = VTotal(v);
         var rowStart = v.Has(SFields.RowHeight) ? v.F(SFields.RowHeight, 0d) : 1.6;
         var rh = rowStart * SU;
-        var width = view.Width - WireRowGap * _u;
+        var width = view.Width - 10 * _u;
         // Row heights are measured again only when the width changes by more than a quarter unit
         // or when a row's measure generation is stale. Otherwise the cached heights are kept.
         var rebind = Math.Abs(v.RowsW - width) > 0.25;

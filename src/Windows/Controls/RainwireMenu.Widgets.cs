@@ -69,9 +69,9 @@ public sealed partial class RainwireMenu
             // on screen after the panel shrinks.
             double x = Math.Clamp(a.X + pl.X * a.Width, a.X, a.Right - w);
             // The upper bound is kept at or above the lower one because Math.Clamp throws when min
-            // exceeds max, which a floater taller than the area below the row gap would otherwise
+            // exceeds max, which a floater taller than the area below its top 10 units would otherwise
             // cause.
-            double y = Math.Clamp(a.Y + pl.Y * a.Height, a.Y + WireRowGap * this._u, Math.Max(a.Bottom - h, a.Y + WireRowGap * this._u));
+            double y = Math.Clamp(a.Y + pl.Y * a.Height, a.Y + 10 * this._u, Math.Max(a.Bottom - h, a.Y + 10 * this._u));
             Rect box = R(x, y, w, h);
             if (pl.Collapsed) this._gStrips.Add((e.Name, R(x, y, w, this.StripH)));
             else e.Set(box);
@@ -131,7 +131,7 @@ public sealed partial class RainwireMenu
         {
             // Counts above 99 show as "99+" so the badge width stays bounded. PillW reserves badge
             // room only when Count > 0, which matches this test.
-            FormattedText ct = Text(s.Count > 99 ? "99+" : s.Count.ToString(), UiBold, WireRowGap, Colors.Black);
+            FormattedText ct = Text(s.Count > 99 ? "99+" : s.Count.ToString(), UiBold, 10, Colors.Black);
             double bh = box.Height - 6 * this._u, bw = Math.Max(ct.Width + 8 * this._u, bh);
             double bx = box.Right - 9 * this._u - bw;
             // A tone with any None bit set falls back to the accent colour.

@@ -165,11 +165,11 @@ public sealed partial class RainwireMenu : Grid
         if (icon >= 8 * _u) DrawWxIcon(dc, w.Kind, w.Day, new Point(left.X + icon / 2, y + avail / 2), icon);
         double cx = left.X + (icon >= 8 * _u ? icon + 8 * _u : 0);
         dc.DrawText(temp, new Point(cx, y));
-        cx += temp.Width + WireRowGap * _u;
+        cx += temp.Width + 10 * _u;
         // The two status lines are centred on the row.
         double cy = y + Math.Max(avail - 2 * Text("X", Ui, WireTagSize, Colors.White).Height - 2 * _u, 0) / 2;
-        cy = WxLine(dc, w.Cond, UiBold, 12, Xw(Wc.Text), cx, cy, Math.Max(left.Right - cx, WireRowGap));
-        WxLine(dc, w.Line1, Ui, WireTagSize, Xw(Wc.Dim), cx, cy, Math.Max(left.Right - cx, WireRowGap));
+        cy = WxLine(dc, w.Cond, UiBold, 12, Xw(Wc.Text), cx, cy, Math.Max(left.Right - cx, 10));
+        WxLine(dc, w.Line1, Ui, WireTagSize, Xw(Wc.Dim), cx, cy, Math.Max(left.Right - cx, 10));
         y += avail + 2 * _u;
         // The last line below the row, if there is room.
         double row = Text("X", Ui, WireTagSize, Colors.White).Height;
@@ -217,7 +217,7 @@ public sealed partial class RainwireMenu : Grid
                 {
                     // Icon between the name and the temperatures, sized to the space left.
                     double f = Math.Min(Math.Min(cell * 0.6, fc.Height - nm.Height - tp.Height - 4 * _u), 34 * _u);
-                    if (f >= WireRowGap * _u) DrawWxIcon(dc, d.Kind, true, new Point(cc, fc.Y + nm.Height + f / 2 + 1 * _u), f);
+                    if (f >= 10 * _u) DrawWxIcon(dc, d.Kind, true, new Point(cc, fc.Y + nm.Height + f / 2 + 1 * _u), f);
                     dc.DrawText(tp, new Point(cc - tp.Width / 2, fc.Y + nm.Height + Math.Max(f, 0) + 2 * _u));
                 }
             }
@@ -233,7 +233,7 @@ public sealed partial class RainwireMenu : Grid
         if (s.Length == 0) return y;
         var ft = Text(s, face, size, c);
         // The floor keeps a usable width when the space left is zero or negative.
-        ft.MaxTextWidth = Math.Max(width, WireRowGap);
+        ft.MaxTextWidth = Math.Max(width, 10);
         ft.MaxLineCount = 1;
         ft.Trimming = TextTrimming.CharacterEllipsis;
         dc.DrawText(ft, new Point(x, y));

@@ -295,7 +295,7 @@ public sealed partial class RainwireMenu : Grid
         {
             // Counts above 999 are capped at "999+" so the tag keeps a bounded width.
             tag = Text(n > 999 ? "999+" : n.ToString(), UiBold, WireTagSize, Colors.Black);
-            extra = tag.Width + WireRowGap * _u + 6 * _u;
+            extra = tag.Width + 10 * _u + 6 * _u;
         }
 
         if (onBorder && _st.Border > 0)
@@ -308,7 +308,7 @@ public sealed partial class RainwireMenu : Grid
             // Color is used only when none of the None bits are set; otherwise the accent colour
             // is used.
             Color tagBg = (color & None) == 0 ? C(color) : Mcol(RainwireMenu.Mc.Accent);
-            double th = tag.Height + 2 * _u, tw = tag.Width + WireRowGap * _u;
+            double th = tag.Height + 2 * _u, tw = tag.Width + 10 * _u;
             double tx = x + 6 * _u;
             dc.DrawRoundedRectangle(B(tagBg), null, R(tx, y - th / 2, tw, th), th / 2, th / 2);
             dc.DrawText(tag, new Point(tx + 5 * _u, y - tag.Height / 2));
@@ -359,7 +359,7 @@ public sealed partial class RainwireMenu : Grid
             }
         }
 
-        double pad = WireRowGap * _u;
+        double pad = 10 * _u;
         // Inner size is kept at least 1 so the clip and tree layout never get an empty rectangle.
         Rect inner = R(box.X + pad, box.Y + pad + 2 * _u, Math.Max(box.Width - 2 * pad, 1), Math.Max(box.Height - 2 * pad - 2 * _u, 1));
         dc.PushClip(new RectangleGeometry(inner));
