@@ -33,9 +33,9 @@ namespace TERMinator.Windows.Controls
             // The label column is at least 60 units wide and at most 35% of the chart, but never
             // under 60 units even when 35% is smaller.
             label_w = Math.Clamp(label_w + 12 * u, 60 * u, Math.Max(w * 0.35, 60 * u));
-            // Rows share the height evenly, held between 16 units and KeyW units; with many labels
+            // Rows share the height evenly, held between 16 units and 30 units; with many labels
             // the rows stay at 16 units and later rows are cut off below.
-            double row_h = Math.Clamp(h / n, 16 * u, KeyW * u);
+            double row_h = Math.Clamp(h / n, 16 * u, 30 * u);
             // Room for the value text is sized from a sample of the widest expected text, six
             // digits and a percentage.
             double value_w = TextW("000000 100%", Ui, 13) + 12 * u;

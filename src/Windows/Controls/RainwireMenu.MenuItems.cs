@@ -72,7 +72,7 @@ namespace TERMinator.Windows.Controls
                     fg = C(sp.Fg);
                     // A colour too close to the selection's brightness falls back to the default,
                     // so the text never vanishes on the band.
-                    if(sel && Math.Abs(Luma(fg) - Luma(selBg)) < MaxNews) fg = def;
+                    if(sel && Math.Abs(Luma(fg) - Luma(selBg)) < 60) fg = def;
                 }
                 double w = TextW(sp.Text, LabelFace, LabelSize);
                 // In the blinking effect the background shows for half a second, then hides for
@@ -351,7 +351,7 @@ namespace TERMinator.Windows.Controls
             // Rows with a colour mark reserve MarkW more width.
             foreach(var (t, m) in lines) tw = Math.Max(tw, TextW(t, Ui, 11) + (m != null ? MarkW * u : 0));
             double tip = tw + 16 * u, tiph = lines.Length * lh + 10 * u;
-            double tx = _mouse.X + MarkW * u, ty = _mouse.Y + 10 * u;
+            double tx = _mouse.X + 14 * u, ty = _mouse.Y + 10 * u;
             // The tip opens to the right and below the pointer, flipping left or up when it would
             // cross a 4-unit margin from the area's edge.
             if(tx + tip > w - 4 * u) tx = _mouse.X - tip - 10 * u;
@@ -417,7 +417,7 @@ namespace TERMinator.Windows.Controls
                 dc.DrawText(lt, new Point(px - 6 * u - ww2, gy - lt.Height / 2));
             }
 
-            double slot = pw / n, bw = Math.Max(slot * GadgetScale, 1);
+            double slot = pw / n, bw = Math.Max(slot * 0.72, 1);
             // Hover covers the plot and the label strip below it. The clamp keeps a pointer on the
             // far right edge within the last column.
             int hi = new Rect(px, ph1, pw, ph + labH).Contains(_mouse) ? Math.Clamp((int)((_mouse.X - px) / slot), 0, n - 1) : -1;
@@ -441,7 +441,7 @@ namespace TERMinator.Windows.Controls
                         fc.LineTo(new Point(pts[^1].X, ph1 + ph), false, false);
                     }
                     fill.Freeze();
-                    dc.DrawGeometry(B(WithA(col, MaxLines)), null, fill);
+                    dc.DrawGeometry(B(WithA(col, 40)), null, fill);
                     var strk = new StreamGeometry();
                     using(var sc = strk.Open())
                     {

@@ -296,7 +296,7 @@ public sealed partial class RainwireMenu : Grid
         if (_st.Width > 0)
             boxW = Math.Max(boxW, w * _st.Width / 100);
         if (_head.Title.Length > 0 && _st.Title == 0)
-            boxW = Math.Max(boxW, Text(_head.Title, UiBold, 17, Mcol(Mc.PanelTitle)).Width + FormRow * _u);
+            boxW = Math.Max(boxW, Text(_head.Title, UiBold, 17, Mcol(Mc.PanelTitle)).Width + 36 * _u);
         // Never wider than the control less a 10-unit margin each side. This cap comes last so it
         // overrides every widening rule above.
         boxW = Math.Min(boxW, w - 20 * _u);
@@ -512,7 +512,7 @@ public sealed partial class RainwireMenu : Grid
         // The dark veil dims everything behind the dialog.
         dc.DrawRectangle(B(Color.FromArgb(110, 0, 0, 0)), null, new Rect(0, 0, w, h));
         double lineH = StatH * _u;
-        double padX = HelpH * _u;
+        double padX = 28 * _u;
         double padY = 22 * _u;
         double textW = d.Lines.Length == 0 ? 0 : d.Lines.Max(l => l.Sum(s => TextW(s.Text, Ui, 16)));
         var foot = Text(d.Foot, Ui, MonoSize, C(d.FootFg));

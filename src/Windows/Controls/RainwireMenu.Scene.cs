@@ -37,9 +37,9 @@ public sealed partial class RainwireMenu : Grid
         if (horiz)
         {
             var len = view.Width;
-            // Thumb length is the visible share of the content, floored at StatH*u but never above
+            // Thumb length is the visible share of the content, floored at 24*u but never above
             // the track: e.g. len 200, max 600 gives 200*200/800 = 50.
-            var thumb = Math.Clamp(len * len / (len + max), Math.Min(StatH * u, len), len);
+            var thumb = Math.Clamp(len * len / (len + max), Math.Min(24 * u, len), len);
             // The thumb travels only len - thumb, so scroll = max puts its far edge at the track
             // end; max > 0 is guaranteed by the early return.
             var tx = view.X + (len - thumb) * (scroll / max);
@@ -54,7 +54,7 @@ public sealed partial class RainwireMenu : Grid
         else
         {
             var len = view.Height;
-            var thumb = Math.Clamp(len * len / (len + max), Math.Min(StatH * u, len), len);
+            var thumb = Math.Clamp(len * len / (len + max), Math.Min(24 * u, len), len);
             var ty = view.Y + (len - thumb) * (scroll / max);
             dc.DrawRoundedRectangle(B(WithA(track, lit ? (byte)80 : (byte)50)), null,
                 R(view.Right - across, view.Y, thick, len), r, r);
@@ -85,8 +85,8 @@ public sealed partial class RainwireMenu : Grid
         var box = text.Width + 16 * u;
         var boxH = text.Height + 10 * u;
 
-        var x = _mouse.X + MarkW * u;
-        var y = _mouse.Y + Gap * u;
+        var x = _mouse.X + 14 * u;
+        var y = _mouse.Y + 18 * u;
         // Flips to the left of the pointer if it would overrun the right edge, but never past the
         // 4-unit margin.
         if (x + box > w - 4 * u) x = Math.Max(_mouse.X - box - 10 * u, 4 * u);
@@ -177,11 +177,11 @@ public sealed partial class RainwireMenu : Grid
     }
 
     /// <summary>
-    /// Exact code points always match; letters in 33 up to CellsMax also match regardless of case,
+    /// Exact code points always match; letters in 33 up to 65536 also match regardless of case,
     /// so 'a' finds a hotkey of 'A'.
     /// </summary>
     private static bool KeyMatch(int k, int cp) =>
-        k == cp || (k > 32 && k < CellsMax && cp > 32 && cp < CellsMax &&
+        k == cp || (k > 32 && k < 65536 && cp > 32 && cp < 65536 &&
                     char.ToUpperInvariant((char)k) == char.ToUpperInvariant((char)cp));
 
     private static SBlock? HotkeyButton(SceneTree s, int cp)

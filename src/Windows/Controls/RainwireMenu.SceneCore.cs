@@ -119,7 +119,7 @@ public sealed partial class RainwireMenu : Grid
                 foreach (var r in places)
                 {
                     x = Math.Max(x, r.Right);
-                    y = Math.Max(y, r.Bottom + Dim * u);
+                    y = Math.Max(y, r.Bottom + 0.10 * u);
                 }
                 return new Size(x, y);
             }
@@ -521,7 +521,7 @@ public sealed partial class RainwireMenu : Grid
     private List<Rect> PillPlaces(SBlock b, double w)
     {
         double su = SU;
-        double cx = 0, y = Dim * su, hP = 1.4 * su, gx = 0.4 * su;
+        double cx = 0, y = 0.10 * su, hP = 1.4 * su, gx = 0.4 * su;
         var r = new List<Rect>();
         foreach (var p in b.Strs(82))
         {

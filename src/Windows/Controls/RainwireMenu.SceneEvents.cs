@@ -380,7 +380,7 @@ namespace TERMinator.Windows.Controls
             tf.MaxTextWidth = 360 * u; tf.MaxLineCount = 1; // 긴 이름은 말줄임
             tf.Trimming = TextTrimming.CharacterEllipsis;
             var hf = _dragHint.Length > 0 ? Text(_dragHint, Ui, SmallSize, Scol(Sc.Dim)) : null;
-            double gw = Math.Max(tf.Width, hf?.Width ?? 0) + StatH * u;
+            double gw = Math.Max(tf.Width, hf?.Width ?? 0) + 24 * u;
             double gh = (hf != null ? 44 : 26) * u;
             // The ghost sits below-right of the cursor but is clamped to stay inside the surface.
             double x = Math.Clamp(_mouse.X + 16 * u, 0, Math.Max(w - gw, 0));
@@ -388,7 +388,7 @@ namespace TERMinator.Windows.Controls
             var body = Scol(Sc.ButtonBg);
             dc.DrawRoundedRectangle(B(Color.FromArgb(_dragOk ? (byte)235 : (byte)150, body.R, body.G, body.B)), null, R(x, y, gw, gh), 6 * u, 6 * u);
             dc.DrawText(tf, new Point(x + 12 * u, y + 4 * u));
-            if (hf != null) dc.DrawText(hf, new Point(x + 12 * u, y + StatH * u)); // 문구 줄 밑
+            if (hf != null) dc.DrawText(hf, new Point(x + 12 * u, y + 24 * u)); // 문구 줄 밑
         }
 
         /// <summary>외부 드롭 아래의 드롭 행 id (없으면 0).</summary>

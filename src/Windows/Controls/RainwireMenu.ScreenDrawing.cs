@@ -77,9 +77,9 @@ namespace TERMinator.Windows.Controls
 
             double track = inner.Height;
             // The thumb is proportional to the visible share. With a 300 track and a scroll range
-            // of 600, it is 300·300/900 = 100. It is never smaller than StatH·u, and never more
+            // of 600, it is 300·300/900 = 100. It is never smaller than 24·u, and never more
             // than the track.
-            double thumb = Math.Clamp(track * track / (track + _scrollMax), Math.Min(StatH * u, track), track);
+            double thumb = Math.Clamp(track * track / (track + _scrollMax), Math.Min(24 * u, track), track);
             // The thumb top runs from the track top at scroll 0 down to track − thumb at the end
             // of the range. _scrollMax is above 0 here, so the division is defined.
             double ty = inner.Y + (track - thumb) * (_scroll / _scrollMax);
@@ -445,9 +445,9 @@ namespace TERMinator.Windows.Controls
             // Fixed columns are shrunk when they leave too little room for each flexible column.
             // For example, 400 available, one flex needing 100, and fixed columns summing 600 give
             // a factor of 0.5. The factor is never below 0.3, so columns can still overrun.
-            if (sum > avail - flex * MaxNews * u)
+            if (sum > avail - flex * 60 * u)
             {
-                shrink = (avail - flex * MaxNews * u) / Math.Max(sum, 1);
+                shrink = (avail - flex * 60 * u) / Math.Max(sum, 1);
             }
 
             shrink = Math.Max(shrink, 0.3);
