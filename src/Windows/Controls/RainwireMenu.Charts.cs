@@ -383,7 +383,7 @@ namespace TERMinator.Windows.Controls
             for (int i = 0; i < _fields.Count; i++)
             {
                 var fd = _fields[i];
-                bool isact = i == _fact;
+                bool isact = i == _formField;
                 double ry = by + i * FormRow * u;
                 double frh = HelpH * u, fbh = frh - 4 * u;
                 var lab = Fit(fd.Label, UiBold, 13, isact ? Fcol(Fc.LabelOn) : Fcol(Fc.Label), lw);
@@ -449,7 +449,7 @@ namespace TERMinator.Windows.Controls
                 y += line + 6 * u;
             }
             // A field's own help replaces the form hint while that field is active.
-            string hint = _fact < _fields.Count && _fields[_fact].Help.Length > 0 ? _fields[_fact].Help : _fhint;
+            string hint = _formField < _fields.Count && _fields[_formField].Help.Length > 0 ? _fields[_formField].Help : _fhint;
             if (hint.Length > 0)
                 dc.DrawText(Fit(hint, Ui, 13, Fcol(Fc.Hint), box_w - 2 * pad), new Point(xl, y));
             double fade = FadeIn;

@@ -150,7 +150,7 @@ public sealed partial class RainwireMenu : Grid
     readonly uint[] _fc = { 0x000090u, 0xFFFFFFu, 0, 0xA0A0A0u, 0xC0C0C0u, 0x404040u, 0, 0, 0, 0, 0 };
     readonly List<FField> _fields = new();
     int _fieldsWant;
-    int _fact;
+    int _formField;
     int _formSeq;
     string _fhint = "", _ferr = "";
     DateTime _caretAt;                                    // typing restarts the caret
@@ -215,7 +215,7 @@ public sealed partial class RainwireMenu : Grid
     DateTime _hoverSince;
 
     ushort _clickId;
-    int _clickN;
+    int _clickCount;
     DateTime _clickAt;
 
     (SceneTree Tree, SBlock Block)? _moveOn;                 // the pointer's current target

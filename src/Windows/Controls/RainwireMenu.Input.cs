@@ -746,17 +746,17 @@ public sealed partial class RainwireMenu : Grid
     {
         if (_fields.Count == 0) return;
         // Wraps both ways: with 3 fields, field 0 moving -1 goes to field 2.
-        _fact = (_fact + d + _fields.Count) % _fields.Count;
+        _formField = (_formField + d + _fields.Count) % _fields.Count;
         _caretAt = DateTime.UtcNow;      // fresh caret — no blink
     }
 
     private void FormEnter()
     {
-        if (_fact < 0 || _fact >= _fields.Count) return;
-        var f = _fields[_fact];
+        if (_formField < 0 || _formField >= _fields.Count) return;
+        var f = _fields[_formField];
         // The last field always submits; an earlier field submits when its value, with spaces
         // trimmed, matches its `SubmitIf` word ignoring case.
-        if (_fact == _fields.Count - 1 ||
+        if (_formField == _fields.Count - 1 ||
             (f.SubmitIf.Length > 0 && string.Equals(f.Value.Trim(' '), f.SubmitIf,
                 StringComparison.OrdinalIgnoreCase))) FormSend(1);
         else FormNext(1);
@@ -770,7 +770,7 @@ public sealed partial class RainwireMenu : Grid
         // Header: 7, 0, sequence number (16-bit little-endian), action (1 submit, 2 cancel),
         // active field index, field count (filled in below), 0.
         var bytes = new List<byte> { 7, 0, (byte)_formSeq, (byte)(_formSeq >> 8),
-            action, (byte)_fact, 0, 0 };
+            action, (byte)_formField, 0, 0 };
         _formSeq++;
         int n = 0;
         foreach (var f in _fields)
@@ -793,8 +793,8 @@ public sealed partial class RainwireMenu : Grid
 
     private void FormKey(Key key)
     {
-        if (_fact < 0 || _fact >= _fields.Count || _waiting) return;
-        var f = _fields[_fact];
+        if (_formField < 0 || _formField >= _fields.Count || _waiting) return;
+        var f = _fields[_formField];
         _caretAt = DateTime.UtcNow;
         if ((Keyboard.Modifiers & ModifierKeys.Control) != 0)
         {
@@ -835,8 +835,8 @@ public sealed partial class RainwireMenu : Grid
 
     private void FormTyped(Rune c)
     {
-        if (_fact < 0 || _fact >= _fields.Count || _waiting) return;
-        var f = _fields[_fact];
+        if (_formField < 0 || _formField >= _fields.Count || _waiting) return;
+        var f = _fields[_formField];
         _caretAt = DateTime.UtcNow;
         if (f.Choice)
         {

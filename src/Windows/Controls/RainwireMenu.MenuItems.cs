@@ -35,7 +35,7 @@ namespace TERMinator.Windows.Controls
             {
                 // Title inside the box, at its top left
                 var tx = Text(_head.Title, UiBold, 17, Mcol(Mc.PanelTitle));
-                dc.DrawText(tx, new Point(_box.X + (P + 4) * _u, _box.Y + (P - 2) * _u));
+                dc.DrawText(tx, new Point(_box.X + (MenuPad + 4) * _u, _box.Y + (MenuPad - 2) * _u));
             }
 
             // The Esc hint on the bottom border, unless the header hides it.

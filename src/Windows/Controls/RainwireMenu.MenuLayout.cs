@@ -20,7 +20,7 @@ public sealed partial class RainwireMenu : Grid
         foreach (var (box, field, choice, x0) in _fieldHits)
         {
             if (!box.Contains(p) || field >= _fields.Count) continue;
-            _fact = field;
+            _formField = field;
             _caretAt = DateTime.UtcNow;
             var f = _fields[field];
             if (choice >= 0)
@@ -133,7 +133,7 @@ public sealed partial class RainwireMenu : Grid
     double HelpHs => _st.Help ? HelpH : 0;
     double KeyWs => _st.Key != 4 ? KeyW : 0;             // "key 4" hides the gutter
 
-    double P => _st.Padding;
+    double MenuPad => _st.Padding;
     /// <summary>
     /// Opacity is a percentage. For example, 50 gives (byte)127.5, which is 127.
     /// </summary>
@@ -235,7 +235,7 @@ public sealed partial class RainwireMenu : Grid
         foreach (var it in _items) it.Box = Rect.Empty;
         // Space left for rows once the status band, help band, the top offset and the padding are
         // removed.
-        double avail = h - (StatusHs + HelpHs + 6) * _u - top - (2 * P + 8) * _u;
+        double avail = h - (StatusHs + HelpHs + 6) * _u - top - (2 * MenuPad + 8) * _u;
         var vis = _items.Where(i => (i.Flags & 2) == 0).ToList();
         int breaks = _items.Count(i => (i.Flags & 2) != 0);
         if (_head.Layout == 2)
@@ -290,7 +290,7 @@ public sealed partial class RainwireMenu : Grid
 
         double[] widths = cols.Select(c => Math.Max(120 * _u, c.Count == 0 ? 0 : c.Max(it => (KeyWs + 12 + 16) * _u + LabelW(it) + TagW(it)))).ToArray();
         double content = widths.Sum();
-        double boxW = content + Gap * _u * (cols.Count - 1) + 2 * P * _u;
+        double boxW = content + Gap * _u * (cols.Count - 1) + 2 * MenuPad * _u;
         if (_head.Width > 0)
             boxW = Math.Max(boxW, (_head.Width >= 80 ? w : w * _head.Width / 80.0) - 20 * _u);
         if (_st.Width > 0)
@@ -303,18 +303,18 @@ public sealed partial class RainwireMenu : Grid
 
         // Width left over after the cap and the widening rules, shared evenly between the columns.
         // It can be negative when the cap cuts in.
-        double spare = (boxW - 2 * P * _u - Gap * _u * (cols.Count - 1) - content) / cols.Count;
+        double spare = (boxW - 2 * MenuPad * _u - Gap * _u * (cols.Count - 1) - content) / cols.Count;
         double title = TitleInside;
-        double boxH = rows * (_rowH + gap) - gap + 2 * P * _u + title;
+        double boxH = rows * (_rowH + gap) - gap + 2 * MenuPad * _u + title;
         double x = _head.Position == 1 ? 10 * _u : _head.Position == 2 ? w - boxW - 10 * _u : (w - boxW) / 2;
         _box = new Rect(x, top + 6 * _u, boxW, boxH);
 
-        double left = _box.X + P * _u;
+        double left = _box.X + MenuPad * _u;
         for (int c = 0; c < cols.Count; c++)
         {
             widths[c] += spare;
             for (int r = 0; r < cols[c].Count; r++)
-                cols[c][r].Box = new Rect(left, _box.Y + P * _u + title + r * (_rowH + gap), Math.Max(widths[c], 1), _rowH);
+                cols[c][r].Box = new Rect(left, _box.Y + MenuPad * _u + title + r * (_rowH + gap), Math.Max(widths[c], 1), _rowH);
             left += widths[c] + Gap * _u;
         }
         PlaceBox(w, h, top);
@@ -327,7 +327,7 @@ public sealed partial class RainwireMenu : Grid
         double gap = 10 * _u;
         // Columns of tiles that fit after padding and a 20-unit margin each side, always at least
         // one.
-        int perRow = Math.Max(1, (int)((w - (2 * P + 40) * _u) / (tileW + gap)));
+        int perRow = Math.Max(1, (int)((w - (2 * MenuPad + 40) * _u) / (tileW + gap)));
         double y = 0;
         int col = 0;
         int widest = 1;
@@ -365,13 +365,13 @@ public sealed partial class RainwireMenu : Grid
         // the box height is computed.
         if (col > 0) y += tileH + gap;
 
-        double boxW = widest * (tileW + gap) - gap + 2 * P * _u;
+        double boxW = widest * (tileW + gap) - gap + 2 * MenuPad * _u;
         double title = TitleInside;
         double x = _head.Position == 1 ? gap : _head.Position == 2 ? w - boxW - gap : (w - boxW) / 2;
-        _box = new Rect(x, top + 6 * _u, boxW, Math.Max(y - gap, 0) + 2 * P * _u + title);
+        _box = new Rect(x, top + 6 * _u, boxW, Math.Max(y - gap, 0) + 2 * MenuPad * _u + title);
         foreach (var (it, at) in placed)
-            it.Box = new Rect(_box.X + P * _u + at.X, _box.Y + P * _u + title + at.Y,
-                              (it.Flags & 1) != 0 ? boxW - 2 * P * _u : at.Width, at.Height);
+            it.Box = new Rect(_box.X + MenuPad * _u + at.X, _box.Y + MenuPad * _u + title + at.Y,
+                              (it.Flags & 1) != 0 ? boxW - 2 * MenuPad * _u : at.Width, at.Height);
         // Tiles are only moved when the style asks for alignment or offsets. The menu layout
         // always calls PlaceBox.
         if (_st.Valign != 0 || _st.X != 0 || _st.Y != 0)

@@ -189,7 +189,7 @@ public sealed partial class RainwireMenu : Grid
         public Typeface? WrapFace;
         public Rect Box, Inner, Clip;
         public bool Off;
-        public double MW, NW, FtW, NMin;
+        public double MW, MinHWidth, FtW, MinHCached;
         public Size MSize, MInf;
         public FormattedText? Ft, FtNat;
         public double TextX, TextY, LineH;
@@ -234,7 +234,7 @@ public sealed partial class RainwireMenu : Grid
         /// Each -1 generation forces the matching cached measurement or text to be rebuilt on first
         /// use.
         /// </summary>
-        public int Pass = -1, MGen = -1, MInfGen = -1, NGen = -1, FtGen = -1, FtNatGen = -1;
+        public int Pass = -1, MGen = -1, MInfGen = -1, MinHGen = -1, FtGen = -1, FtNatGen = -1;
         public readonly List<(int, int, Span)> Runs = new();
         public readonly List<(int, int, string)> Links = new();
         public readonly List<(Rect, int)> Hits = new();

@@ -51,7 +51,7 @@ public sealed partial class RainwireMenu: Grid
                         // 24 is a byte length here; a line needs at least the four
                         // coordinates, the colour at 16 and the width at 20.
                         if (rec.Length < 24) break;
-                        if (zw(U(16), F(20)) is Pen lp)
+                        if (StrokePen(U(16), F(20)) is Pen lp)
                         {
                             var line = new LineGeometry(new Point(F(0), F(4)), new Point(F(8), F(12)));
                             dc.DrawGeometry(null, lp, line);
@@ -67,7 +67,7 @@ public sealed partial class RainwireMenu: Grid
                             // Negative width and height are clamped to 0; the corner radius at 28
                             // is used for both axes.
                             var v = new RectangleGeometry(new Rect(F(0), F(4), Math.Max(F(8), 0), Math.Max(F(12), 0)), F(28), F(28));
-                            dc.DrawGeometry(DCol(U(16)) is Color k ? B(k) : null, zw(U(20), F(24)), v);
+                            dc.DrawGeometry(DCol(U(16)) is Color k ? B(k) : null, StrokePen(U(20), F(24)), v);
                             region = v;
                         }
                         break;
@@ -75,7 +75,7 @@ public sealed partial class RainwireMenu: Grid
                     case 4: // ellipse: cx cy rx ry fill outline
                         if (rec.Length < 28) break;
                         { var ve = new EllipseGeometry(new Point(F(0), F(4)), Math.Abs(F(8)), Math.Abs(F(12)));
-                          dc.DrawGeometry(DCol(U(16)) is Color kc ? B(kc) : null, zw(U(20), F(24)), ve); region = ve; }
+                          dc.DrawGeometry(DCol(U(16)) is Color kc ? B(kc) : null, StrokePen(U(20), F(24)), ve); region = ve; }
                         break;
                     case 5: // polyline: fill outline closed count then xy floats
                         // Byte 12 is the closed flag, bytes 13 and 14 the point count, and the
@@ -94,7 +94,7 @@ public sealed partial class RainwireMenu: Grid
                           // The geometry is frozen here because it is also kept as a hit region
                           // after the group is frozen.
                           geo.Freeze();
-                          dc.DrawGeometry(closed && DCol(U(0)) is Color fk ? B(fk) : null, zw(U(4), F(8)), geo);
+                          dc.DrawGeometry(closed && DCol(U(0)) is Color fk ? B(fk) : null, StrokePen(U(4), F(8)), geo);
                           region = closed && DCol(U(0)) is not null ? geo : geo.GetWidenedPathGeometry(new Pen(Brushes.Black, Math.Max(F(8), bw / 100.0))); }
                         break;
                     case 6: // text: x y size color align bold length text (y is the TOP)

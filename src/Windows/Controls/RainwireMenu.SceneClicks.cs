@@ -192,14 +192,14 @@ public sealed partial class RainwireMenu
                 var now = DateTime.UtcNow;
                 // Clicks on the same block within 400 ms raise the count up to three; the count is
                 // reset to one on any other block or after a pause.
-                _clickN = _clickId == b.Id && (now - _clickAt).TotalMilliseconds < 400 ? Math.Min(_clickN + 1, 3) : 1;
+                _clickCount = _clickId == b.Id && (now - _clickAt).TotalMilliseconds < 400 ? Math.Min(_clickCount + 1, 3) : 1;
                 _clickId = b.Id;
                 _clickAt = now;
                 var clk = b.U(98, 0);
-                if ((_clickN == 1 && (clk & 1) != 0) || (_clickN == 2 && (clk & 2) != 0) || (_clickN == 3 && (clk & 4) != 0))
+                if ((_clickCount == 1 && (clk & 1) != 0) || (_clickCount == 2 && (clk & 2) != 0) || (_clickCount == 3 && (clk & 4) != 0))
                 {
                     var m = Keyboard.Modifiers;
-                    Reply($"Click;id={b.Id};n={_clickN};btn=l" + ((m & ModifierKeys.Control) != 0 ? ";ctrl=1" : "") + ((m & ModifierKeys.Shift) != 0 ? ";shift=1" : "") + ClickWhere(b, p));
+                    Reply($"Click;id={b.Id};n={_clickCount};btn=l" + ((m & ModifierKeys.Control) != 0 ? ";ctrl=1" : "") + ((m & ModifierKeys.Shift) != 0 ? ";shift=1" : "") + ClickWhere(b, p));
                 }
                 // The click is consumed even when this click count is not subscribed, so blocks
                 // underneath do not receive it.

@@ -289,7 +289,7 @@ public sealed partial class RainwireMenu : Grid
     {
         if (k.Has(10)) return Units(k, 10);
         if (Units(k, 7) > 0) return nat;
-        if (k.NGen == _sceneGen && Math.Abs(k.NW - w) < 0.25) return Math.Min(k.NMin, nat);
+        if (k.MinHGen == _sceneGen && Math.Abs(k.MinHWidth - w) < 0.25) return Math.Min(k.MinHCached, nat);
         double u = SU, pad = Pad(k), cw = Math.Max(w - 2 * pad, 0), r = nat;
         switch (k.Kind)
         {
@@ -326,7 +326,7 @@ public sealed partial class RainwireMenu : Grid
                 break;
             }
         }
-        k.NGen = _sceneGen; k.NW = w; k.NMin = r;
+        k.MinHGen = _sceneGen; k.MinHWidth = w; k.MinHCached = r;
         return r;
     }
 
@@ -653,7 +653,7 @@ public sealed partial class RainwireMenu : Grid
     #endregion
 
     // A canvas op's stroke; null when it has no colour or no width.
-    static Pen? zw(uint col, double w) => CellPen(col, w);
+    static Pen? StrokePen(uint col, double w) => CellPen(col, w);
 
     // The context menu's Hide: the widget goes away and the host hears of it.
     void CloseWidget(string name)

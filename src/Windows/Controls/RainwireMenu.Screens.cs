@@ -176,15 +176,15 @@ public sealed partial class RainwireMenu : Grid
             for (int i = 0; i < n && o < p.Length; i++) { var ns = p[o++]; var line = ReadSpans(p, ref o, ns); if (list.Count < 16) list.Add(line); }
             return list.ToArray();
         }
-        int spans = p[o], tab = p[o + 1], heads = p[o + 2], notes = p[o + 3];
-        int tabs = p[o + 4];
+        int tabCount = p[o], tab = p[o + 1], heads = p[o + 2], notes = p[o + 3];
+        int nc = p[o + 4];
         _hasChart = p[o + 5] == 1;                   // 1 = chart, 2 = image
         _picSmooth = (p[o + 6] & 1) != 0;            // bit 0 = smooth
         _picImage = p[o + 5] == 2 && path != null ? LoadPicImage(path) : null;
         o += 8;
-        for (int i = 0; i < tabs; i++) { if (i < 10) _xc[i] = U32(p, o) & 0xffffff; o += 4; }
+        for (int i = 0; i < nc; i++) { if (i < 10) _xc[i] = U32(p, o) & 0xffffff; o += 4; }
         var ts = new List<string>();
-        for (int i = 0; i < spans && o < p.Length; i++) { var n = p[o++]; var t = Str(p, ref o, n); if (ts.Count < 16) ts.Add(t); }
+        for (int i = 0; i < tabCount && o < p.Length; i++) { var n = p[o++]; var t = Str(p, ref o, n); if (ts.Count < 16) ts.Add(t); }
         _tabs = ts.ToArray();
         _tab = tab;
         _heads = Lines(heads); _notes = Lines(notes);
@@ -255,7 +255,7 @@ public sealed partial class RainwireMenu : Grid
         _ferr = Str(p, ref o, el);
         _fields.Clear(); _fieldHits.Clear();
         _fieldsWant = Math.Min(fcount, 32);
-        _fact = ed;
+        _formField = ed;
     }
 
     private void OnFormFields(byte[] p)
@@ -291,7 +291,7 @@ public sealed partial class RainwireMenu : Grid
         }
         if (_isForm && _fields.Count >= _fieldsWant)
         {
-            _fact = Math.Clamp(_fact, 0, Math.Max(_fields.Count - 1, 0));
+            _formField = Math.Clamp(_formField, 0, Math.Max(_fields.Count - 1, 0));
             NewsReady();
             _caretAt = DateTime.UtcNow; // caret on at first paint
         }

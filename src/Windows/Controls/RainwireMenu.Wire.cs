@@ -129,7 +129,7 @@ public sealed partial class RainwireMenu : Grid
         }
     }
 
-    Color Xw(Wc c) => C(_wx!.Colors[(int)c]);
+    Color Wxcol(Wc c) => C(_wx!.Colors[(int)c]);
 
     // ---- drawing -------------------------------------------------------------------------
 
@@ -138,17 +138,17 @@ public sealed partial class RainwireMenu : Grid
         if (_wx == null || _wxBox.IsEmpty) return;
         var w = _wx;
         var box = _wxBox;
-        var bg = Xw(Wc.Bg);
+        var bg = Wxcol(Wc.Bg);
         double radius = _st.Radius * _u;
         Pen? edge = null;
-        if (_st.Border > 0) { edge = new Pen(B(Xw(Wc.Border)), _st.Border * _u); edge.Freeze(); }
+        if (_st.Border > 0) { edge = new Pen(B(Wxcol(Wc.Border)), _st.Border * _u); edge.Freeze(); }
         dc.DrawRoundedRectangle(B(WithA(bg, WireA)), edge, box, radius, radius);
-        if (_wxHot) dc.DrawRoundedRectangle(B(WithA(Xw(Wc.Hover), 40)), null, box, radius, radius);
-        var title = Text(w.Title.ToUpperInvariant(), UiBold, 12, Xw(Wc.Title));
+        if (_wxHot) dc.DrawRoundedRectangle(B(WithA(Wxcol(Wc.Hover), 40)), null, box, radius, radius);
+        var title = Text(w.Title.ToUpperInvariant(), UiBold, 12, Wxcol(Wc.Title));
         double tx = box.X + MarkW * _u;
         if (_st.Border > 0) dc.DrawRectangle(B(WithA(bg, WireA)), null, R(tx - 6 * _u, box.Y - 2 * _u, title.Width + 12 * _u, 4 * _u));
         dc.DrawText(title, new Point(tx, box.Y - title.Height / 2));
-        DrawWidgetButtons(dc, box, "weather", WidgetFlags("weather"), bg, Xw(Wc.Border), Xw(Wc.Title), false);
+        DrawWidgetButtons(dc, box, "weather", WidgetFlags("weather"), bg, Wxcol(Wc.Border), Wxcol(Wc.Title), false);
         // Pad in from the edge and below the header, so the content stays clear of the border.
         double pad = 12 * _u;
         var field = R(box.X + pad, box.Y + pad + 2 * _u, Math.Max(box.Width - 2 * pad, 1), Math.Max(box.Height - 2 * pad - 2 * _u, 1));
@@ -157,8 +157,8 @@ public sealed partial class RainwireMenu : Grid
         // field exceeds 160 units; the left part then takes 40 %.
         bool forecastSide = Wide("weather") && field.Width > 160 * _u;
         var left = forecastSide ? R(field.X, field.Y, field.Width * 0.4, field.Height) : field;
-        double y = WxLine(dc, w.Place, Ui, WireTagSize, Xw(Wc.Dim), left.X, left.Y - 2 * _u, left.Width) + 2 * _u;
-        var temp = Text(w.Temp, UiBold, 22, Xw(Wc.Text));
+        double y = WxLine(dc, w.Place, Ui, WireTagSize, Wxcol(Wc.Dim), left.X, left.Y - 2 * _u, left.Width) + 2 * _u;
+        var temp = Text(w.Temp, UiBold, 22, Wxcol(Wc.Text));
         // One row: condition glyph, reading, then two status lines beside it. The glyph is
         // limited to the height that is left.
         double avail = Math.Max(Math.Min(temp.Height, left.Bottom - y), 0), icon = Math.Min(avail, 32 * _u);
@@ -168,20 +168,20 @@ public sealed partial class RainwireMenu : Grid
         cx += temp.Width + 10 * _u;
         // The two status lines are centred on the row.
         double cy = y + Math.Max(avail - 2 * Text("X", Ui, WireTagSize, Colors.White).Height - 2 * _u, 0) / 2;
-        cy = WxLine(dc, w.Cond, UiBold, 12, Xw(Wc.Text), cx, cy, Math.Max(left.Right - cx, 10));
-        WxLine(dc, w.Line1, Ui, WireTagSize, Xw(Wc.Dim), cx, cy, Math.Max(left.Right - cx, 10));
+        cy = WxLine(dc, w.Cond, UiBold, 12, Wxcol(Wc.Text), cx, cy, Math.Max(left.Right - cx, 10));
+        WxLine(dc, w.Line1, Ui, WireTagSize, Wxcol(Wc.Dim), cx, cy, Math.Max(left.Right - cx, 10));
         y += avail + 2 * _u;
         // The last line below the row, if there is room.
         double row = Text("X", Ui, WireTagSize, Colors.White).Height;
         // The extra unit of tolerance lets a line that fits to within rounding still be drawn.
-        if (y + row <= left.Bottom + 1) y = WxLine(dc, w.Line2, Ui, WireTagSize, Xw(Wc.Dim), left.X, y, left.Width);
+        if (y + row <= left.Bottom + 1) y = WxLine(dc, w.Line2, Ui, WireTagSize, Wxcol(Wc.Dim), left.X, y, left.Width);
         // Forecast: beside the current conditions when wide, below them otherwise; each day a
         // name, an icon and its temperatures.
         var fc = forecastSide ? R(left.Right + 12 * _u, field.Y, field.Right - left.Right - 12 * _u, field.Height) : R(field.X, y + 6 * _u, field.Width, field.Bottom - y - 6 * _u);
         // The forecast is skipped when its area is shorter than HelpH or narrower than 60 units.
         if (w.Days.Count > 0 && fc.Height >= HelpH * _u && fc.Width >= 60 * _u)
         {
-            if (!forecastSide) dc.DrawRectangle(B(WithA(Xw(Wc.Border), 80)), null, R(fc.X, fc.Y - 4 * _u, fc.Width, Math.Max(1, _u)));
+            if (!forecastSide) dc.DrawRectangle(B(WithA(Wxcol(Wc.Border), 80)), null, R(fc.X, fc.Y - 4 * _u, fc.Width, Math.Max(1, _u)));
             // Cells are at least 32 units wide beside the conditions or 46 below them, and at
             // least one is shown: 200 units beside gives up to 6 days.
             int n = Math.Min(w.Days.Count, Math.Max(1, (int)(fc.Width / ((forecastSide ? 32 : 46) * _u))));
@@ -190,14 +190,14 @@ public sealed partial class RainwireMenu : Grid
             {
                 var d = w.Days[i];
                 double cc = fc.X + cell * i + cell / 2;
-                var nm = Text(d.Name, UiBold, WireTagSize, Xw(Wc.Dim));
+                var nm = Text(d.Name, UiBold, WireTagSize, Wxcol(Wc.Dim));
                 dc.DrawText(nm, new Point(cc - nm.Width / 2, fc.Y));
                 // High and low do not always fit one centred line: when they do not, the high sits
                 // above the low, with the icon beside the pair.
-                var both = Text(d.Hi + " " + d.Lo, Ui, WireTagSize, Xw(Wc.Text));
+                var both = Text(d.Hi + " " + d.Lo, Ui, WireTagSize, Wxcol(Wc.Text));
                 bool each = both.Width > cell - 6 * _u;
-                var tp = each ? Text(d.Hi, UiBold, WireTagSize, Xw(Wc.Text)) : both;
-                var tn = each ? Text(d.Lo, Ui, WireTagSize, Xw(Wc.Dim)) : null;
+                var tp = each ? Text(d.Hi, UiBold, WireTagSize, Wxcol(Wc.Text)) : both;
+                var tn = each ? Text(d.Lo, Ui, WireTagSize, Wxcol(Wc.Dim)) : null;
                 if (each)
                 {
                     double wd = Math.Max(tp.Width, tn!.Width), hg = tp.Height + tn.Height - 1 * _u;
@@ -245,7 +245,7 @@ public sealed partial class RainwireMenu : Grid
     {
         // Without weather data, such as when DrawIcon is used on its own, the built-in defaults
         // are used.
-        Color Ic(Wc x, uint def) => _wx == null ? C(def) : Xw(x);
+        Color Ic(Wc x, uint def) => _wx == null ? C(def) : Wxcol(x);
         // Below 6 pixels the glyph is skipped.
         if (s < 6) return;
         var sun = Ic(Wc.Tech, 0xF2D23C);

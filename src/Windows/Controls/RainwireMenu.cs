@@ -271,7 +271,7 @@ public sealed partial class RainwireMenu : Grid
         if (tree is not null)
             return (C(tree.Colors[1]), C(tree.Colors[2]), C(tree.Colors[3]));
         if (name == "news" && _wire is not null) return (Wcol(RainwireMenu.Wc.Bg), Wcol(RainwireMenu.Wc.Border), Wcol(RainwireMenu.Wc.Title));
-        if (name == "weather" && _wx is not null) return (Xw(RainwireMenu.Wc.Bg), Xw(RainwireMenu.Wc.Border), Xw(RainwireMenu.Wc.Title));
+        if (name == "weather" && _wx is not null) return (Wxcol(RainwireMenu.Wc.Bg), Wxcol(RainwireMenu.Wc.Border), Wxcol(RainwireMenu.Wc.Title));
         return (Mcol(RainwireMenu.Mc.MenuBg), Mcol(RainwireMenu.Mc.MenuBorder), Mcol(RainwireMenu.Mc.PanelTitle));
     }
 

@@ -18,7 +18,7 @@ public sealed class RainwireDeskLayer : Canvas
     private readonly WmCellView _taskbar;
     private readonly WmCellView _menu;
     private readonly WmCellView _dragLabel;
-    private int _z = 1;
+    private int _topZ = 1;
     private int _focusedId;
     private readonly List<(int x0, int x1, int id)> _taskHits = new();
     private (int x0, int x1) _startHit;
@@ -51,7 +51,7 @@ public sealed class RainwireDeskLayer : Canvas
         };
         _taskbar.MouseLeave += (_, _) => StartHover(false);
         // Z order from the top: drag label, menu and menu look, taskbar, bar look. Frames take
-        // ZIndex from _z counting up from 2, so they always stay below these.
+        // ZIndex from _topZ counting up from 2, so they always stay below these.
         Panel.SetZIndex(_taskbar, int.MaxValue - 2);
         Children.Add(_taskbar);
         _barLook = new WmBarChrome(() => Theme);
@@ -351,8 +351,8 @@ public sealed class RainwireDeskLayer : Canvas
             _session.SetState(id, f.Restore != null ? "max" : "normal");
         }
 
-        // Every activation raises the frame above all others; _z only grows.
-        Panel.SetZIndex(f, ++_z);
+        // Every activation raises the frame above all others; _topZ only grows.
+        Panel.SetZIndex(f, ++_topZ);
         foreach (var o in _frames.Values)
         {
             o.SetFocused(o == f);
