@@ -11,11 +11,11 @@ using System.Windows.Media.Imaging;
 namespace TERMinator.Windows.Controls
 {
     /// <summary>
-    /// 클라 렌더 RainwireMenu 패널. v2 선언형 씬만 그린다.
+    /// Client-rendered RainwireMenu panel. Draws only v2 declarative scenes.
     /// </summary>
     public sealed partial class RainwireMenu : Grid
     {
-        /// <summary>필드 편집 키. ctrl 이면 Enter(제출)·V(붙여넣기)만 답한다.</summary>
+        /// <summary>Field editing keys. With ctrl, only Enter (submit) and V (paste) are answered.</summary>
         private bool FieldKey(SceneTree s, SBlock b, Key key, bool ctrl)
         {
             // Flag 79 makes the field multi-line unless flag 78 is also set; 78 also pins the
@@ -54,7 +54,7 @@ namespace TERMinator.Windows.Controls
                 case Key.Left: b.Cur = PrevStop(v, b.Cur); return true;
                 case Key.Right: b.Cur = NextStop(v, b.Cur); return true;
                 case Key.Home:
-                    // 여러 줄에서는 그 줄 맨 앞.
+                    // In a multi-line field, the start of that line.
                     b.Cur = ml ? VLineStart(b, v, b.Cur) : 0; return true;
                 case Key.End:
                     b.Cur = ml ? VLineEnd(b, v, b.Cur) : v.Length; return true;
@@ -78,14 +78,14 @@ namespace TERMinator.Windows.Controls
                     double cx = TextW(v[start..b.Cur], Ui, SSize);
                     if (key == Key.Up)
                     {
-                        if (start == 0) return true; // 첫 줄
+                        if (start == 0) return true; // first line
                         int ps = LineStart(v, start - 1);
                         b.Cur = ColumnAt(v, ps, start - 1, cx);
                     }
                     else
                     {
                         int end = LineEnd(v, b.Cur);
-                        if (end >= v.Length) return true; // 마지막 줄
+                        if (end >= v.Length) return true; // last line
                         // The target line starts just past the newline at end.
                         b.Cur = ColumnAt(v, end + 1, LineEnd(v, end + 1), cx);
                     }
@@ -94,13 +94,13 @@ namespace TERMinator.Windows.Controls
             return false;
         }
 
-        /// <summary>이 줄이 시작하는 i.</summary>
+        /// <summary>The i at which this line starts.</summary>
         private static int LineStart(string v, int at) { return at > 0 ? v.LastIndexOf('\n', at - 1) + 1 : 0; }
 
-        /// <summary>이 줄 끝.</summary>
+        /// <summary>The end of this line.</summary>
         private static int LineEnd(string v, int at) { int k = v.IndexOf('\n', Math.Min(at, v.Length)); return k < 0 ? v.Length : k; }
 
-        /// <summary>이 줄에서 x 에 닿는 글자 경계.</summary>
+        /// <summary>The character boundary on this line that reaches x.</summary>
         private int ColumnAt(string v, int start, int end, double x)
         {
             int at = start;
@@ -114,7 +114,7 @@ namespace TERMinator.Windows.Controls
             }
         }
 
-        /// <summary>커서 자리에 삽입 — max 는 글자수, 바이트 상한은 UTF-8. 여러 줄이면 개행도 받고, 들어갔으면 true.</summary>
+        /// <summary>Inserts at the caret — max is in characters, the byte cap in UTF-8. A multi-line field also takes newlines; true if anything went in.</summary>
         private static bool FieldInsert(SBlock b, string text)
         {
             if (b.Off) return false;
@@ -146,9 +146,9 @@ namespace TERMinator.Windows.Controls
             return true;
         }
 
-        // ---- 사건 ----
+        // ---- events ----
 
-        /// <summary>p 아래 맨 위 컨트롤.</summary>
+        /// <summary>The topmost control under p.</summary>
         private SBlock SceneHit(SceneTree s, Point p)
         {
             for (int i = s.Order.Count - 1; i >= 0; i--)
@@ -221,7 +221,7 @@ namespace TERMinator.Windows.Controls
             Redraw();
         }
 
-        /// <summary>필드 클릭 — 커서를 놓는다.</summary>
+        /// <summary>Field click — places the caret.</summary>
         private void FieldClick(SBlock b, Point p)
         {
             string v = b.Value;
@@ -254,10 +254,10 @@ namespace TERMinator.Windows.Controls
             Redraw();
         }
 
-        /// <summary>행 드래그가 창 밖으로 나갔다.</summary>
+        /// <summary>A row drag has left the window.</summary>
         public event Action<RainwireMenu, ushort> SceneDragLeftWindow;
 
-        /// <summary>드래그 중인 행 id. 드래그 중이 아니면 0.</summary>
+        /// <summary>The id of the row being dragged; 0 when not dragging.</summary>
         public ushort SceneDragRow { get { return _dragging && _dragRow != null ? _dragRow.Id : (ushort)0; } }
 
         /// <summary>SceneButtonDown.</summary>
@@ -274,11 +274,11 @@ namespace TERMinator.Windows.Controls
                 var b = s.Order[i];
                 if (b.Pass != s.Pass || !b.Flag(104) || b.Id == 0) continue;
                 if (!b.Box.Contains(p) || !b.Clip.Contains(p)) continue;
-                _dragRow = b; _dragFrom = p; return; // 맨 위 행이 잡는다
+                _dragRow = b; _dragFrom = p; return; // the topmost row takes it
             }
         }
 
-        /// <summary>드래그 중 — 고스트가 따라간다. true = 드래그가 이 이동을 먹었다.</summary>
+        /// <summary>While dragging — the ghost follows. true = the drag consumed this move.</summary>
         private bool SceneDragMove(Point p)
         {
             if (_dragRow == null) return false;
@@ -303,7 +303,7 @@ namespace TERMinator.Windows.Controls
             return true;
         }
 
-        /// <summary>마우스를 놓았다. true = 드래그가 끝났다.</summary>
+        /// <summary>The mouse was released. true = a drag ended.</summary>
         private bool SceneButtonUp()
         {
             if (!_dragging) { _dragRow = null; return false; }
@@ -315,7 +315,7 @@ namespace TERMinator.Windows.Controls
             return true;
         }
 
-        /// <summary>드래그를 접는다.</summary>
+        /// <summary>Ends the drag.</summary>
         private void SceneDragEnd()
         {
             _dragRow = null; _dragging = _dragOk = _dragLeft = false;
@@ -323,7 +323,7 @@ namespace TERMinator.Windows.Controls
             Redraw();
         }
 
-        /// <summary>서버의 드래그 답 — 거절이면 접고, 받으면 고스트 문구를 바꾼다.</summary>
+        /// <summary>The server's answer to a drag — a refusal ends it, an acceptance changes the ghost's text.</summary>
         public void SceneDragAnswer(ushort id, bool ok, string label, string hint)
         {
             // Answers for a drag that has ended or for another row are ignored.
@@ -335,26 +335,26 @@ namespace TERMinator.Windows.Controls
             Redraw();
         }
 
-        /// <summary>창 밖으로 나가 있는 드래그인가.</summary>
+        /// <summary>Whether a drag is being held outside the window.</summary>
         public bool SceneDragHeldOutside()
         {
             return _dragging && Mouse.LeftButton == MouseButtonState.Pressed && TERMinator.Windows.RainwireWm.RainwireFileDrops.PointerOutsideWindow(this);
         }
 
-        /// <summary>외부 드래그로 넘기기 전에 캡처를 놓는다.</summary>
+        /// <summary>Releases the capture before handing over to an external drag.</summary>
         public void SceneBeginExternalDrag()
         {
             if (_surface.IsMouseCaptured)
                 _surface.ReleaseMouseCapture();
         }
 
-        /// <summary>외부 드래그가 끝나면 여기서도 접는다.</summary>
+        /// <summary>When the external drag finishes, the drag ends here too.</summary>
         public void SceneEndExternalDrag()
         {
             SceneDragEnd();
         }
 
-        /// <summary>드래그로 잡은 행의 이름 — 첫 라벨 문구.</summary>
+        /// <summary>The name of the row picked up by the drag — its first label's text.</summary>
         private static string RowLabel(SBlock row)
         {
             string best = "";
@@ -371,13 +371,13 @@ namespace TERMinator.Windows.Controls
             return best;
         }
 
-        /// <summary>고스트 — 커서에 붙는 둥근 상자.</summary>
+        /// <summary>The ghost — a rounded box that follows the cursor.</summary>
         private void DrawSceneDrag(DrawingContext dc, double w, double h)
         {
             if (!_dragging || _dragLeft || _dragLabel.Length == 0) return;
             double u = _u;
             var tf = Text(_dragLabel, UiBold, SSize, _dragOk ? Scol(Sc.ButtonFg) : Scol(Sc.Dim));
-            tf.MaxTextWidth = 360 * u; tf.MaxLineCount = 1; // 긴 이름은 말줄임
+            tf.MaxTextWidth = 360 * u; tf.MaxLineCount = 1; // long names are cut with an ellipsis
             tf.Trimming = TextTrimming.CharacterEllipsis;
             var hf = _dragHint.Length > 0 ? Text(_dragHint, Ui, SmallSize, Scol(Sc.Dim)) : null;
             double gw = Math.Max(tf.Width, hf?.Width ?? 0) + 24 * u;
@@ -388,10 +388,10 @@ namespace TERMinator.Windows.Controls
             var body = Scol(Sc.ButtonBg);
             dc.DrawRoundedRectangle(B(Color.FromArgb(_dragOk ? (byte)235 : (byte)150, body.R, body.G, body.B)), null, R(x, y, gw, gh), 6 * u, 6 * u);
             dc.DrawText(tf, new Point(x + 12 * u, y + 4 * u));
-            if (hf != null) dc.DrawText(hf, new Point(x + 12 * u, y + 24 * u)); // 문구 줄 밑
+            if (hf != null) dc.DrawText(hf, new Point(x + 12 * u, y + 24 * u)); // below the text line
         }
 
-        /// <summary>외부 드롭 아래의 드롭 행 id (없으면 0).</summary>
+        /// <summary>The id of the drop row under an external drop (0 if none).</summary>
         public ushort SceneDropTarget(DragEventArgs e)
         {
             var s = _scene;
@@ -405,7 +405,7 @@ namespace TERMinator.Windows.Controls
             return 0;
         }
 
-        /// <summary>드롭 타일 강조를 바꾼다.</summary>
+        /// <summary>Changes the drop tile highlight.</summary>
         public void SceneDropHover(ushort id)
         {
             if (_dropLit == id) return;
@@ -424,11 +424,11 @@ namespace TERMinator.Windows.Controls
             dc.DrawRoundedRectangle(null, pen, Inset(drop.Box, 1.5 * _u), 6 * _u, 6 * _u);
         }
 
-        /// <summary>스크롤 이동 값을 적용한다 — 아주 큰 값은 맨 아래/맨 위.</summary>
+        /// <summary>Applies a scroll-by value — a very large value means the bottom/top.</summary>
         private void SceneScrollBy(SceneTree s, SBlock b, byte[] v)
         {
             // The prop is removed before the length check, so a malformed value is discarded too.
-            b.Props.Remove(157); // 한 번만 적용하고 누적하지 않는다
+            b.Props.Remove(157); // applied once, never accumulated
             if (v.Length != 4) return;
             double delta = BitConverter.ToSingle(v, 0);
             // Values beyond ±100000 mean jump to the bottom or top; other values are in scene
@@ -437,7 +437,7 @@ namespace TERMinator.Windows.Controls
                          : b.Scroll + delta * SU);
         }
 
-        /// <summary>그리드 공유 폭 — 열 수, 칸 폭, 유효 폭.</summary>
+        /// <summary>Grid shared width — column count, cell width, effective width.</summary>
         private (int cols, double cw, double ew)? GridShared(SBlock b, double w)
         {
             double len = Units(b, 155);
@@ -452,9 +452,9 @@ namespace TERMinator.Windows.Controls
             return (cols, cw, Units(b, 41) + cw * Math.Max(b.F(156, 0), 0));
         }
 
-        // ---- 이미지 보기: fit ----
+        // ---- image viewer: fit ----
 
-        /// <summary>이미지 배율 — 고정 배율이 있으면 그대로, 아니면 맞춤(확대는 정수배, 상한 있음).</summary>
+        /// <summary>Image scale — a fixed scale if there is one, otherwise fit (enlarging by whole factors, with a cap).</summary>
         private double ViewerScale(SBlock b, Rect r, double pw, double ph)
         {
             double sc = b.U(141, 0);
@@ -483,19 +483,19 @@ namespace TERMinator.Windows.Controls
         /// <summary>IsPop.</summary>
         private static bool IsPop(byte k) => k is 28 or 29 or 31;
 
-        /// <summary>씬 폭이 블록의 최소/최대 폭 안인가.</summary>
+        /// <summary>Whether the scene width is within the block's minimum/maximum width.</summary>
         private static bool WidthOk(SBlock b) =>
             (!b.Has(100) || s_sceneW >= b.U(100, 0)) &&
             (!b.Has(101) || s_sceneW <= b.U(101, 0));
 
-        /// <summary>자산 이미지를 받아 캐시에 넣는다.</summary>
+        /// <summary>Receives an asset image and puts it in the cache.</summary>
         private void OnSceneAsset(byte[] p, string path)
         {
             if (p.Length < 6 || path == null) return;
             var img = SceneLoadImage(path);
             if (img != null)
             {
-                // 상한을 넘기면 비우고 새로 받는다
+                // past the cap the cache is emptied and filled afresh
                 if (_assets.Count >= 2000) _assets.Clear();
                 _assets[U16(p, 4)] = img;
                 // The generation bump invalidates anything drawn before the image arrived.
@@ -504,10 +504,10 @@ namespace TERMinator.Windows.Controls
             }
         }
 
-        /// <summary>블록의 자산 이미지.</summary>
+        /// <summary>The block's asset image.</summary>
         private BitmapImage Asset(SBlock b) => b.Has(144) && _assets.TryGetValue(b.U(144, 0), out var img) ? img : null;
 
-        /// <summary>msg 의 key=base64 필드를 UTF-8 로 푼다 (없거나 깨졌으면 빈 문자열).</summary>
+        /// <summary>Decodes msg's key=base64 field as UTF-8 (an empty string if missing or corrupt).</summary>
         private static string FieldB64(string msg, string key)
         {
             foreach (var part in msg.Split(';'))
@@ -519,7 +519,7 @@ namespace TERMinator.Windows.Controls
             return "";
         }
 
-        /// <summary>v2 명령 — 클립보드, 링크 열기, 효과음, 토스트.</summary>
+        /// <summary>v2 commands — clipboard, opening links, sound effects, toasts.</summary>
         private bool HandleV2(string verb, string msg)
         {
             switch (verb)
@@ -553,7 +553,7 @@ namespace TERMinator.Windows.Controls
             return true;
         }
 
-        /// <summary>v2 패치 — 행 갱신, 스크롤, 애니. 알 수 없는 op 는 건너뛴다.</summary>
+        /// <summary>v2 patches — row updates, scrolling, animation. Unknown ops are skipped.</summary>
         private bool ScenePatchV2(SceneTree s, byte op, ushort id, byte[] p, int o, int len)
         {
             int end = o + len;
@@ -573,7 +573,7 @@ namespace TERMinator.Windows.Controls
             }
         }
 
-        /// <summary>가상 목록 행 패치 — mode 2 는 삭제, 1 은 삽입, 그 밖은 덮어쓰기. false 면 씬이 상한을 넘었다.</summary>
+        /// <summary>Virtual list row patch — mode 2 deletes, 1 inserts, anything else overwrites. false means the scene went over its cap.</summary>
         private bool VRows(SceneTree s, SBlock v, byte[] p, int o, int end)
         {
             // The header is mode (1 byte), start row (4 bytes) and count (2 bytes); a shorter
@@ -632,7 +632,7 @@ namespace TERMinator.Windows.Controls
                 if (s.Bytes > SceneMaxBytes) return false;
                 recs.Add(rm);
             }
-            // 아직 받지 않은 자리는 비운다
+            // slots not received yet are left empty
             while (v.Rows.Count < at) v.Rows.Add(null);
             // Gaps before the start row are padded with nulls first, so an insert or overwrite far
             // past the end keeps the row positions.
@@ -659,7 +659,7 @@ namespace TERMinator.Windows.Controls
             return true;
         }
 
-        /// <summary>행과 그 자식을 씬 색인에서 뺀다.</summary>
+        /// <summary>Removes a row and its children from the scene index.</summary>
         private static void RowDrop(SceneTree s, SBlock b)
         {
             // The id is unindexed only if the index still points at this very block, so a newer
@@ -669,7 +669,7 @@ namespace TERMinator.Windows.Controls
             foreach (var k in b.Kids) RowDrop(s, k);
         }
 
-        /// <summary>at 이후 선택 인덱스를 by 만큼 민다.</summary>
+        /// <summary>Shifts the selection indices from at onward by by.</summary>
         private static void SelShift(SBlock v, int at, int by)
         {
             if (v.Sel.Count == 0) return;
@@ -679,13 +679,13 @@ namespace TERMinator.Windows.Controls
             v.Sel.Clear(); foreach (var x in sh) v.Sel.Add(x);
         }
 
-        /// <summary>가상 목록의 전체 행 수.</summary>
+        /// <summary>The total row count of the virtual list.</summary>
         private int VTotal(SBlock v) => Math.Min(Math.Max(v.U(119, 0), v.Rows?.Count ?? 0), VMaxRows);
 
-        // ---- 이펙트 ----
-        // 시간 기반(프레임 카운팅 아님)
+        // ---- effects ----
+        // time-based (not frame counting)
 
-        /// <summary>애니 시작 — ms=0 이면 kind 기본값.</summary>
+        /// <summary>Starts an animation — ms=0 means the kind's default.</summary>
         private void StartAnim(SBlock b, byte kind, int ms)
         {
             b.Anim = kind; b.AnimAt = DateTime.UtcNow;
@@ -693,7 +693,7 @@ namespace TERMinator.Windows.Controls
             Redraw();
         }
 
-        /// <summary>이펙트 진행도 0…1 (정지 중이면 1).</summary>
+        /// <summary>Effect progress 0…1 (1 when stopped).</summary>
         private static double AnimT(SBlock b)
         {
             if (b.Anim == 0) return 1;
@@ -706,7 +706,7 @@ namespace TERMinator.Windows.Controls
             return Math.Max(t, 0);
         }
 
-        /// <summary>이펙트 변환을 넣는다 — 넣은 개수를 돌려준다.</summary>
+        /// <summary>Pushes the effect transforms — returns how many were pushed.</summary>
         private int AnimPush(DrawingContext dc, SBlock b)
         {
             if (b.Anim == 0) return 0;
@@ -715,12 +715,12 @@ namespace TERMinator.Windows.Controls
             var ctr = b.Box;
             switch (b.Anim)
             {
-                case 1: // pop: 아래에서 올라오며 나타난다
+                case 1: // pop: appears rising from below
                     // Ease-out offset: at t=0 the block sits 14u lower, at t=0.5 it is 3.5u lower,
                     // and at t=1 it is in place.
                     double a = 1 - t, dy = a * a * 14 * _u;
                     // Rounding to device pixels keeps text from blurring while the offset shrinks.
-                    dc.PushTransform(new TranslateTransform(0, Math.Round(dy * _dpi) / _dpi)); // 픽셀 스냅
+                    dc.PushTransform(new TranslateTransform(0, Math.Round(dy * _dpi) / _dpi)); // pixel snap
                     // Opacity reaches full at t=0.625, before the slide ends.
                     dc.PushOpacity(Math.Min(t * 1.6, 1));
                     return 2;
