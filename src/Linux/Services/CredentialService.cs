@@ -87,6 +87,9 @@ public class CredentialService
         if (dir != null)
             Directory.CreateDirectory(dir);
         File.WriteAllBytes(_filePath, encrypted);
+        // The key comes from the machine-id, which every local user can read, so only the owner
+        // may read the file.
+        File.SetUnixFileMode(_filePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
     }
 
     /// <summary>Migrates credentials from the legacy JSON file on first startup.</summary>
