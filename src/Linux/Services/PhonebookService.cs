@@ -178,7 +178,11 @@ public class PhonebookService
             var disk = ReadFile();
             // A file that can't be read is no record of deletions elsewhere: ours is the base.
             if (_lastReadFailed)
+            {
+                // The file is kept aside, so what could not be read is not lost when ours is written.
+                File.Move(_filePath, _filePath + "." + DateTime.UtcNow.Ticks + ".unreadable");
                 disk = _connections.ToList();
+            }
             var diskById = disk.GroupBy(c => c.Id).ToDictionary(g => g.Key, g => g.First());
             var mine = _connections.Select(c => c.Id).ToHashSet();
 

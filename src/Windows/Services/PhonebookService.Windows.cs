@@ -182,7 +182,11 @@ public class PhonebookService
             // the base we merge into.
             var disk = ReadFile();
             if (_lastReadFailed)
+            {
+                // The file is kept aside, so what could not be read is not lost when ours is written.
+                File.Move(_filePath, _filePath + "." + DateTime.UtcNow.Ticks + ".unreadable");
                 disk = _connections.ToList();
+            }
             var diskById = disk.GroupBy(c => c.Id).ToDictionary(g => g.Key, g => g.First());
             var mine = _connections.Select(c => c.Id).ToHashSet();
 
