@@ -216,7 +216,7 @@ public partial class MainWindow : Window, ICommandLineHost
             HorizontalAlignment = HorizontalAlignment.Right
         };
 
-        // Only the SAVE button sets this flag. Any other way of closing the dialog leaves the
+        // Only SAVE and Enter set this flag. Any other way of closing the dialog leaves the
         // connection untouched.
         var saved = false;
 
@@ -239,7 +239,10 @@ public partial class MainWindow : Window, ICommandLineHost
         dialog.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter)
+            {
+                saved = true;
                 dialog.Close();
+            }
         };
 
         btnPanel.Children.Add(saveBtn);
