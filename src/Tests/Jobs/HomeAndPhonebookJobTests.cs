@@ -296,14 +296,16 @@ public class HomeAndPhonebookJobTests
         var saved = PhonebookFile().Single(e => (string?)e!["id"] == entry.Id)!;
         Assert.Equal((2323, "sysop", true), ((int)saved["port"]!, (string?)saved["username"], (bool)saved["saveCredentials"]!));
         Assert.Equal("pa55word", App.CredentialService.GetPassword(entry.Id));
-        Assert.True(File.Exists(Path.Combine(TestApp.DataDir, "credentials.dat")));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(TestApp.DataDir, "credentials.dat")));
         Assert.Equal([1, 2, 3], File.ReadAllBytes(Directory.GetFiles(TestApp.DataDir, "credentials.dat.*.unreadable").Single()));
 
-        // The box shows the mask; saving it unchanged keeps the password.
+        // The box shows the mask; Enter saves, and an unchanged mask keeps the password.
         dialog = await Edit();
         Assert.Equal("••••••••", Box(dialog, 4).Text);
-        Press(ButtonIn(dialog, "SAVE"));
+        Box(dialog, 0).Text = "Edited";
+        dialog.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         Assert.True(await TestApp.Until(() => !dialog.IsVisible));
+        Assert.Equal("Edited", (string?)PhonebookFile().Single(e => (string?)e!["id"] == entry.Id)!["name"]);
         Assert.Equal("pa55word", App.CredentialService.GetPassword(entry.Id));
 
         // Unticking Save Credentials wipes it.
@@ -363,5 +365,10 @@ public class HomeAndPhonebookJobTests
         var entry = Assert.Single(PhonebookFile())!;
         Assert.Equal("My Distortion", (string?)entry["name"]);
         Assert.Equal("avares://TERMinator/Assets/snapshots/snapshot_9.png", (string?)entry["snapshotPath"]);
+
+        // A phonebook that can't be read is kept aside, not overwritten by the seeded defaults.
+        LifecycleJobTests.Restart(phonebook: "[{\"id\": \"mine\",");
+        Assert.Equal(10, PhonebookFile().Count);
+        Assert.Equal("[{\"id\": \"mine\",", File.ReadAllText(Directory.GetFiles(TestApp.DataDir, "phonebook.json.*.unreadable").Single()));
     }
 }
